@@ -1,0 +1,145 @@
+namespace AviCore
+{
+    /// <summary>
+    /// Same value as Constants.AVI_MAXPATH_LEN.
+    /// </summary>
+    internal static class AVIWRAPPERIP_Constants
+    {
+        public const int AVI_MAXPATH_LEN = 512;
+    }
+
+    public enum ENUM_AVIIP_CAMERA_TYPE
+    {
+        AVIIP_CAMERA_TYPE_TEXT = 0,
+        AVIIP_CAMERA_TYPE_LOGO,
+        AVIIP_CAMERA_TYPE_BARCODE
+    };
+
+    public enum ENUM_AVIIP_CAPTURE_LIGHT_TYPE
+    {
+        AVIIP_CAPTURE_LIGHT_TYPE_G = 0,
+        AVIIP_CAPTURE_LIGHT_TYPE_IR,
+        AVIIP_CAPTURE_LIGHT_TYPE_UV
+    };
+
+    public enum ENUM_AVIIP_COLOR_CHANNEL
+    {
+        AVIIP_COLOR_RED_CHANNEL,
+        AVIIP_COLOR_GREEN_CHANNEL,
+        AVIIP_COLOR_BLUE_CHANNEL,
+        AVIIP_COLOR_GRAY_CHANNEL,
+        /// <summary>
+        /// COUNT is 4, the number of channels before it, so it can size per-channel arrays as long
+        /// as it stays last.
+        /// </summary>
+        AVIIP_COLOR_CHANNEL_COUNT
+    }
+
+    public enum ENUM_AVIIP_AUTOROTATE_METHOD
+    {
+        //该方法为缺省
+        AVIIP_AUTOROTATE_METHOD_DEFAULT = 0,
+        //由越南基于OpenCV开发的算法，通过深度学习模型获取到的文本行信息来计算角度
+        AVIIP_AUTOROTATE_METHOD_VIETNGU,
+        AVIIP_AUTOROTATE_METHOD_AVINN_GENERAL,
+        AVIIP_AUTOROTATE_METHOD_CHINESE,
+        AVIIP_AUTOROTATE_METHOD_ENGLISH,
+        AVIIP_AUTOROTATE_METHOD_FACE,
+        /// <summary>
+        /// COUNT is 6.
+        /// </summary>
+        AVIIP_AUTOROTATE_METHOD_COUNT
+    };
+
+    public enum ENUM_AVIIP_BARCODEDETECT_METHOD
+    {
+        /// <summary>
+        /// -1 lies outside the valid 0..COUNT-1 range; COUNT here is 2.
+        /// </summary>
+        AVIIP_BARCODEDETECT_METHOD_UNKNOW = -1,
+        AVIIP_BARCODEDETECT_METHOD_MACHINELEARNING = 0,
+        AVIIP_BARCODEDETECT_METHOD_TRADITIONALIP,
+        AVIIP_BARCODEDETECT_METHOD_COUNT
+    }
+
+    public enum ENUM_AVIIP_BARCODECODEC_STRATEGY
+    {
+        AVIIP_BARCODECODEC_STRATEGY_UNKNOW = -1,
+        AVIIP_BARCODECODEC_STRATEGY_GENERAL = 0,
+        /// <summary>
+        /// Shares value 0 with GENERAL, so Enum.ToString and comparisons cannot tell the two apart.
+        /// Later members continue from 0: MULTI_ZBAR_ZXING 1 through SINGLE_NUBOOKZXING 4, COUNT 5.
+        /// </summary>
+        AVIIP_BARCODECODEC_STRATEGY_MULTI_ZBAR_NUBOOKZXING = 0,
+        AVIIP_BARCODECODEC_STRATEGY_MULTI_ZBAR_ZXING,
+        AVIIP_BARCODECODEC_STRATEGY_SINGLE_ZBAR,
+        AVIIP_BARCODECODEC_STRATEGY_SINGLE_ZXING,
+        AVIIP_BARCODECODEC_STRATEGY_SINGLE_NUBOOKZXING,
+        AVIIP_BARCODECODEC_STRATEGY_COUNT
+    }
+
+    public enum ENUM_AVIIP_BARCODERECOGNIZEEX_SPECIALSTRATEGY
+    {
+        AVIIP_BARCODERECOGNIZEEX_SPECIALSTRATEGY_UNKNOW = -1,
+        AVIIP_BARCODERECOGNIZEEX_SPECIALSTRATEGY_NON = 0,
+        AVIIP_BARCODERECOGNIZEEX_SPECIALSTRATEGY_BYPASSFULLIMAGERETRY,
+        AVIIP_BARCODERECOGNIZEEX_SPECIALSTRATEGY_PDF417RETRYSTRENGTHEN,
+        AVIIP_BARCODERECOGNIZEEX_SPECIALSTRATEGY_LOCALCONTENTDESKEW,
+        /// <summary>
+        /// COUNT is 4.
+        /// </summary>
+        AVIIP_BARCODERECOGNIZEEX_SPECIALSTRATEGY_COUNT
+    }
+
+    /// <summary>
+    /// 条码类型枚举
+    /// </summary>
+    public enum ENUM_AVIIP_BARCODETYPE
+    {
+        /// <summary>
+        /// Implicit values run from 0 to AZTEC = 22, giving 23 types with no COUNT member.
+        /// </summary>
+        AVIIP_BARCODETYPE_3OF9 = 0,
+        AVIIP_BARCODETYPE_2OF5INTERLEAVED,
+        AVIIP_BARCODETYPE_2OF5NONINTERLEAVED,
+        AVIIP_BARCODETYPE_CODE93,
+        AVIIP_BARCODETYPE_CODE128,
+        AVIIP_BARCODETYPE_UCC128,
+        AVIIP_BARCODETYPE_CODABAR,
+        AVIIP_BARCODETYPE_UPCA,
+        AVIIP_BARCODETYPE_UPCE,
+        AVIIP_BARCODETYPE_EAN8,
+        AVIIP_BARCODETYPE_EAN13,
+        AVIIP_BARCODETYPE_POSTNET,
+        AVIIP_BARCODETYPE_PDF417,
+        AVIIP_BARCODETYPE_2OF5INDUSTRIAL,
+        AVIIP_BARCODETYPE_2OF5MATRIX,
+        AVIIP_BARCODETYPE_2OF5DATALOGIC,
+        AVIIP_BARCODETYPE_2OF5IATA, 
+        AVIIP_BARCODETYPE_3OF9FULLASCII,
+        AVIIP_BARCODETYPE_CODABARWITHSTARTSTOP,
+        AVIIP_BARCODETYPE_MAXICODE,
+        AVIIP_BARCODETYPE_QRCODE,
+        AVIIP_BARCODETYPE_DATAMATRIX,
+        AVIIP_BARCODETYPE_AZTEC
+    };
+
+    public enum ENUM_AVIIP_DUPLEXMERGE_TYPE
+    {
+        AVIIP_DUPLEXMERGE_TYPE_LFRR = 0,
+        AVIIP_DUPLEXMERGE_TYPE_LRRF,
+        AVIIP_DUPLEXMERGE_TYPE_TFDR,
+        AVIIP_DUPLEXMERGE_TYPE_TRDF
+    };
+
+    public enum ENUM_AVIIP_DUPLEX
+    {
+        AVIIP_DUPLEX_FRONT = 0,
+        AVIIP_DUPLEX_REAR,
+        /// <summary>
+        /// BOTH is 2.
+        /// </summary>
+        AVIIP_DUPLEX_BOTH,
+    };
+
+}
