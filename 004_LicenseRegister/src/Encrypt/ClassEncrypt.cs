@@ -107,7 +107,7 @@ namespace Encrypt
             stDigestInfo.szRSA = strRSADigest;
             stDigestInfo.szResult = new StringBuilder(2048).ToString();
 
-            if (EncryptWrapper.FensaVan_DecodeDigest(ref stDigestInfo) == ENUM_FENSAVAN_STATUS.FENSAVAN_OK)
+            if (EncryptWrapper.FensaVan_DecodeDigest(ref stDigestInfo) == ENUM_FENSAVAN_STATUS.FENSAVAN_STATUS_SUCCESS)
             {
                 // get license data
                 var strLicenseDatsSplit = stDigestInfo.szResult.Split(',');

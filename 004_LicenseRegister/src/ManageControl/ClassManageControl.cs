@@ -40,7 +40,7 @@ namespace ManageControl
 
                 ST_DIGEST_INFO stDigestInfo = new ST_DIGEST_INFO();
                 stDigestInfo.szRSA = strRSAData;
-                if (EncryptWrapper.FensaVan_DecodeDigest(ref stDigestInfo) == ENUM_FENSAVAN_STATUS.FENSAVAN_OK)
+                if (EncryptWrapper.FensaVan_DecodeDigest(ref stDigestInfo) == ENUM_FENSAVAN_STATUS.FENSAVAN_STATUS_SUCCESS)
                 {
                     var strDatsSplit = stDigestInfo.szResult.Split(',');
                     return strDatsSplit[3];
@@ -276,7 +276,7 @@ namespace ManageControl
 
                 ST_DIGEST_INFO stDigestInfo = new ST_DIGEST_INFO();
                 stDigestInfo.szRSA = strRSAData;
-                if (EncryptWrapper.FensaVan_DecodeDigest(ref stDigestInfo) == ENUM_FENSAVAN_STATUS.FENSAVAN_OK)
+                if (EncryptWrapper.FensaVan_DecodeDigest(ref stDigestInfo) == ENUM_FENSAVAN_STATUS.FENSAVAN_STATUS_SUCCESS)
                 {
                     var strDatsSplit = stDigestInfo.szResult.Split(',');
 
