@@ -429,8 +429,7 @@ public sealed partial class ScanPipeline : IScanPipeline
             (captured.IrBackImage, "ir_back"),
             (captured.IrFrontImage, "ir_front"),
         };
-        // The per-candidate budget is floored at 100 ms, but neither local function in this method
-        // reads it.
+        // The per-candidate budget is floored at 100 ms for each MRZ region read.
         int budgetMs = Math.Max(100, _mrzRecoveryOptions.PerCandidateBudgetMs);
         var sw = Stopwatch.StartNew();
         var accumulated = new List<TaggedOcrResult>();
@@ -478,7 +477,7 @@ public sealed partial class ScanPipeline : IScanPipeline
                     byte[]? rotated = ApplyRotation(jpeg, rotation);
                     if (rotated is null) continue;
                     decoded++;
-                    TaggedOcrResult result = await mrzOcr.ReadMrzRegionAsync(rotated, label, ct).ConfigureAwait(false);
+                    TaggedOcrResult result = await ReadMrzRegionAsync(mrzOcr, rotated, label, budgetMs, ct).ConfigureAwait(false);
                     accumulated.Add(result);
                     // Decoding runs over all reads so far, not just the newest one, so line-set
                     // recovery can combine lines from different channels and rotations. The cost
@@ -537,7 +536,7 @@ public sealed partial class ScanPipeline : IScanPipeline
                 "MrzPhase3 session={SessionId} vis_only after early IR clean miss",
                 session.SessionId);
         }
-        // The per-candidate budget is floored at 100 ms, but the local sweep does not read it.
+        // The per-candidate budget is floored at 100 ms for each MRZ region read.
         int budgetMs = Math.Max(100, _mrzRecoveryOptions.PerCandidateBudgetMs);
 
         var sw = Stopwatch.StartNew();
@@ -610,7 +609,7 @@ public sealed partial class ScanPipeline : IScanPipeline
                     byte[]? rotated = ApplyRotation(jpeg, rotation);
                     if (rotated is null) continue;
                     decoded++;
-                    TaggedOcrResult result = await _mrzOcr!.ReadMrzRegionAsync(rotated, label, ct);
+                    TaggedOcrResult result = await ReadMrzRegionAsync(_mrzOcr!, rotated, label, budgetMs, ct);
                     accumulated.Add(result);
                     // Each decode pass re-runs over all accumulated reads, as in the early
                     // overlap. With four sources and two primary rotations, that is up to 8 decode
@@ -681,14 +680,14 @@ public sealed partial class ScanPipeline : IScanPipeline
                 return;
             }
 
-            // The final argument of 95 is passed through unexplained. A null transform result
-            // drops the candidate, so the returned arrays can be shorter than two.
-            byte[]? rotated = _imageNormalizer!.ApplyTransform(jpegData, CaptureTransformKind.Rotate180, null, 95);
+            // A null rotation result drops the candidate, so the returned arrays can be shorter
+            // than two.
+            byte[]? rotated = _imageNormalizer!.Rotate(jpegData, RotateFlipType.Rotate180FlipNone);
             if (rotated is not null)
             {
                 candidates.Add(rotated);
                 labels.Add(label);
-                budgets.Add(new OcrCandidateBudget(irBudgetMs, priority));
+                budgets.Add(new OcrCandidateBudget(label, irBudgetMs, priority));
             }
         }
     }

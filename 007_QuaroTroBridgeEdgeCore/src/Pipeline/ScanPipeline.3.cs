@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.Drawing;
-using QuaroTro.Bridge.Edge.Core.Capture;
 using QuaroTro.Bridge.Edge.Core.FaceDetection;
-using QuaroTro.Bridge.Edge.Core.Fraud;
 using QuaroTro.Bridge.Edge.Core.Identity;
 using QuaroTro.Bridge.Edge.Core.Imaging;
 using QuaroTro.Bridge.Edge.Core.Jurisdiction;
@@ -71,7 +69,7 @@ public sealed partial class ScanPipeline : IScanPipeline
                     var candidate = mrzPreprocessor.BuildCandidate(
                         bytes,
                         rotation,
-                        invert: true,
+                        cropBottomBand: true,
                         _mrzRecoveryOptions.BottomBandFraction,
                         _mrzRecoveryOptions.UpscaleWidth);
                     // A source whose band cannot be built is skipped and not counted as a
@@ -165,7 +163,7 @@ public sealed partial class ScanPipeline : IScanPipeline
                     var candidate = _mrzPreprocessor.BuildCandidate(
                         bytes,
                         rotation,
-                        invert: true,
+                        cropBottomBand: true,
                         _mrzRecoveryOptions.BottomBandFraction,
                         _mrzRecoveryOptions.UpscaleWidth);
                     if (candidate is null || candidate.Length == 0)

@@ -1,32 +1,20 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;
-using QuaroTro.Bridge.Edge.Audit;
-using QuaroTro.Bridge.Edge.Core.Authentication;
-using QuaroTro.Bridge.Edge.Core.Backlight;
-using QuaroTro.Bridge.Edge.Core.Barcode;
 using QuaroTro.Bridge.Edge.Core.Configuration;
 using QuaroTro.Bridge.Edge.Core.Decision;
-using QuaroTro.Bridge.Edge.Core.Detection;
-using QuaroTro.Bridge.Edge.Core.DocumentClassification;
-using QuaroTro.Bridge.Edge.Core.Extraction;
 using QuaroTro.Bridge.Edge.Core.FaceDetection;
-using QuaroTro.Bridge.Edge.Core.Hardware;
 using QuaroTro.Bridge.Edge.Core.Identity;
-using QuaroTro.Bridge.Edge.Core.Interfaces;
 using QuaroTro.Bridge.Edge.Core.Ocr;
 using QuaroTro.Bridge.Edge.Core.Orientation;
-using QuaroTro.Bridge.Edge.Core.ScannerPreparation;
 using QuaroTro.Bridge.Edge.Core.Scanning;
-using QuaroTro.Bridge.Edge.Core.Upload;
-using QuaroTro.Bridge.Edge.Core.Watchlist;
 using ZXing;
 
 namespace QuaroTro.Bridge.Edge.Core.Pipeline;
 
 public sealed partial class ScanPipeline : IScanPipeline
 {
-    private async Task<(CapturedSession captured, OrientationDecision decision)> MaybeApplyFaceOrientationAsync(
+    private async Task<(CapturedSession captured, OrientationDecision decision)> ApplyFaceOrientationProbeAsync(
         ScanSession session,
         CapturedSession captured,
         OrientationDecision decision,
@@ -62,31 +50,37 @@ public sealed partial class ScanPipeline : IScanPipeline
         // every other case rotates all channels uniformly.
         var backTrioOnly = session.ScannerFamily == ScannerFamily.M500 && verdict.FromBackChannel;
 
-        // The empty with expression makes a copy, so the captured session passed in keeps its
+        // Each with expression makes a copy, so the captured session passed in keeps its
         // original images.
-        var rotated = captured with { };
+        CapturedSession rotated;
         if (!backTrioOnly)
         {
             // Uniform rotation — front (IR/VIS/UV) and back (IR/VIS/UV)
             // all pass through _imageNormalizer.Rotate(image, rotation).
-            rotated.IrFrontImage = _imageNormalizer.Rotate(captured.IrFrontImage, rotation);
-            rotated.IrBackImage = _imageNormalizer.Rotate(captured.IrBackImage, rotation);
-            rotated.VisFrontImage = _imageNormalizer.Rotate(captured.VisFrontImage, rotation);
-            rotated.VisBackImage = _imageNormalizer.Rotate(captured.VisBackImage, rotation);
-            rotated.UvFrontImage = _imageNormalizer.Rotate(captured.UvFrontImage, rotation);
-            rotated.UvBackImage = _imageNormalizer.Rotate(captured.UvBackImage, rotation);
+            rotated = captured with
+            {
+                IrFrontImage = _imageNormalizer.Rotate(captured.IrFrontImage, rotation),
+                IrBackImage = _imageNormalizer.Rotate(captured.IrBackImage, rotation),
+                VisFrontImage = _imageNormalizer.Rotate(captured.VisFrontImage, rotation),
+                VisBackImage = _imageNormalizer.Rotate(captured.VisBackImage, rotation),
+                UvFrontImage = _imageNormalizer.Rotate(captured.UvFrontImage, rotation),
+                UvBackImage = _imageNormalizer.Rotate(captured.UvBackImage, rotation),
 
-            // The face rotation is composed onto the rotation normalization already applied, so
-            // the recorded total matches what the images have actually been through.
-            rotated.NormalizationAppliedRotation =
-                ComposeRotation(captured.NormalizationAppliedRotation, rotation);
+                // The face rotation is composed onto the rotation normalization already applied, so
+                // the recorded total matches what the images have actually been through.
+                NormalizationAppliedRotation =
+                    ComposeRotation(captured.NormalizationAppliedRotation, rotation),
+            };
         }
         else
         {
             // Only the back trio is rotated; the front channels stay as captured.
-            rotated.IrBackImage = _imageNormalizer.Rotate(captured.IrBackImage, rotation);
-            rotated.VisBackImage = _imageNormalizer.Rotate(captured.VisBackImage, rotation);
-            rotated.UvBackImage = _imageNormalizer.Rotate(captured.UvBackImage, rotation);
+            rotated = captured with
+            {
+                IrBackImage = _imageNormalizer.Rotate(captured.IrBackImage, rotation),
+                VisBackImage = _imageNormalizer.Rotate(captured.VisBackImage, rotation),
+                UvBackImage = _imageNormalizer.Rotate(captured.UvBackImage, rotation),
+            };
         }
 
         var newVote = new OrientationVote(rotation, OrientationSignal.FacePosition, verdict.WinningConfidence);
@@ -117,8 +111,8 @@ public sealed partial class ScanPipeline : IScanPipeline
 
     private async Task<ScanSession> MaybeApplyImageBarcodeFallbackAsync(
         ScanSession session,
-        bool promptSoftRescan,
-        CancellationToken ct)
+        CancellationToken ct,
+        bool promptSoftRescan)
     {
         if (!_imageBarcodeOptions.Enabled || _imageBarcodeReader is null)
             return session;
@@ -236,7 +230,7 @@ public sealed partial class ScanPipeline : IScanPipeline
         return session;
     }
 
-    private async Task<ScanSession> MaybePromptOperatorReviewAsync(
+    private async Task<ScanSession> MaybeRunOcrReviewAsync(
         ScanSession session,
         TaggedOcrResult best,
         CancellationToken ct)

@@ -1,15 +1,6 @@
 using System.Drawing;
-using QuaroTro.Bridge.Edge.Core.Barcode;
-using QuaroTro.Bridge.Edge.Core.Capture;
-using QuaroTro.Bridge.Edge.Core.Documents;
-using QuaroTro.Bridge.Edge.Core.Validation;
 using QuaroTro.Bridge.Edge.Core.Decision;
-using QuaroTro.Bridge.Edge.Core.Fraud.Consistency;
-using QuaroTro.Bridge.Edge.Core.Fraud.TemplateMatching;
-using QuaroTro.Bridge.Edge.Core.Fraud.Temporal;
 using QuaroTro.Bridge.Edge.Core.FaceDetection;
-using QuaroTro.Bridge.Edge.Core.Images;
-using QuaroTro.Bridge.Edge.Core.Mrz;
 using QuaroTro.Bridge.Edge.Core.Ocr;
 using QuaroTro.Bridge.Edge.Core.Orientation;
 using QuaroTro.Bridge.Edge.Core.WatchBan;
@@ -84,17 +75,17 @@ public sealed partial class ScanPipeline : IScanPipeline
                         session.SessionId);
                     // Fall back to an unrotated orientation without consensus and
                     // mark the stage as oriented so downstream stages proceed.
-                    session = session with { };
-                    // The copy is taken before mutating, so the earlier session instance stays
-                    // unchanged.
-                    session.Stage = PipelineStage.Oriented;
-                    // A zero confidence together with no consensus marks this orientation as a
+                    // A zero confidence that is not high confidence marks this orientation as a
                     // fallback rather than a real decision.
-                    session.Orientation = new OrientationDecision(
-                        RotationApplied: RotateFlipType.RotateNoneFlipNone,
-                        EnsembleConfidence: 0f,
-                        Votes: Array.Empty<OrientationVote>(),
-                        WasConsensusReached: false);
+                    session = session with
+                    {
+                        Stage = PipelineStage.Oriented,
+                        Orientation = new OrientationDecision(
+                            Rotation: RotateFlipType.RotateNoneFlipNone,
+                            AggregateConfidence: 0f,
+                            Votes: Array.Empty<OrientationVote>(),
+                            IsHighConfidence: false),
+                    };
                 }
 
                 ct.ThrowIfCancellationRequested();
@@ -145,7 +136,7 @@ public sealed partial class ScanPipeline : IScanPipeline
                             // stopped first to keep it from competing with it.
                             earlyIrMrzCts?.Cancel();
                             afterOcr = await MaybeApplyImageBarcodeFallbackAsync(
-                                afterOcr, ct, occupyScanRouteSequentially: false
+                                afterOcr, ct, promptSoftRescan: false
                             );
                         }
                         else
@@ -246,10 +237,7 @@ public sealed partial class ScanPipeline : IScanPipeline
                     // When scoring fails, the session is still marked Scored with a null score and
                     // jurisdiction, so the decision and save steps can still run. Cancellation is
                     // not caught here.
-                    session = session with { };
-                    session.Stage = PipelineStage.Scored;
-                    session.FraudScore = null;
-                    session.Jurisdiction = null;
+                    session = session with { Stage = PipelineStage.Scored, FraudScore = null, Jurisdiction = null };
                 }
 
                 ct.ThrowIfCancellationRequested();

@@ -1,15 +1,11 @@
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using QuaroTro.Bridge.Edge.Core.Audit;
 using QuaroTro.Bridge.Edge.Core.Decision;
-using QuaroTro.Bridge.Edge.Core.Drivers;
 using QuaroTro.Bridge.Edge.Core.FaceDetection;
 using QuaroTro.Bridge.Edge.Core.Identity;
 using QuaroTro.Bridge.Edge.Core.Ocr;
 using QuaroTro.Bridge.Edge.Core.Scanning;
-using QuaroTro.Bridge.Edge.Core.Security;
-using QuaroTro.Bridge.Edge.Core.Settings;
 using QuaroTro.Bridge.Edge.Core.WatchBan;
 
 namespace QuaroTro.Bridge.Edge.Core.Pipeline;
@@ -21,7 +17,7 @@ public sealed partial class ScanPipeline : IScanPipeline
         var sw = Stopwatch.StartNew();
 
         var ocrText = session.BestOcrResult?.Text;
-        var localCheck = _watchBan.Check(session.BarcodeData, ocrText);
+        var localCheck = _watchBan?.Check(session.BarcodeData, ocrText) ?? new WatchBanCheckResult(false, false);
         var peerCheck = await ResolvePeerBanAsync(session, ocrText, ct).ConfigureAwait(false);
         var merged = MergeLocalAndPeer(localCheck, peerCheck);
 
@@ -77,13 +73,13 @@ public sealed partial class ScanPipeline : IScanPipeline
             profile,
             dob, expiration,
             merged.IsBanMatch, merged.IsWatchMatch, isDuplicate,
-            now: utcNow,
+            utcNow: utcNow,
             ageOptions: _ageOptions,
             fraudOptions: _fraudOptions,
-            minAgeOverride: effectiveMinAge,
+            effectiveMinAge: effectiveMinAge,
             duplicateOptions: _duplicateOptions,
-            priorVerdict: dupIdentity.OriginalVerdict,
-            today: today);
+            priorVerdictWithinWindow: dupIdentity.OriginalVerdict,
+            localToday: today);
 
         // The model version falls back to 0 when no adaptive scorer is configured.
         _doorMetrics?.RecordScored(outcome.Verdict == DecisionVerdict.ManualReview,
@@ -201,7 +197,7 @@ public sealed partial class ScanPipeline : IScanPipeline
         return updated;
     }
 
-    private async Task<ScanSession> RunFaceCroppedSafeAsync(ScanSession session, CancellationToken ct)
+    private async Task<ScanSession> RunFaceWithSoftFailAsync(ScanSession session, CancellationToken ct)
     {
         try
         {
@@ -219,7 +215,7 @@ public sealed partial class ScanPipeline : IScanPipeline
         }
     }
 
-    private async Task<ScanSession> RunOcrAsync(
+    private async Task<ScanSession> RunMrzOnlyAsync(
         ScanSession session,
         CancellationToken ct,
         Task<MrzRecovery?>? earlyMrzTask = null)

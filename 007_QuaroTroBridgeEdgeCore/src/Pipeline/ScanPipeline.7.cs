@@ -1,8 +1,5 @@
 using System.Diagnostics;
-using QuaroTro.Bridge.Edge.Core.Capture;
 using QuaroTro.Bridge.Edge.Core.Identity;
-using QuaroTro.Bridge.Edge.Core.Ids;
-using QuaroTro.Bridge.Edge.Core.Hardware;
 using QuaroTro.Bridge.Edge.Core.Jurisdiction;
 using QuaroTro.Bridge.Edge.Core.Ocr;
 using QuaroTro.Bridge.Edge.Core.Scanning;
@@ -124,16 +121,16 @@ public sealed partial class ScanPipeline : IScanPipeline
     /// Runs the OCR stage; an OCR failure (other than cancellation or an operator review
     /// outcome) continues the scan without OCR data.
     /// </summary>
-    private async Task<ScanSession> RunOcrStageAsync(
+    private async Task<ScanSession> RunOcrWithSoftFailAsync(
         ScanSession session,
         CancellationToken ct,
-        Task<MrzRecovery?> earlyMrzTask)
+        Task<MrzRecovery?>? earlyMrzTask)
     {
         // OCR is best effort. Only cancellation and the two review outcomes escape, because they
         // must stop or redirect the scan rather than be treated as a failed OCR.
         try
         {
-            return await RunOcrAsync(session, ct, earlyMrzTask);
+            return await RunOcrAsync(session, ct, earlyMrzTask ?? NoEarlyMrz);
         }
         catch (Exception ex) when (ex is not OperationCanceledException
                                    and not OcrReviewDiscardedException
@@ -152,7 +149,7 @@ public sealed partial class ScanPipeline : IScanPipeline
     }
 
     /// <summary>Scoring stage: resolves the jurisdiction and runs fraud scoring.</summary>
-    private async Task<ScanSession> ScoreAsync(ScanSession session, CancellationToken ct)
+    private async Task<ScanSession> RunScoredAsync(ScanSession session, CancellationToken ct)
     {
         if (session.Captured.IsHandheldOnly)
             return CompleteStage(session, PipelineStage.Scored, _ => session with { Stage = PipelineStage.Scored });
@@ -204,7 +201,7 @@ public sealed partial class ScanPipeline : IScanPipeline
     }
 
     /// <summary>Persist stage: writes the session and records its folder path.</summary>
-    private async Task<ScanSession> PersistAsync(ScanSession session, CancellationToken ct)
+    private async Task<ScanSession> RunPersistedAsync(ScanSession session, CancellationToken ct)
     {
         var stopwatch = Stopwatch.StartNew();
         // The folder path comes from the persister and is recorded on the session so later steps

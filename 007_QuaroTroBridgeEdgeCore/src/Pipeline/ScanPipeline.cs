@@ -322,8 +322,8 @@ public sealed partial class ScanPipeline : IScanPipeline
             return CompleteStage(session, PipelineStage.Oriented, _ => session with
             {
                 Stage = PipelineStage.Oriented,
-                OrientationDecision = skipFaceDecision,
-                CapturedSessionAfterOrientation = skipCaptured,
+                Orientation = skipFaceDecision,
+                Captured = skipCaptured,
             });
         }
 
@@ -419,8 +419,8 @@ public sealed partial class ScanPipeline : IScanPipeline
         return CompleteStage(session, PipelineStage.Oriented, _ => session with
         {
             Stage = PipelineStage.Oriented,
-            OrientationDecision = decisionAfterFace,
-            CapturedSessionAfterOrientation = capturedAfterFace,
+            Orientation = decisionAfterFace,
+            Captured = capturedAfterFace,
         });
     }
 
