@@ -8,5 +8,12 @@ done
 dotnet build Enterprise.sln
 if [ "${1:-}" = test ]; then
   export MONO_IOMAP=all
-  xvfb-run -a dotnet test Enterprise.sln --no-build
+  log=$(mktemp)
+  status=0
+  xvfb-run -a dotnet test Enterprise.sln --no-build 2>&1 | tee "$log" || status=$?
+  passed=$(grep -oE 'Passed: +[0-9]+' "$log" | awk '{s+=$2} END {print s+0}')
+  failed=$(grep -oE 'Failed: +[0-9]+' "$log" | awk '{s+=$2} END {print s+0}')
+  rm -f "$log"
+  echo "$passed passed, $failed failed"
+  exit $status
 fi
