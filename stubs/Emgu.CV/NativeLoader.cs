@@ -1,7 +1,8 @@
-// Part of the Emgu.CV stand-in: loads OpenCvSharp's native library under Mono on Linux so that it
-// keeps its own statically linked libjpeg. The library exports those jpeg_* symbols, and Mono opens
-// native libraries into the global scope, so without this OpenCV and libgdiplus (System.Drawing,
-// linked to the system libjpeg) would bind each other's JPEG functions and crash.
+// Part of the Emgu.CV stand-in: loads OpenCvSharp's native library under Mono on Linux. That library
+// carries its own copies of libjpeg, libpng, leptonica, tesseract, OpenSSL and more, all exported, and
+// Mono opens native libraries into the global symbol scope. Without this, OpenCV and the system
+// libraries (libgdiplus for System.Drawing, libtesseract, leptonica) would bind each other's functions
+// and crash.
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -12,6 +13,10 @@ namespace Emgu.CV
     {
         private const int RtldNow = 2;
         private const int RtldDeepBind = 8;
+        private const int RtldGlobal = 0x100;
+
+        /// <summary>System libraries that share symbol names with OpenCV's copies; absent ones are skipped.</summary>
+        private static readonly string[] SystemLibraries = { "libgdiplus.so.0", "liblept.so.5", "libtesseract.so.5" };
         private const string LibraryName = "libOpenCvSharpExtern.so";
 
         private static readonly object Gate = new();
@@ -21,8 +26,8 @@ namespace Emgu.CV
         private static extern IntPtr dlopen(string fileName, int flags);
 
         /// <summary>
-        /// Opens libgdiplus first (so its JPEG symbols come first in the global scope), then OpenCV's
-        /// library with deep binding (so it resolves to its own first).
+        /// Opens and binds the system libraries first, so they come before OpenCV in the global scope,
+        /// then OpenCV's library with deep binding, so it resolves to its own copies first.
         /// </summary>
         internal static void EnsureLoaded()
         {
@@ -34,8 +39,9 @@ namespace Emgu.CV
                     return;
                 }
                 _done = true;
-                using (new System.Drawing.Bitmap(1, 1))
+                foreach (var library in SystemLibraries)
                 {
+                    dlopen(library, RtldNow | RtldGlobal);
                 }
 
                 foreach (var dir in new[] { Path.GetDirectoryName(typeof(NativeLoader).Assembly.Location), AppDomain.CurrentDomain.BaseDirectory })
