@@ -12,6 +12,10 @@ public enum PortraitEscalationRung
     Rotate180 = 2,
     Rotate90 = 3,
     Rotate270 = 4,
+
+    /// <summary>The unescalated rung: the portrait as captured.</summary>
+    Original = Upright,
+    None = Upright,
 }
 
 /// <summary>

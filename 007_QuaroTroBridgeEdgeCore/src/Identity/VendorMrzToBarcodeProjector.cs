@@ -10,6 +10,43 @@ namespace QuaroTro.Bridge.Edge.Core.Identity;
 public static class VendorMrzToBarcodeProjector
 {
     /// <summary>
+    /// Projects the vendor's parsed MRZ into barcode shape. Null when there is no MRZ or it
+    /// carries no name, document number or date of birth once placeholders are dropped.
+    /// </summary>
+    public static ExtractedBarcodeData? Project(QuaroTro.Bridge.Edge.Core.Scanning.VendorMrzFields? mrz)
+    {
+        if (mrz is null)
+        {
+            return null;
+        }
+
+        var lastName = NormalizeOrNull(mrz.Surname);
+        var givenNames = NormalizeOrNull(mrz.GivenNames)?.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+        var idNumber = NormalizeOrNull(mrz.DocNumber);
+        if (lastName is null && givenNames is not { Length: > 0 } && idNumber is null && mrz.DateOfBirth is null)
+        {
+            return null;
+        }
+
+        return new ExtractedBarcodeData(
+            FirstName: givenNames is { Length: > 0 } ? givenNames[0] : null,
+            LastName: lastName,
+            MiddleName: givenNames is { Length: > 1 } ? string.Join(" ", givenNames, 1, givenNames.Length - 1) : null,
+            DateOfBirth: mrz.DateOfBirth,
+            ExpirationDate: mrz.ExpiryDate,
+            IdNumber: idNumber,
+            JurisdictionCode: NormalizeOrNull(mrz.IssuingState),
+            Address: null,
+            City: null,
+            State: null,
+            PostalCode: null,
+            RawData: mrz.Raw ?? string.Empty,
+            Sex: NormalizeSex(mrz.Sex),
+            DocumentType: NormalizeOrNull(mrz.DocType),
+            Nationality: NormalizeOrNull(mrz.Nationality));
+    }
+
+    /// <summary>
     /// The input's case is kept as it is. Only placeholder tokens are turned into null.
     /// </summary>
     [SuppressMessage("Minor Code Smell", "S4040:Strings should be normalized to uppercase",
