@@ -109,10 +109,10 @@ public class DeviceWrapper
         string curPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
         // Strips the file name from the assembly path. For example, "C:\App\Prog.exe" gives
         // "C:\App", so both libraries are looked for first in the program folder.
-        curPath = curPath.Substring(0, curPath.LastIndexOf('\\'));
+        curPath = Path.GetDirectoryName(curPath);
 
-        string curPathDLLWebFXScan = curPath + "\\LibWebFXScan.dll";
-        curPath = curPath + "\\AviScanProcess.dll";
+        string curPathDLLWebFXScan = Path.Combine(curPath, "LibWebFXScan.dll");
+        curPath = Path.Combine(curPath, "AviScanProcess.dll");
         m_hModule = LoadLibrary(curPath);
         m_hLibModule = LoadLibrary(curPathDLLWebFXScan);
 

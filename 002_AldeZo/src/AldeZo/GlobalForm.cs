@@ -13,5 +13,9 @@ namespace AldeZo
         /// </summary>
         [DllImport("shell32.dll", CallingConvention = CallingConvention.StdCall)]
         public static extern int ShellExecute(IntPtr hwnd, string lpOperation, string lpFile, string lpParameters, string lpDirectory, int nShowCmd);
+
+        private void GlobalForm_Scroll(object sender, ScrollEventArgs e)
+        {
+        }
     }
 }
