@@ -1162,10 +1162,10 @@ internal static class Program
                 ErrorType: errorType,
                 Message: ex.Message,
                 StackTrace: ex.StackTrace,
-                AppVersion: null,
-                OsVersion: null,
-                OccurredAt: DateTime.UtcNow,
-                Component: "Program.UnhandledHandler");
+                SessionId: null,
+                Stage: null,
+                TimestampUtc: DateTime.UtcNow,
+                Source: "Program.UnhandledHandler");
 
             reporter.ReportAsync(payload, CancellationToken.None).GetAwaiter().GetResult();
         }

@@ -881,13 +881,8 @@ public static partial class ServiceRegistration
         services.AddTransient<Forms.OfflineGraceWarningOverlay>();
         services.AddTransient<Forms.OfflineModeOverlay>();
         services.AddTransient<Forms.EulaAcceptanceOverlay>();
-        // Each call gives a new overlay with its mode set before it is returned.
-        services.AddTransient<Func<Forms.EulaOverlayMode, Forms.EulaAcceptanceOverlay>>(sp => mode =>
-        {
-            var overlay = sp.GetRequiredService<Forms.EulaAcceptanceOverlay>();
-            overlay.SetMode(mode);
-            return overlay;
-        });
+        // Each call gives a new overlay built with its mode.
+        services.AddTransient(sp => new ServiceFactories().CreateEulaOverlayFactory(sp));
         services.AddTransient<Overlays.AddToWatchBanOverlay>();
         services.AddTransient<Overlays.FlagOverlay>();
         services.AddTransient<Overlays.ManualCheckInOverlay>();
@@ -995,7 +990,7 @@ public static partial class ServiceRegistration
                 displayTitle: IconLibrary.Pane(IconLibrary.PaneSystem),
                 builder: _ => sp.GetRequiredService<Panes.SystemPane>(),
                 kind: SettingsPaneKind.ServiceOnly));
-        services.AddTransient<Func<SettingsPane, SettingsPaneDialog>>(sp => pane => new SettingsPaneDialog(pane));
+        services.AddTransient(sp => new ServiceFactories().CreateSettingsPaneDialogFactory(sp));
         // Category to pane mapping. Any category not listed shows the System pane. ServiceHardware
         // and Diagnostics also get the System pane, marked ServiceOnly along with Security and
         // SystemInformation; all others are OperatorVisible.

@@ -983,6 +983,42 @@ public sealed class ShellWindowTrayMenuActions : ITrayMenuActions
     }
 
     /// <inheritdoc />
+    public void RequestRestartFromTray() => RequestExitFromTray(restart: true);
+
+    /// <inheritdoc />
+    public void RequestShutdownFromTray() => RequestExitFromTray(restart: false);
+
+    // The confirmation runs on the shell's thread; without the workflow the action runs at once.
+    private void RequestExitFromTray(bool restart)
+    {
+        var workflow = _services?.GetService<ExitWorkflow>();
+        void Run()
+        {
+            if (workflow is not null)
+            {
+                workflow.Run("tray", restart, !_shell.IsDisposed && _shell.Visible ? _shell : null);
+            }
+            else if (restart)
+            {
+                RestartApplication();
+            }
+            else
+            {
+                ShutdownApplication();
+            }
+        }
+
+        if (!_shell.IsDisposed && _shell.InvokeRequired)
+        {
+            _ = _shell.BeginInvoke(new Action(Run));
+        }
+        else
+        {
+            Run();
+        }
+    }
+
+    /// <inheritdoc />
     public void ShowManualCheckIn()
     {
         void Run()

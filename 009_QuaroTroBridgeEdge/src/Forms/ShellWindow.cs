@@ -1,0 +1,259 @@
+using QuaroTro.Bridge.Edge.Controls;
+using QuaroTro.Bridge.Edge.Core.Configuration;
+using QuaroTro.Bridge.Edge.Core.Pipeline;
+using QuaroTro.Bridge.Edge.Infrastructure;
+using QuaroTro.Bridge.Edge.Navigation;
+using QuaroTro.Bridge.Edge.Overlays;
+using QuaroTro.Bridge.Edge.Theme;
+using QuaroTro.Bridge.Edge.Views;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+
+namespace QuaroTro.Bridge.Edge.Forms;
+
+/// <summary>
+/// The kiosk's main window: title bar, the mounted view (one per <see cref="NavigationTarget"/>,
+/// or the scan result), an overlay slot above it and the command bar. Completed and remote scans
+/// mount a fresh <see cref="ScanResultView"/>. Closing the window hides it to the tray; the
+/// process ends through <see cref="RequestExitAsync"/> or the tray.
+/// </summary>
+public sealed class ShellWindow : Form, IShellPresenter
+{
+    private readonly IViewFactory _viewFactory;
+    private readonly IOptionsMonitor<UiOptions> _uiOptions;
+    private readonly PipelineEvents _events;
+    private readonly IServiceProvider _services;
+    private readonly ILogger<ShellWindow> _logger;
+    private readonly Panel _content;
+    private readonly Panel _overlayHost;
+    private UserControl? _currentView;
+    private UserControl? _currentOverlay;
+    private bool _exiting;
+
+    public ShellWindow(
+        IViewFactory viewFactory,
+        ShellWindowNavigator navigator,
+        IThemeProvider theme,
+        IOptionsMonitor<UiOptions> uiOptions,
+        PipelineEvents events,
+        IServiceProvider services,
+        ILogger<ShellWindow> logger)
+    {
+        _viewFactory = viewFactory;
+        _uiOptions = uiOptions;
+        _events = events;
+        _services = services;
+        _logger = logger;
+
+        Text = "QuaroTro Bridge Edge";
+        StartPosition = FormStartPosition.CenterScreen;
+        Size = new Size(1280, 800);
+        MinimumSize = new Size(800, 600);
+        BackColor = theme.Colors.Background;
+        ForeColor = theme.Colors.TextPrimary;
+        Font = new Font(theme.FontFamily, theme.FontSizeNormal);
+        KeyPreview = true;
+
+        _content = new Panel { Dock = DockStyle.Fill, BackColor = theme.Colors.Background };
+        _overlayHost = new Panel { Dock = DockStyle.Fill, BackColor = theme.Colors.Background, Visible = false };
+        _overlayHost.Click += (_, _) => OnBackdropClicked();
+        _overlayHost.Resize += (_, _) => CenterOverlay();
+
+        var commandBar = new CommandBar(theme) { Dock = DockStyle.Bottom };
+        commandBar.NavigationRequested += (_, target) => NavigateTo(target);
+        var titleBar = new TitleBar(theme) { Dock = DockStyle.Top };
+        titleBar.ExitRequested += (_, _) => _ = RequestExitAsync("title_bar");
+
+        Controls.Add(_overlayHost);
+        Controls.Add(_content);
+        Controls.Add(commandBar);
+        Controls.Add(titleBar);
+
+        navigator.Attach(this);
+        _events.SessionCompleted += OnSessionPresented;
+        _events.RemoteScanPresented += OnSessionPresented;
+    }
+
+    public event EventHandler<UserControl>? ViewChanged;
+
+    public bool IsVisible => !IsDisposed && Visible;
+
+    public bool IsOverlayVisible => _currentOverlay is not null;
+
+    /// <summary>The idle presentation the kiosk runs in (read on each call, so a config change applies).</summary>
+    public IdlePresentationMode CurrentIdleMode => _uiOptions.CurrentValue.IdleMode;
+
+    public void NavigateTo(NavigationTarget target) => OnUiThread(() => Mount(_viewFactory.Create(target)));
+
+    public void NavigateToAdminTab(AdminTab tab) => OnUiThread(() =>
+    {
+        var view = _viewFactory.Create(NavigationTarget.Admin);
+        Mount(view);
+        (view as AdminView)?.SelectTab(tab);
+    });
+
+    /// <summary>Switches to Recent Scans; the search term is for the view to apply.</summary>
+    public void NavigateToRecentScansWithFilter(string searchTerm) => NavigateTo(NavigationTarget.RecentScans);
+
+    public void ShowPersistedScanResult(ScanSession session) => OnUiThread(() => ShowScanResult(session, isLiveScan: false));
+
+    public void ShowOverlay(UserControl overlay) => OnUiThread(() =>
+    {
+        HideOverlayCore();
+        _currentOverlay = overlay;
+        _overlayHost.Controls.Add(overlay);
+        CenterOverlay();
+        _overlayHost.Visible = true;
+        _overlayHost.BringToFront();
+        overlay.Focus();
+    });
+
+    public void HideOverlay() => OnUiThread(HideOverlayCore);
+
+    public Task ShowManualCheckInOverlayAsync()
+    {
+        var overlay = _services.GetRequiredService<ManualCheckInOverlay>();
+        ShowOverlay(overlay);
+        return overlay.GetResultAsync().ContinueWith(_ => HideOverlay(), TaskScheduler.Default);
+    }
+
+    /// <summary>Asks the operator to confirm, then shuts the kiosk down.</summary>
+    public Task RequestExitAsync(string surface)
+    {
+        _logger.LogInformation("Exit requested from {Surface}", surface);
+        OnUiThread(() =>
+        {
+            if (_services.GetService<ExitWorkflow>() is { } workflow)
+            {
+                workflow.Run(surface, restart: false, Visible ? this : null);
+            }
+            else
+            {
+                _exiting = true;
+                Application.Exit();
+            }
+        });
+        return Task.CompletedTask;
+    }
+
+    public void ShowMaximized() => OnUiThread(() =>
+    {
+        if (!Visible)
+        {
+            Show();
+        }
+
+        WindowState = FormWindowState.Maximized;
+        Activate();
+        BringToFront();
+    });
+
+    public void HideToTray() => OnUiThread(Hide);
+
+    protected override void OnFormClosing(FormClosingEventArgs e)
+    {
+        // The window is the kiosk's surface, not its lifetime: a user close hides it.
+        if (e.CloseReason == CloseReason.UserClosing && !_exiting)
+        {
+            e.Cancel = true;
+            Hide();
+            return;
+        }
+
+        base.OnFormClosing(e);
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            _events.SessionCompleted -= OnSessionPresented;
+            _events.RemoteScanPresented -= OnSessionPresented;
+        }
+
+        base.Dispose(disposing);
+    }
+
+    private void OnSessionPresented(object? sender, ScanSession session)
+        => OnUiThread(() => ShowScanResult(session, isLiveScan: true));
+
+    private void ShowScanResult(ScanSession session, bool isLiveScan)
+    {
+        var view = (ScanResultView)_viewFactory.CreateScanResultView();
+        Mount(view);
+        view.ShowSession(session, isLiveScan);
+    }
+
+    private void Mount(UserControl view)
+    {
+        HideOverlayCore();
+        var previous = _currentView;
+        view.Dock = DockStyle.Fill;
+        _content.Controls.Add(view);
+        _currentView = view;
+        if (previous is not null)
+        {
+            _content.Controls.Remove(previous);
+            previous.Dispose();
+        }
+
+        ViewChanged?.Invoke(this, view);
+    }
+
+    private void HideOverlayCore()
+    {
+        if (_currentOverlay is null)
+        {
+            return;
+        }
+
+        _overlayHost.Controls.Remove(_currentOverlay);
+        _currentOverlay = null;
+        _overlayHost.Visible = false;
+    }
+
+    private void OnBackdropClicked()
+    {
+        if (_currentOverlay is IOverlayDismissible { AllowBackdropDismiss: true } dismissible)
+        {
+            dismissible.CancelPendingResult();
+            HideOverlayCore();
+        }
+    }
+
+    private void CenterOverlay()
+    {
+        if (_currentOverlay is { } overlay)
+        {
+            overlay.Location = new Point(
+                Math.Max(0, (_overlayHost.ClientSize.Width - overlay.Width) / 2),
+                Math.Max(0, (_overlayHost.ClientSize.Height - overlay.Height) / 2));
+        }
+    }
+
+    // Callers include pipeline and tray threads; WinForms work runs on the window's thread.
+    private void OnUiThread(Action action)
+    {
+        if (IsDisposed)
+        {
+            return;
+        }
+
+        try
+        {
+            if (InvokeRequired)
+            {
+                BeginInvoke(action);
+            }
+            else
+            {
+                action();
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Shell action failed");
+        }
+    }
+}
