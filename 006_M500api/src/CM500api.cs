@@ -495,7 +495,8 @@ namespace M500.api
 			string sz = Environment.SystemDirectory;
 			// 检查系统中有没有Jungo USB 64bit的两个USB驱动文件
 			bool b4day = File.Exists(sz + "\\wdapi1040.dll"); // Jungo USB 64bit
-			bool b1140 = File.Exists(sz + "\\wdapi1140.dll");
+			// Without a system folder (Mono outside Windows) there is no Jungo driver to look for.
+			bool b1140 = sz.Length == 0 || File.Exists(sz + "\\wdapi1140.dll");
 
 			// Neither wdapi DLL is present, so no supported driver is installed.
 			if (!b1140 && !b4day)
