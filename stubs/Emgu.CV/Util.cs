@@ -65,8 +65,6 @@ namespace Emgu.CV.Util
 
         public VectorOfMat(params Mat[] mats) => Items.AddRange(mats);
 
-        public int Size => Items.Count;
-
         public Mat this[int index] => Items[index];
 
         internal void Fill(OpenCvSharp.Mat[] mats)
