@@ -6,7 +6,7 @@
  * discovered while the folder exists. Pictures are taken by CameraApi.dll.
  *
  * Device records are 1828 bytes: VID (+4) and PID (+6) little-endian, name (+8) and serial
- * (+1568) as NUL-terminated UTF-8. The paper status word is 0x015 with a document, 0x003 empty.
+ * (+1308, and +1568 where the capture engine reads it) as NUL-terminated UTF-8. The paper status word is 0x015 with a document, 0x003 empty.
  */
 #include "common.h"
 #include <stdio.h>
@@ -64,6 +64,7 @@ int AviScanApi_DiscoverDevices(unsigned char *records, int *count)
     records[4] = 0xB3, records[5] = 0x07; /* VID 07B3 */
     records[6] = 0x00, records[7] = 0x1A; /* PID 1A00 */
     snprintf((char *)records + 8, 64, "%s", "AviScan Stand-in X-Mini");
+    snprintf((char *)records + 1308, 64, "%s", "AVS-0001");
     snprintf((char *)records + 1568, 64, "%s", "AVS-0001");
     *count = 1;
     return 0;
