@@ -9,10 +9,11 @@
  * online while the input folder exists. Parameters, user/factory data and flash are kept in
  * m500-nvram.bin in that folder.
  *
- * Buffers (rows top-down, no padding): visible 1880x1180 BGR 24-bit; infrared (and its threshold
- * image, Irb) 2048x1286 8-bit; ultraviolet 1024x643 8-bit; slice (Sli), stripe (MsIr, MsBl) and
- * edge images 1880x1180 8-bit; CCD responses 7 rows of 2700 bytes. M500_MergeImg writes a
- * 2048x1286 BGR 24-bit image. Structures follow the packed layouts below.
+ * Buffers (rows top-down, no padding): visible 1880x1180 BGR 24-bit; infrared and its threshold
+ * (Irb), slice (Sli, the visible grey levels), stripe (MsIr, MsBl) and edge images 2048x1286
+ * 8-bit; ultraviolet 1024x643 8-bit; CCD responses 7 rows of 2700 bytes. M500_MergeImg writes a
+ * 2048x1286 BGR 24-bit image; M500_RdCcUv 2700 bytes, M500_RdFlashData a 256-byte sector,
+ * M500_GetFocImgAry a 200-byte focus line. Structures follow the packed layouts below.
  */
 #define _GNU_SOURCE
 #include "common.h"
@@ -37,6 +38,8 @@
 #define NV_BLOCK 4096
 #define NV_IMAGE 65536
 #define FLASH_SECTOR 256
+#define FOCUS_ROWS 200
+#define FOCUS_STRIPS 10
 
 enum { EV_BC_RDY = 4, EV_RGB_RDY = 5, EV_IR_RDY = 6, EV_UV_RDY = 7, EV_SCAN_BEGIN = 20, EV_SCAN_END = 21 };
 enum { SYM_UPC = 0x02, SYM_C128 = 0x04, SYM_C39 = 0x05, SYM_PDF = 0x0c };
@@ -50,6 +53,7 @@ typedef struct {
 } BC_2D;
 typedef struct { BC_1D d1; BC_2D d2; int32_t iMajor, iMinor, iOrient, iTry; char cModel[8]; } M500_BC;
 typedef struct { uint8_t byAscLen, byErr; int16_t nRawLen; uint8_t dat[100]; } MAG_TRACK;
+typedef struct { uint64_t EsSerNum; uint8_t ApiMajor, ApiMinor, ApiBuild; } M500_VER;
 typedef struct { MAG_TRACK T1, T2, T3; } M500_MAG;
 #pragma pack(pop)
 
@@ -62,10 +66,9 @@ typedef struct {
     uint32_t wMsrLine, wRgbLine, wIrLine, wUvLine, dwUpCount, dwUndefDH, dwScanCount;
     uint16_t wRgbBeg, wRgbEnd;
 } M500_STATUS;
-typedef struct { uint64_t EsSerNum; uint8_t ApiMajor, ApiMinor, ApiBuild, FwMajor, FwMinor, FwBuild; } M500_VER;
 typedef struct { uint32_t EsSerNum; int32_t Factory, User; } M500_PARAMS;
 typedef struct { uint8_t b[256]; } M500_INFO;
-typedef struct { uint16_t reg[16]; } M500_AFE;
+typedef struct { uint8_t reg[64]; } M500_AFE;
 
 typedef void (*scan_cb)(int stage);
 
@@ -78,10 +81,11 @@ static struct {
     int32_t fpga_len;
 } nv;
 
-static uint8_t nat[2][VIS_W * VIS_H * 3], sli[2][VIS_W * VIS_H], ir[2][IR_W * IR_H], irb[2][IR_W * IR_H];
-static uint8_t uv[2][UV_W * UV_H], msir[VIS_W * VIS_H], msbl[VIS_W * VIS_H], edge[VIS_W * VIS_H];
+static uint8_t nat[2][VIS_W * VIS_H * 3], sli[2][IR_W * IR_H], ir[2][IR_W * IR_H], irb[2][IR_W * IR_H];
+static uint8_t uv[2][UV_W * UV_H], msir[IR_W * IR_H], msbl[IR_W * IR_H], edge[IR_W * IR_H];
+static uint8_t luma[2][VIS_W * VIS_H];
 static uint8_t ccd_raw[CCD_ROWS][CCD_PIXELS], ccd_cor[CCD_ROWS][CCD_PIXELS], ccd_wcc[CCD_ROWS][CCD_PIXELS];
-static uint8_t focus_line[CCD_PIXELS];
+static uint8_t focus_line[FOCUS_ROWS];
 static M500_BC bc;
 static M500_MAG mag;
 static M500_STATUS status;
@@ -115,8 +119,8 @@ static void nv_load(void)
         memset(&nv, 0, sizeof nv);
         memcpy(nv.magic, "M500NV1", 8);
         nv.params.EsSerNum = 1000001;
-        for (int i = 0; i < 16; i++) {
-            nv.afe.reg[i] = (uint16_t)(0x80 + i);
+        for (int i = 0; i < 64; i++) {
+            nv.afe.reg[i] = (uint8_t)(0x80 + i);
         }
     }
     if (f) {
@@ -207,7 +211,9 @@ static int load_side(const char *doc, int side)
     if (uv_enhance) {
         stretch(uv[side], sizeof uv[side]);
     }
-    grey_of(nat[side], sli[side], VIS_W * VIS_H);
+    grey_of(nat[side], luma[side], VIS_W * VIS_H);
+    image_t vis_grey = { VIS_W, VIS_H, 1, luma[side] };
+    image_fit(&vis_grey, IR_W, IR_H, 1, 0, sli[side]);
     long sum = 0;
     for (int i = 0; i < IR_W * IR_H; i++) {
         sum += ir[side][i];
@@ -345,8 +351,8 @@ static void update_ccd(void)
     }
     column_profile(ir[0], IR_W, IR_H, 1, 0, ccd_raw[3]);
     column_profile(uv[0], UV_W, UV_H, 1, 0, ccd_raw[4]);
-    column_profile(sli[1], VIS_W, VIS_H, 1, 0, ccd_raw[5]);
-    column_profile(sli[0], VIS_W, VIS_H, 1, 0, ccd_raw[6]);
+    column_profile(luma[1], VIS_W, VIS_H, 1, 0, ccd_raw[5]);
+    column_profile(luma[0], VIS_W, VIS_H, 1, 0, ccd_raw[6]);
     const int half = 2670 / 2;
     uint8_t *s = &ccd_raw[6][2670];
     for (int r = 0; r < 5; r++) {
@@ -393,15 +399,22 @@ static void update_ccd(void)
     }
 }
 
+/* Stripe images: blue of the visible front and the infrared front; edges of the slice image. */
 static void update_derived(void)
 {
-    for (int y = 0; y < VIS_H; y++) {
-        for (int x = 0; x < VIS_W; x++) {
-            size_t i = (size_t)y * VIS_W + x;
-            msbl[i] = nat[0][i * 3];
-            msir[i] = ir[0][(size_t)(y * IR_H / VIS_H) * IR_W + x * IR_W / VIS_W];
-            int gx = x + 1 < VIS_W ? sli[0][i + 1] - sli[0][i] : 0;
-            int gy = y + 1 < VIS_H ? sli[0][i + VIS_W] - sli[0][i] : 0;
+    image_t vis = { VIS_W, VIS_H, 3, nat[0] };
+    uint8_t *rgb = malloc(sizeof msbl * 3);
+    image_fit(&vis, IR_W, IR_H, 3, 0, rgb);
+    for (size_t i = 0; i < sizeof msbl; i++) {
+        msbl[i] = rgb[i * 3 + 2];
+    }
+    free(rgb);
+    memcpy(msir, ir[0], sizeof msir);
+    for (int y = 0; y < IR_H; y++) {
+        for (int x = 0; x < IR_W; x++) {
+            size_t i = (size_t)y * IR_W + x;
+            int gx = x + 1 < IR_W ? sli[0][i + 1] - sli[0][i] : 0;
+            int gy = y + 1 < IR_H ? sli[0][i + IR_W] - sli[0][i] : 0;
             int g = abs(gx) + abs(gy);
             edge[i] = (uint8_t)(g > 255 ? 255 : g);
         }
@@ -411,7 +424,7 @@ static void update_derived(void)
 /* Left and right margins of the card on the middle row of the front. */
 static void update_status_margins(void)
 {
-    const uint8_t *row = sli[0] + (VIS_H / 2) * VIS_W;
+    const uint8_t *row = luma[0] + (VIS_H / 2) * VIS_W;
     int beg = 0, end = 0;
     while (beg < VIS_W && row[beg] < 32) beg++;
     while (end < VIS_W && row[VIS_W - 1 - end] < 32) end++;
@@ -595,6 +608,7 @@ int M500_Clear(uint8_t grey)
     pthread_mutex_lock(&lock);
     memset(nat, grey, sizeof nat);
     memset(sli, grey, sizeof sli);
+    memset(luma, grey, sizeof luma);
     memset(ir, grey, sizeof ir);
     memset(irb, grey, sizeof irb);
     memset(uv, grey, sizeof uv);
@@ -652,12 +666,10 @@ int M500_UpdateStatus(M500_STATUS *out)
 
 void M500_GetVersion(M500_VER *ver)
 {
-    memset(ver, 0, sizeof *ver);
     ver->EsSerNum = nv.params.EsSerNum;
     ver->ApiMajor = 3;
     ver->ApiMinor = 0;
     ver->ApiBuild = 2;
-    ver->FwMajor = (uint8_t)(nv.fpga_len ? nv.fpga[0] : 1);
 }
 
 void M500_GetParams(M500_PARAMS *par) { *par = nv.params; }
@@ -778,7 +790,7 @@ static int dump(FILE *f, int write)
 {
     struct { void *p; size_t n; } parts[] = {
         { nat, sizeof nat }, { sli, sizeof sli }, { ir, sizeof ir }, { irb, sizeof irb }, { uv, sizeof uv },
-        { msir, sizeof msir }, { msbl, sizeof msbl }, { edge, sizeof edge }, { ccd_raw, sizeof ccd_raw },
+        { luma, sizeof luma }, { msir, sizeof msir }, { msbl, sizeof msbl }, { edge, sizeof edge }, { ccd_raw, sizeof ccd_raw },
         { ccd_cor, sizeof ccd_cor }, { ccd_wcc, sizeof ccd_wcc }, { &bc, sizeof bc }, { &mag, sizeof mag },
         { &status, sizeof status }, { &last_scan, sizeof last_scan }, { &has_bc, sizeof has_bc },
     };
@@ -866,24 +878,31 @@ int M500_UpdateFT(uint8_t *ft)
     return 1;
 }
 
-/* Prepares the focus line: row arg (0-199 of a 200-row focus field) of the front's grey image. */
+/* The focus field is 200 rows across the card in 10 vertical strips; the focus line of strip arg
+ * (side sub) holds each row's average over the strip. */
 int M500_GetFocusImg(uint8_t sub, uint8_t arg)
 {
-    const uint8_t *row = sli[sub & 1] + (size_t)(arg % 200) * (VIS_H / 200) * VIS_W;
-    for (int x = 0; x < CCD_PIXELS; x++) {
-        focus_line[x] = row[x * VIS_W / CCD_PIXELS];
+    const uint8_t *img = luma[sub & 1];
+    int strip = arg % FOCUS_STRIPS, x0 = strip * VIS_W / FOCUS_STRIPS, x1 = (strip + 1) * VIS_W / FOCUS_STRIPS;
+    for (int r = 0; r < FOCUS_ROWS; r++) {
+        const uint8_t *row = img + (size_t)(r * VIS_H / FOCUS_ROWS) * VIS_W;
+        long sum = 0;
+        for (int x = x0; x < x1; x++) {
+            sum += row[x];
+        }
+        focus_line[r] = (uint8_t)(sum / (x1 - x0));
     }
     return 1;
 }
 
-int M500_GetFocImgAry(uint8_t *dst) { memcpy(dst, focus_line, CCD_PIXELS); return 1; }
+int M500_GetFocImgAry(uint8_t *dst) { memcpy(dst, focus_line, FOCUS_ROWS); return 1; }
 
 /* Jitter of the card's left edge: low 16 bits between neighbouring rows, high 16 bits over five. */
 int M500_JitterTest(void)
 {
     int edge_at[VIS_H], j1 = 0, j5 = 0;
     for (int y = 0; y < VIS_H; y++) {
-        const uint8_t *row = sli[0] + (size_t)y * VIS_W;
+        const uint8_t *row = luma[0] + (size_t)y * VIS_W;
         int x = 0;
         while (x < VIS_W && row[x] < 32) x++;
         edge_at[y] = x;
