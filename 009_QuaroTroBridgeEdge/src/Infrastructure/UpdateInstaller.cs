@@ -276,7 +276,7 @@ public sealed class UpdateInstaller : IUpdateInstaller
             // tell an interrupted update from a failed one.
             if (!string.IsNullOrWhiteSpace(fromVersion) && !string.IsNullOrWhiteSpace(toVersion))
             {
-                _postUpdate.MarkInstallLaunched(fromVersion, toVersion);
+                _postUpdate.MarkInstallLaunched(fromVersion, toVersion, DateTime.UtcNow);
             }
         }
         catch (Exception ex)

@@ -1,0 +1,71 @@
+using QuaroTro.Bridge.Edge.Core.Scanning;
+using Microsoft.Extensions.Logging;
+
+namespace QuaroTro.Bridge.Edge.Infrastructure;
+
+/// <summary>
+/// A dedicated STA thread with its own message loop for the Norvevo reader SDK, whose callbacks
+/// arrive as window messages of the thread that initialised it.
+/// </summary>
+public sealed class WinFormsNorvevoSdkThread : INorvevoSdkThread
+{
+    private readonly ILogger<WinFormsNorvevoSdkThread> _logger;
+    private readonly ManualResetEventSlim _ready = new();
+    private Thread? _thread;
+    private Control? _dispatcher;
+
+    public WinFormsNorvevoSdkThread(ILogger<WinFormsNorvevoSdkThread> logger) => _logger = logger;
+
+    public bool IsRunning => _thread is { IsAlive: true } && _dispatcher is not null;
+
+    public bool InvokeRequired => _dispatcher?.InvokeRequired ?? true;
+
+    public void Invoke(Action action)
+    {
+        var dispatcher = _dispatcher ?? throw new InvalidOperationException("Norvevo SDK thread is not running");
+        if (dispatcher.InvokeRequired)
+        {
+            dispatcher.Invoke(action);
+        }
+        else
+        {
+            action();
+        }
+    }
+
+    public void Start()
+    {
+        if (_thread is not null)
+        {
+            return;
+        }
+
+        _thread = new Thread(() =>
+        {
+            var dispatcher = new Control();
+            _ = dispatcher.Handle;
+            _dispatcher = dispatcher;
+            _ready.Set();
+            Application.Run();
+            dispatcher.Dispose();
+        })
+        {
+            IsBackground = true,
+            Name = "NorvevoSdk",
+        };
+        _thread.SetApartmentState(ApartmentState.STA);
+        _thread.Start();
+        _ready.Wait(TimeSpan.FromSeconds(10));
+        _logger.LogInformation("Norvevo SDK thread started");
+    }
+
+    public Task StopAsync(CancellationToken ct)
+    {
+        if (_dispatcher is { IsDisposed: false } dispatcher)
+        {
+            dispatcher.BeginInvoke(new Action(Application.ExitThread));
+        }
+
+        return Task.Run(() => _thread?.Join(TimeSpan.FromSeconds(5)), ct);
+    }
+}
