@@ -10,7 +10,8 @@
  *
  * Strings are UTF-16. Lists are joined by "|&|" with one after the last item. Returned strings
  * stay valid until the next call of the same function. Error codes (ENUM_LIBWFX_ERRCODE): see
- * ERR_* below; event codes EV_*, notify codes NOTIFY_*.
+ * ERR_* below; event codes EV_*, notify codes NOTIFY_*. LibWFX_SynchronizeScan has four outputs
+ * (list, recognition, exception, event), as the core library declares it.
  */
 #define _GNU_SOURCE
 #include "common.h"
@@ -31,11 +32,11 @@
 
 enum {
     ERR_SUCCESS = 0, ERR_FAIL = 1, ERR_NO_INIT = 2, ERR_INVALID_SOURCE = 5, ERR_PAPER_NOT_READY = 16,
-    ERR_INVALID_CERTIFICATE = 23, ERR_ALREADY_INIT = 29, ERR_NO_OCR = 1003, ERR_NO_DEVICES = 1004,
-    ERR_NO_DEVICE_NAME = 1005, ERR_NO_SOURCE = 1006, ERR_FILE_NOT_EXIST = 1007, ERR_FORMAT_NOT_SUPPORT = 1008,
-    ERR_COMMAND_KEY_MISMATCH = 1009, ERR_PARM_VALUE_MISMATCH = 1015, ERR_INVALID_FILE_FORMAT = 1016,
+    ERR_INVALID_CERTIFICATE = 23, ERR_ALREADY_INIT = 29, ERR_NO_DEVICES = 1004,
+    ERR_NO_DEVICE_NAME = 1005, ERR_NO_SOURCE = 1006, ERR_COMMAND_KEY_MISMATCH = 1009, ERR_PARM_VALUE_MISMATCH = 1015,
+    ERR_INVALID_FILE_FORMAT = 1016, ERR_FORMAT_NOT_SUPPORT = 1016, ERR_FILE_NOT_EXIST = 1017,
 };
-enum { EV_PAPER_DETECTED = 0, EV_NO_PAPER = 1, EV_SCAN_PROGRESS = 5 };
+enum { EV_PAPER_DETECTED = 1, EV_NO_PAPER = 2, EV_SCAN_PROGRESS = 3 };
 enum { NOTIFY_IMAGE_DONE = 0, NOTIFY_END = 1, NOTIFY_EXCEPTION = 2 };
 enum { SRC_FLATBED = 0, SRC_FRONT = 1, SRC_BACK = 2, SRC_DUPLEX = 3, SRC_CAMERA = 4 };
 
