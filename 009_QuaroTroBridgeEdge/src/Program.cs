@@ -6,6 +6,7 @@ using QuaroTro.Bridge.Edge.Core.Configuration;
 using QuaroTro.Bridge.Edge.Core.Scanning;
 using QuaroTro.Bridge.Edge.Forms;
 using QuaroTro.Bridge.Edge.Infrastructure;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -241,7 +242,7 @@ internal static class Program
 
             void UpdateSplashProgress(string message)
             {
-                if (Volatile.Read(in splashClosed) != 0)
+                if (Volatile.Read(ref splashClosed) != 0)
                 {
                     return;
                 }
@@ -541,7 +542,7 @@ internal static class Program
                 .CreateLogger<SessionEndingMonitor>();
             using var sessionEndingMonitor = new SessionEndingMonitor(
                 sessionEndingLogger,
-                requestExit: () =>
+                onSessionEnding: () =>
                 {
                     try
                     {
@@ -673,11 +674,11 @@ internal static class Program
         // ShellWindow and BridgeApplicationContext must be created on the UI thread, since
         // WinForms controls belong to the thread that creates them. Invoke needs the splash
         // handle, which exists because Show ran before init started.
-        splash.Invoke(() =>
+        splash.Invoke((Action)(() =>
         {
             state.MainForm = host.Services.GetRequiredService<ShellWindow>();
             state.AppContext = host.Services.GetRequiredService<BridgeApplicationContext>();
-        });
+        }));
 
         var readiness = new BootReadiness(host.Services.GetRequiredService<ILogger<BootReadiness>>());
         state.Readiness = readiness;

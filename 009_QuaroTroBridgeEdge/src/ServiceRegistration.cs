@@ -1,14 +1,6 @@
 using QuaroTro.Bridge.Edge.Core.Configuration;
-using QuaroTro.Bridge.Edge.Core.Detection;
-using QuaroTro.Bridge.Edge.Core.Enforcement;
 using QuaroTro.Bridge.Edge.Core.Health;
-using QuaroTro.Bridge.Edge.Core.Logging;
-using QuaroTro.Bridge.Edge.Core.Navigation;
-using QuaroTro.Bridge.Edge.Core.Policy;
-using QuaroTro.Bridge.Edge.Core.Reporting;
-using QuaroTro.Bridge.Edge.Core.Session;
 using QuaroTro.Bridge.Edge.Core.Sync;
-using QuaroTro.Bridge.Edge.Ipc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -27,5 +19,30 @@ public static partial class ServiceRegistration
         return string.IsNullOrEmpty(override_)
             ? JsonUserSettingsStore.ResolveDefaultPath()
             : override_;
+    }
+
+    /// <summary>
+    /// Writes the logo embedded in this assembly (resource name ending in <paramref name="resourceName"/>)
+    /// to logo.png in the themes folder, unless a logo is already there.
+    /// </summary>
+    private static void InstallLogoFromEmbedded(string dir, string resourceName)
+    {
+        var target = System.IO.Path.Combine(dir, "logo.png");
+        if (System.IO.File.Exists(target))
+        {
+            return;
+        }
+
+        var assembly = typeof(ServiceRegistration).Assembly;
+        var name = Array.Find(assembly.GetManifestResourceNames(), n => n.EndsWith(resourceName, StringComparison.OrdinalIgnoreCase));
+        if (name is null)
+        {
+            return;
+        }
+
+        System.IO.Directory.CreateDirectory(dir);
+        using var source = assembly.GetManifestResourceStream(name)!;
+        using var file = System.IO.File.Create(target);
+        source.CopyTo(file);
     }
 }

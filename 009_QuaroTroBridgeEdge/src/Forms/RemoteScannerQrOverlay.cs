@@ -1,4 +1,3 @@
-using QuaroTro.Bridge.Edge.Amplitude;
 using QuaroTro.Bridge.Edge.Core.Cloud;
 using QuaroTro.Bridge.Edge.Core.Cloud.RemoteScanner;
 using QuaroTro.Bridge.Edge.Core.Configuration;

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using QuaroTro.Bridge.Edge.Amplitude;
 using QuaroTro.Bridge.Edge.Core.Configuration;
 using QuaroTro.Bridge.Edge.Theme;
 using Microsoft.Extensions.Logging;

@@ -2,7 +2,6 @@ using System.Runtime.Versioning;
 using QuaroTro.Bridge.Edge.Controls;
 using QuaroTro.Bridge.Edge.Core.Cloud;
 using QuaroTro.Bridge.Edge.Core.Configuration;
-using QuaroTro.Bridge.Edge.Core.Device;
 using QuaroTro.Bridge.Edge.Core.Health;
 using QuaroTro.Bridge.Edge.Core.Pipeline;
 using QuaroTro.Bridge.Edge.Core.Scanning;
