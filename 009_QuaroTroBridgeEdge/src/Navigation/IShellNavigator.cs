@@ -17,11 +17,9 @@ public interface IShellNavigator
     void NavigateTo(NavigationTarget target);
 
     /// <summary>
-    /// Drill-through to the Recent Scans view filtered by <paramref name="searchTerm"/>. The default
-    /// implementation only switches to NavigationTarget.RecentScans.
+    /// Drill-through to the Recent Scans view filtered by <paramref name="searchTerm"/>.
     /// </summary>
-    public void NavigateToRecentScansWithFilter(string searchTerm) =>
-        NavigateTo(NavigationTarget.RecentScans);
+    void NavigateToRecentScansWithFilter(string searchTerm);
 
     void ShowOverlay(UserControl overlay);
 
