@@ -25,8 +25,7 @@ namespace MMM.Readers.FullPage
         private static EventDelegate eventCallback;
         private static ErrorDelegate errorCallback;
         private static CertificateDelegate certificateCallback;
-        private static Thread worker;
-        private static volatile bool running;
+        private static volatile object running;
         private static ReaderSettings settings = Glass.DefaultSettings();
         private static readonly HashSet<string> disabledPlugins = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private static string customRequest;
@@ -68,16 +67,15 @@ namespace MMM.Readers.FullPage
             }
 
             deliveredSignature = null;
-            running = true;
-            worker = new Thread(Run) { IsBackground = true, Name = "MMM.Readers" };
-            worker.Start();
+            var session = new object();
+            running = session;
+            new Thread(() => Run(session)) { IsBackground = true, Name = "MMM.Readers" }.Start();
             return ErrorCode.NoError;
         }
 
         public static void Shutdown()
         {
-            running = false;
-            worker = null;
+            running = null;
         }
 
         public static ErrorCode GetSettings(
@@ -173,13 +171,14 @@ namespace MMM.Readers.FullPage
             }
         }
 
-        private static void Run()
+        /// <summary>The reader's thread; it ends when Shutdown or a new Initialise replaces its session.</summary>
+        private static void Run(object session)
         {
             RaiseEvent(EventCode.Connected);
             RaiseEvent(EventCode.SettingsInitialised);
             RaiseEvent(EventCode.WAIT_FOR_DOC_PRESENT);
             string previous = null;
-            while (running)
+            while (running == session)
             {
                 // A placed document is delivered once its files have stopped changing for one poll.
                 var signature = Glass.Signature();
