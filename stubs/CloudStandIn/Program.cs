@@ -7,54 +7,75 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Threading;
 
 namespace CloudStandIn;
 
-internal static class Program
+/// <summary>The refusing cloud server; also started in-process by tests.</summary>
+public sealed class CloudStandInServer : IDisposable
 {
-    private static int Main(string[] args)
+    private readonly HttpListener _listener = new();
+    private int _requests;
+
+    public CloudStandInServer(int port)
     {
-        var port = args.Length > 0 && int.TryParse(args[0], out var p) ? p : 8787;
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        Console.WriteLine($"Cloud stand-in listening on http://127.0.0.1:{port}/ (activation always refused)");
-        while (listener.IsListening)
+        BaseAddress = $"http://127.0.0.1:{port}";
+        _listener.Prefixes.Add(BaseAddress + "/");
+    }
+
+    public string BaseAddress { get; }
+
+    /// <summary>Requests answered so far.</summary>
+    public int RequestCount => _requests;
+
+    public void Start()
+    {
+        _listener.Start();
+        new Thread(Serve) { IsBackground = true, Name = "CloudStandIn" }.Start();
+    }
+
+    public void Dispose() => _listener.Close();
+
+    private void Serve()
+    {
+        while (_listener.IsListening)
         {
-            var context = listener.GetContext();
             try
             {
-                Answer(context);
+                Answer(_listener.GetContext());
+            }
+            catch (HttpListenerException)
+            {
+                return;
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
             }
             catch (Exception ex)
             {
                 Console.Error.WriteLine(ex.Message);
             }
         }
-
-        return 0;
     }
 
-    internal static (int Status, string Body) Reply(string path)
+    private static (int Status, string Body) Reply(string path) => Path.GetFileName(path) switch
     {
-        var name = Path.GetFileName(path ?? string.Empty);
-        return name switch
-        {
-            // The key is not active here: ok:false with no tenant data.
-            "validate.php" => (200, "{\"ok\":false,\"upload_allowed\":false}"),
-            "validate_serial.php" => (200, "{\"ok\":false,\"pin_set\":false,\"bridge_online\":false}"),
-            _ => (403, "{\"ok\":false,\"success\":false,\"error_code\":\"not_activated\","
-                       + "\"message\":\"This machine is not activated.\",\"upload_allowed\":false}"),
-        };
-    }
+        // The key is not active here: ok:false with no tenant data.
+        "validate.php" => (200, "{\"ok\":false,\"upload_allowed\":false}"),
+        "validate_serial.php" => (200, "{\"ok\":false,\"pin_set\":false,\"bridge_online\":false}"),
+        _ => (403, "{\"ok\":false,\"success\":false,\"error_code\":\"not_activated\","
+                   + "\"message\":\"This machine is not activated.\",\"upload_allowed\":false}"),
+    };
 
-    private static void Answer(HttpListenerContext context)
+    private void Answer(HttpListenerContext context)
     {
         using (var reader = new StreamReader(context.Request.InputStream))
         {
             reader.ReadToEnd();
         }
 
+        Interlocked.Increment(ref _requests);
         var (status, body) = Reply(context.Request.Url.AbsolutePath);
         Console.WriteLine($"{context.Request.HttpMethod} {context.Request.Url.AbsolutePath} -> {status}");
         var bytes = Encoding.UTF8.GetBytes(body);
@@ -63,5 +84,18 @@ internal static class Program
         context.Response.ContentLength64 = bytes.Length;
         context.Response.OutputStream.Write(bytes, 0, bytes.Length);
         context.Response.Close();
+    }
+}
+
+internal static class Program
+{
+    private static int Main(string[] args)
+    {
+        var port = args.Length > 0 && int.TryParse(args[0], out var p) ? p : 8787;
+        using var server = new CloudStandInServer(port);
+        server.Start();
+        Console.WriteLine($"Cloud stand-in listening on {server.BaseAddress}/ (activation always refused)");
+        Thread.Sleep(Timeout.Infinite);
+        return 0;
     }
 }
