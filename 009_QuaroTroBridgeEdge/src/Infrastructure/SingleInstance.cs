@@ -274,7 +274,7 @@ public sealed class SingleInstance : IDisposable
             AccessControlType.Allow));
         // Inbound only, at most one instance, a 256-byte input buffer and no output buffer, since
         // the server never writes.
-        return NamedPipeServerStreamAcl.Create(
+        return new NamedPipeServerStream(
             _pipeName,
             PipeDirection.In,
             1,

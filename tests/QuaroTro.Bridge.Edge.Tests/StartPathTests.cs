@@ -1,0 +1,150 @@
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Windows.Forms;
+using CloudStandIn;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging.Abstractions;
+using QuaroTro.Bridge.Edge.Core.Cloud;
+using QuaroTro.Bridge.Edge.Infrastructure;
+using Serilog.Events;
+using Xunit;
+
+namespace QuaroTro.Bridge.Edge.Tests;
+
+public sealed class StartPathTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "edge-tests-" + Guid.NewGuid().ToString("N"));
+
+    public StartPathTests() => Directory.CreateDirectory(_dir);
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    [Theory]
+    [InlineData("warning", true, LogEventLevel.Warning)]
+    [InlineData("3", true, LogEventLevel.Warning)]
+    [InlineData("42", false, LogEventLevel.Information)]
+    [InlineData(" ", false, LogEventLevel.Information)]
+    public void Log_level_accepts_only_named_levels(string value, bool parsed, LogEventLevel level)
+    {
+        Assert.Equal(parsed, Program.TryParseLevel(value, out var result));
+        Assert.Equal(level, result);
+    }
+
+    [Fact]
+    public void Eula_gate_asks_until_the_installed_hash_is_recorded()
+    {
+        var installed = new string('a', 64);
+        var store = new ProgramDataEulaAcceptanceStore(Path.Combine(_dir, "eula.json"));
+
+        Assert.True(EulaAcceptancePolicy.NeedsAcceptance(installed, store.GetAcceptedEulaSha256()));
+        Assert.False(EulaAcceptancePolicy.ShouldSeedAcceptanceFromPriorInstall(installed, null, activatedThisSession: true));
+
+        Assert.True(store.RecordAccepted(installed.ToUpperInvariant(), DateTime.UtcNow));
+        Assert.False(EulaAcceptancePolicy.NeedsAcceptance(installed, store.GetAcceptedEulaSha256()));
+        Assert.True(EulaAcceptancePolicy.NeedsAcceptance(new string('b', 64), store.GetAcceptedEulaSha256()));
+    }
+
+    [Fact]
+    public async Task Sentinel_left_behind_reports_the_last_phase_and_a_deleted_one_does_not()
+    {
+        var path = Path.Combine(_dir, "session_sentinel.json");
+        var running = new SessionSentinel(NullLogger<SessionSentinel>.Instance, sentinelPath: path);
+        running.WriteCurrentSession();
+        running.UpdatePhase("shell_shown");
+
+        var next = new SessionSentinel(NullLogger<SessionSentinel>.Instance, sentinelPath: path);
+        await next.CheckPreviousSessionAsync(CancellationToken.None);
+        Assert.Equal("shell_shown", next.PreviousSession?.Phase);
+
+        next.Delete();
+        var clean = new SessionSentinel(NullLogger<SessionSentinel>.Instance, sentinelPath: path);
+        await clean.CheckPreviousSessionAsync(CancellationToken.None);
+        Assert.Null(clean.PreviousSession);
+    }
+
+    [Fact]
+    public void Second_instance_is_refused_while_the_first_holds_the_lock()
+    {
+        var mutex = @"Local\QuaroTroBridgeEdge_Test_" + Guid.NewGuid().ToString("N");
+        var pipe = "QuaroTro.Bridge.Edge.Test." + Guid.NewGuid().ToString("N");
+        using var first = new SingleInstance(pipe, mutex, () => false);
+        using var second = new SingleInstance(pipe, mutex, () => false);
+
+        Assert.True(first.IsFirstInstance);
+        Assert.False(second.IsFirstInstance);
+    }
+
+    [Fact]
+    public void Activation_key_is_refused_through_the_cloud_with_the_forms_message()
+    {
+        using var server = StartServer();
+        using var host = BuildHost(server.BaseAddress);
+        using var form = host.Services.GetRequiredService<ActivationForm>();
+
+        var status = Activate(form, "ABCD-EFGH-JKLM-NPQR", done: s => s.StartsWith("Activation failed", StringComparison.Ordinal));
+
+        Assert.Equal("Activation failed: Key not active/valid or has been deleted from database.", status);
+        Assert.True(server.RequestCount > 0);
+    }
+
+    [Fact]
+    public void Empty_key_is_rejected_before_any_cloud_call()
+    {
+        using var server = StartServer();
+        using var host = BuildHost(server.BaseAddress);
+        using var form = host.Services.GetRequiredService<ActivationForm>();
+
+        var status = Activate(form, "   ", done: _ => true);
+
+        Assert.Equal("Please enter a Bridge Key.", status);
+        Assert.Equal(0, server.RequestCount);
+    }
+
+    private static CloudStandInServer StartServer()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var server = new CloudStandInServer(port);
+        server.Start();
+        return server;
+    }
+
+    // The program's own composition root, pointed at the stand-in and at a private folder.
+    private IHost BuildHost(string apiBase) => Host.CreateDefaultBuilder()
+        .ConfigureAppConfiguration(c => c.AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Cloud:ApiBase"] = apiBase,
+            ["UserSettings:Path"] = Path.Combine(_dir, "user-settings.json"),
+            ["SessionStorage:BasePath"] = Path.Combine(_dir, "sessions"),
+        }))
+        .ConfigureServices((context, services) =>
+        {
+            ServiceRegistration.ConfigureServices(context, services);
+            services.AddTransient<ActivationForm>();
+        })
+        .Build();
+
+    // Types the key, clicks Activate and pumps messages until the status line settles.
+    private static string Activate(ActivationForm form, string key, Func<string, bool> done)
+    {
+        T Field<T>(string name) => (T)typeof(ActivationForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+        form.Show();
+        Field<TextBox>("_keyInput").Text = key;
+        var status = Field<Label>("_statusLabel");
+        Field<Button>("_activateButton").PerformClick();
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!done(status.Text) && DateTime.UtcNow < deadline)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+
+        return status.Text;
+    }
+}
