@@ -54,7 +54,7 @@ static char last_error[512], server_ips[256];
 static event_cb on_event;
 static void *event_user;
 static pthread_t worker;
-static int worker_started;
+static volatile int worker_running;
 
 /* One returned string per function, kept until that function is called again. */
 enum { S_LIST, S_OCR, S_EXC, S_EVT, S_DEV, S_SERIAL, S_PATH, S_FILES, S_IPS, S_CERT, S_COUNT };
@@ -337,12 +337,15 @@ int LibWFX_InitEx(int mode) { (void)mode; return init(); }
 int LibWFX_Init2(int mode, int iface) { (void)mode; (void)iface; return init(); }
 int LibWFX_Init_NonUI(int mode, int iface) { (void)mode; (void)iface; return init(); }
 
+static int on_worker(void) { return worker_running && pthread_equal(pthread_self(), worker); }
+
+/* Stops a running scan and, unless called from its own callback, waits for it. */
 int LibWFX_CloseDevice(void)
 {
     stop_req = 1;
-    if (worker_started) {
-        pthread_join(worker, NULL);
-        worker_started = 0;
+    paused = 0;
+    while (worker_running && !on_worker()) {
+        usleep(10 * 1000);
     }
     cfg.device[0] = 0;
     return ERR_SUCCESS;
@@ -445,6 +448,7 @@ static void *scan_job(void *arg)
     job->cb(NOTIFY_END, job->user, NULL, NULL);
     free_result(&r);
     free(job);
+    worker_running = 0;
     return NULL;
 }
 
@@ -465,21 +469,31 @@ static void *read_job(void *arg)
     free(p1);
     free(p2);
     free(job);
+    worker_running = 0;
     return NULL;
 }
 
+/* One scan or read runs at a time, on its own thread. */
 static int start_job(void *(*fn)(void *), notify_cb cb, void *user, const char *path)
 {
-    if (worker_started) {
-        pthread_join(worker, NULL);
+    if (worker_running) {
+        return fail(ERR_FAIL, "a scan is already running%s", NULL);
     }
     job_t *job = calloc(1, sizeof *job);
     job->s = cfg;
     job->cb = cb;
     job->user = user;
     snprintf(job->path, sizeof job->path, "%s", path ? path : "");
-    worker_started = pthread_create(&worker, NULL, fn, job) == 0;
-    return worker_started ? ERR_SUCCESS : ERR_FAIL;
+    pthread_attr_t attr;
+    pthread_attr_init(&attr);
+    pthread_attr_setdetachstate(&attr, PTHREAD_CREATE_DETACHED);
+    worker_running = 1;
+    if (pthread_create(&worker, &attr, fn, job) != 0) {
+        worker_running = 0;
+        free(job);
+    }
+    pthread_attr_destroy(&attr);
+    return worker_running ? ERR_SUCCESS : ERR_FAIL;
 }
 
 int LibWFX_StartScan(notify_cb cb, void *user)

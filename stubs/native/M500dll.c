@@ -93,7 +93,7 @@ static int last_scan, has_bc, verbose, logged_in, xfer_errs, bc_mode, dec1, dec2
 static int ir_enhance, uv_enhance, illum_opt, uv_opt, ms_opt, scan_mode, assure_id, adj_blu_red, jitter_check;
 static char log_dir[PATH_CAP];
 static scan_cb callback;
-static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER, arm_lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_t worker;
 static volatile int armed, closing, worker_running;
 
@@ -481,33 +481,43 @@ static int feed_card(const char *doc)
     return rc;
 }
 
+/* The feeder thread serves cards while armed; a callback may arm it again for the next card. */
 static void *scan_worker(void *arg)
 {
     (void)arg;
     char doc[PATH_CAP];
-    while (armed && !closing) {
-        if (doc_next(ENV_DIR, doc)) {
-            armed = 0;
-            feed_card(doc);
-            break;
+    for (;;) {
+        pthread_mutex_lock(&arm_lock);
+        if (!armed || closing) {
+            worker_running = 0;
+            pthread_mutex_unlock(&arm_lock);
+            return NULL;
         }
-        usleep(100 * 1000);
+        int found = doc_next(ENV_DIR, doc);
+        if (found) {
+            armed = 0;
+        }
+        pthread_mutex_unlock(&arm_lock);
+        if (found) {
+            feed_card(doc);
+        } else {
+            usleep(100 * 1000);
+        }
     }
-    worker_running = 0;
-    return NULL;
 }
 
+static int on_worker(void) { return worker_running && pthread_equal(pthread_self(), worker); }
+
+/* Disarms the feeder and, unless called from its own callback, waits for it to stop. */
 static void stop_worker(void)
 {
-    closing = 1;
+    pthread_mutex_lock(&arm_lock);
     armed = 0;
-    if (worker_running) {
-        pthread_join(worker, NULL);
-        worker_running = 0;
-    } else if (worker) {
-        pthread_join(worker, NULL);
+    closing = 1;
+    pthread_mutex_unlock(&arm_lock);
+    while (worker_running && !on_worker()) {
+        usleep(10 * 1000);
     }
-    worker = 0;
     closing = 0;
 }
 
@@ -561,15 +571,19 @@ int M500_1200F(void) { return (int)status.dwScanCount; }
 /* ---- scanning ---- */
 void M500_GuiScan(void)
 {
-    if (armed || !online()) {
+    if (!online()) {
         return;
     }
-    if (worker) {
-        pthread_join(worker, NULL);
-    }
+    pthread_mutex_lock(&arm_lock);
     armed = 1;
-    worker_running = 1;
-    pthread_create(&worker, NULL, scan_worker, NULL);
+    if (!worker_running) {
+        pthread_attr_t attr;
+        pthread_attr_init(&attr);
+        pthread_attr_setdetachstate(&attr, PTHREAD_CREATE_DETACHED);
+        worker_running = pthread_create(&worker, &attr, scan_worker, NULL) == 0;
+        pthread_attr_destroy(&attr);
+    }
+    pthread_mutex_unlock(&arm_lock);
 }
 
 /* The first and last scan settings only matter to the feed timing of a real device. */
