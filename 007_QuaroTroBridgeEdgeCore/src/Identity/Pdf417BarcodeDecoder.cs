@@ -116,9 +116,11 @@ public sealed class Pdf417BarcodeDecoder : IBarcodeDecoder
         var elements = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var line in raw.Split(LineBreaks, StringSplitOptions.RemoveEmptyEntries))
         {
-            // The first element of a subfile follows its "DL"/"ID" designator on the same line.
+            // The first element of a subfile follows its "DL"/"ID" designator, on the header line
+            // itself when the subfile starts there.
             var text = line.TrimStart();
-            var start = text.StartsWith("DLDAQ", StringComparison.Ordinal) || text.StartsWith("IDDAQ", StringComparison.Ordinal) ? 2 : 0;
+            var subfile = Math.Max(text.IndexOf("DLDAQ", StringComparison.Ordinal), text.IndexOf("IDDAQ", StringComparison.Ordinal));
+            var start = subfile >= 0 ? subfile + 2 : 0;
             if (text.Length < start + 4 || !IsElementId(text, start))
                 continue;
             var id = text.Substring(start, 3);

@@ -4,8 +4,9 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using QuaroTro.Bridge.Edge.Core.Configuration;
+using QuaroTro.Bridge.Edge.Core.Storage;
 
-namespace QuaroTro.Bridge.Edge.Core.Storage;
+namespace QuaroTro.Bridge.Edge.Core.Pipeline;
 
 /// <summary>
 /// Local data retention. Every <see cref="RetentionOptions.CleanupInterval"/> (first pass after
