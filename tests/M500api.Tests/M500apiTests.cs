@@ -1,0 +1,89 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Threading;
+using M500.api;
+using Xunit;
+
+public class M500apiTests
+{
+	// A fresh device: its input folder holds one card, the example card's front and a stripe.
+	static CM500api Open(string strMag)
+	{
+		string strDir = Path.Combine(Path.GetTempPath(), "m500-test-" + Guid.NewGuid().ToString("N"));
+		string strCard = Path.Combine(strDir, "card1");
+		Directory.CreateDirectory(strCard);
+		File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "front.png"), Path.Combine(strCard, "front.png"));
+		if (strMag != null)
+		{
+			File.WriteAllText(Path.Combine(strCard, "mag.txt"), strMag);
+		}
+		Environment.SetEnvironmentVariable("M500_INPUT_DIR", strDir);
+		CM500api api = new CM500api();
+		Assert.Equal(0, api.Init());
+		return api;
+	}
+
+	static void Scan(CM500api api)
+	{
+		ManualResetEvent scanned = new ManualResetEvent(false);
+		api.RegCB(iStage => { if (iStage == 21) scanned.Set(); });
+		api.GuiScan();
+		Assert.True(scanned.WaitOne(TimeSpan.FromSeconds(30)));
+		api.UpdateRgb();
+		api.UpdateBcData();
+		api.UpdateMag();
+	}
+
+	[Fact]
+	public void Scan_gives_the_cards_image_barcode_and_stripe()
+	{
+		CM500api api = Open("%B123456^DOE/JANE^2501?\n;123456=2501?\n");
+		Scan(api);
+		Color photo = api.m_Images.m_RgbFrBmp.GetPixel(300, 370);
+		Assert.True(photo.B > photo.R + 30);
+		Assert.Equal("PDF ", api.Bc2dSymbol());
+		Assert.StartsWith("ANSI 636000090002DL", api.Bc2dString());
+		Assert.Equal("%B123456^DOE/JANE^2501?", api.MagStripeStr(1));
+		Assert.Equal(1, api.MagStripeDetected());
+		Assert.Equal(new[] { 1, 1, 0, -2 }, new[] { api.MagSta(1), api.MagSta(2), api.MagSta(3), api.MagSta(4) });
+		api.Close();
+	}
+
+	[Fact]
+	public void A_misread_track_makes_the_stripe_invalid()
+	{
+		CM500api api = Open("%B123456^DOE/JANE^2501\n;123456=2501?\n");
+		Scan(api);
+		Assert.True(api.MagStripeError(1));
+		Assert.Equal(-1, api.MagSta(1));
+		Assert.Equal(-1, api.MagStripeDetected());
+		api.Close();
+	}
+
+	[Fact]
+	public void ReParseBC_reads_a_24bpp_bitmap_and_refuses_other_formats()
+	{
+		CM500api api = Open(null);
+		using (Bitmap bmPng = new Bitmap(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "front.png")))
+		using (Bitmap bm24 = bmPng.Clone(new Rectangle(0, 0, bmPng.Width, bmPng.Height), PixelFormat.Format24bppRgb))
+		using (Bitmap bm32 = new Bitmap(8, 8, PixelFormat.Format32bppArgb))
+		{
+			Assert.Equal(-1, api.ReParseBC(bm32));
+			Assert.Equal(1, api.ReParseBC(bm24));
+		}
+		Assert.StartsWith("ANSI 636000090002DL", api.Bc2dString());
+	}
+
+	[Fact]
+	public void Parameters_persist_and_a_short_serial_is_lifted()
+	{
+		CM500api api = Open(null);
+		Assert.True(api.SetUserU32(1234));
+		Assert.Equal(1234, api.GetUserU32());
+		api.GetVer(out M500_VER ver);
+		Assert.Equal(5000000000UL + api.m_M500Par.EsSerNum, ver.EsSerNum);
+		Assert.Equal(3, ver.ApiMajor);
+	}
+}
