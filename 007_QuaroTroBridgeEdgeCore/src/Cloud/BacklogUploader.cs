@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Threading.Channels;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using QuaroTro.Bridge.Edge.Core.Sync;
 using Microsoft.Extensions.Options;
 using QuaroTro.Bridge.Edge.Core.Configuration;
 using QuaroTro.Bridge.Edge.Core.Infrastructure;

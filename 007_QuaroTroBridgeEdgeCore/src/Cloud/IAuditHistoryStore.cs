@@ -45,15 +45,11 @@ public interface IAuditHistoryStore
     /// <summary>
     /// Returns the number of audit rows in <c>[fromUtc, toUtc)</c> matching the given
     /// action filter (or all actions when null/empty) — the EDGE-137 windowed count
-    /// support. Implementations should provide a true <c>COUNT(*)</c>; the default
-    /// falls back to a full fetch and yields 0 when that fetch does not succeed.
+    /// support. Implementations provide a true <c>COUNT(*)</c>.
     /// </summary>
     /// <param name="fromUtc">Inclusive window start (UTC).</param>
     /// <param name="toUtc">Exclusive window end (UTC).</param>
     /// <param name="actionFilter">Exact action to filter on, or null/empty for all actions.</param>
     /// <param name="ct">Cancellation token.</param>
-    public Task<int> GetFilteredCountAsync(DateTime fromUtc, DateTime toUtc, string? actionFilter, CancellationToken ct)
-        => GetHistoryAsync(fromUtc, toUtc, actionFilter, 0, int.MaxValue, ct).ContinueWith(
-            t => t.IsCompletedSuccessfully ? t.Result.Count : 0,
-            TaskScheduler.Default);
+    Task<int> GetFilteredCountAsync(DateTime fromUtc, DateTime toUtc, string? actionFilter, CancellationToken ct);
 }

@@ -22,7 +22,12 @@ public sealed record NetworkSelf(
     /// response. Powers the Status hero pill and the Connected-bridges
     /// hostname column.
     /// </summary>
-    string? Name);
+    string? Name)
+{
+    public bool NetworkOptIn => Optin;
+
+    public string? DisplayName => Name;
+}
 
 /// <summary>
 /// Serial is never empty and Name is never null when built from a server response.

@@ -7,10 +7,10 @@ public interface IFraudFeedbackProducer
     string DrainPendingJson(string lastUploadUtc, CancellationToken ct);
 
     /// <summary>
-    /// Default body does nothing, so a producer that keeps no upload watermark need not implement
-    /// it; callers may call it after every upload.
+    /// A producer that keeps no upload watermark does nothing here; callers may call it after every
+    /// upload.
     /// </summary>
-    void MarkUploaded(string uploadedAtUtc, CancellationToken ct) { }
+    void MarkUploaded(string uploadedAtUtc, CancellationToken ct);
 }
 
 public sealed record DoorPairGateResult(

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using QuaroTro.Bridge.Edge.Core.ImageProcessing;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 

@@ -7,7 +7,7 @@ namespace QuaroTro.Bridge.Edge.Core.FaceDetection;
 public interface IFaceCropProfile
 {
     /// <summary>
-    /// Profiles must supply every member except RetryRotatedDetection, which has a default.
+    /// Profiles supply every member.
     /// </summary>
     FaceCropPreferredSide PreferredSide { get; }
     /// <summary>
@@ -21,5 +21,5 @@ public interface IFaceCropProfile
     /// <summary>
     /// Whether detection should retry on rotated images. Defaults to false.
     /// </summary>
-    bool RetryRotatedDetection => false;
+    bool RetryRotatedDetection { get; }
 }

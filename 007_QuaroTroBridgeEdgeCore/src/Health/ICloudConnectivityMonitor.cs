@@ -10,8 +10,6 @@ public interface ICloudConnectivityMonitor
 
     event EventHandler<bool>? OnlineStateChanged;
 
-    /// <summary>Refreshes the connectivity probe target; does nothing by default.</summary>
-    void RefreshProbeTarget()
-    {
-    }
+    /// <summary>Refreshes the connectivity probe target.</summary>
+    void RefreshProbeTarget();
 }

@@ -33,3 +33,10 @@ public sealed record HealthCheckResult(
         return new HealthCheckResult(HealthState.Unhealthy, description, data);
     }
 }
+
+public interface IHealthCheck
+{
+    string Name { get; }
+
+    HealthCheckResult Check();
+}

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using QuaroTro.Bridge.Edge.Core.Configuration;
+using QuaroTro.Bridge.Edge.Core.Identity;
 using Microsoft.Extensions.Options;
 
 namespace QuaroTro.Bridge.Edge.Core.Pipeline;
@@ -23,6 +24,10 @@ public sealed class ContentHashDuplicateDetector : IDuplicateDetector
         : this(options, TimeProvider.System)
     {
     }
+
+    /// <summary>Content hashing has no identity to compare, so no scan is an identity duplicate.</summary>
+    public DuplicateCheckResult CheckIdentity(ExtractedBarcodeData barcodeData, string sessionId, DateTime utcNow) =>
+        DuplicateCheckResult.NotDuplicate;
 
     public bool IsDuplicate(string sessionId, byte[] primaryImage)
     {

@@ -17,9 +17,7 @@ public interface IDuplicateDetector
     bool IsDuplicate(string sessionId, byte[] primaryImage);
 
     /// <summary>
-    /// Identity-based check against prior sessions. Default returns
-    /// <see cref="DuplicateCheckResult.NotDuplicate"/>.
+    /// Identity-based check against prior sessions.
     /// </summary>
-    DuplicateCheckResult CheckIdentity(ExtractedBarcodeData barcodeData, string sessionId, DateTime utcNow) =>
-        DuplicateCheckResult.NotDuplicate;
+    DuplicateCheckResult CheckIdentity(ExtractedBarcodeData barcodeData, string sessionId, DateTime utcNow);
 }

@@ -1,8 +1,4 @@
-using QuaroTro.Bridge.Edge.Core.Detection;
-using QuaroTro.Bridge.Edge.Core.Licensing;
 using QuaroTro.Bridge.Edge.Core.Scanning;
-using QuaroTro.Bridge.Edge.Core.Verification;
-using QuaroTro.SDK.Models;
 
 namespace QuaroTro.Bridge.Edge.Core.Pipeline;
 

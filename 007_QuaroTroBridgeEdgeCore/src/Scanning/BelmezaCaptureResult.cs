@@ -1,8 +1,5 @@
 using System.Text.Json;
 using System.Threading.Channels;
-using QuaroTro.Bridge.Edge.Core.Elevation;
-using QuaroTro.Bridge.Edge.Core.Logging;
-using QuaroTro.Bridge.Edge.Core.Paths;
 using RapidOcrNet;
 using SkiaSharp;
 using Tesseract;

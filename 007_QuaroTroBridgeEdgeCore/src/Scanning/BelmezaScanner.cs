@@ -50,6 +50,7 @@ public sealed class BelmezaScanner : IScanner, IDisposable
     private EventHandler? _scanAbandoned;
 
     public ScannerFamily Family => ScannerFamily.Belmeza;
+    public bool CountsTowardConnectivityHealth => true;
 
     public string DisplayName => $"Belmeza SecureScan ({_options.DeviceName})";
 

@@ -70,7 +70,7 @@ public delegate void LibWfxEventCallback(int eventCode, int param, nint userDef)
 /// <summary>
 /// Method names exchanged with the worker process.
 /// </summary>
-internal enum BelmezaWorkerMethod
+public enum BelmezaWorkerMethod
 {
     /// <summary>
     /// Member names are the method names sent to the worker; renaming one breaks the exchange with

@@ -14,32 +14,3 @@ internal sealed class BelmezaWorkerException : Exception
     /// </summary>
     public BelmezaWorkerException(string message, Exception innerException) : base(message, innerException) { }
 }
-
-/// <summary>
-/// Abstraction over the libwfx SDK.
-/// </summary>
-internal interface IBelmezaNative
-{
-    /// <summary>SetDllDirectory wrapper - tells the OS where the libwfx DLLs live.</summary>
-    bool SetDllDirectory(string path);
-
-    /// <summary>LoadLibrary wrapper - preload the libwfx DLL before InitEx.</summary>
-    bool PreloadLibrary(string fullPath);
-
-    /// <summary>LIBWFXInitEx with the given mode.</summary>
-    LibWfxErrCode InitEx(LibWfxInitMode mode);
-
-    /// <summary>LIBWFXSetProperty with a callback.</summary>
-    LibWfxErrCode SetProperty(string jsonCmd, LibWfxEventCallback callback, nint userDef);
-
-    /// <summary>
-    /// Synchronous scan; the status text is in <see cref="BelmezaSyncScanResult.RawJson"/>.
-    /// </summary>
-    BelmezaSyncScanResult SynchronizeScan(string jsonCmd);
-
-    /// <summary>LIBWFXRelease().</summary>
-    void Release();
-
-    /// <summary>Device calibration.</summary>
-    LibWfxErrCode Calibrate();
-}

@@ -3,14 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace QuaroTro.Bridge.Edge.Core.Scanning;
 
-public enum BelmezaWorkerMethod
-{
-    LoadSource,
-    Feed,
-    Scan,
-    ListDevices
-}
-
 /// <summary>
 /// One operation for the worker process, sent as JSON.
 /// </summary>

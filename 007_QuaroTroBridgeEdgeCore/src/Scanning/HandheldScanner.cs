@@ -46,6 +46,10 @@ public sealed class HandheldScanner : IScanner, IDisposable
     }
 
     public ScannerFamily Family => ScannerFamily.Handheld;
+    public Task<ScanWaitOutcome> WaitForScanWithStatusAsync(CancellationToken ct) => ScannerDefaults.WaitForScanWithStatusAsync(this, ct);
+    public Task<bool> ResetAsync(CancellationToken ct) => Task.FromResult(false);
+    public void CancelPendingWait() { }
+    public event EventHandler? ScanAbandoned { add { } remove { } }
     public string DisplayName => "Handheld Barcode Wedge";
     public bool IsConnected => _keystrokeSource.IsActive;
     public bool CountsTowardConnectivityHealth => _controller.IsEnabled;

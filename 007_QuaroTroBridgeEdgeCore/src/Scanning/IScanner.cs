@@ -1,9 +1,9 @@
 namespace QuaroTro.Bridge.Edge.Core.Scanning;
 
 /// <summary>
-/// Backends implement the four core members; the defaulted members below let a backend opt into
-/// status-aware waits, resets, cancellation and scan lifecycle events without breaking other
-/// implementations.
+/// Backends implement the four core members; a backend without status-aware waits, resets,
+/// cancellation or scan lifecycle events implements those members with <see cref="ScannerDefaults"/>
+/// or as no-ops.
 /// </summary>
 public interface IScanner : IDisposable
 {
@@ -17,7 +17,7 @@ public interface IScanner : IDisposable
     /// Whether this instance contributes to scanner-connectivity health
     /// aggregation. Defaults to true.
     /// </summary>
-    bool CountsTowardConnectivityHealth => true;
+    bool CountsTowardConnectivityHealth { get; }
 
     /// <summary>
     /// Status-aware scan wait. The default implementation maps the result of
@@ -26,15 +26,7 @@ public interface IScanner : IDisposable
     /// <see cref="ScanWaitOutcome.Failed"/>. Backends that can tell an idle
     /// reader apart from a genuine fault override this.
     /// </summary>
-    public async Task<ScanWaitOutcome> WaitForScanWithStatusAsync(CancellationToken ct)
-    {
-        // Cancellation from the wait propagates out unchanged; only a completed null result is
-        // mapped to Failed, so an idle reader is indistinguishable from a fault here.
-        var legacy = await WaitForScanAsync(ct).ConfigureAwait(false);
-        return legacy is null
-            ? ScanWaitOutcome.Failed
-            : ScanWaitOutcome.Capture(legacy);
-    }
+    Task<ScanWaitOutcome> WaitForScanWithStatusAsync(CancellationToken ct);
 
     /// <summary>
     /// Issue a transport-level reset to the scanner. Returns <c>true</c> on a
@@ -42,34 +34,42 @@ public interface IScanner : IDisposable
     /// returns <c>false</c> (no reset performed) for scanners that do not
     /// support a reset.
     /// </summary>
-    public Task<bool> ResetAsync(CancellationToken ct) => Task.FromResult(false);
+    Task<bool> ResetAsync(CancellationToken ct);
 
     /// <summary>
     /// Cancels an in-flight <see cref="WaitForScanAsync"/> or <see cref="WaitForScanWithStatusAsync"/>
     /// without disposing the scanner. The default implementation is a no-op.
     /// </summary>
-    public void CancelPendingWait()
-    {
-    }
+    void CancelPendingWait();
 
     /// <summary>
     /// Raised when a scan starts. The default implementation never raises it.
     /// </summary>
-    public event EventHandler ScanStarted
-    {
-        // Subscriptions are silently dropped, so a handler attached to a backend that does not
-        // override this is never called and holds no reference.
-        add { }
-        remove { }
-    }
+    event EventHandler? ScanStarted;
 
     /// <summary>
     /// Raised when a started scan is abandoned. The default implementation never raises it.
     /// </summary>
-    public event EventHandler ScanAbandoned
+    event EventHandler? ScanAbandoned;
+}
+
+/// <summary>
+/// The behaviour of the optional <see cref="IScanner"/> members for backends that do not offer it.
+/// </summary>
+public static class ScannerDefaults
+{
+    /// <summary>
+    /// Maps the result of <see cref="IScanner.WaitForScanAsync"/>: a capture to
+    /// <see cref="ScanWaitOutcome.Capture"/>, null to <see cref="ScanWaitOutcome.Failed"/>.
+    /// </summary>
+    public static async Task<ScanWaitOutcome> WaitForScanWithStatusAsync(IScanner scanner, CancellationToken ct)
     {
-        add { }
-        remove { }
+        // Cancellation from the wait propagates out unchanged; only a completed null result is
+        // mapped to Failed, so an idle reader is indistinguishable from a fault here.
+        var legacy = await scanner.WaitForScanAsync(ct).ConfigureAwait(false);
+        return legacy is null
+            ? ScanWaitOutcome.Failed
+            : ScanWaitOutcome.Capture(legacy);
     }
 }
 

@@ -115,6 +115,7 @@ public sealed class M500Scanner : IScanner, IDisposable, IM500HealthProbe, IM500
     }
 
     public ScannerFamily Family => ScannerFamily.M500;
+    public bool CountsTowardConnectivityHealth => true;
     public string DisplayName => "E-Seek M500";
 
     public bool IsConnected

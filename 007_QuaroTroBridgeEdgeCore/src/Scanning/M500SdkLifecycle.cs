@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using QuaroTro.Bridge.Edge.Core.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using M500Scanner;
 
 namespace QuaroTro.Bridge.Edge.Core.Scanning;
 

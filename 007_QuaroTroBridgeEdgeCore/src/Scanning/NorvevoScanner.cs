@@ -59,6 +59,11 @@ public sealed class NorvevoScanner : IScanner, IDisposable
     private static extern bool SetDllDirectory(string lpPathName);
 
     public ScannerFamily Family => ScannerFamily.Norvevo;
+    public bool CountsTowardConnectivityHealth => true;
+    public Task<ScanWaitOutcome> WaitForScanWithStatusAsync(CancellationToken ct) => ScannerDefaults.WaitForScanWithStatusAsync(this, ct);
+    public Task<bool> ResetAsync(CancellationToken ct) => Task.FromResult(false);
+    public void CancelPendingWait() { }
+    public event EventHandler? ScanAbandoned { add { } remove { } }
     public string DisplayName => "Norvevo MMMReader";
     // S-09: device genuinely present (SDK up AND, when a monitor is
     // wired, a Norvevo device currently enumerates on USB).

@@ -14,6 +14,12 @@ public sealed class SimulatedScanner : IScanner, IDisposable
     private bool _connected = true;
 
     public ScannerFamily Family => _family;
+    public bool CountsTowardConnectivityHealth => true;
+    public Task<ScanWaitOutcome> WaitForScanWithStatusAsync(CancellationToken ct) => ScannerDefaults.WaitForScanWithStatusAsync(this, ct);
+    public Task<bool> ResetAsync(CancellationToken ct) => Task.FromResult(false);
+    public void CancelPendingWait() { }
+    public event EventHandler? ScanStarted { add { } remove { } }
+    public event EventHandler? ScanAbandoned { add { } remove { } }
     public string DisplayName => $"Simulated-{_family}";
     public bool IsConnected => _connected;
     public event EventHandler<ScannerStatusChangedEventArgs>? StatusChanged;

@@ -49,7 +49,7 @@ public sealed class SessionFolderEnumerator
     /// enumeration. Compared case-insensitively against every relative-path
     /// component of every <c>meta.json</c> hit.
     /// </summary>
-    public static readonly IReadOnlySet<string> ExcludedSubtreeNames =
+    public static readonly ISet<string> ExcludedSubtreeNames =
         new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "audit",

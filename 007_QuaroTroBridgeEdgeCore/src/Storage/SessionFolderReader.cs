@@ -1,5 +1,5 @@
 using System.Text.Json;
-using QuaroTro.Bridge.Edge.Core.Storage;
+using QuaroTro.Bridge.Edge.Core.Pipeline;
 using Microsoft.Extensions.Logging;
 
 namespace QuaroTro.Bridge.Edge.Core.Storage;

@@ -62,6 +62,8 @@ public abstract class FraudFeedbackLogStore : IFraudFeedbackLog, IFraudFeedbackP
 
     public abstract FraudFeedbackChannel Channel { get; }
 
+    public void MarkUploaded(string uploadedAtUtc, CancellationToken ct) { }
+
     protected FraudFeedbackLogStore(string path, ILogger logger)
     {
         _path = path;

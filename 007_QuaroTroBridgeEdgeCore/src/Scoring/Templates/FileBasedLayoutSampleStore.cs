@@ -29,6 +29,8 @@ public sealed class FileBasedLayoutSampleStore : ILayoutSampleStore, IFraudFeedb
     /// <inheritdoc />
     public FraudFeedbackChannel Channel => FraudFeedbackChannel.LayoutSamples;
 
+    public void MarkUploaded(string uploadedAtUtc, CancellationToken ct) { }
+
     public FileBasedLayoutSampleStore(ILogger<FileBasedLayoutSampleStore> logger)
         : this(DefaultRoot(), logger)
     {

@@ -62,6 +62,8 @@ public sealed class UvBaselineTracker : IFraudFeedbackProducer, IFleetFeedbackCo
 
     public FraudFeedbackChannel Channel => FraudFeedbackChannel.UvProfiles;
 
+    public void MarkUploaded(string uploadedAtUtc, CancellationToken ct) { }
+
     /// <summary>
     /// Canonical on-disk location for persisted UV baselines under ProgramData.
     /// </summary>

@@ -37,6 +37,8 @@ public sealed class UvTelemetryBuffer : IFraudFeedbackProducer, IUvTelemetrySink
 
     public FraudFeedbackChannel Channel => FraudFeedbackChannel.UvTelemetry;
 
+    public void MarkUploaded(string uploadedAtUtc, CancellationToken ct) { }
+
     /// <summary>
     /// Number of samples currently buffered.
     /// </summary>

@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Net;
+using System.Net.Http;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+
+namespace QuaroTro.Bridge.Edge.Core.Cloud;
+
+public interface IProfileListClient
+{
+    Task<ProfileListResponse> FetchAsync( DateTime? sinceUtc, int page, CancellationToken ct);
+}

@@ -1,0 +1,10 @@
+using System.Text.Json;
+using QuaroTro.Bridge.Edge.Core.Storage;
+using Microsoft.Extensions.Logging;
+
+namespace QuaroTro.Bridge.Edge.Core.Cloud.ML;
+
+public interface IScoringCandidateSink
+{
+    void Add(ScoringCandidateSample sample);
+}

@@ -1,0 +1,7 @@
+namespace QuaroTro.Bridge.Edge.Core.Cloud;
+
+public enum ManualCheckInSearchStatus
+{
+    Ok,
+    Unavailable,
+}

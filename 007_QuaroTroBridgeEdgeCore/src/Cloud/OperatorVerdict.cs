@@ -1,0 +1,9 @@
+namespace QuaroTro.Bridge.Edge.Core.Cloud;
+
+public enum OperatorVerdict
+{
+    Accept,
+    Reject,
+    Fraud,
+    RealNotFraud,
+}

@@ -1,0 +1,22 @@
+namespace QuaroTro.Bridge.Edge.Core.Cloud;
+
+public enum PortalOpenOutcome
+{
+    Aborted,
+    OpenedAutoLogin,
+    OpenedDashboardFallback,
+    OpenedTenantRootFallback,
+    PinCancelled,
+    PinVerificationServiceUnavailable,
+    PinRejected,
+    AutoLoggedIn,
+    ReusedExistingTab,
+    FellBackToPortalRoot,
+    Cancelled,
+    InvalidPin,
+    Opened,
+    AlreadyOpen,
+    Unavailable,
+    OpenFailed,
+    Failed,
+}

@@ -1,0 +1,9 @@
+namespace QuaroTro.Bridge.Edge.Core.Cloud;
+
+public enum ProfileImageKind
+{
+    FaceCrop,
+    Webcam,
+    Face,
+    Card,
+}

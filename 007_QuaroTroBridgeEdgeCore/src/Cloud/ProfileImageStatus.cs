@@ -1,0 +1,8 @@
+namespace QuaroTro.Bridge.Edge.Core.Cloud;
+
+public enum ProfileImageStatus
+{
+    Ok,
+    NotFound,
+    Error,
+}

@@ -1,0 +1,8 @@
+namespace QuaroTro.Bridge.Edge.Core.Cloud;
+
+public enum ProfileListStatus
+{
+    Ok,
+    NotDeployed,
+    Error,
+}

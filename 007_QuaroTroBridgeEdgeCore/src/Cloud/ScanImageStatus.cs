@@ -1,0 +1,11 @@
+namespace QuaroTro.Bridge.Edge.Core.Cloud;
+
+public enum ScanImageStatus
+{
+    Ok,
+    NotFound,
+    NotImage,
+    Skipped,
+    Error,
+    Available,
+}

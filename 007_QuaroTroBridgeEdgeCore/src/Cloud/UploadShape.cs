@@ -1,0 +1,9 @@
+namespace QuaroTro.Bridge.Edge.Core.Cloud;
+
+public enum UploadShape
+{
+    Auto,
+    NormalScan,
+    QualityGateUnknown,
+    UnknownSingle,
+}

@@ -1,0 +1,8 @@
+namespace QuaroTro.Bridge.Edge.Core.Configuration;
+
+public enum IdlePresentationMode
+{
+    DockOnly,
+    Dashboard,
+    Dock,
+}

@@ -1,0 +1,7 @@
+namespace QuaroTro.Bridge.Edge.Core.Configuration;
+
+public enum ScanResultPresentationMode
+{
+    Stacked,
+    SingleScreenCompact,
+}

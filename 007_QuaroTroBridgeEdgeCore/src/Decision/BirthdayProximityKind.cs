@@ -1,0 +1,9 @@
+namespace QuaroTro.Bridge.Edge.Core.Decision;
+
+public enum BirthdayProximityKind
+{
+    None,
+    Yesterday,
+    Today,
+    Tomorrow,
+}

@@ -1,0 +1,7 @@
+namespace QuaroTro.Bridge.Edge.Core.Decision;
+
+public enum CloudVerdictOutcome
+{
+    Verified,
+    Mismatch,
+}

@@ -1,0 +1,6 @@
+namespace QuaroTro.Bridge.Edge.Core.Decision;
+
+public interface ICloudVerdictSource
+{
+    CloudVerdict? GetVerdictForSession(string? sessionId);
+}

@@ -1,0 +1,11 @@
+namespace QuaroTro.Bridge.Edge.Core.Decision;
+
+public enum IdentityResolutionTier
+{
+    None,
+    Barcode,
+    Mrz,
+    RawBarcode,
+    OcrMrz,
+    Ocr,
+}

@@ -1,0 +1,7 @@
+namespace QuaroTro.Bridge.Edge.Core.FaceDetection;
+
+public enum FaceCropPreferredSide
+{
+    Front,
+    Back,
+}

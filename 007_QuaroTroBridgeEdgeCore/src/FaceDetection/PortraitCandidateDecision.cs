@@ -1,0 +1,9 @@
+namespace QuaroTro.Bridge.Edge.Core.FaceDetection;
+
+public enum PortraitCandidateDecision
+{
+    AcceptAsIs,
+    AcceptCropped,
+    Reject,
+    Gated,
+}

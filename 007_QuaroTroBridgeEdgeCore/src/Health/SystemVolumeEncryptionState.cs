@@ -1,0 +1,8 @@
+namespace QuaroTro.Bridge.Edge.Core.Health;
+
+public enum SystemVolumeEncryptionState
+{
+    Unknown,
+    Protected,
+    Unprotected,
+}

@@ -1,0 +1,8 @@
+namespace QuaroTro.Bridge.Edge.Core.Identity;
+
+public enum AamvaLabelOcrQuality
+{
+    None,
+    Partial,
+    Full,
+}

@@ -1,0 +1,9 @@
+using System.Globalization;
+using Microsoft.Extensions.Logging;
+
+namespace QuaroTro.Bridge.Edge.Core.Identity;
+
+public interface IMrzDecoder
+{
+    ExtractedBarcodeData? Parse(string? rawMrzData);
+}

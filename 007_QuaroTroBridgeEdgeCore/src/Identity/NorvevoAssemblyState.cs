@@ -1,0 +1,9 @@
+namespace QuaroTro.Bridge.Edge.Core.Identity;
+
+public enum NorvevoAssemblyState
+{
+    Idle,
+    FirstPassOpen,
+    AwaitingSecondPass,
+    SecondPassOpen,
+}

@@ -1,0 +1,10 @@
+namespace QuaroTro.Bridge.Edge.Core.Imaging;
+
+public enum DocumentBoundaryOutcome
+{
+    NoCandidate,
+    Detected,
+    FillsFrame,
+    DecodeFailed,
+    Found,
+}

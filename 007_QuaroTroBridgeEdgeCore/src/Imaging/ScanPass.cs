@@ -1,0 +1,7 @@
+namespace QuaroTro.Bridge.Edge.Core.Imaging;
+
+public enum ScanPass
+{
+    FirstPass,
+    SecondPass,
+}

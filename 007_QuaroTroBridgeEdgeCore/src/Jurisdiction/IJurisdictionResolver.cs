@@ -1,0 +1,9 @@
+using System;
+using System.Linq;
+
+namespace QuaroTro.Bridge.Edge.Core.Jurisdiction;
+
+public interface IJurisdictionResolver
+{
+    JurisdictionResult Resolve(JurisdictionSignal[] signals);
+}

@@ -1,0 +1,8 @@
+namespace QuaroTro.Bridge.Edge.Core.Jurisdiction;
+
+public enum JurisdictionSource
+{
+    BarcodeIin,
+    MrzCountry,
+    Default,
+}

@@ -1,0 +1,8 @@
+namespace QuaroTro.Bridge.Edge.Core.Ocr;
+
+public enum OcrEngine
+{
+    None,
+    Tesseract,
+    RapidOcr,
+}

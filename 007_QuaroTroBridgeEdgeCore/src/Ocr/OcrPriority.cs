@@ -1,0 +1,7 @@
+namespace QuaroTro.Bridge.Edge.Core.Ocr;
+
+public enum OcrPriority
+{
+    Primary,
+    Secondary,
+}

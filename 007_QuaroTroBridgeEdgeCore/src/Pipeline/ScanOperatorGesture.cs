@@ -1,0 +1,7 @@
+namespace QuaroTro.Bridge.Edge.Core.Pipeline;
+
+public enum ScanOperatorGesture
+{
+    Cancel,
+    ConfirmSingleSided,
+}

@@ -1,0 +1,6 @@
+namespace QuaroTro.Bridge.Edge.Core.Pipeline;
+
+public enum SoftRescanChoice
+{
+    Rescan,
+}

@@ -1,0 +1,7 @@
+namespace QuaroTro.Bridge.Edge.Core.Pipeline;
+
+public enum UiSurface
+{
+    ScanResultView,
+    TrayMenu,
+}

@@ -1,0 +1,10 @@
+namespace QuaroTro.Bridge.Edge.Core.Scanning;
+
+public enum AssemblyAction
+{
+    None,
+    CancelPairingTimer,
+    ArmPairingTimer,
+    AbortScan,
+    EmitSession,
+}

@@ -1,0 +1,7 @@
+namespace QuaroTro.Bridge.Edge.Core.Scanning;
+
+public enum BelmezaCaptureMode
+{
+    NewDocument,
+    FlippedDocument,
+}

@@ -1,0 +1,10 @@
+namespace QuaroTro.Bridge.Edge.Core.Scanning;
+
+public enum BelmezaCaptureStatus
+{
+    Idle,
+    Captured,
+    Failed,
+    Cancelled,
+    Timeout,
+}

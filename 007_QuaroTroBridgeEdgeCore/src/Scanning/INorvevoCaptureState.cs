@@ -1,0 +1,7 @@
+namespace QuaroTro.Bridge.Edge.Core.Scanning;
+
+public interface INorvevoCaptureState
+{
+    void MarkActive();
+    void MarkIdle();
+}

@@ -1,0 +1,9 @@
+namespace QuaroTro.Bridge.Edge.Core.Scanning;
+
+public enum M500ScanBudgetAction
+{
+    None,
+    EmitPartial,
+    DropBarcodeExpectation,
+    Cancel,
+}

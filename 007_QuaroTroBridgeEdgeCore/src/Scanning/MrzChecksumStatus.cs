@@ -1,0 +1,10 @@
+namespace QuaroTro.Bridge.Edge.Core.Scanning;
+
+public enum MrzChecksumStatus
+{
+    Unknown,
+    NotValidated,
+    Valid,
+    Warning,
+    Invalid,
+}

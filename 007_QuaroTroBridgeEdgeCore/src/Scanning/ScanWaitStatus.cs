@@ -1,0 +1,8 @@
+namespace QuaroTro.Bridge.Edge.Core.Scanning;
+
+public enum ScanWaitStatus
+{
+    Idle,
+    Captured,
+    Failed,
+}

@@ -1,0 +1,23 @@
+namespace QuaroTro.Bridge.Edge.Core.Scanning;
+
+public enum ScannerFamily
+{
+    Unknown,
+    M500,
+    Norvevo,
+    Handheld,
+    Manual,
+    Remote,
+    Belmeza,
+    IndustrialOcr,
+    RemoteInspection,
+    Hardware,
+    KeyboardWedge,
+    BioSelfie,
+    Webcam,
+    LookupOverride,
+    RemoteBridgeSync,
+    Mock,
+    EseekM500,
+    BelmezaSecureScan,
+}

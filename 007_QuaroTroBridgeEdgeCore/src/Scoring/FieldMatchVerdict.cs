@@ -1,0 +1,8 @@
+namespace QuaroTro.Bridge.Edge.Core.Scoring;
+
+public enum FieldMatchVerdict
+{
+    Match,
+    Mismatch,
+    Missing,
+}

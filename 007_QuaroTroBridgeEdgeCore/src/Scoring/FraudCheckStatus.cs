@@ -1,0 +1,10 @@
+namespace QuaroTro.Bridge.Edge.Core.Scoring;
+
+public enum FraudCheckStatus
+{
+    Completed,
+    TimedOut,
+    Cancelled,
+    Faulted,
+    Ok,
+}

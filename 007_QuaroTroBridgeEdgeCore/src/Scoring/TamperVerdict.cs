@@ -1,0 +1,9 @@
+namespace QuaroTro.Bridge.Edge.Core.Scoring;
+
+public enum TamperVerdict
+{
+    Unavailable,
+    Clean,
+    Suspect,
+    Tampered,
+}
