@@ -27,7 +27,7 @@ public sealed partial class ScanPipeline : IScanPipeline
     {
         // Only an early task that has already finished is used, so the cheap path never waits on
         // the overlap. A faulted or cancelled early task is passed over here.
-        if (earlyMrzTask is { IsCompletedSuccessfully: true })
+        if (earlyMrzTask is { Status: TaskStatus.RanToCompletion })
         {
             try
             {

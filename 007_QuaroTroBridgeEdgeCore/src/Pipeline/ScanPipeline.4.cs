@@ -30,9 +30,9 @@ public sealed partial class ScanPipeline : IScanPipeline
         {
             verdict = await _faceOrientationProbe.ProbeOrientationAsync(
                 new FaceOrientationRequest(
-                    VisFront: captured.VisFrontImage,
-                    IrFront: captured.IrFrontImage,
-                    VisBack: captured.VisBackImage),
+                    FrontVis: captured.VisFrontImage,
+                    FrontIr: captured.IrFrontImage,
+                    BackVis: captured.VisBackImage),
                 ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException) { throw; }
@@ -282,10 +282,10 @@ public sealed partial class ScanPipeline : IScanPipeline
         // without invoking the modal.
         if (_ocrReviewOptions.TreatBlankDocumentAsUnknown &&
             UnrecognizableDocument.Matches(
-                barcodeDataPresent: session.BarcodeData is not null,
-                mrzDataPresent: session.MrzData is not null,
-                ocrHasText: best.HasText,
-                isHandheldOnly: isHandheldOnly))
+                hasBarcode: session.BarcodeData is not null,
+                hasMrz: session.MrzData is not null,
+                hasOcrText: best.HasText,
+                isHandheld: isHandheldOnly))
         {
             _logger.LogInformation(
                 "Blank document detected for {SessionId}: no barcode, no MRZ, no OCR text. Classifying as UnknownDocument (skipping review gate).",

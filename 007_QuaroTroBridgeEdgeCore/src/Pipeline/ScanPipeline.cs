@@ -327,7 +327,7 @@ public sealed partial class ScanPipeline : IScanPipeline
             });
         }
 
-        IReadOnlyList<OrientationVote> votes;
+        OrientationVote[] votes;
         try
         {
             votes = await _orientation.GatherVotesAsync(captured, ct).ConfigureAwait(false);
@@ -359,7 +359,7 @@ public sealed partial class ScanPipeline : IScanPipeline
             "decision={Rotation} confidence={Confidence:F2} highConfidence={HighConfidence}",
             session.SessionId,
             session.ScannerFamily,
-            votes.Count,
+            votes.Length,
             decision.Rotation,
             decision.AggregateConfidence,
             decision.IsHighConfidence);
