@@ -1,5 +1,6 @@
-// Image-processing enums that the structs and calls of this part name and no caller fills member by member: each
-// enum reaches native code as a 32-bit value; members are listed where the files name them.
+// Image-processing enums that the settings structs and the wrapper calls of this part name. No file sets or
+// reads their members, so only what reaches native code is fixed: each enum is a 32-bit value;
+// members are listed where the files name them.
 namespace AviCore
 {
     public enum ENUM_AVIIP_EXCEPTION_CODE { }

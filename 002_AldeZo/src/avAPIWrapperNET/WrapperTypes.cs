@@ -1,5 +1,6 @@
-// Wrapper enums and structs that the structs and calls of this part name and no caller fills member by member: each
-// enum reaches native code as a 32-bit value; members are listed where the files name them.
+// Wrapper enums and structs that the settings structs and the wrapper calls of this part name. No file sets or
+// reads their members, so only what reaches native code is fixed: each enum is a 32-bit value;
+// members are listed where the files name them.
 namespace avAPIWrapperNET
 {
     public enum ENUM_AVIWRAPPERIP_ARBITRARY_TYPE { }
