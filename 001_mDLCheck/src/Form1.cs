@@ -1846,7 +1846,11 @@ namespace mDLCheck
                 imageStream.Write(inputBuffer, 0, inputBuffer.Length);
                 imageStream.Seek(0, System.IO.SeekOrigin.Begin);
 
-                return new Bitmap(imageStream);
+                var bitmap = new Bitmap(imageStream);
+                // Under Mono, libgdiplus gives back an unusable bitmap for JPEG 2000 data instead of
+                // throwing; reading its size throws, so the conversion below still runs.
+                _ = bitmap.Size;
+                return bitmap;
             }
             catch (Exception)
             {

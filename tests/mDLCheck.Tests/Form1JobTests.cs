@@ -50,14 +50,15 @@ namespace mDLCheck.Tests
         [Fact]
         public void MdlDataFillsTheScreen()
         {
-            var mdl = "FamilyName=Sample\nGivenName=Alex\nBirthDate=1990-04-17\nDocumentNumber=D1\nPhoto=p.png\nAgeOverNNValue1Result=AGEOVER_FALSE\nDrivingPrivileges[0].Category=C\nDrivingPrivileges[0].Codes[0].Code=B\n";
-            using (var h = new Harness().Start().Place("engagement.txt", Harness.Engagement, "mdl.txt", mdl, "p.png", Png()))
+            var mdl = "FamilyName=Sample\nGivenName=Alex\nBirthDate=1990-04-17\nDocumentNumber=D1\nPhoto=p.png\nSignatureUsualMark=s.jp2\nAgeOverNNValue1Result=AGEOVER_FALSE\nDrivingPrivileges[0].Category=C\nDrivingPrivileges[0].Codes[0].Code=B\n";
+            using (var h = new Harness().Start().Place("engagement.txt", Harness.Engagement, "mdl.txt", mdl, "p.png", Png(), "s.jp2", File.ReadAllBytes("signature.jp2")))
             {
                 Assert.Equal("Displaying mDL Data ...", h.Text("labelStatus"));
                 Assert.Equal("Sample, Alex", h.Text("labelNameValue"));
                 Assert.Equal("D1", h.Cell("listViewData", 7, 1));
                 Assert.Equal("Under 21", h.Text("labelOver21"));
                 Assert.Equal(8, h.Get<PictureBox>("pictureBoxPhoto").Image.Width);
+                Assert.Equal(40, h.Get<PictureBox>("pictureBoxSignature").Image.Width);
                 Assert.Equal("C", h.Cell("listViewDrivingPriviliges", 0, 0));
                 Assert.Equal("B", h.Cell("listViewDrivingPriviliges", 1, 1));
             }
