@@ -86,4 +86,24 @@ public class M500apiTests
 		Assert.Equal(5000000000UL + api.m_M500Par.EsSerNum, ver.EsSerNum);
 		Assert.Equal(3, ver.ApiMajor);
 	}
+
+	[Fact]
+	public void White_calibration_flags_each_value_out_of_range()
+	{
+		CM500api api = new CM500api();
+		for (int ii = 0; ii < 25; ++ii)
+		{
+			api.m_CCD.RawResp[6, CM500api.CCD_WC + ii] = (byte)(ii < 10 ? 200 : ii < 23 ? 100 : 0);
+			api.m_CCD.CorResp[6, CM500api.CCD_WC + ii] = (byte)(ii < 5 ? 220 : 10);
+		}
+		WC_DAT wc = api.WcUpdateDat();
+		Assert.Equal(new[] { 0, 0 }, new[] { wc.RawOK, wc.CorOK });
+
+		api.m_CCD.RawResp[6, CM500api.CCD_WC + 4] = 100;	// front red peak low, so also unbalanced
+		api.m_CCD.RawResp[6, CM500api.CCD_WC + 24] = 30;	// dust on red
+		api.m_CCD.CorResp[6, CM500api.CCD_WC + 3] = 100;	// IR average low
+		wc = api.WcUpdateDat();
+		Assert.Equal(0x1 | 0x8 | 0x80, wc.RawOK);
+		Assert.Equal(0x2, wc.CorOK);
+	}
 }
