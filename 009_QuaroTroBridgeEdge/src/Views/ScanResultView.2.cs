@@ -7,7 +7,7 @@ using Microsoft.Extensions.Options;
 using QuaroTro.Bridge.Edge.Controls;
 using QuaroTro.Bridge.Edge.Core.Configuration;
 using QuaroTro.Bridge.Edge.Core.Decision;
-using QuaroTro.Bridge.Edge.Core.Decision.DisplayFormatters;
+using static QuaroTro.Bridge.Edge.Core.Decision.DisplayFormatters;
 using QuaroTro.Bridge.Edge.Core.Pipeline;
 using QuaroTro.Bridge.Edge.Core.Storage;
 using QuaroTro.Bridge.Edge.Infrastructure;

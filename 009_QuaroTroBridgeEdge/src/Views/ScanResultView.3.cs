@@ -6,9 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using QuaroTro.Bridge.Edge.Composition;
 using QuaroTro.Bridge.Edge.Controls;
-using QuaroTro.Bridge.Edge.Core.Auth;
 using QuaroTro.Bridge.Edge.Core.Cloud;
 using QuaroTro.Bridge.Edge.Core.Cloud.ML;
 using QuaroTro.Bridge.Edge.Core.Cloud.Occupancy;
@@ -24,7 +22,6 @@ using QuaroTro.Bridge.Edge.Infrastructure;
 using QuaroTro.Bridge.Edge.Navigation;
 using QuaroTro.Bridge.Edge.Overlays;
 using Microsoft.Extensions.Logging;
-using CoreConstants = QuaroTro.Bridge.Edge.Core.Constants;
 
 namespace QuaroTro.Bridge.Edge.Views;
 

@@ -1,0 +1,11 @@
+namespace QuaroTro.Bridge.Edge.Forms;
+
+/// <summary>Steps of the chargeback documentation capture.</summary>
+public enum ChargebackCaptureStep
+{
+    WaitingForId,
+    WaitingForCard,
+    Processing,
+    Completed,
+    Failed,
+}
