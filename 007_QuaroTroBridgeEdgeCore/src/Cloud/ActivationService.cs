@@ -232,20 +232,20 @@ public sealed class ActivationService
             _logger.LogWarning("Door Pair check_activation transport failure: {Error}", check.ErrorMessage);
 
             return new DoorPairGateResult(
-                AllowDoorPair: false,
+                Allowed: false,
                 MachineFingerprint: machineFp,
-                Message: $"Couldn't reach the cloud to verify Door Pair.\n{(string.IsNullOrWhiteSpace(check.ErrorMessage) ? "Please try again." : check.ErrorMessage)}",
-                WireUnavailable: true);
+                DenyMessage: $"Couldn't reach the cloud to verify Door Pair.\n{(string.IsNullOrWhiteSpace(check.ErrorMessage) ? "Please try again." : check.ErrorMessage)}",
+                IsTransportFailure: true);
         }
 
         if (!check.Success)
         {
             _logger.LogWarning("Door Pair check_activation failed: {Error}", check.ErrorMessage);
             return new DoorPairGateResult(
-                AllowDoorPair: false,
+                Allowed: false,
                 MachineFingerprint: machineFp,
-                Message: $"Couldn't verify Door Pair readiness.\n{(string.IsNullOrWhiteSpace(check.ErrorMessage) ? "Please try again." : check.ErrorMessage)}",
-                WireUnavailable: false);
+                DenyMessage: $"Couldn't verify Door Pair readiness.\n{(string.IsNullOrWhiteSpace(check.ErrorMessage) ? "Please try again." : check.ErrorMessage)}",
+                IsTransportFailure: false);
         }
 
         // Only a successful check may change the stored building fingerprint, even when door
@@ -261,17 +261,17 @@ public sealed class ActivationService
                 check.DoorPairReady,
                 check.MachineRegistered);
             return new DoorPairGateResult(
-                AllowDoorPair: false,
+                Allowed: false,
                 MachineFingerprint: machineFp,
-                Message: DoorPairNotActivatedMessage,
-                WireUnavailable: false);
+                DenyMessage: DoorPairNotActivatedMessage,
+                IsTransportFailure: false);
         }
 
         return new DoorPairGateResult(
-            AllowDoorPair: true,
+            Allowed: true,
             MachineFingerprint: machineFp,
-            Message: null,
-            WireUnavailable: false);
+            DenyMessage: null,
+            IsTransportFailure: false);
     }
 
     public async Task<SerialValidationResult> ValidateSerialAsync(CancellationToken ct)

@@ -108,15 +108,15 @@ public sealed class AutoUpdateService
                 currentVersion, latest, available, forced);
 
             return new EdgeUpdateResult(
-                Success: true,
+                CheckSucceeded: true,
                 UpdateAvailable: available,
-                IsForced: forced,
+                Forced: forced,
                 CurrentVersion: currentVersion,
                 LatestVersion: latest,
                 DownloadUrl: downloadUrl,
                 ReleaseNotes: releaseNotes,
                 ErrorMessage: null,
-                Checksum: checksum,
+                Sha256: checksum,
                 EulaSha256: eulaSha256);
         }
         catch (Exception ex)
@@ -125,15 +125,15 @@ public sealed class AutoUpdateService
             // On failure nothing from the response is reported, so callers cannot act on a partly
             // read manifest.
             return new EdgeUpdateResult(
-                Success: false,
+                CheckSucceeded: false,
                 UpdateAvailable: false,
-                IsForced: false,
+                Forced: false,
                 CurrentVersion: currentVersion,
                 LatestVersion: null,
                 DownloadUrl: null,
                 ReleaseNotes: null,
                 ErrorMessage: ex.Message,
-                Checksum: null,
+                Sha256: null,
                 EulaSha256: null);
         }
     }

@@ -641,9 +641,9 @@ public sealed class BacklogUploader : BackgroundService, IUploadQueueStatus
                     Message: $"All upload attempts ({RetryDelays.Length + 1} x {MaxRequeueAttempts + 1} cycles) failed for session {session.SessionId}",
                     StackTrace: null,
                     SessionId: session.SessionId,
-                    PipelineStage: "Uploaded",
-                    OccurredAtUtc: DateTime.UtcNow,
-                    Component: nameof(BacklogUploader)), ct).ConfigureAwait(false);
+                    Stage: "Uploaded",
+                    TimestampUtc: DateTime.UtcNow,
+                    Source: nameof(BacklogUploader)), ct).ConfigureAwait(false);
             }
         }
     }
@@ -856,16 +856,16 @@ public sealed class BacklogUploader : BackgroundService, IUploadQueueStatus
             // No local profile yet: build a minimal row from the session's barcode data
             // so the profile is available locally right away.
             var row = new ProfileRow(
-                SchoolId: profileId,
+                ProfileId: profileId,
                 FirstName: session.BarcodeData?.FirstName,
                 LastName: session.BarcodeData?.LastName,
                 DateOfBirth: session.BarcodeData?.DateOfBirth,
-                FullNameOnFile: null,
-                JurisdictionCode: session.BarcodeData?.JurisdictionCode,
-                LastScanAt: session.CapturedAtUtc,
-                EconomyStatus: null,
-                BlockedReason: null,
-                Verified: result.ProfileVerified ?? false);
+                PreferredIdNumber: null,
+                PreferredIdState: session.BarcodeData?.JurisdictionCode,
+                LastSeenUtc: session.CapturedAtUtc,
+                LastSeenSerial: null,
+                LastSeenStation: null,
+                ProfileVerified: result.ProfileVerified ?? false);
 
             await _profileStore.UpsertAsync(row, DateTime.UtcNow, ct).ConfigureAwait(false);
         }
@@ -1172,9 +1172,9 @@ public sealed class BacklogUploader : BackgroundService, IUploadQueueStatus
                         Message: ex.Message,
                         StackTrace: ex.StackTrace,
                         SessionId: null,
-                        PipelineStage: nameof(BacklogUploader),
-                        OccurredAtUtc: DateTime.UtcNow,
-                        Component: nameof(BacklogUploader)), CancellationToken.None);
+                        Stage: nameof(BacklogUploader),
+                        TimestampUtc: DateTime.UtcNow,
+                        Source: nameof(BacklogUploader)), CancellationToken.None);
                 }
                 catch
                 {

@@ -77,7 +77,7 @@ namespace QuaroTro.Bridge.Edge.Core.Cloud
                     return;
                 }
 
-                await using var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+                using var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
                 using var doc = await JsonDocument.ParseAsync(stream, cancellationToken: ct).ConfigureAwait(false);
                 if (doc.RootElement.ValueKind != JsonValueKind.Object)
                 {
@@ -159,7 +159,7 @@ namespace QuaroTro.Bridge.Edge.Core.Cloud
                     return true; // status endpoint unhappy; let download decide
                 }
 
-                await using var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+                using var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
                 using var doc = await JsonDocument.ParseAsync(stream, cancellationToken: ct).ConfigureAwait(false);
                 if (!doc.RootElement.TryGetProperty("version", out var verProp) ||
                     !verProp.TryGetInt32(out int remote))

@@ -768,7 +768,7 @@ public sealed class HttpCloudClient : ICloudClient
                 FullyActivated: false,
                 DoorPairReady: false,
                 MachineRegistered: false,
-                LocalHasFingerprint: false,
+                HasFingerprint: false,
                 BuildingFingerprint: null,
                 ErrorMessage: "machine fingerprint required",
                 IsTransportFailure: false);
@@ -807,7 +807,7 @@ public sealed class HttpCloudClient : ICloudClient
                     FullyActivated: false,
                     DoorPairReady: false,
                     MachineRegistered: false,
-                    LocalHasFingerprint: false,
+                    HasFingerprint: false,
                     BuildingFingerprint: null,
                     ErrorMessage: serverMsg,
                     IsTransportFailure: false);
@@ -827,7 +827,7 @@ public sealed class HttpCloudClient : ICloudClient
                 FullyActivated: false,
                 DoorPairReady: false,
                 MachineRegistered: false,
-                LocalHasFingerprint: false,
+                HasFingerprint: false,
                 BuildingFingerprint: null,
                 ErrorMessage: ex.Message,
                 IsTransportFailure: true);
@@ -847,7 +847,7 @@ public sealed class HttpCloudClient : ICloudClient
                 FullyActivated: false,
                 DoorPairReady: false,
                 MachineRegistered: false,
-                LocalHasFingerprint: false,
+                HasFingerprint: false,
                 BuildingFingerprint: null,
                 ErrorMessage: "empty check_activation response",
                 IsTransportFailure: false);
@@ -864,7 +864,7 @@ public sealed class HttpCloudClient : ICloudClient
                     FullyActivated: false,
                     DoorPairReady: false,
                     MachineRegistered: false,
-                    LocalHasFingerprint: false,
+                    HasFingerprint: false,
                     BuildingFingerprint: null,
                     ErrorMessage: "invalid check_activation response",
                     IsTransportFailure: false);
@@ -883,7 +883,7 @@ public sealed class HttpCloudClient : ICloudClient
                 FullyActivated: fullyActivated,
                 DoorPairReady: doorPairReady,
                 MachineRegistered: machineRegistered,
-                LocalHasFingerprint: hasFingerprint,
+                HasFingerprint: hasFingerprint,
                 BuildingFingerprint: buildingFingerprint,
                 ErrorMessage: message,
                 IsTransportFailure: false);
@@ -895,7 +895,7 @@ public sealed class HttpCloudClient : ICloudClient
                 FullyActivated: false,
                 DoorPairReady: false,
                 MachineRegistered: false,
-                LocalHasFingerprint: false,
+                HasFingerprint: false,
                 BuildingFingerprint: null,
                 ErrorMessage: "invalid check_activation response",
                 IsTransportFailure: false);
@@ -1003,7 +1003,7 @@ public sealed class HttpCloudClient : ICloudClient
             // missing gives a failure with a reason.
             if (response.IsSuccessStatusCode && bodyOk && !string.IsNullOrEmpty(loginUrl))
             {
-                return new AutoLoginResult(IsSuccess: true, Url: loginUrl, ErrorMessage: null);
+                return new AutoLoginResult(Success: true, LoginUrl: loginUrl, ErrorMessage: null);
             }
 
             // Surface the server's own message first — falls back through the structured
@@ -1016,12 +1016,12 @@ public sealed class HttpCloudClient : ICloudClient
                 "Auto-login unavailable (status={Status}, ok={Ok}, hasUrl={HasUrl}): {Reason}",
                 (int)response.StatusCode, bodyOk, !string.IsNullOrEmpty(loginUrl), reason);
 
-            return new AutoLoginResult(IsSuccess: false, Url: null, ErrorMessage: reason);
+            return new AutoLoginResult(Success: false, LoginUrl: null, ErrorMessage: reason);
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Auto-login URL retrieval failed");
-            return new AutoLoginResult(IsSuccess: false, Url: null, ErrorMessage: ex.Message);
+            return new AutoLoginResult(Success: false, LoginUrl: null, ErrorMessage: ex.Message);
         }
     }
 

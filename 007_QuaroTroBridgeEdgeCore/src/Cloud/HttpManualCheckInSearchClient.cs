@@ -237,7 +237,7 @@ public sealed class HttpManualCheckInSearchClient : IManualCheckInSearchClient
             LastName: GetString(item, "last_name"),
             DateOfBirth: dob,
             IdNumber: GetString(item, "id_number"),
-            State: GetString(item, "id_state"),
+            IdState: GetString(item, "id_state"),
             LastSeenUtc: lastSeenUtc,
             HasFaceCrop: hasFaceCrop,
             ProfileVerified: profileVerified);

@@ -263,12 +263,12 @@ public sealed class HttpRecentVisitsClient : IRecentVisitsClient
 
         return new RecentVisitEntry(
             SessionId: GetString(item, "session_id") ?? string.Empty,
-            VisitedAt: visitedAt,
+            ScanTimeLocal: visitedAt,
             Verdict: GetString(item, "verdict"),
             // scanner_family is the contract's station-independent label;
             // station_name is used only when the cloud sends no structured label.
-            StationName: GetString(item, "scanner_family") ?? GetString(item, "station_name"),
-            Reason: null);
+            ScannerFamily: GetString(item, "scanner_family") ?? GetString(item, "station_name"),
+            IdNumber: null);
     }
 
     private static string? GetString(JsonElement root, string name) =>

@@ -197,10 +197,10 @@ public sealed class LoyaltyTierController
 
         _auditHistory.Append(new AuditEntry(
             EventType: eventType,
-            ScenarioType: null,
+            SessionId: null,
             Detail: rawDetail,
-            StaffName: String.IsNullOrWhiteSpace(staffName) ? null : staffName,
-            OccurredAtUtc: _clock.GetUtcNow().UtcDateTime));
+            UserContext: String.IsNullOrWhiteSpace(staffName) ? null : staffName,
+            TimestampUtc: _clock.GetUtcNow().UtcDateTime));
     }
 
     /// <summary>

@@ -75,18 +75,15 @@ public static class ManualCheckInSearchMapper
         return new SessionSummary(
             SessionId: syntheticSessionId,
             DocumentType: string.Empty,    // cloud row has no document-type signal
-            Outcome: string.Empty,          // recent rows are not screening outcomes
-            CapturedUtc: r.LastSeenUtc,
-            DeviceFingerprint: string.Empty,
+            Verdict: string.Empty,         // recent rows are not screening outcomes
+            CapturedAtUtc: r.LastSeenUtc,
+            FolderPath: string.Empty,
             IdNumber: r.IdNumber,
             FirstName: r.FirstName,
             LastName: r.LastName,
-            RegistrationOutcome: false,
-            RegistrationTier: null,
-            RegistrationBeneficiary: null,
-            RegistrationSignature: null,
+            IsUploaded: false,
             DateOfBirth: r.DateOfBirth,
-            State: r.IdState,
+            IssuingState: r.IdState,
             ProfileId: r.ProfileId);
     }
 
@@ -102,10 +99,10 @@ public static class ManualCheckInSearchMapper
 
         return new VisitHistoryEntry(
             SessionId: syntheticSessionId,
-            Outcome: string.Empty,
-            Timestamp: capturedLocal,
+            SessionFolder: string.Empty,
+            ScanTimeLocal: capturedLocal,
             IdNumber: r.IdNumber,
-            ExternalSessionId: null,
+            ScannerFamily: null,
             FirstName: r.FirstName,
             LastName: r.LastName,
             DateOfBirth: r.DateOfBirth,

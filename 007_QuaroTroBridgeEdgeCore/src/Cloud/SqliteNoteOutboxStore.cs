@@ -38,8 +38,8 @@ public sealed class SqliteNoteOutboxStore : INoteSyncService
             throw new ArgumentException("Body is required", nameof(entry));
         }
 
-        await using var connection = _database.OpenConnection();
-        await using var cmd = connection.CreateCommand();
+        using var connection = _database.OpenConnection();
+        using var cmd = connection.CreateCommand();
         // The insert and the rowid query run as one command on the same connection, so
         // last_insert_rowid() returns this insert's id and not another connection's.
         cmd.CommandText = """
@@ -86,8 +86,8 @@ public sealed class SqliteNoteOutboxStore : INoteSyncService
         {
             return Array.Empty<OutboxRow>();
         }
-        await using var connection = _database.OpenConnection();
-        await using var cmd = connection.CreateCommand();
+        using var connection = _database.OpenConnection();
+        using var cmd = connection.CreateCommand();
         cmd.CommandText = """
             SELECT id, annotation_key, id_number, first_name, last_name, dob, author, body,
                    created_at_utc, attempt_count
@@ -98,7 +98,7 @@ public sealed class SqliteNoteOutboxStore : INoteSyncService
         cmd.Parameters.AddWithValue("$limit", limit);
 
         var results = new List<OutboxRow>(limit);
-        await using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
+        using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
         while (await reader.ReadAsync(ct).ConfigureAwait(false))
         {
             results.Add(new OutboxRow(
@@ -122,8 +122,8 @@ public sealed class SqliteNoteOutboxStore : INoteSyncService
     /// </summary>
     internal async Task DeleteAsync(long rowId, CancellationToken ct)
     {
-        await using var connection = _database.OpenConnection();
-        await using var cmd = connection.CreateCommand();
+        using var connection = _database.OpenConnection();
+        using var cmd = connection.CreateCommand();
         cmd.CommandText = "DELETE FROM cloud_note_outbox WHERE id = $id;";
         cmd.Parameters.AddWithValue("$id", rowId);
         await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
@@ -139,8 +139,8 @@ public sealed class SqliteNoteOutboxStore : INoteSyncService
     {
         try
         {
-            await using var connection = _database.OpenConnection();
-            await using var cmd = connection.CreateCommand();
+            using var connection = _database.OpenConnection();
+            using var cmd = connection.CreateCommand();
             cmd.CommandText = """
                 UPDATE cloud_note_outbox
                    SET attempt_count = attempt_count + 1,

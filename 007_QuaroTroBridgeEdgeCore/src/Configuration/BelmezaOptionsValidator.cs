@@ -33,7 +33,7 @@ public sealed class BelmezaOptionsValidator : IValidateOptions<BelmezaOptions>
         if (!string.IsNullOrWhiteSpace(options.ExtCaptureType))
         {
             // Empty entries such as "ir,,ir" are dropped, and duplicates each pass individually.
-            foreach (var raw in options.ExtCaptureType.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+            foreach (var raw in options.ExtCaptureType.SplitTrimmed(','))
             {
                 if (!AllowedExtTokens.Contains(raw))
                 {

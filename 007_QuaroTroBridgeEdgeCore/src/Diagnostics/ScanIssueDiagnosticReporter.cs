@@ -129,14 +129,14 @@ public sealed class ScanIssueDiagnosticReporter : IHostedService, IDisposable
                     .ConfigureAwait(false);
 
             await _reporter.ReportAsync(new ErrorReport(
-                Severity: "warning",
+                ErrorType: "warning",
                 Message: message,
                 StackTrace: null,
                 SessionId: session.SessionId,
                 Stage: session.FailedAtStage?.ToString() ?? session.Stage.ToString(),
-                CapturedAtUtc: DateTime.UtcNow,
+                TimestampUtc: DateTime.UtcNow,
                 Source: ScanIssueDiagnosticTrigger.SourceTag(kind),
-                LogTailSlice: slice), ct).ConfigureAwait(false);
+                LogSlice: slice), ct).ConfigureAwait(false);
 
             _logger.LogInformation(
                 "Scan issue diagnostic queued for {SessionId}: {Kind} (slice={SliceChars} chars)",

@@ -943,8 +943,8 @@ public sealed class DnnFaceDetector : IFaceDetector, IFaceOrientationProbe, IDis
             IsFromIr: false,
             IsFromBackChannel: winner.IsFromBackChannel,
             DetectionAreaFraction: winner.AreaFraction,
-            SkinFraction: winner.SkinFraction,
-            PortraitEscalationRungUsed: rung);
+            DetectionSkinFraction: winner.SkinFraction,
+            EscalationRung: rung);
     }
 
     /// <summary>

@@ -514,7 +514,7 @@ namespace QuaroTro.Bridge.Edge.Core.Identity
 
             // The first token is the first name and the rest are joined as the middle name. "ANNA
             // MARIE LOUISE" gives "ANNA" and "MARIE LOUISE".
-            string[] tokens = given.Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            string[] tokens = given.SplitTrimmed([' ', '\t']);
             if (tokens.Length == 0)
             {
                 return (null, null);

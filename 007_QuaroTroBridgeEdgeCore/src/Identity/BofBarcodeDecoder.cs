@@ -140,16 +140,16 @@ public sealed class BofBarcodeDecoder : IBofBarcodeDecoder
                 MiddleName: null,
                 DateOfBirth: dateOfBirth,
                 ExpirationDate: null,
-                DocumentNumber: curp,
-                Nationality: "MX",
-                Sex: null,
+                IdNumber: curp,
+                JurisdictionCode: "MX",
                 Address: rawAddress,
-                IssuingState: issuingState,
+                City: null,
+                State: issuingState,
                 PostalCode: null,
-                RawBarcodeData: rawBarcodeData,
-                PDF417Subtype: null,
+                RawData: rawBarcodeData,
+                Sex: null,
                 DocumentType: "ID_CARD",
-                IssuingCountry: "MEX");
+                Nationality: "MEX");
         }
         catch (Exception ex) when (ex is ArgumentException or FormatException or OverflowException)
         {

@@ -135,7 +135,7 @@ public sealed partial class IcaoMrzDecoder : IMrzDecoder
     {
         if (string.IsNullOrWhiteSpace(rawMrzData))
         {
-            return new MrzDecodeResult(null, Tolerant: false, NameOnly: false);
+            return new MrzDecodeResult(null, Tolerant: false, WasCorrected: false);
         }
 
         string[] lines;
@@ -146,7 +146,7 @@ public sealed partial class IcaoMrzDecoder : IMrzDecoder
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "MRZ line normalisation failed");
-            return new MrzDecodeResult(null, Tolerant: false, NameOnly: false);
+            return new MrzDecodeResult(null, Tolerant: false, WasCorrected: false);
         }
 
         // TD3 is two 44-character lines, TD2 two of 36, TD1 three of 30; any other shape gives no
@@ -160,7 +160,7 @@ public sealed partial class IcaoMrzDecoder : IMrzDecoder
         };
 
         if (strict is not null)
-            return new MrzDecodeResult(strict, Tolerant: strictFailures > 0, NameOnly: false);
+            return new MrzDecodeResult(strict, Tolerant: strictFailures > 0, WasCorrected: false);
 
         // The partial TD1 and name-only fallbacks run only in tolerant mode, and both need exactly
         // one line.
@@ -170,11 +170,11 @@ public sealed partial class IcaoMrzDecoder : IMrzDecoder
             // bare name.
             var partial = TryParsePartialTd1(lines, rawMrzData, logCheckDigitFailures);
             if (partial is not null)
-                return new MrzDecodeResult(partial, Tolerant: true, NameOnly: false);
+                return new MrzDecodeResult(partial, Tolerant: true, WasCorrected: false);
 
             var nameOnly = TryParseNameOnly(lines, rawMrzData);
             if (nameOnly is not null)
-                return new MrzDecodeResult(nameOnly, Tolerant: true, NameOnly: false);
+                return new MrzDecodeResult(nameOnly, Tolerant: true, WasCorrected: false);
         }
 
         if (logCheckDigitFailures)
@@ -183,7 +183,7 @@ public sealed partial class IcaoMrzDecoder : IMrzDecoder
                 $"lengths=[{string.Join(',', lines.Select(l => l.Length))}])");
         }
 
-        return new MrzDecodeResult(null, Tolerant: false, NameOnly: false);
+        return new MrzDecodeResult(null, Tolerant: false, WasCorrected: false);
     }
 
     private const int IcaoMrzTd3Length = 44;
@@ -239,12 +239,12 @@ public sealed partial class IcaoMrzDecoder : IMrzDecoder
             DateOfBirth: null,
             ExpirationDate: null,
             IdNumber: null,
-            Issuer: null,
+            JurisdictionCode: null,
             Address: null,
             City: null,
             State: null,
             PostalCode: null,
-            RawPayload: raw,
+            RawData: raw,
             Sex: null,
             DocumentType: "MRZ_NAME_ONLY");
     }
@@ -297,12 +297,12 @@ public sealed partial class IcaoMrzDecoder : IMrzDecoder
             DateOfBirth: null,
             ExpirationDate: null,
             IdNumber: CleanAlphaNumeric(docNumberRegion),
-            Issuer: CleanAlphaNumeric(issuer),
+            JurisdictionCode: CleanAlphaNumeric(issuer),
             Address: null,
             City: null,
             State: null,
             PostalCode: null,
-            RawPayload: raw,
+            RawData: raw,
             Sex: null,
             DocumentType: CleanDocType(docType));
     }
@@ -374,15 +374,15 @@ public sealed partial class IcaoMrzDecoder : IMrzDecoder
             DateOfBirth: birthDate,
             ExpirationDate: expirationDate,
             IdNumber: CleanAlphaNumeric(passportNumberRaw),
-            Issuer: CleanAlphaNumeric(issuer) ?? CleanAlphaNumeric(nationality),
+            JurisdictionCode: CleanAlphaNumeric(issuer) ?? CleanAlphaNumeric(nationality),
             Address: null,
             City: null,
             State: null,
             PostalCode: null,
-            RawPayload: raw,
+            RawData: raw,
             Sex: NormalizeSex(sex),
             DocumentType: CleanDocType(documentType),
-            DocumentId: CleanAlphaNumeric(nationality));
+            Nationality: CleanAlphaNumeric(nationality));
 
         return (data, failures);
     }
@@ -438,15 +438,15 @@ public sealed partial class IcaoMrzDecoder : IMrzDecoder
             DateOfBirth: birthDate,
             ExpirationDate: expirationDate,
             IdNumber: CleanAlphaNumeric(documentNumberRaw),
-            Issuer: CleanAlphaNumeric(issuer) ?? CleanAlphaNumeric(nationality),
+            JurisdictionCode: CleanAlphaNumeric(issuer) ?? CleanAlphaNumeric(nationality),
             Address: null,
             City: null,
             State: null,
             PostalCode: null,
-            RawPayload: raw,
+            RawData: raw,
             Sex: NormalizeSex(sex),
             DocumentType: CleanDocType(documentType),
-            DocumentId: CleanAlphaNumeric(nationality));
+            Nationality: CleanAlphaNumeric(nationality));
 
         return (data, failures);
     }
@@ -506,15 +506,15 @@ public sealed partial class IcaoMrzDecoder : IMrzDecoder
             DateOfBirth: birthDate,
             ExpirationDate: expirationDate,
             IdNumber: CleanAlphaNumeric(documentNumberRaw),
-            Issuer: CleanAlphaNumeric(issuer) ?? CleanAlphaNumeric(nationality),
+            JurisdictionCode: CleanAlphaNumeric(issuer) ?? CleanAlphaNumeric(nationality),
             Address: null,
             City: null,
             State: null,
             PostalCode: null,
-            RawPayload: raw,
+            RawData: raw,
             Sex: NormalizeSex(sex),
             DocumentType: CleanDocType(documentType),
-            DocumentId: CleanAlphaNumeric(nationality));
+            Nationality: CleanAlphaNumeric(nationality));
 
         return (data, failures);
     }

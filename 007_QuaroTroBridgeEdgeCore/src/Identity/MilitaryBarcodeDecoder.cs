@@ -77,17 +77,21 @@ public sealed class MilitaryBarcodeDecoder : IBarcodeDecoder
             return new ExtractedBarcodeData(
                 FirstName: firstName,
                 LastName: lastName,
-                MiddleInitial: middleInitial,
+                MiddleName: middleInitial,
                 DateOfBirth: dateOfBirth,
                 ExpirationDate: expirationDate,
                 IdNumber: edipi,
-                IssuingState: "US",
-                IssuingCountry: "USA",
-                RawPdf417Content: text,
-                DocumentKind: "MILITARY_ID",
+                JurisdictionCode: "US",
+                Address: null,
+                City: null,
+                State: null,
+                PostalCode: null,
+                RawData: text,
+                DocumentType: "MILITARY_ID",
+                Nationality: "USA",
                 Rank: rank,
-                BranchOfService: branch,
-                DocumentFamily: "M1");
+                Branch: branch,
+                MilitaryCardFormat: "M1");
         }
         catch (Exception ex)
         {

@@ -99,24 +99,22 @@ public sealed class UsidBarcodeDecoder : IBarcodeDecoder
         // The payload carries no readable names or identifiers; only the dates
         // are set and the record is stamped with the "USID" reason.
         return new ExtractedBarcodeData(
-            NamePrefix: null,
             FirstName: null,
+            LastName: null,
             MiddleName: null,
             DateOfBirth: dob,
             ExpirationDate: expiry,
             Sex: null,
-            IssuingCountry: "US",
+            JurisdictionCode: "US",
             Address: null,
             City: null,
             State: null,
-            ZipCode: null,
-            RawMrzData: payload,
-            RawMagneticStripeData: null,
+            PostalCode: null,
+            RawData: payload,
             DocumentType: "MILITARY_ID",
-            IssuingState: "USA",
+            Nationality: "USA",
             IdNumber: null,
-            MilitaryId: null,
-            IdentityVerificationReason: "USID");
+            MilitaryCardFormat: "USID");
     }
 
     public string? DecodeMrz(string rawMrzData)

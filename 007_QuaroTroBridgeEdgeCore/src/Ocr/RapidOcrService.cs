@@ -233,7 +233,7 @@ public sealed class RapidOcrService : IOcrService, IDisposable
 					normalized * WordConfidenceScale,
 					rect,
 					lineIndex,
-					WordIndexInLine: 0));
+					ParagraphIndex: 0));
 			}
 		}
 

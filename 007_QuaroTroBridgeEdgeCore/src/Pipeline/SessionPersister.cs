@@ -352,7 +352,7 @@ public sealed class SessionPersister : ISessionPersister
         var reason = session.Decision.PrimaryReason;
         return new SessionIndexRow(
             SessionId: session.SessionId,
-            ScannedAtUtc: session.CapturedAtUtc,
+            CapturedAtUtc: session.CapturedAtUtc,
             Verdict: session.Decision.Verdict.ToString(),
             ScannerFamily: session.ScannerFamily.ToString(),
             FolderPath: folderPath,
@@ -361,15 +361,15 @@ public sealed class SessionPersister : ISessionPersister
             LastName: data?.LastName,
             // IdState intentionally NOT set on SessionIndexRow — it lives under SessionMeta.
             Sex: data?.Sex,
-            DocType: data?.DocumentType,
+            DocumentType: data?.DocumentType,
             Nationality: data?.Nationality,
-            Dob: data?.DateOfBirth,
-            JurisdictionCode: data?.JurisdictionCode,
-            HasOverride: false,
-            CreatedByProfileId: session.CloudProfileId,
+            DateOfBirth: data?.DateOfBirth,
+            IssuingState: data?.JurisdictionCode,
+            IsUploaded: false,
+            ProfileId: session.CloudProfileId,
             // Sentinel-collapse: the persister's "None" placeholder → NULL so the portal's
             // `reason IS NOT NULL` keeps meaning "a real reason was recorded".
-            PrimaryReasonRaw: string.Equals(reason, "None", StringComparison.Ordinal) ? null : reason);
+            PrimaryReason: string.Equals(reason, "None", StringComparison.Ordinal) ? null : reason);
     }
 
     /// <summary>

@@ -712,10 +712,10 @@ private const string GallerySelectSqlTemplate = """
             DateOfBirth: dob,
             IssuingState: issuingState,
             ProfileId: profileId,
-            PreviousVisitCount: prevCount,
-            DuplicateWithinSeconds: dupSeconds,
-            IsBanned: isBanned,
-            IsWatched: isWatched,
+            PrevCount: prevCount,
+            DupSeconds: dupSeconds,
+            IsCurrentlyBanned: isBanned,
+            IsCurrentlyWatched: isWatched,
             PrimaryReason: null);
     }
 
@@ -771,10 +771,10 @@ private const string GallerySelectSqlTemplate = """
             DateOfBirth: dob,
             IssuingState: issuingState,
             ProfileId: null,
-            PreviousVisitCount: 0,
-            DuplicateWithinSeconds: null,
-            IsBanned: false,
-            IsWatched: false,
+            PrevCount: 0,
+            DupSeconds: null,
+            IsCurrentlyBanned: false,
+            IsCurrentlyWatched: false,
             PrimaryReason: primaryReason);
     }
 
@@ -814,10 +814,10 @@ private const string GallerySelectSqlTemplate = """
             DateOfBirth: dob,
             IssuingState: issuingState,
             ProfileId: null,
-            PreviousVisitCount: 0,
-            DuplicateWithinSeconds: null,
-            IsBanned: isBanned,
-            IsWatched: isWatched,
+            PrevCount: 0,
+            DupSeconds: null,
+            IsCurrentlyBanned: isBanned,
+            IsCurrentlyWatched: isWatched,
             PrimaryReason: primaryReason);
     }
 

@@ -117,8 +117,8 @@ internal sealed class BelmezaDocumentAssembly
             // Wait for the flip; the pairing timer bounds how long.
             return new AssemblyCommand(
                 AssemblyAction.ArmPairingTimer,
-                Session: null,
-                TimerDuration: _pairingWindow);
+                EmittedSession: null,
+                PairingWindowOverride: _pairingWindow);
         }
     }
 

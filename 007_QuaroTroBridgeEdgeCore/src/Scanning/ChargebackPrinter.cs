@@ -131,11 +131,11 @@ public sealed class ChargebackPrinter
         }
 
         var entry = new AuditEntry(
-            eventType: eventType,
-            sessionId: sessionId,
-            detail: detail,
-            staff: string.IsNullOrWhiteSpace(staff) ? null : staff,
-            occurredAtUtc: _clock.GetUtcNow().UtcDateTime);
+            EventType: eventType,
+            SessionId: sessionId,
+            Detail: detail,
+            UserContext: string.IsNullOrWhiteSpace(staff) ? null : staff,
+            TimestampUtc: _clock.GetUtcNow().UtcDateTime);
         _auditHistory.Append(entry);
     }
 }

@@ -70,7 +70,7 @@ internal sealed class DefaultBelmezaNative : IBelmezaNative
     /// rather than null for absent output.
     /// </summary>
     private static string? MarshalString(nint ptr)
-        => ptr != nint.Zero ? Marshal.PtrToStringUni(ptr) ?? string.Empty : string.Empty;
+        => ptr != IntPtr.Zero ? Marshal.PtrToStringUni(ptr) ?? string.Empty : string.Empty;
 
     private static class NativeMethods
     {

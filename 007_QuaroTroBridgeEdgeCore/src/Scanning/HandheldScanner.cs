@@ -307,9 +307,16 @@ public sealed class HandheldScanner : IScanner, IDisposable
 
         var session = new CapturedSession(
             SessionId: $"handheld-{DateTime.UtcNow:yyyyMMddHHmmssfff}-{Guid.NewGuid().ToString("N")[..6]}",
-            Family: ScannerFamily.Handheld,
-            CaptureUtc: DateTime.UtcNow,
-            BarcodeValue: barcode);
+            ScannerFamily: ScannerFamily.Handheld,
+            CapturedAtUtc: DateTime.UtcNow,
+            IrFrontImage: null,
+            IrBackImage: null,
+            VisFrontImage: null,
+            VisBackImage: null,
+            UvFrontImage: null,
+            UvBackImage: null,
+            RawBarcodeData: barcode,
+            RawMrzData: null);
 
         lock (_scanLock)
         {

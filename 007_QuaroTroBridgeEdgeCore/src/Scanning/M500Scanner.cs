@@ -140,11 +140,11 @@ public sealed class M500Scanner : IScanner, IDisposable, IM500HealthProbe, IM500
             var lastScanCompleted = Volatile.Read(ref _lastScanCompletedTicks);
             var lastHeartbeat = Volatile.Read(ref _lastHeartbeatTicks);
             return new M500ScannerHealthSnapshot(
-                State: _lifecycle.State,
+                SdkState: _lifecycle.State,
                 UsbPresent: _usbMonitor is null || _usbPresent,
-                SdkReady: effectiveConnected,
-                LastScanCompleted: lastScanCompleted == 0 ? null : new DateTime(lastScanCompleted, DateTimeKind.Utc),
-                LastHeartbeat: lastHeartbeat == 0 ? null : new DateTime(lastHeartbeat, DateTimeKind.Utc));
+                IsConnected: effectiveConnected,
+                LastScanCompletedUtc: lastScanCompleted == 0 ? null : new DateTime(lastScanCompleted, DateTimeKind.Utc),
+                LastHeartbeatUtc: lastHeartbeat == 0 ? null : new DateTime(lastHeartbeat, DateTimeKind.Utc));
         }
     }
 
@@ -1397,8 +1397,6 @@ public sealed class M500Scanner : IScanner, IDisposable, IM500HealthProbe, IM500
 
         var sig = new ScannerOrientationSignals(
             Family: ScannerFamily.M500,
-            BarcodePresent: false,
-            UseCylinder: false,
             BarcodeOnLeft: _barcodeOnLeft,
             TopIsUp: _topIsUp);
 

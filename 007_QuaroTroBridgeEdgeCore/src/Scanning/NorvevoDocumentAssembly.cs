@@ -358,7 +358,7 @@ internal sealed class NorvevoDocumentAssembly
 
         // Resolve orientation. The vendor SDK already deskews, so native skew is
         // known; the Norvevo family doesn't do landscape flip detection.
-        var families = new ScannerOrientationSignals(ScannerFamily.Norvevo, NativeSkewIsKnown: true);
+        var families = new ScannerOrientationSignals(ScannerFamily.Norvevo, SdkSaysUpright: true);
         var transform = _orientationDetector.Resolve(families);
 
         var bundle = _accumulator.Build(transform);

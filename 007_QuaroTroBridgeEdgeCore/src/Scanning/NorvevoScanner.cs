@@ -1047,16 +1047,16 @@ public sealed class NorvevoScanner : IScanner, IDisposable
             SdkDateToDateOnly(codeline.ExpiryDate, isExpiry: true));
         return new VendorMrzFields(
             Surname: Sanitize(codeline.Surname),
-            FirstName: firstName,
-            DocumentType: Sanitize(codeline.DocType),
-            DocumentNumber: SanitizeIdentifier(codeline.DocNumber) ?? SanitizeIdentifier(codeline.DocId),
+            GivenNames: firstName,
+            DocType: Sanitize(codeline.DocType),
+            DocNumber: SanitizeIdentifier(codeline.DocNumber) ?? SanitizeIdentifier(codeline.DocId),
             DateOfBirth: sdkDob,
             ExpiryDate: normalizedExpiry,
-            IssuingCountry: Sanitize(codeline.IssuingState),
+            IssuingState: Sanitize(codeline.IssuingState),
             Nationality: Sanitize(codeline.Nationality),
             Sex: Sanitize(codeline.Sex) ?? (codeline.ShortSex == 0 ? null : ((char)codeline.ShortSex).ToString()),
-            RawText: rawMrz,
-            CheckDigitVerification: MapCheckDigitResult(codeline.CodelineValidationResult)
+            Raw: rawMrz,
+            ChecksumStatus: MapCheckDigitResult(codeline.CodelineValidationResult)
         );
     }
 
@@ -1134,14 +1134,14 @@ public sealed class NorvevoScanner : IScanner, IDisposable
             LastName: Sanitize(parsed.Surname),
             MiddleName: Sanitize(parsed.MiddleName),
             DateOfBirth: sdkDob,
-            ExpiryDate: normalizedExpiry,
-            RawJurisdictionLicenceNumber: rawJurisdictionLicenceNumber,
-            Province: province,
-            AddressLine1: Sanitize(parsed.AddressStreet),
+            ExpirationDate: normalizedExpiry,
+            IdNumber: rawJurisdictionLicenceNumber,
+            JurisdictionCode: province,
+            Address: Sanitize(parsed.AddressStreet),
             City: Sanitize(parsed.AddressCity),
             State: Sanitize(parsed.AddressState),
             PostalCode: Sanitize(parsed.AddressPostalCode),
-            BarcodeRaw: rawBarcode,
+            RawData: rawBarcode,
             // The full sex field wins; the single-character form is the fallback.
             Sex: QuaroTro.Bridge.Edge.Core.Identity.Pdf417BarcodeDecoder.NormalizeSex(
                      Sanitize(parsed.Sex))
@@ -1150,7 +1150,7 @@ public sealed class NorvevoScanner : IScanner, IDisposable
             // This reader path is driver's-licence only, so the document type
             // is fixed to "DL".
             DocumentType: "DL",
-            NationalityCode3: Sanitize(parsed.AddressCountry),
+            Nationality: Sanitize(parsed.AddressCountry),
             null,
             null,
             null,

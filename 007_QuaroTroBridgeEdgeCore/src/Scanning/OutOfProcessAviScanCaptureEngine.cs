@@ -541,7 +541,6 @@ internal sealed class OutOfProcessAviScanCaptureEngine : IBelmezaCaptureEngine, 
             CreateNoWindow = true,
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
-            StandardInputEncoding = Utf8NoBom,
             StandardOutputEncoding = Utf8NoBom,
             WorkingDirectory = AppContext.BaseDirectory
         };

@@ -241,7 +241,6 @@ internal sealed class OutOfProcessBelmezaNative : IBelmezaNative, IDisposable
             CreateNoWindow = true,
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
-            StandardInputEncoding = Utf8NoBom,
             StandardOutputEncoding = Utf8NoBom,
             WorkingDirectory = AppContext.BaseDirectory
         };

@@ -203,22 +203,22 @@ internal sealed class ScanAccumulator
             // the session id.
             return new CapturedSession(
                 SessionId: _sessionId,
-                Family: _family,
-                CapturedAt: DateTime.UtcNow,
-                IrFrontImagePath: _normalizer.Rotate(irFrontSrc, frontRot),
-                IrBackImagePath: _normalizer.Rotate(irBackSrc, backRot),
-                VisFrontImagePath: _normalizer.Rotate(visFrontSrc, frontRot),
-                VisBackImagePath: _normalizer.Rotate(visBackSrc, backRot),
-                UvFrontImagePath: _normalizer.Rotate(uvFrontSrc, frontRot),
-                UvBackImagePath: _normalizer.Rotate(uvBackSrc, backRot),
+                ScannerFamily: _family,
+                CapturedAtUtc: DateTime.UtcNow,
+                IrFrontImage: _normalizer.Rotate(irFrontSrc, frontRot),
+                IrBackImage: _normalizer.Rotate(irBackSrc, backRot),
+                VisFrontImage: _normalizer.Rotate(visFrontSrc, frontRot),
+                VisBackImage: _normalizer.Rotate(visBackSrc, backRot),
+                UvFrontImage: _normalizer.Rotate(uvFrontSrc, frontRot),
+                UvBackImage: _normalizer.Rotate(uvBackSrc, backRot),
                 RawBarcodeData: _rawBarcodeData,
                 RawMrzData: _rawMrzData,
-                Rotation: frontRot,
+                NormalizationAppliedRotation: frontRot,
                 VendorParsed: parsed,
                 VendorSecuritySignals: _vendorSecuritySignals,
                 PhotoImage: _photoImage,
                 ScannerOrientationUnverified: scannerOrientationUnverified,
-                Timings: captureTimings,
+                CaptureTimings: captureTimings,
                 BarcodeCropImage: _barcodeCropImage);
         }
     }

@@ -76,8 +76,8 @@ public sealed class SimulatedScanner : IScanner, IDisposable
         // the session.
         var image = BuildSyntheticImage(640, 480);
         return new CapturedSession(sessionId, _family, DateTime.UtcNow,
-            RawImageBytes: image, LcImageBytes: image, UvImageBytes: image, FrontImageBytes: image, BackImageBytes: image,
-            RawBarcodeData: barcodeData);
+            IrFrontImage: image, IrBackImage: image, VisFrontImage: image, VisBackImage: image, UvFrontImage: image, UvBackImage: image,
+            RawBarcodeData: barcodeData, RawMrzData: null);
     }
 
     private static CapturedSession BuildHandheldCapture(string sessionId)

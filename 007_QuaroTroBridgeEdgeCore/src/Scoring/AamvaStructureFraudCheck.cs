@@ -73,10 +73,10 @@ public sealed class AamvaStructureFraudCheck : IFraudCheck
         return Task.FromResult(new FraudCheckResult(
             analysis.Score,
             weight,
-            IsAvailable: true,
-            IsNotApplicable: false,
+            IsApplicable: true,
+            IsDemoCardSentinel: false,
             DetailJson: SerializeDetail(analysis),
-            IsPreCleared: false));
+            HasHardFail: false));
     }
 
     /// <summary>

@@ -73,7 +73,7 @@ public sealed record OcrFieldsProjection(
         var lineX = 0;
         // CRLF is normalized before splitting, and blank lines are dropped, so they do not advance
         // the line counter.
-        foreach (var rawLine in ocrText.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var rawLine in ocrText.Replace("\r\n", "\n", StringComparison.Ordinal).SplitTrimmed('\n'))
         {
             var fieldX = 0;
             foreach (System.Text.RegularExpressions.Match match in System.Text.RegularExpressions.Regex.Matches(rawLine, @"\S+"))

@@ -92,8 +92,8 @@ public sealed class TamperFraudCheck : IFraudCheck
             return Task.FromResult(new FraudCheckResult(
                 Math.Clamp((float)(analysis.TamperScore * 100d), 0f, 100f),
                 weight,
-                Evaluated: true,
-                IsStub: false));
+                IsApplicable: true,
+                IsDemoCardSentinel: false));
         }
         catch (Exception ex)
         {

@@ -42,7 +42,7 @@ public sealed class TemplateFraudCheck : IFraudCheck
 
         // The fraud score is the best match percentage over all templates. The weight is fixed and
         // does not come from options.
-        return Task.FromResult(new FraudCheckResult(bestScore, 0.25f, Evaluated: true, IsStub: false));
+        return Task.FromResult(new FraudCheckResult(bestScore, 0.25f, IsApplicable: true, IsDemoCardSentinel: false));
     }
 
     /// <summary>
@@ -63,7 +63,7 @@ public sealed class TemplateFraudCheck : IFraudCheck
 
         // Empty and whitespace-only segments are dropped, so "A:1||" counts as one signal. A Data
         // string made only of pipes returns 0 below.
-        var signals = template.Data.Split('|', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var signals = template.Data.SplitTrimmed('|');
         var matchCount = 0f;
         var totalSignals = 0f;
 

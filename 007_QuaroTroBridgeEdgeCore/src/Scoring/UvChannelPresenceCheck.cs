@@ -60,6 +60,6 @@ public sealed class UvChannelPresenceCheck : IFraudCheck
         // Recorded whether UV is present or absent. With the single-argument constructor nothing
         // is recorded.
         _uvRecorder?.Record(family, context.Jurisdiction?.Code, visLength, uvLength, uvAvailable, outcome);
-        return Task.FromResult(new FraudCheckResult(score, weight, Evaluated: true, IsStub: false));
+        return Task.FromResult(new FraudCheckResult(score, weight, IsApplicable: true, IsDemoCardSentinel: false));
     }
 }

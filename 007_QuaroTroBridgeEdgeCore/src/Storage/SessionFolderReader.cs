@@ -132,17 +132,17 @@ public sealed class SessionFolderReader
 
             return new SessionFolderRecord(
                 SessionId: folderName,
-                Path: directoryPath,
+                DirectoryPath: directoryPath,
                 IsUploaded: isUploaded,
-                CapturedAtUtc: capturedAt,
+                ScannedAtUtc: capturedAt,
                 IdNumber: idNumber,
                 FirstName: firstName,
                 LastName: lastName,
                 Sex: sex,
                 DocumentType: documentType,
                 Nationality: nationality,
-                Dob: dob,
-                IdState: idStateValue);
+                DateOfBirth: dob,
+                IssuingState: idStateValue);
         }
         catch (JsonException jsonEx)
         {
@@ -152,17 +152,17 @@ public sealed class SessionFolderReader
             // scan, drops the folder.
             return new SessionFolderRecord(
                 SessionId: folderName,
-                Path: directoryPath,
+                DirectoryPath: directoryPath,
                 IsUploaded: isUploaded,
-                CapturedAtUtc: null,
+                ScannedAtUtc: null,
                 IdNumber: null,
                 FirstName: null,
                 LastName: null,
                 Sex: null,
                 DocumentType: null,
                 Nationality: null,
-                Dob: null,
-                IdState: null);
+                DateOfBirth: null,
+                IssuingState: null);
         }
     }
 

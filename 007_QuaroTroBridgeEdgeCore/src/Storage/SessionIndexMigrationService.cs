@@ -214,12 +214,12 @@ public sealed class SessionIndexMigrationService : Microsoft.Extensions.Hosting.
 
         // One connection and one transaction cover the whole walk. A large tree means one long
         // write transaction.
-        await using var connection = _database.OpenConnection();
+        using var connection = _database.OpenConnection();
         // The walk + INSERT-OR-IGNORE loop runs inside one transaction. The
         // marker is written only after the commit, so a crash mid-backfill
         // is observable as "no marker → re-run on next start."
-        await using var tx = (SqliteTransaction)await connection.BeginTransactionAsync(ct);
-        await using var cmd = connection.CreateCommand();
+        using var tx = (SqliteTransaction)await connection.BeginTransactionAsync(ct);
+        using var cmd = connection.CreateCommand();
         cmd.Transaction = tx;
         cmd.CommandText = """
 INSERT OR IGNORE INTO sessions (
@@ -295,12 +295,12 @@ INSERT OR IGNORE INTO sessions (
 
         int updated = 0;
 
-        await using (var connection = _database.OpenConnection())
+        using (var connection = _database.OpenConnection())
         {
-            await using var tx = (SqliteTransaction)await connection.BeginTransactionAsync(ct);
+            using var tx = (SqliteTransaction)await connection.BeginTransactionAsync(ct);
 
             // Read the legacy candidates and update each one as it is read.
-            await using (var select = connection.CreateCommand())
+            using (var select = connection.CreateCommand())
             {
                 select.Transaction = tx;
                 select.CommandText = """
@@ -309,7 +309,7 @@ SELECT session_id, first_name, last_name
  WHERE name_search IS NULL
    AND (first_name IS NOT NULL OR last_name IS NOT NULL);
 """;
-                await using var update = connection.CreateCommand();
+                using var update = connection.CreateCommand();
                 update.Transaction = tx;
                 update.CommandText = """
 UPDATE sessions SET name_search = $name_search WHERE session_id = $session_id;
@@ -319,7 +319,7 @@ UPDATE sessions SET name_search = $name_search WHERE session_id = $session_id;
 
                 // The reader stays open while updates run on the same connection and transaction.
                 // This is unlike the primary_reason pass, which buffers its candidates first.
-                await using var reader = await select.ExecuteReaderAsync(ct).ConfigureAwait(false);
+                using var reader = await select.ExecuteReaderAsync(ct).ConfigureAwait(false);
                 // Rows whose names yield an empty search key are skipped, so
                 // no empty value is ever written.
                 while (await reader.ReadAsync(ct).ConfigureAwait(false))
@@ -388,15 +388,15 @@ UPDATE sessions SET name_search = $name_search WHERE session_id = $session_id;
         int updated = 0;
         int skipped = 0;
 
-        await using (var connection = _database.OpenConnection())
+        using (var connection = _database.OpenConnection())
         {
-            await using var tx = (SqliteTransaction)await connection.BeginTransactionAsync(ct);
+            using var tx = (SqliteTransaction)await connection.BeginTransactionAsync(ct);
 
             // Collect candidates into memory first so the per-row decrypt loop
             // doesn't keep a SELECT statement open against the same connection
             // it UPDATEs through.
             var candidates = new System.Collections.Generic.List<(string SessionId, string FolderPath)>();
-            await using (var select = connection.CreateCommand())
+            using (var select = connection.CreateCommand())
             {
                 select.Transaction = tx;
                 select.CommandText = """
@@ -404,7 +404,7 @@ SELECT session_id, folder_path
   FROM sessions
  WHERE primary_reason IS NULL;
 """;
-                await using var reader = await select.ExecuteReaderAsync(ct).ConfigureAwait(false);
+                using var reader = await select.ExecuteReaderAsync(ct).ConfigureAwait(false);
                 while (await reader.ReadAsync(ct).ConfigureAwait(false))
                 {
                     var sessionId = reader.GetString(0);
@@ -418,7 +418,7 @@ SELECT session_id, folder_path
 
             if (candidates.Count > 0)
             {
-                await using var update = connection.CreateCommand();
+                using var update = connection.CreateCommand();
                 update.Transaction = tx;
                 update.CommandText = """
 UPDATE sessions SET primary_reason = $primary_reason WHERE session_id = $session_id;
@@ -582,7 +582,7 @@ UPDATE sessions SET primary_reason = $primary_reason WHERE session_id = $session
                 DateOfBirth: dateOfBirth,
                 IssuingState: issuingState,
                 IsUploaded: isUploaded,
-                FileSizeBytes: null,
+                ProfileId: null,
                 PrimaryReason: primaryReason);
         }
         catch (System.Exception exc)

@@ -35,8 +35,8 @@ public sealed class SessionIndexWriter : ISessionIndexWriter
         // swallowed, so a failed insert only loses the index entry. Cancellation still propagates.
         try
         {
-            await using var connection = (SqliteConnection)_database.OpenConnection();
-            await using var cmd = connection.CreateCommand();
+            using var connection = (SqliteConnection)_database.OpenConnection();
+            using var cmd = connection.CreateCommand();
             // INSERT OR REPLACE overwrites the whole row for an existing session_id. is_uploaded
             // and profile_id are therefore reset to the values in this row, even if they were set
             // earlier.
@@ -104,8 +104,8 @@ INSERT OR REPLACE INTO sessions (
 
         try
         {
-            await using var connection = (SqliteConnection)_database.OpenConnection();
-            await using var cmd = connection.CreateCommand();
+            using var connection = (SqliteConnection)_database.OpenConnection();
+            using var cmd = connection.CreateCommand();
             cmd.CommandText = "UPDATE sessions SET is_uploaded = 1 WHERE session_id = $session_id;";
             cmd.Parameters.AddWithValue("$session_id", sessionId);
             await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
@@ -133,8 +133,8 @@ INSERT OR REPLACE INTO sessions (
 
         try
         {
-            await using var connection = (SqliteConnection)_database.OpenConnection();
-            await using var cmd = connection.CreateCommand();
+            using var connection = (SqliteConnection)_database.OpenConnection();
+            using var cmd = connection.CreateCommand();
             cmd.CommandText = "UPDATE sessions SET profile_id = $profile_id WHERE session_id = $session_id;";
             cmd.Parameters.AddWithValue("$profile_id", profileId);
             cmd.Parameters.AddWithValue("$session_id", sessionId);
@@ -159,8 +159,8 @@ INSERT OR REPLACE INTO sessions (
 
         try
         {
-            await using var connection = (SqliteConnection)_database.OpenConnection();
-            await using var cmd = connection.CreateCommand();
+            using var connection = (SqliteConnection)_database.OpenConnection();
+            using var cmd = connection.CreateCommand();
             cmd.CommandText = "DELETE FROM sessions WHERE session_id = $session_id;";
             cmd.Parameters.AddWithValue("$session_id", sessionId);
             await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
@@ -201,11 +201,11 @@ INSERT OR REPLACE INTO sessions (
             // All orphan ids are collected and the reader is closed before any delete runs, so
             // rows are never deleted on a connection that still has an open reader.
             var orphans = new List<string>();
-            await using (var connection = (SqliteConnection)_database.OpenConnection())
-            await using (var read = connection.CreateCommand())
+            using (var connection = (SqliteConnection)_database.OpenConnection())
+            using (var read = connection.CreateCommand())
             {
                 read.CommandText = "SELECT session_id, folder_path FROM sessions;";
-                await using var reader = await read.ExecuteReaderAsync(ct).ConfigureAwait(false);
+                using var reader = await read.ExecuteReaderAsync(ct).ConfigureAwait(false);
                 while (await reader.ReadAsync(ct).ConfigureAwait(false))
                 {
                     var sessionId = reader.IsDBNull(0) ? null : reader.GetString(0);
@@ -227,12 +227,12 @@ INSERT OR REPLACE INTO sessions (
             }
 
             var removed = 0;
-            await using (var connection = (SqliteConnection)_database.OpenConnection())
+            using (var connection = (SqliteConnection)_database.OpenConnection())
             {
                 // Deleting inside one transaction makes the prune all-or-nothing. If any delete
                 // fails, the catch returns 0 and no rows are removed.
-                await using var transaction = connection.BeginTransaction();
-                await using var delete = connection.CreateCommand();
+                using var transaction = connection.BeginTransaction();
+                using var delete = connection.CreateCommand();
                 delete.Transaction = transaction;
                 delete.CommandText =
                     "DELETE FROM sessions WHERE session_id = $session_id;";

@@ -38,11 +38,11 @@ public sealed class SqliteProfileStore : IProfileStore
 
         try
         {
-            await using var connection = _database.OpenConnection();
+            using var connection = _database.OpenConnection();
             // All rows share one transaction, so a failure on any row rolls back the whole batch
             // and none of it is kept.
-            await using var tx = (SqliteTransaction)await connection.BeginTransactionAsync(ct).ConfigureAwait(false);
-            await using var cmd = connection.CreateCommand();
+            using var tx = (SqliteTransaction)await connection.BeginTransactionAsync(ct).ConfigureAwait(false);
+            using var cmd = connection.CreateCommand();
             cmd.Transaction = tx;
             cmd.CommandText = @"
 INSERT INTO profiles (
@@ -145,9 +145,9 @@ ON CONFLICT(profile_id) DO UPDATE SET
 
         try
         {
-            await using var connection = _database.OpenConnection();
-            await using var tx = (SqliteTransaction)await connection.BeginTransactionAsync(ct).ConfigureAwait(false);
-            await using var cmd = connection.CreateCommand();
+            using var connection = _database.OpenConnection();
+            using var tx = (SqliteTransaction)await connection.BeginTransactionAsync(ct).ConfigureAwait(false);
+            using var cmd = connection.CreateCommand();
             cmd.Transaction = tx;
             cmd.CommandText = "DELETE FROM profiles WHERE profile_id = $profile_id;";
             cmd.Parameters.Add("$profile_id", SqliteType.Integer);
@@ -180,8 +180,8 @@ ON CONFLICT(profile_id) DO UPDATE SET
     {
         try
         {
-            await using var connection = _database.OpenConnection();
-            await using var cmd = connection.CreateCommand();
+            using var connection = _database.OpenConnection();
+            using var cmd = connection.CreateCommand();
             cmd.CommandText = @"
 DELETE FROM profiles
  WHERE COALESCE(last_seen_utc, synced_at_utc) < $cutoff;";
@@ -213,8 +213,8 @@ DELETE FROM profiles
     {
         try
         {
-            await using var connection = _database.OpenConnection();
-            await using var cmd = connection.CreateCommand();
+            using var connection = _database.OpenConnection();
+            using var cmd = connection.CreateCommand();
             cmd.CommandText = "SELECT COUNT(*) FROM profiles;";
             var raw = await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false);
             // SQLite returns COUNT(*) as a 64-bit integer. The cast to int would wrap above
@@ -249,8 +249,8 @@ DELETE FROM profiles
         var results = new List<ProfileRow>();
         try
         {
-            await using var connection = _database.OpenConnection();
-            await using var cmd = connection.CreateCommand();
+            using var connection = _database.OpenConnection();
+            using var cmd = connection.CreateCommand();
             cmd.CommandText = @"
 SELECT profile_id, first_name, last_name, date_of_birth,
        preferred_id_number, preferred_id_state,
@@ -260,7 +260,7 @@ ORDER BY last_seen_utc DESC NULLS LAST, profile_id DESC
 LIMIT $limit;";
             cmd.Parameters.AddWithValue("$limit", limit);
 
-            await using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
+            using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
             while (await reader.ReadAsync(ct).ConfigureAwait(false))
             {
                 results.Add(MapRow(reader));
@@ -284,8 +284,8 @@ LIMIT $limit;";
     {
         try
         {
-            await using var connection = _database.OpenConnection();
-            await using var cmd = connection.CreateCommand();
+            using var connection = _database.OpenConnection();
+            using var cmd = connection.CreateCommand();
             cmd.CommandText = @"
 SELECT profile_id, first_name, last_name, date_of_birth,
        preferred_id_number, preferred_id_state,
@@ -295,7 +295,7 @@ WHERE profile_id = $profile_id
 LIMIT 1;";
             cmd.Parameters.AddWithValue("$profile_id", profileId);
 
-            await using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
+            using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
             if (!await reader.ReadAsync(ct).ConfigureAwait(false))
             {
                 return null;
@@ -324,8 +324,8 @@ LIMIT 1;";
 
         try
         {
-            await using var connection = _database.OpenConnection();
-            await using var cmd = connection.CreateCommand();
+            using var connection = _database.OpenConnection();
+            using var cmd = connection.CreateCommand();
             cmd.CommandText = @"
 SELECT profile_id, first_name, last_name, date_of_birth,
        preferred_id_number, preferred_id_state,
@@ -338,7 +338,7 @@ LIMIT 1;";
             // match.
             cmd.Parameters.AddWithValue("$preferred_id_number", idNumber.Trim());
 
-            await using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
+            using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
             if (!await reader.ReadAsync(ct).ConfigureAwait(false))
             {
                 return null;
@@ -361,8 +361,8 @@ LIMIT 1;";
     {
         try
         {
-            await using var connection = _database.OpenConnection();
-            await using var cmd = connection.CreateCommand();
+            using var connection = _database.OpenConnection();
+            using var cmd = connection.CreateCommand();
             cmd.CommandText = @"
 UPDATE profiles
    SET profile_verified = $profile_verified,

@@ -37,15 +37,15 @@ public sealed class SqliteWatchBanStore : ISqliteWatchBanStore
         var listKey = listType.ToString();
         try
         {
-            await using var conn = _database.OpenConnection();
+            using var conn = _database.OpenConnection();
             // Delete and inserts share one transaction, so a failure part-way leaves the previous
             // list intact rather than a half-written one.
-            await using var tx = (SqliteTransaction)await conn.BeginTransactionAsync(ct)
+            using var tx = (SqliteTransaction)await conn.BeginTransactionAsync(ct)
                 .ConfigureAwait(false);
 
             // Removes only this list type's rows; the other list is untouched. An empty entries
             // list commits an empty list.
-            await using (var deleteCmd = conn.CreateCommand())
+            using (var deleteCmd = conn.CreateCommand())
             {
                 deleteCmd.Transaction = tx;
                 deleteCmd.CommandText =
@@ -54,7 +54,7 @@ public sealed class SqliteWatchBanStore : ISqliteWatchBanStore
                 await deleteCmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
             }
 
-            await using (var insertCmd = conn.CreateCommand())
+            using (var insertCmd = conn.CreateCommand())
             {
                 insertCmd.Transaction = tx;
                 insertCmd.CommandText =
@@ -141,8 +141,8 @@ public sealed class SqliteWatchBanStore : ISqliteWatchBanStore
         var entries = new List<WatchBanEntry>();
         try
         {
-            await using var conn = _database.OpenConnection();
-            await using var cmd = conn.CreateCommand();
+            using var conn = _database.OpenConnection();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText =
                 """
                 SELECT list_type, id_number, last_name, first_name, date_of_birth, reason,
@@ -151,7 +151,7 @@ public sealed class SqliteWatchBanStore : ISqliteWatchBanStore
                 FROM watch_ban_list;
                 """;
 
-            await using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
+            using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
             while (await reader.ReadAsync(ct).ConfigureAwait(false))
             {
                 var listType = ParseListType(reader.GetString(0));
@@ -226,13 +226,13 @@ public sealed class SqliteWatchBanStore : ISqliteWatchBanStore
         var listKey = entry.ListType.ToString();
         try
         {
-            await using var conn = _database.OpenConnection();
-            await using var tx = (SqliteTransaction)await conn.BeginTransactionAsync(ct)
+            using var conn = _database.OpenConnection();
+            using var tx = (SqliteTransaction)await conn.BeginTransactionAsync(ct)
                 .ConfigureAwait(false);
 
             // Existing rows match on the case-insensitive ID number,
             // or on the LastName+FirstName+DOB triple when there is none.
-            await using (var deleteCmd = conn.CreateCommand())
+            using (var deleteCmd = conn.CreateCommand())
             {
                 deleteCmd.Transaction = tx;
                 // The SQL text and the bound parameters must use the same branch; both key off
@@ -245,7 +245,7 @@ public sealed class SqliteWatchBanStore : ISqliteWatchBanStore
                 await deleteCmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
             }
 
-            await using (var insertCmd = conn.CreateCommand())
+            using (var insertCmd = conn.CreateCommand())
             {
                 insertCmd.Transaction = tx;
                 insertCmd.CommandText =
@@ -354,8 +354,8 @@ public sealed class SqliteWatchBanStore : ISqliteWatchBanStore
     {
         try
         {
-            await using var conn = _database.OpenConnection();
-            await using var cmd = conn.CreateCommand();
+            using var conn = _database.OpenConnection();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText =
                 "SELECT COUNT(*) FROM watch_ban_list WHERE list_type = $list_type;";
             cmd.Parameters.AddWithValue("$list_type", listType.ToString());

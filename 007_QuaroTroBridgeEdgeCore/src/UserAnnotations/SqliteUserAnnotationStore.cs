@@ -106,8 +106,8 @@ SELECT body, added_at_utc, added_by
         if (entry is null) throw new ArgumentNullException(nameof(entry));
         try
         {
-            await using var connection = _database.OpenConnection();
-            await using var cmd = connection.CreateCommand();
+            using var connection = _database.OpenConnection();
+            using var cmd = connection.CreateCommand();
             cmd.CommandText = @"
 INSERT INTO user_flags (annotation_key, flag_kind, reason, added_by, added_at_utc)
 VALUES ($key, $flag_kind, $reason, $added_by, $added_at_utc);";
@@ -137,8 +137,8 @@ VALUES ($key, $flag_kind, $reason, $added_by, $added_at_utc);";
         if (entry is null) throw new ArgumentNullException(nameof(entry));
         try
         {
-            await using var connection = _database.OpenConnection();
-            await using var cmd = connection.CreateCommand();
+            using var connection = _database.OpenConnection();
+            using var cmd = connection.CreateCommand();
             cmd.CommandText = @"
 INSERT INTO user_notes (annotation_key, body, added_by, added_at_utc)
 VALUES ($key, $body, $added_by, $added_at_utc);";

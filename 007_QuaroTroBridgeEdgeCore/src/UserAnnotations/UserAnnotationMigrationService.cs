@@ -139,8 +139,8 @@ public sealed class UserAnnotationMigrationService : IHostedService
     {
         int files = 0, flags = 0, notes = 0;
 
-        await using var connection = _database.OpenConnection();
-        await using var insertFlag = connection.CreateCommand();
+        using var connection = _database.OpenConnection();
+        using var insertFlag = connection.CreateCommand();
         // The NOT EXISTS guard makes re-running safe after a crash between insert and rename: a
         // flag with the same key, kind, reason (null matching empty) and timestamp is not inserted
         // twice. added_by is not part of the match.
@@ -160,7 +160,7 @@ WHERE NOT EXISTS (
         insertFlag.Parameters.Add("$added_by", SqliteType.Text);
         insertFlag.Parameters.Add("$added_at_utc", SqliteType.Text);
 
-        await using var insertNote = connection.CreateCommand();
+        using var insertNote = connection.CreateCommand();
         // Same guard for notes on key, body and timestamp; a rerun of a half-migrated file inserts
         // nothing new.
         insertNote.CommandText = @"
@@ -195,7 +195,7 @@ WHERE NOT EXISTS (
             AnnotationFileDto? parsed;
             try
             {
-                await using var stream = File.OpenRead(source);
+                using var stream = File.OpenRead(source);
                 parsed = await JsonSerializer.DeserializeAsync<AnnotationFileDto>(stream, JsonOpts, ct).ConfigureAwait(false);
             }
             catch (Exception ex)

@@ -287,7 +287,7 @@ public sealed class FileBasedVisitHistoryService : IVisitHistoryService
 
             entries.Add(new RecentVisitEntry(
                 SessionId:      sessionId,
-                LastSeenLocal:  lastSeenLocal,
+                ScanTimeLocal:  lastSeenLocal,
                 Verdict:        meta.Verdict,
                 ScannerFamily:  meta.ScannerFamily,
                 IdNumber:       idNumber));
@@ -414,13 +414,13 @@ public sealed class FileBasedVisitHistoryService : IVisitHistoryService
 
             matches.Add(new VisitHistoryEntry(
                 SessionId:     sessionId,
-                SessionPath:   sessionDir,
+                SessionFolder:   sessionDir,
                 FirstName:     firstName,
                 LastName:      lastName,
-                Dob:           dob,
+                DateOfBirth:           dob,
                 IdNumber:      idNumber,
                 ScannerFamily: meta.ScannerFamily,
-                LastSeenLocal: scanTime));
+                ScanTimeLocal: scanTime));
         }
     }
 

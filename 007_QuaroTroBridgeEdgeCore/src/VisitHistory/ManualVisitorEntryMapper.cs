@@ -30,15 +30,12 @@ public static class ManualVisitorEntryMapper
         // most-recent-first sort it always lands after real visits.
         return new VisitHistoryEntry(
             SessionId: NewVisitorSessionId,
-            FolderPath: string.Empty,
+            SessionFolder: string.Empty,
             FirstName: firstName.Trim(),
             LastName: lastName.Trim(),
             DateOfBirth: dateOfBirth,
             IdNumber: string.IsNullOrWhiteSpace(idNumber) ? null : idNumber.Trim(),
-            Verdict: null,
             ScanTimeLocal: DateTime.MinValue,
-            FileSizeBytes: null,
-            IsOfflineFile: false,
             ProfileVerified: false);
     }
 

@@ -329,15 +329,13 @@ public sealed class SqliteVisitHistoryService : IVisitHistoryService
 
                 results.Add(new VisitHistoryEntry(
                     SessionId: sessionId,
-                    FolderPath: folderPath,
+                    SessionFolder: folderPath,
                     FirstName: firstName,
                     LastName: lastName,
                     DateOfBirth: dob,
                     IdNumber: idNumber,
-                    Verdict: verdict,
+                    ScannerFamily: reader.IsDBNull(3) ? null : reader.GetString(3),
                     ScanTimeLocal: scanTime?.ToLocalTime() ?? DateTime.MinValue,
-                    FileSizeBytes: null,
-                    IsOfflineFile: false,
                     ProfileVerified: null));
             }
         }

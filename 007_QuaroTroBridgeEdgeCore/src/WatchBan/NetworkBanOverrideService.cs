@@ -63,7 +63,7 @@ public sealed class NetworkBanOverrideService : INetworkBanOverrideService
             IdNumber: entry.IdNumber,
             FirstName: entry.FirstName,
             LastName: entry.LastName,
-            Dob: entry.DateOfBirth?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+            DateOfBirth: entry.DateOfBirth?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             SourceTenantSerial: entry.SourceTenantSerial);
 
         // Nothing is stored locally, so a failed cloud write leaves the ban fully in force for

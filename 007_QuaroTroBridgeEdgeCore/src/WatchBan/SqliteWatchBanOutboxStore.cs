@@ -58,8 +58,8 @@ public sealed class SqliteWatchBanOutboxStore
         // can use either without parsing the other.
         var payloadJson = JsonSerializer.Serialize(new WatchBanOutboxPayload(listType, request), PayloadJsonOptions);
 
-        await using var connection = _database.OpenConnection();
-        await using var cmd = connection.CreateCommand();
+        using var connection = _database.OpenConnection();
+        using var cmd = connection.CreateCommand();
         // Insert and last_insert_rowid() run on the same connection, which is required because the
         // rowid is per connection.
         cmd.CommandText = """
@@ -89,15 +89,15 @@ SELECT last_insert_rowid();
     /// </summary>
     public async Task<IReadOnlyList<OutboxRow>> ListAllPendingAsync(CancellationToken ct)
     {
-        await using var connection = _database.OpenConnection();
-        await using var cmd = connection.CreateCommand();
+        using var connection = _database.OpenConnection();
+        using var cmd = connection.CreateCommand();
         cmd.CommandText = """
 SELECT id, list_type, payload_json, created_at_utc, attempt_count
   FROM cloud_watchban_outbox
  ORDER BY created_at_utc ASC, id ASC;
 """;
         var results = new List<OutboxRow>();
-        await using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
+        using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
         while (await reader.ReadAsync(ct).ConfigureAwait(false))
         {
             results.Add(new OutboxRow(
@@ -118,8 +118,8 @@ SELECT id, list_type, payload_json, created_at_utc, attempt_count
     {
         // A zero or negative limit returns an empty list without opening a connection.
         if (limit <= 0) return Array.Empty<OutboxRow>();
-        await using var connection = _database.OpenConnection();
-        await using var cmd = connection.CreateCommand();
+        using var connection = _database.OpenConnection();
+        using var cmd = connection.CreateCommand();
         // Same query as ListAllPendingAsync plus LIMIT; id breaks ties between rows created in the
         // same millisecond, keeping the order stable across drains.
         cmd.CommandText = """
@@ -131,7 +131,7 @@ SELECT id, list_type, payload_json, created_at_utc, attempt_count
         cmd.Parameters.AddWithValue("$limit", limit);
         // Capacity is sized to limit, so a very large limit preallocates even when few rows exist.
         var results = new List<OutboxRow>(limit);
-        await using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
+        using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
         while (await reader.ReadAsync(ct).ConfigureAwait(false))
         {
             results.Add(new OutboxRow(
@@ -146,8 +146,8 @@ SELECT id, list_type, payload_json, created_at_utc, attempt_count
 
     internal async Task DeleteAsync(long rowId, CancellationToken ct)
     {
-        await using var connection = _database.OpenConnection();
-        await using var cmd = connection.CreateCommand();
+        using var connection = _database.OpenConnection();
+        using var cmd = connection.CreateCommand();
         cmd.CommandText = "DELETE FROM cloud_watchban_outbox WHERE id = $id;";
         cmd.Parameters.AddWithValue("$id", rowId);
         // Deleting an id that no longer exists affects no rows and does not throw.
@@ -160,8 +160,8 @@ SELECT id, list_type, payload_json, created_at_utc, attempt_count
         // drain; the row stays queued with its old attempt_count.
         try
         {
-            await using var connection = _database.OpenConnection();
-            await using var cmd = connection.CreateCommand();
+            using var connection = _database.OpenConnection();
+            using var cmd = connection.CreateCommand();
             cmd.CommandText = """
 UPDATE cloud_watchban_outbox
    SET attempt_count = attempt_count + 1,

@@ -71,24 +71,18 @@ public sealed class UnknownScanIdentificationExecutor : IUnknownScanIdentificati
             entry.LastName,
             MiddleName: null,
             entry.DateOfBirth,
-            DateOfExpiry: null,
+            ExpirationDate: null,
             entry.IdNumber,
-            Gender: null,
-            Nationality: null,
-            IdType: null,
-            PlaceOfIssue: null,
+            JurisdictionCode: null,
             Address: null,
-            DocumentClass: null,
-            IssuingCountry: null,
-            AddressLine1: null,
-            Locality: null,
-            AdministrativeArea: null,
+            City: null,
+            State: null,
             PostalCode: null,
-            IssuedDate: null);
+            RawData: string.Empty);
 
         var watchBanResult = new WatchBanCheckResult(
-            IsBanMatched: isBan,
-            IsWatchMatched: !isBan,
+            IsBanMatch: isBan,
+            IsWatchMatch: !isBan,
             BanEntry: isBan ? entry : null,
             WatchEntry: isBan ? null : entry);
 
@@ -102,29 +96,29 @@ public sealed class UnknownScanIdentificationExecutor : IUnknownScanIdentificati
         // trust is claimed.
         var evidence = new EvidenceProfile(
             ScannerFamily: ScannerFamily.Manual,
-            ParsedOk: true,
-            HadMrz: false,
-            HadBarcode: false,
-            HadStructuredRfid: false,
-            HadVizFallback: false,
-            HadAdditionalIdData: false,
-            HadPartialWindow: false,
-            HadWebcamCapture: snapshot is { Length: > 0 },
-            BarcodeDecodeConfidence: 0f,
-            MrzDecodeConfidence: 0f,
+            HasBarcodeData: true,
+            HasMrzData: false,
+            HasOcrData: false,
+            HasFraudScore: false,
+            HasFaceCrop: false,
+            HasIrImages: false,
+            HasUvImages: false,
+            HasWebcamPhoto: snapshot is { Length: > 0 },
+            OcrConfidence: 0f,
+            FraudScore: 0f,
             BanListFreshness: _watchBan.BanListFreshness,
             WatchListFreshness: _watchBan.WatchListFreshness,
-            FaceMatchConfidence: 1f,
-            RfidTrustEligible: false,
-            RfidAuthOk: false,
-            RfidChainSignatureVerified: false,
-            RfidDg2HashMatch: false,
+            OrientationConfidence: 1f,
+            IsNetworkOffline: false,
+            RequiresWebcam: false,
+            HasBackImage: false,
+            IsMilitaryDocument: false,
             CloudVerdict: null,
-            CloudPhotoMismatch: false,
-            CloudFaceMatch: false,
-            CloudAuthGenuine: false,
-            CloudSkipped: false,
-            IdentificationFaceCheckUnavailable: true);
+            IsFraudFloorFromDegradedOcr: false,
+            IsSparseOcrExpectedForJurisdiction: false,
+            IsOpticalDeviceDegraded: false,
+            IsOcrPrintedIdentity: false,
+            UvChannelExpected: true);
 
         var reasons = new List<ReviewReason>
         {
@@ -134,10 +128,10 @@ public sealed class UnknownScanIdentificationExecutor : IUnknownScanIdentificati
         // A Ban identification denies entry and a Watch identification allows it; either way the
         // list-match reason is attached for review.
         var outcome = new DecisionOutcome(
-            verdict: isBan ? DecisionVerdict.Deny : DecisionVerdict.Allow,
-            reasons: reasons,
-            evidence: evidence,
-            decidedAt: capturedAtUtc);
+            Verdict: isBan ? DecisionVerdict.Deny : DecisionVerdict.Allow,
+            Reasons: reasons,
+            Evidence: evidence,
+            DecidedAtUtc: capturedAtUtc);
 
         var provisional = new ScanSession
         {

@@ -78,7 +78,7 @@ public sealed class WatchBanEntryAddService : IWatchBanEntryAddService
             DateOfBirth: request.DateOfBirth,
             ListType: request.ListType,
             Reason: reason,
-            AddedDate: now,
+            AddedAtUtc: now,
             AddedBy: addedBy,
             RetentionDays: normalizedRetention,
             IsPermanent: normalizedIsPermanent);
@@ -208,7 +208,7 @@ public sealed class WatchBanEntryAddService : IWatchBanEntryAddService
         // One timestamp is shared by the local note and its outbox row, so both carry the same
         // CreatedAtUtc.
         var now = DateTime.UtcNow;
-        var note = new UserNoteEntry(NoteText: notesText, CreatedAtUtc: now, Author: author);
+        var note = new UserNoteEntry(Text: notesText, TimestampUtc: now, Author: author);
 
         try
         {
@@ -238,7 +238,7 @@ public sealed class WatchBanEntryAddService : IWatchBanEntryAddService
                     LastName: lastName,
                     DateOfBirth: dateOfBirth?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                     Author: author,
-                    NoteText: notesText,
+                    Body: notesText,
                     CreatedAtUtc: now),
                 ct).ConfigureAwait(false);
         }

@@ -174,10 +174,10 @@ public sealed class InMemoryWatchBanListService : IWatchBanListService
         }
 
         return new WatchBanCheckResult(
-            IsBanned: banMatch is not null,
-            IsWatchListed: watchMatch is not null,
-            BanMatch: banMatch,
-            WatchMatch: watchMatch);
+            IsBanMatch: banMatch is not null,
+            IsWatchMatch: watchMatch is not null,
+            BanEntry: banMatch,
+            WatchEntry: watchMatch);
     }
 
     public void UpdateList(WatchBanListType listType, IEnumerable<WatchBanEntry> entries)

@@ -139,12 +139,12 @@ public static class WatchBanWireHelper
 
         return new WatchBanEntry(
             IdNumber: request.IdNumber,
-            FamilyName: request.LastName,
-            Names: request.FirstName,
-            Dob: dob,
+            LastName: request.LastName,
+            FirstName: request.FirstName,
+            DateOfBirth: dob,
             ListType: listType,
             Reason: request.Reason,
-            AddedDate: added,
+            AddedAtUtc: added,
             AddedBy: request.AddedBy,
             RetentionDays: isPermanent ? 0 : retentionDays,
             IsPermanent: isPermanent,

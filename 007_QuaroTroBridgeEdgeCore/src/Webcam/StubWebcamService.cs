@@ -26,8 +26,8 @@ public sealed class StubWebcamService : IWebcamService, IDisposable
         progress?.Report("Webcam stubbed — no reset performed.");
         // Always reports failure with tier 0.
         return Task.FromResult(new WebcamResetResult(
-            SoftSuccess: false,
-            SucceededTier: 0,
+            Success: false,
+            Tier: 0,
             Message: "Webcam is disabled (stub)."));
     }
 

@@ -284,9 +284,9 @@ public sealed class FraudFeedbackMigrationService : IHostedService
         var inserted = 0;
         // One connection and one prepared command serve every line of the file; only the parameter
         // values change per line.
-        await using var connection = _database.OpenConnection();
+        using var connection = _database.OpenConnection();
 
-        await using var insert = connection.CreateCommand();
+        using var insert = connection.CreateCommand();
         insert.CommandText = """
 INSERT INTO fraud_feedback (channel, jurisdiction, payload_json, captured_at_utc)
 SELECT $channel, $jurisdiction, $payload_json, $captured_at_utc

@@ -148,9 +148,9 @@ public sealed class OperatorVerdictService : IOperatorVerdictService
                     _auditHistory.Append(new AuditEntry(
                         EventType: OverrideAuditEventType,
                         SessionId: session.SessionId,
-                        Summary: $"verdict={verdict}; scoring={scoringFeatures is not null}; tamper={tamperFeatures is not null}",
-                        RawDataPath: null,
-                        Timestamp: _clock.GetUtcNow().UtcDateTime));
+                        Detail: $"verdict={verdict}; scoring={scoringFeatures is not null}; tamper={tamperFeatures is not null}",
+                        UserContext: null,
+                        TimestampUtc: _clock.GetUtcNow().UtcDateTime));
                 }
                 catch (Exception auditEx)
                 {

@@ -231,7 +231,7 @@ public sealed class VenueOccupancyAdmissionService : IHostedService, IDisposable
                     Reason: reason,
                     Source: "bridge_scan",
                     StationName: stationName,
-                    Channel: null,
+                    ScanId: null,
                     PersonKey: personKey),
                 ct)
             .ConfigureAwait(false);

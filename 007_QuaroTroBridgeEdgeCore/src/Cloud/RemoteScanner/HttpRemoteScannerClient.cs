@@ -36,8 +36,8 @@ public sealed class HttpRemoteScannerClient : IRemoteScannerClient
                 LoginUrl: null,
                 MachineFingerprint: null,
                 StationName: null,
-                Expires: null,
-                Error: error,
+                ExpiresUnix: null,
+                ErrorMessage: error,
                 HttpStatusCode: null);
         }
 
@@ -77,8 +77,8 @@ public sealed class HttpRemoteScannerClient : IRemoteScannerClient
                     LoginUrl: null,
                     MachineFingerprint: null,
                     StationName: null,
-                    Expires: null,
-                    Error: detail,
+                    ExpiresUnix: null,
+                    ErrorMessage: detail,
                     HttpStatusCode: status);
             }
 
@@ -117,7 +117,7 @@ public sealed class HttpRemoteScannerClient : IRemoteScannerClient
                 PollIntervalMs: null,
                 CaptureTtlSec: null,
                 Pending: Array.Empty<RemoteScannerPendingItem>(),
-                Error: error);
+                ErrorMessage: error);
         }
 
         var url = RemoteScannerUrlBuilder.BuildBridgeEndpoint(_options.ApiBase, "poll.php");
@@ -164,7 +164,7 @@ public sealed class HttpRemoteScannerClient : IRemoteScannerClient
                     PollIntervalMs: null,
                     CaptureTtlSec: null,
                     Pending: Array.Empty<RemoteScannerPendingItem>(),
-                    Error: detail,
+                    ErrorMessage: detail,
                     HttpStatusCode: status);
             }
 
@@ -206,7 +206,7 @@ public sealed class HttpRemoteScannerClient : IRemoteScannerClient
                 ScanId: null,
                 QueueId: null,
                 WebcamImagePath: null,
-                Error: error);
+                ErrorMessage: error);
         }
 
         var url = RemoteScannerUrlBuilder.BuildBridgeEndpoint(_options.ApiBase, "attach_webcam.php");
@@ -253,7 +253,7 @@ public sealed class HttpRemoteScannerClient : IRemoteScannerClient
                     ScanId: scanId,
                     QueueId: queueId,
                     WebcamImagePath: null,
-                    Error: detail);
+                    ErrorMessage: detail);
             }
 
             return ParseAttach(body, scanId, queueId);
@@ -274,7 +274,7 @@ public sealed class HttpRemoteScannerClient : IRemoteScannerClient
                 ScanId: scanId,
                 QueueId: queueId,
                 WebcamImagePath: null,
-                Error: ex.Message);
+                ErrorMessage: ex.Message);
         }
     }
 
@@ -504,8 +504,8 @@ public sealed class HttpRemoteScannerClient : IRemoteScannerClient
             LoginUrl: loginUrl,
             MachineFingerprint: GetString(root, "machine_fingerprint"),
             StationName: GetString(root, "station_name"),
-            Expires: GetInt64(root, "expires"),
-            Error: null);
+            ExpiresUnix: GetInt64(root, "expires"),
+            ErrorMessage: null);
     }
 
     internal static RemoteScannerPollResult ParsePoll(string body)
@@ -556,7 +556,7 @@ public sealed class HttpRemoteScannerClient : IRemoteScannerClient
             PollIntervalMs: GetInt32(root, "poll_interval_ms"),
             CaptureTtlSec: GetInt32(root, "capture_ttl_sec"),
             Pending: pending,
-            Error: null);
+            ErrorMessage: null);
     }
 
     internal static RemoteScannerAttachResult ParseAttach(
@@ -589,7 +589,7 @@ public sealed class HttpRemoteScannerClient : IRemoteScannerClient
             ScanId: GetInt64(root, "scan_id") ?? scanId,
             QueueId: GetInt64(root, "queue_id") ?? queueId,
             WebcamImagePath: GetString(root, "webcam_image_path"),
-            Error: null);
+            ErrorMessage: null);
     }
 
     private static RemoteScannerPendingItem? ParsePendingItem(JsonElement item)
@@ -619,7 +619,7 @@ public sealed class HttpRemoteScannerClient : IRemoteScannerClient
             SessionFolder: GetString(scan, "session_folder"),
             ProfileImageUrl: GetString(scan, "profile_image_url"),
             Sex: GetString(scan, "sex"),
-            State: GetString(scan, "id_state") ?? GetString(scan, "state"),
+            IdState: GetString(scan, "id_state") ?? GetString(scan, "state"),
             ExpiryDate: GetString(scan, "expiry_date") ?? GetString(scan, "expires"),
             DocumentType: GetString(scan, "document_type"),
             ProfileId: GetInt64(scan, "profile_id"),
@@ -630,8 +630,8 @@ public sealed class HttpRemoteScannerClient : IRemoteScannerClient
         return new RemoteScannerPendingItem(
             QueueId: queueId.Value,
             QueueStatus: GetString(item, "queue_status") ?? "pending",
-            CreatedAt: ParseCloudDateTime(GetString(item, "created_at")),
-            ExpiresAt: ParseCloudDateTime(GetString(item, "expires_at")),
+            CreatedAtUtc: ParseCloudDateTime(GetString(item, "created_at")),
+            ExpiresAtUtc: ParseCloudDateTime(GetString(item, "expires_at")),
             StationName: GetString(item, "station_name"),
             Scan: payload);
     }

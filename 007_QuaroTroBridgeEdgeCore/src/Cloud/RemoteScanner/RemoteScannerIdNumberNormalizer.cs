@@ -17,7 +17,7 @@ public static class RemoteScannerIdNumberNormalizer
         var trimmed = rawId.Trim();
         // Passing a null separator array splits on any whitespace, so tabs and repeated spaces
         // separate tokens too.
-        var parts = trimmed.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = trimmed.SplitTrimmed((char[]?)null);
         if (parts.Length <= 1)
         {
             // A single token is returned as trimmed, even when it matches a name.
@@ -60,7 +60,7 @@ public static class RemoteScannerIdNumberNormalizer
             return;
         }
 
-        var parts = name.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = name.SplitTrimmed((char[]?)null);
         foreach (var part in parts)
         {
             if (part.Length > 0)

@@ -45,18 +45,18 @@ public static class RemoteScannerSessionFactory
             DateOfBirth: resolvedDob,
             ExpirationDate: ParseDob(scan.ExpiryDate),
             IdNumber: normalizedIdNumber,
-            Jurisdiction: NullIfWhitespace(scan.IdState),
-            AddressLine1: null,
+            JurisdictionCode: NullIfWhitespace(scan.IdState),
+            Address: null,
             City: null,
             State: NullIfWhitespace(scan.IdState),
-            Country: null,
-            Restrictions: null,
+            PostalCode: null,
+            RawData: null,
             Sex: NullIfWhitespace(scan.Sex),
             DocumentType: NullIfWhitespace(scan.DocumentType),
-            Height: null,
-            EyeColor: null,
-            HairColor: null,
-            Weight: null);
+            Nationality: null,
+            Rank: null,
+            Branch: null,
+            MilitaryCardFormat: null);
 
         // An explicit argument wins even when it is zero or negative. Only the payload's value
         // must be positive.

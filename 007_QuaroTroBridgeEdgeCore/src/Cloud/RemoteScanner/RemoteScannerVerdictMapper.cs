@@ -103,10 +103,10 @@ public static class RemoteScannerVerdictMapper
         var watched = IsPositiveStatus(scan.WatchListStatus) || FlagsContain(scan.Flags, "watch");
 
         return new WatchBanCheckResult(
-            IsBanned: banned,
-            IsWatched: watched,
-            StoreMatch: null,
-            GlobalMatch: null);
+            IsBanMatch: banned,
+            IsWatchMatch: watched,
+            BanEntry: null,
+            WatchEntry: null);
     }
 
     internal static void ApplyAge(
@@ -200,7 +200,7 @@ public static class RemoteScannerVerdictMapper
             return false;
         }
 
-        foreach (var part in flags.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var part in flags.SplitTrimmed(','))
         {
             if (part.Contains(token, StringComparison.OrdinalIgnoreCase))
             {

@@ -283,7 +283,7 @@ namespace QuaroTro.Bridge.Edge.Core.Scoring.SignedBarcode
             return new SignedBarcodePublicKey(
                 JurisdictionCode: entry.Jurisdiction.Trim().ToUpperInvariant(),
                 Algorithm: algorithm,
-                SubjectPublicKeyInfo: pkcs,
+                PublicKeyBytes: pkcs,
                 KeyId: string.IsNullOrWhiteSpace(entry.KeyId) ? null : entry.KeyId.Trim());
         }
 

@@ -173,9 +173,8 @@ public sealed class SignedBarcodeFraudCheck : IFraudCheck
         // mismatch.
         return Task.FromResult(new FraudCheckResult(
             Score: score,
-            RiskWeight: cfg.Weight,
-            ApplicableInThisJurisdiction: true,
-            Passed: false,
+            Weight: cfg.Weight,
+            IsApplicable: true,
             DetailJson: detail));
     }
 
@@ -272,9 +271,8 @@ public sealed class SignedBarcodeFraudCheck : IFraudCheck
         // whatever the configured weight is.
         return new FraudCheckResult(
             Score: 0f,
-            RiskWeight: 0f,
-            ApplicableInThisJurisdiction: false,
-            Passed: false,
+            Weight: 0f,
+            IsApplicable: false,
             DetailJson: detail);
     }
 
