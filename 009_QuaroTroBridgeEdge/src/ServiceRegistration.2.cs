@@ -935,82 +935,38 @@ public static partial class ServiceRegistration
         services.AddTransient<Panes.HealthPane>();
         services.AddTransient<Panes.SystemPane>();
 
-        // Settings panes.
-        services.AddTransient(sp =>
-            new SettingsPane(
-                category: "Sync & Upload",
-                displayTitle: IconLibrary.Pane(IconLibrary.PaneSyncUpload),
-                builder: this_ => sp.GetRequiredService<Panes.SyncUploadPane>()));
-        // Each SettingsPane is transient, and its builder resolves a fresh pane per call while
-        // ignoring its argument. Enumerating SettingsPane yields panes in this order.
-        services.AddTransient(sp =>
-            new SettingsPane(
-                category: "Storage",
-                displayTitle: IconLibrary.Pane(IconLibrary.PaneStorage),
-                builder: this_ => sp.GetRequiredService<Panes.StoragePane>()));
-        services.AddTransient(sp =>
-            new SettingsPane(
-                category: "Designs",
-                displayTitle: IconLibrary.Pane(IconLibrary.PaneDesigns),
-                builder: this_ => sp.GetRequiredService<Panes.ScannerPane>()));
-        services.AddTransient(sp =>
-            new SettingsPane(
-                category: "Display",
-                displayTitle: IconLibrary.Pane(IconLibrary.PaneDisplay),
-                builder: this_ => sp.GetRequiredService<Panes.DisplayPane>()));
-        services.AddTransient(sp =>
-            new SettingsPane(
-                category: "OCR & Fraud",
-                displayTitle: IconLibrary.Pane(IconLibrary.PaneOcrFraud),
-                builder: this_ => sp.GetRequiredService<Panes.OcrFraudPane>()));
-        // Security and System are marked ServiceOnly; the other panes leave kind unset.
-        services.AddTransient(sp =>
-            new SettingsPane(
-                category: "Security",
-                displayTitle: IconLibrary.Pane(IconLibrary.PaneSecurity),
-                builder: this_ => sp.GetRequiredService<Panes.SecurityPane>(),
-                kind: SettingsPaneKind.ServiceOnly));
-        services.AddTransient(sp =>
-            new SettingsPane(
-                category: "Maintenance",
-                displayTitle: IconLibrary.Pane(IconLibrary.PaneMaintenance),
-                builder: this_ => sp.GetRequiredService<Panes.MaintenancePane>()));
-        services.AddTransient(sp =>
-            new SettingsPane(
-                category: "Health",
-                displayTitle: IconLibrary.Pane(IconLibrary.PaneHealth),
-                builder: this_ => sp.GetRequiredService<Panes.HealthPane>()));
-        services.AddTransient(sp =>
-            new SettingsPane(
-                category: "System",
-                displayTitle: IconLibrary.Pane(IconLibrary.PaneSystem),
-                builder: _ => sp.GetRequiredService<Panes.SystemPane>(),
-                kind: SettingsPaneKind.ServiceOnly));
+        // Settings panes. Each SettingsPane is transient and resolves a fresh pane per call.
+        // Enumerating SettingsPane yields panes in this order; ShowSettingsAt picks one by its
+        // Category.
+        services.AddTransient<SettingsPane>(sp => sp.GetRequiredService<Panes.SyncUploadPane>());
+        services.AddTransient<SettingsPane>(sp => sp.GetRequiredService<Panes.StoragePane>());
+        services.AddTransient<SettingsPane>(sp => sp.GetRequiredService<Panes.ScannerPane>());
+        services.AddTransient<SettingsPane>(sp => sp.GetRequiredService<Panes.DisplayPane>());
+        services.AddTransient<SettingsPane>(sp => sp.GetRequiredService<Panes.OcrFraudPane>());
+        services.AddTransient<SettingsPane>(sp => sp.GetRequiredService<Panes.SecurityPane>());
+        services.AddTransient<SettingsPane>(sp => sp.GetRequiredService<Panes.MaintenancePane>());
+        services.AddTransient<SettingsPane>(sp => sp.GetRequiredService<Panes.HealthPane>());
+        services.AddTransient<SettingsPane>(sp => sp.GetRequiredService<Panes.SystemPane>());
+        services.AddTransient<TenantNetworkSettingsView>();
+        services.AddTransient<CloudPortalSettingsView>();
+        services.AddTransient<Panes.NetworkPane>();
+        services.AddTransient<SettingsPane>(sp => sp.GetRequiredService<Panes.NetworkPane>());
         services.AddTransient(sp => new ServiceFactories().CreateSettingsPaneDialogFactory(sp));
-        // Category to pane mapping. Any category not listed shows the System pane. ServiceHardware
-        // and Diagnostics also get the System pane, marked ServiceOnly along with Security and
-        // SystemInformation; all others are OperatorVisible.
-        services.AddTransient<Func<SettingsCategory, SettingsPaneDialog>>(sp => category => new SettingsPaneDialog(new SettingsPane(
-            category: category.TabPageText(),
-            displayTitle: IconLibrary.Pane(category),
-            builder: _ => category switch
+        // Category to pane mapping. Any category not listed shows the System pane.
+        services.AddTransient<Func<SettingsCategory, SettingsPaneDialog>>(sp => category => ActivatorUtilities.CreateInstance<SettingsPaneDialog>(sp,
+            category switch
             {
-                SettingsCategory.OcrTemplates => sp.GetRequiredService<Panes.ScannerPane>(),
-                SettingsCategory.OcrAndFraud => sp.GetRequiredService<Panes.OcrFraudPane>(),
-                SettingsCategory.SyncAndUpload => sp.GetRequiredService<Panes.SyncUploadPane>(),
+                SettingsCategory.Scanner => sp.GetRequiredService<Panes.ScannerPane>(),
+                SettingsCategory.OcrFraud => sp.GetRequiredService<Panes.OcrFraudPane>(),
+                SettingsCategory.SyncUpload => sp.GetRequiredService<Panes.SyncUploadPane>(),
+                SettingsCategory.Storage => sp.GetRequiredService<Panes.StoragePane>(),
+                SettingsCategory.Network => sp.GetRequiredService<Panes.NetworkPane>(),
                 SettingsCategory.Display => sp.GetRequiredService<Panes.DisplayPane>(),
                 SettingsCategory.Security => sp.GetRequiredService<Panes.SecurityPane>(),
                 SettingsCategory.Maintenance => sp.GetRequiredService<Panes.MaintenancePane>(),
                 SettingsCategory.Health => sp.GetRequiredService<Panes.HealthPane>(),
-                SettingsCategory.SystemInformation => sp.GetRequiredService<Panes.SystemPane>(),
-                _ => sp.GetRequiredService<Panes.SystemPane>(),
-            },
-            kind: category switch
-            {
-                SettingsCategory.ServiceHardware or SettingsCategory.Diagnostics
-                    or SettingsCategory.Security or SettingsCategory.SystemInformation => SettingsPaneKind.ServiceOnly,
-                _ => SettingsPaneKind.OperatorVisible,
-            })));
+                _ => (SettingsPane)sp.GetRequiredService<Panes.SystemPane>(),
+            }));
 
         // Factories for transient shell dialogs.
         services.AddTransient<Func<Forms.DayStartOverlay>>(sp => () => sp.GetRequiredService<Forms.DayStartOverlay>());

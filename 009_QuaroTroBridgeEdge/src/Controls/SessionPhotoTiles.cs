@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using QuaroTro.Bridge.Edge.Core.Imaging;
+using QuaroTro.Bridge.Edge.Core.Scanning;
 using QuaroTro.Bridge.Edge.Core.Storage;
 using QuaroTro.Bridge.Edge.Theme;
 namespace QuaroTro.Bridge.Edge.Controls;

@@ -13,6 +13,7 @@ using QuaroTro.Bridge.Edge.Controls;
 using QuaroTro.Bridge.Edge.Core.Cloud;
 using QuaroTro.Bridge.Edge.Core.Imaging;
 using QuaroTro.Bridge.Edge.Core.Pipeline;
+using QuaroTro.Bridge.Edge.Core.Scanning;
 using QuaroTro.Bridge.Edge.Core.Storage;
 using QuaroTro.Bridge.Edge.Core.UserAnnotations;
 using QuaroTro.Bridge.Edge.Infrastructure;
@@ -127,12 +128,12 @@ public sealed class GalleryDetailOverlay : UserControl, IOverlayDismissible
         _photos = new SessionPhotoTiles(
             theme,
             logger,
-            webcamPlaceholderText: "Webcam",
-            idPortraitPlaceholderText: "ID Portrait",
-            webcamEmptyPlaceholderText: "No Webcam",
-            idPortraitEmptyPlaceholderText: "No ID Portrait",
+            webcamCaption: "Webcam",
+            idPortraitCaption: "ID Portrait",
+            noWebcamText: "No Webcam",
+            noIdPortraitText: "No ID Portrait",
             layout: SessionPhotoLayout.FacesAndCard,
-            lockCardImages: authorizeIdImages is not null && HasCardImagesOnDisk(summary),
+            cardImagesLocked: authorizeIdImages is not null && HasCardImagesOnDisk(summary),
             sessionStore: _sessionStore)
         {
             Margin = new Padding(0, 0, 0, 8),

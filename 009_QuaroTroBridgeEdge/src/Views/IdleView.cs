@@ -294,22 +294,22 @@ namespace QuaroTro.Bridge.Edge.Views
 
             _healthBanner.BackColor = report.OverallState switch
             {
-                HealthState.Green => _theme.Colors.HealthGreen,
-                HealthState.Amber => _theme.Colors.HealthAmber,
-                HealthState.Red => _theme.Colors.HealthRed,
+                HealthState.Healthy => _theme.Colors.HealthGreen,
+                HealthState.Degraded => _theme.Colors.HealthAmber,
+                HealthState.Unhealthy => _theme.Colors.HealthRed,
                 _ => _theme.Colors.HealthGray,
             };
 
             // Only the count matching the overall state is shown; entries in other states are not
             // named in the text.
-            int amberCount = report.Entries.Values.Count(r => r.State == HealthState.Amber);
-            int redCount = report.Entries.Values.Count(r => r.State == HealthState.Red);
+            int amberCount = report.Entries.Values.Count(r => r.State == HealthState.Degraded);
+            int redCount = report.Entries.Values.Count(r => r.State == HealthState.Unhealthy);
 
             _healthText.Text = report.OverallState switch
             {
-                HealthState.Green => "All systems healthy",
-                HealthState.Amber => $"{amberCount} system{(amberCount == 1 ? string.Empty : "s")} degraded",
-                HealthState.Red => $"{redCount} system{(redCount == 1 ? string.Empty : "s")} unhealthy",
+                HealthState.Healthy => "All systems healthy",
+                HealthState.Degraded => $"{amberCount} system{(amberCount == 1 ? string.Empty : "s")} degraded",
+                HealthState.Unhealthy => $"{redCount} system{(redCount == 1 ? string.Empty : "s")} unhealthy",
                 _ => "Status unknown",
             };
         }

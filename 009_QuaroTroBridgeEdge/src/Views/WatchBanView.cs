@@ -636,7 +636,7 @@ public sealed class WatchBanView : UserControl
                         Reason: Nullify(result.Reason),
                         RetentionDays: result.RetentionDays,
                         IsPermanent: result.IsPermanent,
-                        Notes: result.Notes),
+                        InlineNotes: result.Notes),
                     CancellationToken.None)
                 .ConfigureAwait(true);
         }
@@ -745,8 +745,8 @@ public sealed class WatchBanView : UserControl
                 FirstName: firstName,
                 LastName: lastName,
                 DateOfBirth: dob?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
-                CreatedBy: Environment.UserName,
-                NoteText: notesText,
+                Author: Environment.UserName,
+                Body: notesText,
                 CreatedAtUtc: savedAtUtc);
             await _noteSync.EnqueueAsync(outbox, CancellationToken.None).ConfigureAwait(true);
         }
@@ -898,7 +898,7 @@ public sealed class WatchBanView : UserControl
             _logger.LogDebug(
                 ex,
                 "WatchBan detail note preload failed (annotation_key={KeyPrefix}...)",
-                maybeKey.Value[..Math.Min(8, maybeKey.Value.Length)]);
+                maybeKey.Value.Value[..Math.Min(8, maybeKey.Value.Value.Length)]);
             return Array.Empty<UserNoteEntry>();
         }
     }
@@ -1216,7 +1216,7 @@ public sealed class WatchBanView : UserControl
                         {
                             _logger.LogWarning(ex, "WatchBan PIN overlay hide threw");
                         }
-                        var pin = t.IsCompletedSuccessfully ? t.Result : null;
+                        var pin = t.Status == TaskStatus.RanToCompletion ? t.Result : null;
                         tcs.TrySetResult((pin, remember));
                     }, TaskScheduler.Default);
                 }

@@ -27,10 +27,11 @@ public sealed class SettingRow : Panel
 
     public SettingRow(
         IThemeProvider theme,
-        string title,
-        string description,
+        string labelText,
+        string helperText,
         string? actionText = null,
-        bool dangerous = false)
+        bool isDanger = false,
+        bool sensitive = false)
     {
         BackColor = theme.Colors.Surface;
         Margin = new Padding(0, 0, 0, 8);
@@ -41,7 +42,7 @@ public sealed class SettingRow : Panel
 
         _titleLabel = new Label
         {
-            Text = title,
+            Text = labelText,
             Font = new Font(theme.FontFamily, theme.FontSizeNormal, FontStyle.Bold),
             ForeColor = theme.Colors.TextPrimary,
             AutoSize = true,
@@ -50,7 +51,7 @@ public sealed class SettingRow : Panel
 
         _descLabel = new Label
         {
-            Text = description,
+            Text = helperText,
             Font = new Font(theme.FontFamily, theme.FontSizeSmall),
             ForeColor = theme.Colors.TextSecondary,
             AutoSize = true,
@@ -80,7 +81,7 @@ public sealed class SettingRow : Panel
             Text = actionText ?? "Change...",
             Font = new Font(theme.FontFamily, theme.FontSizeSmall, FontStyle.Bold),
             ForeColor = Color.White,
-            BackColor = dangerous ? theme.Colors.HealthRed : theme.Colors.AccentPrimary,
+            BackColor = isDanger || sensitive ? theme.Colors.HealthRed : theme.Colors.AccentPrimary,
             FlatStyle = FlatStyle.Flat,
             Size = new Size(140, DescTop),
             Cursor = Cursors.Hand,
@@ -102,11 +103,12 @@ public sealed class SettingRow : Panel
     public void SetValue(string value) =>
         RunOnUi(() => _valueLabel.Text = value);
 
-    public void SetStatus(string status, bool isError = false) =>
+    /// <summary><paramref name="sensitive"/> marks the status as a failure, as <paramref name="isError"/> does.</summary>
+    public void SetStatus(string status, bool isError = false, bool sensitive = false) =>
         RunOnUi(() =>
         {
             _statusLabel.Text = status;
-            _statusLabel.ForeColor = isError
+            _statusLabel.ForeColor = isError || sensitive
                 ? Color.FromArgb(255, 100, 100)
                 : Color.FromArgb(130, 200, 130);
         });

@@ -129,9 +129,9 @@ public sealed class SettingsPaneDialog : Form
                     _logger.LogInformation("PIN gate refused for settings pane {Category}", _pane.Category);
                     _auditService.Log(new AuditEntry(
                         EventType: "settings_pin_gate_denied",
-                        CardholderName: null,
-                        Details: _pane.Category.ToString(),
-                        HardwareId: null,
+                        SessionId: null,
+                        Detail: _pane.Category.ToString(),
+                        UserContext: null,
                         TimestampUtc: DateTime.UtcNow));
                     Close();
                     return;
@@ -139,9 +139,9 @@ public sealed class SettingsPaneDialog : Form
 
                 _auditService.Log(new AuditEntry(
                     EventType: "settings_pin_gate_granted",
-                    CardholderName: null,
-                    Details: _pane.Category.ToString(),
-                    HardwareId: null,
+                    SessionId: null,
+                    Detail: _pane.Category.ToString(),
+                    UserContext: null,
                     TimestampUtc: DateTime.UtcNow));
             }
 
@@ -285,12 +285,12 @@ public sealed class SettingsPaneDialog : Form
         {
             var result = await _cloudSettingsOpener
                 .OpenAsync(
-                    promptForCurrentPin: async ct =>
+                    pinPromptAsync: async ct =>
                     {
                         var entered = await PromptForPinTextAsync("Enter supervisor PIN").ConfigureAwait(true);
-                        return new PortalPinPromptResult(entered, DevicePinUsed: false);
+                        return new PortalPinPromptResult(entered, RememberForSession: false);
                     },
-                    showStatusAsync: async (title, body) =>
+                    showAlertAsync: async (title, body) =>
                     {
                         // Yields so the modal alert runs in a later message-loop turn, after the
                         // delegate has handed the opener a pending task.
@@ -338,9 +338,9 @@ public sealed class SettingsPaneDialog : Form
         _logger.LogInformation("Operator-initiated restart requested from Settings dialog");
         _auditService.Log(new AuditEntry(
             EventType: "operator_restart_requested",
-            CardholderName: null,
-            Details: "from Settings > Maintenance",
-            HardwareId: null,
+            SessionId: null,
+            Detail: "from Settings > Maintenance",
+            UserContext: null,
             TimestampUtc: DateTime.UtcNow));
 
         // Without a factory there is no countdown; the restart is immediate.
@@ -410,9 +410,9 @@ public sealed class SettingsPaneDialog : Form
         {
             _auditService.Log(new AuditEntry(
                 EventType: "operator_restart_firing",
-                CardholderName: null,
-                Details: "RestartCountdownOverlay resolved; invoking relay restart",
-                HardwareId: null,
+                SessionId: null,
+                Detail: "RestartCountdownOverlay resolved; invoking relay restart",
+                UserContext: null,
                 TimestampUtc: DateTime.UtcNow));
             trayActions.RestartApplication();
             return;
@@ -423,9 +423,9 @@ public sealed class SettingsPaneDialog : Form
             _logger.LogWarning("ITrayMenuActions not available — falling back to Application.Restart()");
             _auditService.Log(new AuditEntry(
                 EventType: "operator_restart_firing",
-                CardholderName: null,
-                Details: "RestartCountdownOverlay resolved; invoking Application.Restart (fallback)",
-                HardwareId: null,
+                SessionId: null,
+                Detail: "RestartCountdownOverlay resolved; invoking Application.Restart (fallback)",
+                UserContext: null,
                 TimestampUtc: DateTime.UtcNow));
             System.Windows.Forms.Application.Restart();
         }
@@ -466,9 +466,9 @@ public sealed class SettingsPaneDialog : Form
         // Logged before the PIN gate, so denied and cancelled attempts are also recorded.
         _auditService.Log(new AuditEntry(
             EventType: "operator_change_serial_requested",
-            CardholderName: null,
-            Details: "Settings > Security > Change serial key",
-            HardwareId: null,
+            SessionId: null,
+            Detail: "Settings > Security > Change serial key",
+            UserContext: null,
             TimestampUtc: DateTime.UtcNow));
 
         try
@@ -479,9 +479,9 @@ public sealed class SettingsPaneDialog : Form
                 _logger.LogInformation("Change-serial aborted at PIN gate");
                 _auditService.Log(new AuditEntry(
                     EventType: "operator_change_serial_denied",
-                    CardholderName: null,
-                    Details: "pin_rejected_or_cancelled",
-                    HardwareId: null,
+                    SessionId: null,
+                    Detail: "pin_rejected_or_cancelled",
+                    UserContext: null,
                     TimestampUtc: DateTime.UtcNow));
                 return;
             }
@@ -521,9 +521,9 @@ public sealed class SettingsPaneDialog : Form
                     _activationService.ClearState();
                     _auditService.Log(new AuditEntry(
                         EventType: "operator_change_serial_cleared",
-                        CardholderName: null,
-                        Details: "Activation state wiped; restart required",
-                        HardwareId: null,
+                        SessionId: null,
+                        Detail: "Activation state wiped; restart required",
+                        UserContext: null,
                         TimestampUtc: DateTime.UtcNow));
                 }
                 catch (Exception ex)
@@ -531,9 +531,9 @@ public sealed class SettingsPaneDialog : Form
                     _logger.LogError(ex, "ActivationService.ClearState threw");
                     _auditService.Log(new AuditEntry(
                         EventType: "operator_change_serial_clear_failed",
-                        CardholderName: null,
-                        Details: ex.Message,
-                        HardwareId: null,
+                        SessionId: null,
+                        Detail: ex.Message,
+                        UserContext: null,
                         TimestampUtc: DateTime.UtcNow));
                     ShowPinAlert(
                         "Change serial key",

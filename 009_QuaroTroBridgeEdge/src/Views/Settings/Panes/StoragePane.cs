@@ -191,7 +191,7 @@ public sealed class StoragePane : SettingsPane
                 Description = "Choose a folder for session images and meta.json. The folder must be "
                     + "writable by the kiosk service account. Restart required to apply.",
                 ShowNewFolderButton = true,
-                InitialDirectory = _storage.Value.BasePath,
+                SelectedPath = _storage.Value.BasePath,
             };
 
             var result = dialog.ShowDialog();

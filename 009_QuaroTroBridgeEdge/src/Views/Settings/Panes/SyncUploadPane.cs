@@ -272,7 +272,7 @@ public sealed class SyncUploadPane : SettingsPane
 
         try
         {
-            var result = await _auditService.FlushAsync().ConfigureAwait(false);
+            var result = await _auditService.FlushAsync(CancellationToken.None).ConfigureAwait(false);
 
             // The pane may be closed while the flush is running.
             if (IsDisposed) return;

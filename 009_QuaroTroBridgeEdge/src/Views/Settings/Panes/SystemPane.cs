@@ -293,9 +293,9 @@ try
 {
 var current = _userSettings.Load();
 var newName = Microsoft.VisualBasic.Interaction.InputBox(
-prompt: "Friendly name for this bridge / station. Leave blank to use the computer name (" + Environment.MachineName + ").",
-title: "Station / Bridge name",
-defaultResponse: current.StationName);
+Prompt: "Friendly name for this bridge / station. Leave blank to use the computer name (" + Environment.MachineName + ").",
+Title: "Station / Bridge name",
+DefaultResponse: current.StationName);
 // A null result is stored as empty, and an empty name means the computer name is used.
 var trimmed = newName?.Trim() ?? string.Empty;
 // Names are capped at 100 characters, so a 130-character entry saves only its first 100.
