@@ -302,15 +302,13 @@ public sealed partial class ScanResultView : UserControl, IContextualActions
         // Any kind not listed, including ones added later, shows the Warning icon.
         AlertOverlay.AlertIcon icon = alert.Kind switch
         {
-            ScanResultAlertKind.WatchBanHit => AlertOverlay.AlertIcon.Ban,
-            ScanResultAlertKind.EwbReturningReview => AlertOverlay.AlertIcon.Warning,
-            ScanResultAlertKind.SuspectedReturningBan => AlertOverlay.AlertIcon.Error,
-            ScanResultAlertKind.DocumentFraudReview => AlertOverlay.AlertIcon.Warning,
-            ScanResultAlertKind.DocumentFraudHardDeny => AlertOverlay.AlertIcon.Error,
-            ScanResultAlertKind.ExpiredIdHardDeny => AlertOverlay.AlertIcon.Error,
-            ScanResultAlertKind.FoundCardImpostorReview => AlertOverlay.AlertIcon.Error,
-            ScanResultAlertKind.DuplicateScanAtLocation => AlertOverlay.AlertIcon.Warning,
-            ScanResultAlertKind.DuplicateScanDifferentLocation => AlertOverlay.AlertIcon.Warning,
+            ScanResultAlertKind.BanList => AlertOverlay.AlertIcon.Ban,
+            ScanResultAlertKind.WatchList => AlertOverlay.AlertIcon.Warning,
+            ScanResultAlertKind.Underage => AlertOverlay.AlertIcon.Error,
+            ScanResultAlertKind.FraudWarning => AlertOverlay.AlertIcon.Warning,
+            ScanResultAlertKind.FraudFail => AlertOverlay.AlertIcon.Error,
+            ScanResultAlertKind.ExpiredId => AlertOverlay.AlertIcon.Error,
+            ScanResultAlertKind.DuplicateScan => AlertOverlay.AlertIcon.Warning,
             _ => AlertOverlay.AlertIcon.Warning,
         };
 
@@ -347,8 +345,7 @@ public sealed partial class ScanResultView : UserControl, IContextualActions
         // Photo from the prior scan, so the operator can compare it against
         // the person standing in front of them. A missing/unreadable prior
         // shot leaves the photo null and the alert renders its no-photo shape.
-        Image? duplicatePhoto = alert.Kind is ScanResultAlertKind.FoundCardImpostorReview
-            or ScanResultAlertKind.DuplicateScanAtLocation
+        Image? duplicatePhoto = alert.Kind is ScanResultAlertKind.DuplicateScan
             ? TryLoadDuplicatePriorPhoto()
             : null;
 

@@ -158,10 +158,10 @@ public sealed partial class ScanResultView : UserControl, IContextualActions
         // something; otherwise it stays fully hidden.
         bool ocrEnabled = SafeLoadSettings().OcrVisualEnabled;
         DisplayFormatters.FraudBanner fraudBanner = DisplayFormatters.BuildFraudBanner(decision);
-        if (ocrEnabled && fraudBanner.Band != DisplayFormatters.FraudBannerBand.None)
+        if (ocrEnabled && fraudBanner.Band != DisplayFormatters.FraudBannerBand.Hidden)
         {
-            // VisualMismatch uses the fail colour; any other non-None band uses the warn colour.
-            _fraudBanner.BackColor = fraudBanner.Band == DisplayFormatters.FraudBannerBand.VisualMismatch
+            // Fail uses the fail colour; any other shown band uses the warn colour.
+            _fraudBanner.BackColor = fraudBanner.Band == DisplayFormatters.FraudBannerBand.Fail
                 ? _theme.Colors.AlertFraudFail
                 : _theme.Colors.AlertFraudWarn;
             _fraudBannerLabel.Text = $"!!  {fraudBanner.Title}  —  {fraudBanner.Detail}  !!";
@@ -501,15 +501,15 @@ public sealed partial class ScanResultView : UserControl, IContextualActions
             int gateAge = _settingsSync is { HasMinAgeFromCloud: true } sync ? sync.EffectiveMinAge : _minAge;
 
             DisplayFormatters.AgeChip ageChip = DisplayFormatters.BuildAgeChip(
-                session.Decision, session, gateAge, referenceDate: null);
+                session.Decision, session, gateAge, today: null);
 
             _ageChip.Text = ageChip.Text;
             // Unknown chip states fall back to the review colour.
             _ageChip.BackColor = ageChip.State switch
             {
-                DisplayFormatters.AgeChipState.Adult => _theme.Colors.VerdictAllow,
-                DisplayFormatters.AgeChipState.Minor => _theme.Colors.BadgeBan,
-                DisplayFormatters.AgeChipState.MatchOnly => _theme.Colors.VerdictReview,
+                DisplayFormatters.AgeChipState.Ok => _theme.Colors.VerdictAllow,
+                DisplayFormatters.AgeChipState.Underage => _theme.Colors.BadgeBan,
+                DisplayFormatters.AgeChipState.Unverified => _theme.Colors.VerdictReview,
                 _ => _theme.Colors.VerdictReview,
             };
             // Mirror the chip state for tests.
@@ -712,7 +712,7 @@ public sealed partial class ScanResultView : UserControl, IContextualActions
         try
         {
             RecentVisitsOutcome fetchOutcome = await _recentVisits!.GetRecentForIdentityAsync(
-                idNumber, firstName, lastName, dob, limit: 5, sessionId, budget.Token).ConfigureAwait(false);
+                idNumber, firstName, lastName, dob, maxResults: 5, sessionId, budget.Token).ConfigureAwait(false);
 
             // Distinct no-history vs cloud-unavailable: an unavailable read is NOT
             // "no prior visits".

@@ -689,8 +689,8 @@ public sealed partial class ScanResultView : UserControl, IContextualActions
             session.SessionId,
             session.BarcodeData,
             _logger,
-            fetchLimit: 200,
-            sessionStore: _sessionStore);
+            maxFolders: 200,
+            store: _sessionStore);
 
         if (prior is null)
             return false;

@@ -183,7 +183,7 @@ public sealed partial class ScanResultView : UserControl, IContextualActions
 
         try
         {
-            var result = await _networkBanOverride.IgnoreNetworkBanAsync(banEntry, pin);
+            var result = await _networkBanOverride.IgnoreNetworkBanAsync(banEntry, pin, CancellationToken.None);
 
             if (result.Success)
             {
