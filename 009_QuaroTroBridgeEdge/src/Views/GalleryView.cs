@@ -4,6 +4,7 @@ using QuaroTro.Bridge.Edge.Core.Pipeline;
 using QuaroTro.Bridge.Edge.Core.Scanning;
 using QuaroTro.Bridge.Edge.Core.Storage;
 using QuaroTro.Bridge.Edge.Core.UserAnnotations;
+using QuaroTro.Bridge.Edge.Core.WatchBan;
 using QuaroTro.Bridge.Edge.Infrastructure;
 using QuaroTro.Bridge.Edge.Navigation;
 using QuaroTro.Bridge.Edge.Overlays;
@@ -29,6 +30,7 @@ public sealed class GalleryView : UserControl
     private readonly IShellCloudProfileOpener? _profileOpener;
     private readonly ProfileImageCache? _profileImageCache;
     private readonly IUserAnnotationStore? _annotations;
+    private readonly IWatchBanEntryAddService? _entryAddService;
     private readonly FlowLayoutPanel _wall;
     private readonly CheckBox _flaggedOnly;
 
@@ -42,7 +44,8 @@ public sealed class GalleryView : UserControl
         CloudPortalService? cloudPortal = null,
         IShellCloudProfileOpener? profileOpener = null,
         ProfileImageCache? profileImageCache = null,
-        IUserAnnotationStore? annotations = null)
+        IUserAnnotationStore? annotations = null,
+        IWatchBanEntryAddService? entryAddService = null)
     {
         _theme = theme;
         _sessions = sessions;
@@ -54,6 +57,7 @@ public sealed class GalleryView : UserControl
         _profileOpener = profileOpener;
         _profileImageCache = profileImageCache;
         _annotations = annotations;
+        _entryAddService = entryAddService;
         BackColor = theme.Colors.Background;
 
         var top = new Panel { Dock = DockStyle.Top, Height = 56, Padding = new Padding(16, 8, 16, 0) };
@@ -145,7 +149,72 @@ public sealed class GalleryView : UserControl
             _annotations,
             sessionStore: _sessionStore);
         overlay.CloseRequested += (_, _) => _navigator.HideOverlay();
+        overlay.AddNoteRequested += async (_, _) => await AddNoteAsync(summary);
+        overlay.AddToBanRequested += async (_, _) => await AddToListAsync(summary, WatchBanListType.Ban);
+        overlay.AddToWatchRequested += async (_, _) => await AddToListAsync(summary, WatchBanListType.Watch);
         _navigator.ShowOverlay(overlay);
         return overlay;
+    }
+
+    /// <summary>Asks for a note and keeps it with the person's identity.</summary>
+    private async Task AddNoteAsync(SessionSummary summary)
+    {
+        var key = UserAnnotationKey.FromIdentity(summary.IdNumber, summary.FirstName, summary.LastName, summary.DateOfBirth);
+        if (_annotations is null || key is null) return;
+        using var prompt = new NoteOverlay(_theme);
+        _navigator.ShowOverlay(prompt);
+        var text = await prompt.GetResultAsync().ConfigureAwait(true);
+        _navigator.HideOverlay();
+        if (string.IsNullOrWhiteSpace(text)) return;
+        try
+        {
+            await _annotations.AppendNoteAsync(key.Value, new UserNoteEntry(text!, DateTime.UtcNow, Environment.UserName), CancellationToken.None).ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Gallery note could not be saved");
+            ShowAlert("Note not saved", "The note could not be saved. Try again.");
+        }
+    }
+
+    /// <summary>Puts the person of the session on the ban or watch list with a reason and retention.</summary>
+    private async Task AddToListAsync(SessionSummary summary, WatchBanListType listType)
+    {
+        if (_entryAddService is null) return;
+        using var form = new AddToWatchBanOverlay(_theme);
+        form.Show(listType, summary.IdNumber, summary.FirstName ?? string.Empty, summary.LastName ?? string.Empty);
+        _navigator.ShowOverlay(form);
+        var result = await form.GetResultAsync().ConfigureAwait(true);
+        _navigator.HideOverlay();
+        if (result is null) return;
+        try
+        {
+            var added = await _entryAddService.AddEntryAsync(
+                new WatchBanEntryAddRequest(
+                    ListType: result.ListType,
+                    IdNumber: summary.IdNumber ?? string.Empty,
+                    FirstName: summary.FirstName ?? string.Empty,
+                    LastName: summary.LastName ?? string.Empty,
+                    DateOfBirth: summary.DateOfBirth,
+                    Reason: result.Reason,
+                    RetentionDays: result.RetentionDays,
+                    IsPermanent: result.IsPermanent,
+                    InlineNotes: result.Notes),
+                CancellationToken.None).ConfigureAwait(true);
+            if (!added.LocalAdded) ShowAlert("Add failed", added.CloudWarning ?? "The entry could not be saved.");
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Gallery {ListType} add failed", listType);
+            ShowAlert("Add failed", "The entry could not be saved. Try again.");
+        }
+    }
+
+    private void ShowAlert(string title, string message)
+    {
+        var alert = new AlertOverlay(_theme);
+        alert.ShowAlert(title, message, AlertOverlay.AlertIcon.Error);
+        alert.DismissRequested += (_, _) => _navigator.HideOverlay();
+        _navigator.ShowOverlay(alert);
     }
 }
