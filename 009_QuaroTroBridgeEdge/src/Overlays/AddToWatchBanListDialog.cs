@@ -97,6 +97,7 @@ public sealed class AddToWatchBanListDialog : UserControl, IOverlayDismissible
         _retentionDays.Value = 30;
         _permanentCheck.Checked = false;
         _validationLabel.Visible = false;
+        _validationLabel.Text = string.Empty;
     }
 
     /// <summary>The entry typed in, or null when cancelled.</summary>
@@ -116,7 +117,7 @@ public sealed class AddToWatchBanListDialog : UserControl, IOverlayDismissible
         _notesBox.Text = notes;
     }
 
-    internal string ValidationText => _validationLabel.Visible ? _validationLabel.Text : string.Empty;
+    internal string ValidationText => _validationLabel.Text;
 
     internal void Submit()
     {
