@@ -606,7 +606,7 @@ public sealed class HttpCloudClient : ICloudClient
 
         // The cut is made after redaction. A 1,000-character reply is logged as its first 400
         // characters followed by an ellipsis, 401 characters in all.
-        return string.Concat(redacted.AsSpan(0, MaxLoggedServerTextChars), "…");
+        return redacted.Substring(0, MaxLoggedServerTextChars) + "…";
     }
 
     /// <summary>

@@ -76,6 +76,7 @@ public static class ManualCheckInSearchMapper
             SessionId: syntheticSessionId,
             DocumentType: string.Empty,    // cloud row has no document-type signal
             Verdict: string.Empty,         // recent rows are not screening outcomes
+            ScannerFamily: null,
             CapturedAtUtc: r.LastSeenUtc,
             FolderPath: string.Empty,
             IdNumber: r.IdNumber,

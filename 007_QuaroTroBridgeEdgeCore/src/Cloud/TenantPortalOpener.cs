@@ -328,4 +328,4 @@ public sealed record PortalPinPromptResult(string? Pin, bool RememberForSession)
 /// <paramref name="Outcome"/> distinguishes every meaningful branch so
 /// the caller (and tests) can react without re-deriving the verdict.
 /// </summary>
-public sealed record PortalOpenResult(PortalOpenOutcome Outcome, string? OpenedUrl);
+public sealed record PortalOpenResult(PortalOpenOutcome Outcome, string? OpenedUrl = null);

@@ -20,6 +20,15 @@ public static class FrameworkExtensions
         public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
     }
 
+    extension(int)
+    {
+        public static int Parse(ReadOnlySpan<char> s, IFormatProvider? provider) =>
+            int.Parse(s.ToString(), System.Globalization.NumberStyles.Integer, provider);
+
+        public static int Parse(ReadOnlySpan<char> s, System.Globalization.NumberStyles style, IFormatProvider? provider) =>
+            int.Parse(s.ToString(), style, provider);
+    }
+
     extension(Environment)
     {
         /// <summary>Milliseconds since an arbitrary start, as a 64-bit value that does not wrap.</summary>

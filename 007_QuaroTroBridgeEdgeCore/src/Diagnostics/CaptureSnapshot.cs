@@ -44,10 +44,10 @@ public sealed record CaptureSnapshot
     public required bool HasVendorParsed { get; init; }
 
     /// <summary>Vendor barcode payload present (subset of HasRawBarcode — separated for diagnostics traceability).</summary>
-    public required bool HasVendorBarcode { get; init; }
+    public bool HasVendorBarcode { get; set; }
 
     /// <summary>Vendor MRZ payload present.</summary>
-    public required bool HasVendorMrz { get; init; }
+    public bool HasVendorMrz { get; set; }
 
     // ---- Vendor security-check registers ----
     /// <summary>
@@ -56,27 +56,27 @@ public sealed record CaptureSnapshot
     /// L1 pass/fail because the device register is idle on Front > PDF417.
     /// Null indicates the vendor register read failed.
     /// </summary>
-    public required int? VendorSecurityRaw { get; init; }
+    public int? VendorSecurityRaw { get; set; }
 
     /// <summary>Parsed from VendorSecurityRaw bit 2. Skia verdict is authoritative.</summary>
-    public required bool VendorIrCheckFailed { get; init; }
+    public bool VendorIrCheckFailed { get; set; }
 
     /// <summary>Parsed from VendorSecurityRaw bit 3. Skia verdict is authoritative.</summary>
-    public required bool VendorUvCheckFailed { get; init; }
+    public bool VendorUvCheckFailed { get; set; }
 
     /// <summary>Vendor face-image channel was populated.</summary>
-    public required bool HasVendorPhoto { get; init; }
+    public bool HasVendorPhoto { get; set; }
 
     /// <summary>
     /// Whether normalization flipped the first-non-empty IR/Vis/UV bitmap 180° to
     /// bring it into canonical landscape orientation. Exposed for diagnostics only —
     /// the pipeline follows the flip internally.
     /// </summary>
-    public required System.Drawing.RotateFlipType NormalizationAppliedRotation { get; init; }
+    public System.Drawing.RotateFlipType NormalizationAppliedRotation { get; set; }
 
     /// <summary>
     /// No comment in the code explains this flag; being required, every builder must set it
     /// explicitly instead of relying on false as a default.
     /// </summary>
-    public required bool IsHandheldOnly { get; init; }
+    public bool IsHandheldOnly { get; set; }
 }

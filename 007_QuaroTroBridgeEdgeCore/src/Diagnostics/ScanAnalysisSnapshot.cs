@@ -170,7 +170,7 @@ public sealed partial record ScanAnalysisSnapshot
                 ? null
                 : Path.GetFileName(session.SessionFolderPath!),
             StageDurationsMs = new ReadOnlyDictionary<PipelineStage, double>(
-                new Dictionary<PipelineStage, double>(stageDurationsMs)),
+                stageDurationsMs.ToDictionary(kv => kv.Key, kv => kv.Value)),
             TotalMs = total,
             MachineMs = machineMs > 0.0 ? machineMs : total,
             OperatorWaitMs = operatorWaitMs,

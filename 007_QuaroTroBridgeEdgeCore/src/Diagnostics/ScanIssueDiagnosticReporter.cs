@@ -362,7 +362,7 @@ public static class ScanIssueDiagnosticTrigger
         if (session.IsFraudFloorFromDegradedOcr) line += " floor=degraded";
 
         // At most three indicators go into the line, which keeps the message short.
-        var breakdown = Scoring.FraudBreakdownSummary.FormatAuditLine(session.FraudBreakdown, maxIndicators: 3);
+        var breakdown = Scoring.FraudBreakdownSummary.FormatAuditLine(session.FraudBreakdown, topCount: 3);
         return string.IsNullOrEmpty(breakdown) ? line : line + $" [{breakdown}]";
     }
 

@@ -48,7 +48,7 @@ public sealed class PortraitCandidateGate : IPortraitCandidateGate
         // The detector runs only after the cheap byte checks, and the caller's token is passed
         // through so a cancelled scan stops here.
         var detection = await _faceDetector
-            .DetectAsync(new FaceCropRequest(candidate), ct)
+            .DetectAsync(new FaceCropRequest(candidate, IrFrontImage: null), ct)
             .ConfigureAwait(false);
 
         if (!detection.HasFace)

@@ -7,7 +7,7 @@ using System.Collections.Concurrent;
 
 namespace QuaroTro.Bridge.Edge.Core.Health;
 
-public interface ISessionInFlightScope
+public interface ISessionInFlightScope : IDisposable
 {
     Guid ScopeId { get; }
     string SessionId { get; }
@@ -16,5 +16,4 @@ public interface ISessionInFlightScope
     CancellationToken CancellationToken { get; }
     bool CancellationRequested { get; }
     bool TryRequestCancellation();
-    void Dispose();
 }

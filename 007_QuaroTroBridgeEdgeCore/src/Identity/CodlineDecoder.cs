@@ -671,9 +671,9 @@ public static class CodlineDecoder
             if (fmt.StartsWith("yy", StringComparison.Ordinal))
                 return century + value6;
             return string.Concat(
-                value6.AsSpan(0, 4),
-                century.AsSpan(),
-                value6.AsSpan(4, 2));
+                value6.Substring(0, 4),
+                century,
+                value6.Substring(4, 2));
         }
 
         private static bool IsAllDigits(string s)

@@ -6,4 +6,5 @@ namespace QuaroTro.Bridge.Edge.Core.Identity;
 public interface IMrzDecoder
 {
     ExtractedBarcodeData? Parse(string? rawMrzData);
+    MrzDecodeResult ParseTolerant(string? rawMrzData);
 }

@@ -672,7 +672,7 @@ public sealed partial class IcaoMrzDecoder : IMrzDecoder
         {
             buffer[i] = MapNameOcrConfusableChar(source[i]);
         }
-        return new string(buffer);
+        return buffer.ToString();
     }
 
     private static char MapNameOcrConfusableChar(char c) => c switch

@@ -6,5 +6,4 @@ public enum DocumentBoundaryOutcome
     Detected,
     FillsFrame,
     DecodeFailed,
-    Found,
 }

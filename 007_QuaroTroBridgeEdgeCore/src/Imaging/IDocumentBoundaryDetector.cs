@@ -11,5 +11,6 @@ namespace QuaroTro.Bridge.Edge.Core.Imaging;
 
 public interface IDocumentBoundaryDetector
 {
+    DocumentBoundaryResult Detect(byte[] jpeg, DocumentBoundaryOptions options);
     byte[] Crop(byte[] jpeg, RectangleF bounds);
 }

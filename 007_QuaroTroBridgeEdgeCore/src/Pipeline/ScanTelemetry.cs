@@ -90,7 +90,7 @@ public sealed class ScanTelemetry : IScanTelemetry, IDisposable
         // stored interactions. Null or empty metadata shares one empty instance instead of
         // allocating a new one.
         var safeMetadata = metadata is { Count: > 0 }
-            ? new Dictionary<string, string>(metadata)
+            ? metadata.ToDictionary(kv => kv.Key, kv => kv.Value)
             : EmptyMetadata;
         var interaction = new UiInteractionTelemetry(
             surface,
@@ -210,10 +210,10 @@ public sealed class ScanTelemetry : IScanTelemetry, IDisposable
         // check set.
         var fraudBreakdown = session.FraudBreakdown;
         var fraudChecksTotal = fraudBreakdown?.Count ?? 0;
-        // Any status other than Pass counts as dropped, including statuses that are not timeouts.
+        // Any status other than Completed counts as dropped, including statuses that are not timeouts.
         // When there is no breakdown, both counts are zero.
         var fraudChecksDropped = fraudBreakdown?.Count(
-            b => b.Status != Scoring.FraudCheckStatus.Pass) ?? 0;
+            b => b.Status != Scoring.FraudCheckStatus.Completed) ?? 0;
 
         var entry = new CompletedSessionTelemetry(
             session.SessionId,

@@ -75,8 +75,8 @@ internal sealed class BelmezaDocumentAssembly
     /// </summary>
     public AssemblyCommand FeedPass1(
         IReadOnlyList<BelmezaScanResult> imagePaths,
-        string? rawMrz,
-        string? rawBarcode)
+        string? rawMrz = null,
+        string? rawBarcode = null)
     {
         lock (_gate)
         {
@@ -180,8 +180,8 @@ internal sealed class BelmezaDocumentAssembly
     /// <summary>Called by the provider after the operator flipped the card and pass 2 captured.</summary>
     public AssemblyCommand FeedPass2(
         IReadOnlyList<BelmezaScanResult> imagePaths,
-        string? rawMrz,
-        string? rawBarcode)
+        string? rawMrz = null,
+        string? rawBarcode = null)
     {
         lock (_gate)
         {
@@ -347,7 +347,7 @@ internal sealed class BelmezaDocumentAssembly
         }
 
         // Belmeza doesn't apply a vendor-side rotation.
-        var session = _accumulator.Build(System.Drawing.RotateFlipType.RotateNoneFlipNone, autorotated: false);
+        var session = _accumulator.Build(System.Drawing.RotateFlipType.RotateNoneFlipNone, swapFrontBack: false);
         // Build runs before Reset because Reset discards the accumulator the session is built
         // from.
         Reset();
@@ -360,7 +360,7 @@ internal sealed class BelmezaDocumentAssembly
         // returned command complete while the lock is still held.
         try
         {
-            _events?.OnScanInstructionChanged(kind, text, isLastPromptAttempt: false);
+            _events?.OnScanInstructionChanged(kind, text, isAdvisory: false);
         }
         catch (Exception ex)
         {

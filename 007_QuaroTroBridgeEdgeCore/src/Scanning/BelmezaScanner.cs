@@ -116,7 +116,7 @@ public sealed class BelmezaScanner : IScanner, IDisposable
                 aviScanDirectory: options.Value.AviScanDirectory,
                 autoScan: options.Value.AutoScan,
                 paperPollIntervalMs: options.Value.PaperPollIntervalMs,
-                requireClearPlatenBetweenScans: options.Value.RequireClearPlatenBetweenScans,
+                requireClearFirst: options.Value.RequireClearPlatenBetweenScans,
                 beepOnCapture: options.Value.BeepOnCapture,
                 maxConsecutiveWorkerFaults: options.Value.MaxConsecutiveWorkerFaults,
                 workerFaultCooldownSeconds: options.Value.WorkerFaultCooldownSeconds),
@@ -512,7 +512,7 @@ public sealed class BelmezaScanner : IScanner, IDisposable
 
         // Only Found produces a crop; FillsFrame and other outcomes keep the full frames.
         var boundary = DetectOnBestChannel(vis, ir);
-        if (boundary.Outcome != DocumentBoundaryOutcome.Found)
+        if (boundary.Outcome != DocumentBoundaryOutcome.Detected)
         {
             _logger.LogInformation(
                 "Belmeza document crop skipped ({Outcome}); keeping the full platen frame",
@@ -559,7 +559,7 @@ public sealed class BelmezaScanner : IScanner, IDisposable
             var irResult = _documentBoundary!.Detect(ir, _cropOptions);
             // FillsFrame also ends the search, so a frame-filling IR result is not second-guessed
             // on VIS and leads to no crop.
-            if (irResult.Outcome is DocumentBoundaryOutcome.Found or DocumentBoundaryOutcome.FillsFrame)
+            if (irResult.Outcome is DocumentBoundaryOutcome.Detected or DocumentBoundaryOutcome.FillsFrame)
             {
                 return irResult;
             }

@@ -155,8 +155,8 @@ public sealed class ChargebackCaptureCoordinator : IChargebackCaptureCoordinator
             await _store
                 .RecordChargebackWithImagesAsync(
                     sessionId: sessionId,
-                    amount: null,
-                    giftCardNumber: null,
+                    idNumber: null,
+                    name: null,
                     reason: "Chargeback documentation",
                     staffName: StaffName,
                     images: images,

@@ -403,7 +403,7 @@ public sealed class ChargebackService : IChargebackRepository
         {
             buf[i] = Array.IndexOf(invalid, id[i]) >= 0 ? '_' : id[i];
         }
-        return new string(buf);
+        return buf.ToString();
     }
 
     [SupportedOSPlatform("windows")]

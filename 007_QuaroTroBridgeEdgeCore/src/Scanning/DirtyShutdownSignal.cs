@@ -9,7 +9,7 @@ public sealed class DirtyShutdownSignal : IDirtyShutdownSignal
 {
     private int _dirty; // 0 = clean, 1 = dirty (Interlocked-compatible)
 
-    public bool IsDirtyShutdown => Volatile.Read(in _dirty) != 0;
+    public bool IsDirtyShutdown => Volatile.Read(ref _dirty) != 0;
 
     public void Set(bool dirty)
     {

@@ -2,6 +2,7 @@ namespace QuaroTro.Bridge.Edge.Core.Scanning;
 
 public interface INorvevoCaptureState
 {
+    bool IsNorvevoCaptureActive { get; }
     void MarkActive();
     void MarkIdle();
 }

@@ -418,12 +418,12 @@ public sealed class M500Scanner : IScanner, IDisposable, IM500HealthProbe, IM500
                 : (long)Stopwatch.GetElapsedTime(removalStartedTicks).TotalMilliseconds;
 
             var removalAction = M500RemovalGateDecision.Evaluate(
-                awaitingCardRemoval: true,
-                poller: true,
-                statusKnown: statusKnown,
-                cardIn: cardIn,
-                elapsedMilliseconds: elapsedMs,
-                maxWaitMilliseconds: _m500Options.CardRemovalMaxWaitMs);
+                gateEnabled: true,
+                awaitingRemoval: true,
+                hasFreshPostScanReading: statusKnown,
+                cardPresent: cardIn,
+                elapsedSinceWaitStartedMs: elapsedMs,
+                maxWaitMs: _m500Options.CardRemovalMaxWaitMs);
 
             if (removalAction == M500RemovalGateAction.WaitAndIdle)
             {
@@ -725,7 +725,7 @@ public sealed class M500Scanner : IScanner, IDisposable, IM500HealthProbe, IM500
             ExceptionDispatchInfo.Capture(captured).Throw();
         }
 
-        return outcome!;
+        return outcome!.Value;
     }
 
     /// <summary>

@@ -344,11 +344,11 @@ public sealed class NorvevoScanner : IScanner, IDisposable
         // The policy also returns the updated attempted flag through the out parameter. This keeps
         // the pre-init shutdown to at most once per instance even though InitSdk may be retried.
         var decisionActive = PreInitShutdownPolicy.ShouldInvoke(
-            preInitShutdownAttempted: _preInitShutdownAttempted,
-            preInitEnabled: _scannerOptions.NorvevoPreInitShutdownOnDirtyBoot,
-            signalBound: _dirtyShutdownSignal is not null,
+            alreadyAttempted: _preInitShutdownAttempted,
+            optionEnabled: _scannerOptions.NorvevoPreInitShutdownOnDirtyBoot,
+            hasSignal: _dirtyShutdownSignal is not null,
             isDirtyShutdown: _dirtyShutdownSignal?.IsDirtyShutdown ?? false,
-            newPreInitShutdownAttempted: out _preInitShutdownAttempted);
+            nextAttempted: out _preInitShutdownAttempted);
         if (!decisionActive) return;
 
         try

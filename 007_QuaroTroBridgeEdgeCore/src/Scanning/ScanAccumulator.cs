@@ -56,8 +56,8 @@ internal sealed class ScanAccumulator
     /// earlier one.</summary>
     public void SetFrontSlotImage(ScanChannel channel, ScanPass pass, byte[] data)
     {
-        // Any pass other than Front falls into the back buckets.
-        if (pass == ScanPass.Front)
+        // Any pass other than the first falls into the back buckets.
+        if (pass == ScanPass.FirstPass)
         {
             switch (channel)
             {

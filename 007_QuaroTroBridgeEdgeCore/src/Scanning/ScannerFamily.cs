@@ -3,6 +3,7 @@ namespace QuaroTro.Bridge.Edge.Core.Scanning;
 public enum ScannerFamily
 {
     Unknown,
+    Microbarcode,
     M500,
     Norvevo,
     Handheld,

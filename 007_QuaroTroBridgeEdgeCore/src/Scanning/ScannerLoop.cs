@@ -369,7 +369,7 @@ public sealed class ScannerLoop : BackgroundService, IHealthCheck
                         // OperationCanceledException, and the catch below absorbs it. The loop
                         // then continues and exits at its while check.
                         await _errorReporter.ReportAsync(
-                            new ErrorReport("ScannerWaitError", ex.Message, ex.StackTrace,
+                            new ErrorReport("ScannerWaitError", ex.Message, ex.StackTrace, null, "ScannerLoop", DateTime.UtcNow,
                                 Source: $"ScannerLoop:{scanner.Family}"), ct);
                     }
                     catch { /* fire-and-forget */ }
@@ -580,7 +580,7 @@ public sealed class ScannerLoop : BackgroundService, IHealthCheck
                 // counts and logs it.
                 await _errorReporter.ReportAsync(
                     new ErrorReport("PipelineProcessingError", ex.Message, ex.StackTrace,
-                        captured.SessionId, "ScannerLoop"), ct);
+                        captured.SessionId, "ScannerLoop", DateTime.UtcNow), ct);
             }
         }
         finally

@@ -83,8 +83,8 @@ public sealed class SimulatedScanner : IScanner, IDisposable
     private static CapturedSession BuildHandheldCapture(string sessionId)
     {
         var barcodeData = BuildSyntheticBarcode();
-        return new CapturedSession(sessionId, ScannerFamily.Handheld, DateTime.UtcNow,
-            RawBarcodeData: barcodeData);
+        return new CapturedSession(sessionId, ScannerFamily.Handheld, DateTime.UtcNow, null, null, null, null, null, null,
+            RawBarcodeData: barcodeData, RawMrzData: null);
     }
 
     private static string BuildSyntheticBarcode()

@@ -99,7 +99,7 @@ public static class FraudBreakdownSummary
     {
         var tag = StaffPromptForCheck(row.Name);
         // Invariant culture keeps the score as a plain whole number, e.g. 32.1 shows as 32.
-        return string.Create(CultureInfo.InvariantCulture, $"  Check: {tag} ({row.Name} {row.Score:F0})");
+        return FormattableString.Invariant($"  Check: {tag} ({row.Name} {row.Score:F0})");
     }
 
     private readonly record struct RankedRow(string Name, float Score, float Weight, float Contribution);

@@ -159,7 +159,7 @@ public sealed class IrPixelAnalyzerFraudCheck : IFraudCheck
             var riskPoints = (float)((1.0 - result.ConsistencyScore) * 100.0);
             riskPoints = Math.Clamp(riskPoints, 0f, 100f);
 
-            return Task.FromResult(new FraudCheckResult(riskPoints, weight));
+            return Task.FromResult(new FraudCheckResult(riskPoints, weight, IsApplicable: true));
         }
         catch (Exception ex)
         {

@@ -42,6 +42,6 @@ public sealed class IrUvCrossCheck : IFraudCheck
         var suspicious = hasIr ^ hasUv;
         var suspicion = suspicious ? 60f : 0f;
 
-        return Task.FromResult(new FraudCheckResult(suspicion, weight));
+        return Task.FromResult(new FraudCheckResult(suspicion, weight, IsApplicable: true));
     }
 }

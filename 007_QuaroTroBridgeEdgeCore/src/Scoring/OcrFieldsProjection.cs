@@ -60,7 +60,7 @@ public sealed record OcrFieldsProjection(
             HasExpirationDate:
                 search.FindDate(barcode.ExpirationDate, synthetic, 0, AamvaLayout.Unknown, null, AamvaFieldCode.DateOfBirth) is not null,
             HasIdNumber:
-                search.FindIdNumber(barcode.IdNumber, synthetic, 0, confidenceThreshold: 0.85, AamvaLayout.Unknown, null, AamvaFieldCode.IdNumber) is not null);
+                search.FindIdNumber(barcode.IdNumber, synthetic, 0, similarityThreshold: 0.85, AamvaLayout.Unknown, null, AamvaFieldCode.IdNumber) is not null);
     }
 
     // Builds one OcrWord per whitespace-separated token with confidence 100. Each token is

@@ -194,7 +194,7 @@ public sealed class UvZoneAnalyzerFraudCheck : IFraudCheck
                     jurisdictionCode,
                     visBytes.Length,
                     uvBytes.Length,
-                    uvReadable: result.Verdict != UvVerdict.Absent && result.Verdict != UvVerdict.Unavailable,
+                    uvPresent: result.Verdict != UvVerdict.Absent && result.Verdict != UvVerdict.Unavailable,
                     result.Verdict.ToString(),
                     new UvZoneMeasurement
                     {

@@ -35,6 +35,7 @@ public static class ManualVisitorEntryMapper
             LastName: lastName.Trim(),
             DateOfBirth: dateOfBirth,
             IdNumber: string.IsNullOrWhiteSpace(idNumber) ? null : idNumber.Trim(),
+            ScannerFamily: null,
             ScanTimeLocal: DateTime.MinValue,
             ProfileVerified: false);
     }

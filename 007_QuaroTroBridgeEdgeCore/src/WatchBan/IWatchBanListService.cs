@@ -20,7 +20,7 @@ public interface IWatchBanListService
     /// ocrIdNumber is nullable, so a check can run on barcode data alone when OCR produced no ID
     /// number.
     /// </summary>
-    WatchBanCheckResult Check(ExtractedBarcodeData barcodeData, string? ocrIdNumber);
+    WatchBanCheckResult Check(ExtractedBarcodeData barcodeData, string? ocrIdNumber = null);
 
     /// <summary>
     /// Wall-clock age of the most recent successful Ban list sync (in-memory

@@ -286,7 +286,7 @@ public sealed class WatchBanSyncService : BackgroundService
         {
             // At most 10 rows are replayed per sync. Rows beyond that wait for later cycles, each
             // of which also runs one full list fetch.
-            pending = await _outbox.DrainBatchAsync(maxRows: 10, ct).ConfigureAwait(false);
+            pending = await _outbox.DrainBatchAsync(limit: 10, ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {

@@ -112,7 +112,7 @@ public sealed class WebcamAutoRestartService : BackgroundService
 
         try
         {
-            var resetResult = await _webcam.ResetAsync(ct: ct).ConfigureAwait(false);
+            var resetResult = await _webcam.ResetAsync(null, ct).ConfigureAwait(false);
             _logger.LogInformation(
                 "Webcam auto-reset completed: tier={Tier} success={Success} message={Message}",
                 resetResult.Tier, resetResult.Success, resetResult.Message);
