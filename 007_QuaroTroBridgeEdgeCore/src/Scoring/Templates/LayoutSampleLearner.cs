@@ -29,7 +29,7 @@ public sealed class LayoutSampleLearner : ILayoutSampleLearner
     {
         // Only auto-accepted decisions are sampled, so the queue holds layouts of documents the
         // system already accepted without review.
-        if (session.Decision?.Verdict != DecisionVerdict.AutoAccept) return;
+        if (session.Decision?.Verdict != DecisionVerdict.Allow) return;
         var jurisdiction = session.Jurisdiction?.Code;
         // The jurisdiction code is the grouping key for samples, so a session without one yields
         // nothing.
