@@ -8,7 +8,7 @@ public sealed partial class IdentityDuplicateDetector
     /// Comparison form of an ID number: letters and digits only, upper case, so "D123-456 78"
     /// and "d12345678" agree. Null becomes empty.
     /// </summary>
-    internal static string NormalizeIdNumber(string? idNumber)
+    public static string NormalizeIdNumber(string? idNumber)
         => new((idNumber ?? string.Empty).Where(char.IsLetterOrDigit).Select(char.ToUpperInvariant).ToArray());
 
     /// <summary>
