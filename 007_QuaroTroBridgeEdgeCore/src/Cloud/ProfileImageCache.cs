@@ -78,6 +78,10 @@ public sealed class ProfileImageCache : IProfileImagePruner
         return null;
     }
 
+    /// <summary>When the cached image was taken, as the cloud reported it; null when unknown or not cached.</summary>
+    public DateTimeOffset? GetCapturedAt(long profileId, ProfileImageKind kind, string? excludeSessionId = null)
+        => _entries.TryGetValue((profileId, kind, excludeSessionId ?? string.Empty), out var entry) ? entry.CapturedAt : null;
+
     public int Prune()
     {
         var now = _timeProvider.GetUtcNow();
@@ -112,7 +116,7 @@ public sealed class ProfileImageCache : IProfileImagePruner
             if (bytes is not { Length: > 0 })
                 return;
 
-            _entries[key] = new Entry(bytes, _timeProvider.GetUtcNow() + EntryLifetime);
+            _entries[key] = new Entry(bytes, capturedAt, _timeProvider.GetUtcNow() + EntryLifetime);
             ProfileImageReady?.Invoke(this, new ProfileImageReadyEventArgs(key.ProfileId, key.Kind, bytes, capturedAt));
         }
         catch (Exception ex)
@@ -125,5 +129,5 @@ public sealed class ProfileImageCache : IProfileImagePruner
         }
     }
 
-    private sealed record Entry(byte[] Bytes, DateTimeOffset ExpiresAt);
+    private sealed record Entry(byte[] Bytes, DateTimeOffset? CapturedAt, DateTimeOffset ExpiresAt);
 }
