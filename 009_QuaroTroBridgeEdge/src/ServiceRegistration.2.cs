@@ -43,6 +43,7 @@ using QuaroTro.Bridge.Edge.Views.Settings;
 using Panes = QuaroTro.Bridge.Edge.Views.Settings.Panes;
 using QuaroTro.Bridge.Edge.Overlays;
 using QuaroTro.Bridge.Edge.Views;
+using QuaroTro.Bridge.Edge.Vision;
 using QuaroTro.Bridge.Edge.Views.Admin;
 using QuaroTro.Bridge.Edge.Diagnostics;
 using QuaroTro.Bridge.Edge.Scanning;
@@ -184,7 +185,7 @@ public static partial class ServiceRegistration
         }
         services.AddSingleton<IWebcamCaptureToggle, WebcamCaptureToggle>();
         services.AddSingleton<ChargebackService>();
-        services.AddSingleton<IChargebackRepository>(sp => sp.GetRequiredService<ChargebackRepository>());
+        services.AddSingleton<IChargebackRepository>(sp => sp.GetRequiredService<ChargebackService>());
         services.AddSingleton<IChargebackCaptureCoordinator, ChargebackCaptureCoordinator>();
         services.AddSingleton<PhotoTestService>();
         services.AddSingleton<ChargebackPrintHost>();
@@ -326,7 +327,7 @@ public static partial class ServiceRegistration
             {
                 services.AddSingleton<IOcrEngineAdapter, RapidOcrEngineAdapter>();
             }
-            services.AddSingleton<IHealthCheck>(sp => ActivatorUtilities.CreateInstance<OcrEngineHealthCheck>(sp, rapidOcrOpts));
+            services.AddSingleton<IHealthCheck>(sp => ActivatorUtilities.CreateInstance<RapidOcrHealthCheck>(sp, rapidOcrOpts));
             services.AddSingleton<IOcrService, OrchestratingOcrService>();
             services.AddSingleton<IMrzOcrService>(sp => sp.GetRequiredService<TesseractOcrService>());
             services.AddSingleton<IMrzImagePreprocessor, MrzImagePreprocessor>();
@@ -337,9 +338,9 @@ public static partial class ServiceRegistration
             services.AddSingleton(sp => ActivatorUtilities.CreateInstance<DnnFaceDetector>(sp, visionOpts));
             services.AddSingleton<IFaceDetector>(sp => sp.GetRequiredService<DnnFaceDetector>());
             services.AddSingleton<IFaceOrientationProbe>(sp => sp.GetRequiredService<DnnFaceDetector>());
-            services.AddSingleton<IPortraitCandidateGate>(sp => ActivatorUtilities.CreateInstance<DnnPortraitCandidateGate>(sp, visionOpts));
+            services.AddSingleton<IPortraitCandidateGate>(sp => ActivatorUtilities.CreateInstance<PortraitCandidateGate>(sp, visionOpts));
             services.AddHostedService(sp => ActivatorUtilities.CreateInstance<FaceModelWarmupHostedService>(sp));
-            services.AddSingleton<IHealthCheck>(sp => sp.GetRequiredService<DnnFaceDetector>().HealthCheck);
+            services.AddSingleton<IHealthCheck>(sp => new FaceModelHealthCheck(sp.GetRequiredService<DnnFaceDetector>()));
         }
         // The pipeline is registered in both vision modes and takes whichever implementations were
         // chosen above.
@@ -390,7 +391,7 @@ public static partial class ServiceRegistration
         services.AddSingleton<BarcodeSideLocator>();
         // The resolved path is fixed for the life of the process. A new saved path takes effect
         // only after a restart.
-        services.AddSingleton<ISessionPersister>(sp => ActivatorUtilities.CreateInstance<SessionFolderPersister>(sp, sessionBasePath));
+        services.AddSingleton<ISessionPersister>(sp => ActivatorUtilities.CreateInstance<SessionPersister>(sp, sessionBasePath));
         services.AddSingleton<SessionFolderReader>();
         services.AddSingleton<ILocalDbKeyProvider, LocalDbKeyProvider>();
         services.AddSingleton<ISessionDatabase, SessionDatabase>();
@@ -467,7 +468,7 @@ public static partial class ServiceRegistration
         services.AddSingleton<SqliteNoteOutboxStore>();
         // Forwards to the singleton registered on the next line. Order does not matter because the
         // factory runs only on first resolve.
-        services.AddSingleton<INoteSyncService>(sp => sp.GetRequiredService<NoteSyncHostedService>());
+        services.AddSingleton<INoteSyncService>(sp => sp.GetRequiredService<SqliteNoteOutboxStore>());
         services.AddSingleton<NoteSyncHostedService>();
 
         // Feedback stores, telemetry sinks and fleet baselines.
@@ -557,15 +558,12 @@ public static partial class ServiceRegistration
         services.AddHostedService(sp => sp.GetRequiredService<WatchBanSyncService>());
         services.AddSingleton<IPeerListCheckService, PeerListCheckService>();
         services.AddSingleton<INetworkBanOverrideService, NetworkBanOverrideService>();
-        services.AddSingleton<IHealthCheck>(sp => sp.GetRequiredService<WatchBanSyncService>());
         services.AddSingleton<IHealthCheck, ErrorReporterHealthCheck>();
         // These forward to singletons registered in the background-services block. That works
         // because resolution is lazy, and the health check and hosted service then share one
         // instance.
-        services.AddSingleton<IHealthCheck>(sp => sp.GetRequiredService<BacklogUploader>());
-        services.AddSingleton<IHealthCheck>(sp => sp.GetRequiredService<TelemetryUploadService>());
+        services.AddSingleton<IHealthCheck>(sp => new BacklogHealthCheck(sp.GetRequiredService<BacklogUploader>()));
         services.AddSingleton<IHealthCheck>(sp => sp.GetRequiredService<AuditFlushService>());
-        services.AddSingleton<IHealthCheck>(sp => sp.GetRequiredService<ActivationGraceWatchdog>());
 
         services.AddSingleton<NetworkHealthCheck>();
         services.AddSingleton<IHealthCheck>(sp => sp.GetRequiredService<NetworkHealthCheck>());
@@ -579,17 +577,17 @@ public static partial class ServiceRegistration
         services.AddSingleton<WdapiSemaphore>();
         services.AddSingleton<DirtyShutdownSignal>();
         services.AddSingleton<IDirtyShutdownSignal>(sp => sp.GetRequiredService<DirtyShutdownSignal>());
-        // Built by hand. GetService<IScanner> returns the last IScanner registration:
-        // SimulatedScanner in simulated mode, otherwise HandheldScanner. It owns a
-        // ProgramDataStateStore separate from any other. IClock is required and throws on resolve
-        // if absent.
-        services.AddSingleton(sp => new CrashRecovery(
-            new ProgramDataStateStore(logger: sp.GetService<ILogger<ProgramDataStateStore>>()),
-            sp.GetService<IScanner>(),
-            sp.GetRequiredService<WdapiSemaphore>(),
-            sp.GetService<INorvevoCaptureState>(),
-            sp.GetRequiredService<IClock>(),
-            sp.GetService<ILogger<CrashRecovery>>()));
+        // Built by hand from the CrashRecovery section (threshold, window, clean uptime, cool-down).
+        services.AddSingleton(sp =>
+        {
+            var crash = sp.GetRequiredService<IOptions<CrashRecoveryOptions>>().Value;
+            return new CrashRecovery(
+                sp.GetRequiredService<ILogger<CrashRecovery>>(),
+                crashThreshold: crash.CrashThreshold,
+                crashWindowMinutes: crash.CrashWindowMinutes,
+                cleanUptimeSeconds: crash.CleanUptimeSeconds,
+                spiralCooldownSeconds: crash.SpiralCooldownSeconds);
+        });
         services.AddSingleton<NorvevoCaptureState>();
         services.AddSingleton<INorvevoCaptureState>(sp => sp.GetRequiredService<NorvevoCaptureState>());
 
@@ -640,7 +638,7 @@ public static partial class ServiceRegistration
                         var m500FaceUpFromUserSettings = m500FaceUp;
                         // PostConfigure runs after the Scanner:M500 binding, so a saved face-up
                         // placement wins over appsettings.
-                        services.PostConfigure<M500Options>(opts => opts.FaceUp = m500FaceUpFromUserSettings);
+                        services.PostConfigure<M500Options>(opts => opts.FaceUpPlacement = m500FaceUpFromUserSettings);
                     }
                 }
             }
@@ -711,7 +709,7 @@ public static partial class ServiceRegistration
                 services.AddHostedService<QuaroTro.Bridge.Edge.Infrastructure.NorvevoSdkThreadHostedService>();
                 // The factory defers construction and DLL loading until the first IScanner
                 // resolve.
-                services.AddSingleton<IScanner>(_ => new NorvevoScanner(norvevoPath));
+                services.AddSingleton<IScanner>(sp => ActivatorUtilities.CreateInstance<NorvevoScanner>(sp, norvevoPath));
             }
 
             if (scannerOptions.EnableM500)
@@ -722,19 +720,12 @@ public static partial class ServiceRegistration
                 services.AddSingleton<M500CardPresenceState>();
                 // One M500Scanner instance; the health probe and lifecycle state below are its
                 // properties.
-                services.AddSingleton(_ => new M500Scanner(m500Path));
+                services.AddSingleton(sp => ActivatorUtilities.CreateInstance<M500Scanner>(sp, m500Path));
                 services.AddSingleton<IScanner>(sp => sp.GetRequiredService<M500Scanner>());
-                services.AddSingleton<IM500HealthProbe>(sp => sp.GetRequiredService<M500Scanner>().HealthProbe);
-                services.AddSingleton<IM500LifecycleStateProvider>(sp => sp.GetRequiredService<M500Scanner>().LifecycleState);
+                services.AddSingleton<IM500HealthProbe>(sp => sp.GetRequiredService<M500Scanner>());
+                services.AddSingleton<IM500LifecycleStateProvider>(sp => sp.GetRequiredService<M500Scanner>());
                 services.TryAddSingleton(TimeProvider.System);
-                // Built by hand, with the logger optional. A missing logger does not stop the
-                // poller.
-                services.AddSingleton(sp => new M500StatusPoller(
-                    sp.GetRequiredService<M500Scanner>(),
-                    sp.GetRequiredService<IM500LifecycleStateProvider>(),
-                    sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<M500Options>>(),
-                    sp.GetRequiredService<TimeProvider>(),
-                    sp.GetService<ILogger<M500StatusPoller>>()));
+                services.AddSingleton(sp => ActivatorUtilities.CreateInstance<M500StatusPoller>(sp));
                 services.AddHostedService(sp => sp.GetRequiredService<M500StatusPoller>());
                 services.AddSingleton<IHealthCheck, M500StatusHealthCheck>();
                 services.AddHostedService<M500JamPersistedHandler>();
@@ -753,7 +744,7 @@ public static partial class ServiceRegistration
                     // Registered only after a successful pre-flight, so a failed check leaves
                     // Belmeza out of the scanner list entirely. Its health check is still
                     // registered below.
-                    services.AddSingleton(_ => new BelmezaScanner());
+                    services.AddSingleton(sp => ActivatorUtilities.CreateInstance<BelmezaScanner>(sp));
                     services.AddSingleton<IScanner>(sp => sp.GetRequiredService<BelmezaScanner>());
                 }
                 else
@@ -783,40 +774,16 @@ public static partial class ServiceRegistration
         // Same file the early reads used, so the saved path, enables and face-up placement all
         // come from what this store holds.
         var userSettingsStorePath = ResolveUserSettingsPath(context.Configuration);
-        services.AddSingleton<IUserSettingsStore>(_ => new FileUserSettingsStore(new[] { userSettingsStorePath }));
+        services.AddSingleton<IUserSettingsStore>(sp => new JsonUserSettingsStore(sp.GetRequiredService<ILogger<JsonUserSettingsStore>>(), userSettingsStorePath));
         services.AddSingleton<IHandheldScannerController, HandheldScannerController>();
         services.AddSingleton<Scanning.RawInputKeystrokeSource>();
         services.AddSingleton<IKeystrokeSource>(sp => sp.GetRequiredService<Scanning.RawInputKeystrokeSource>());
         // GetServices returns scanners in registration order: Norvevo, M500, Belmeza, then
-        // Handheld, each only when registered.
-        services.AddSingleton<IScannerManager>(provider =>
-        {
-            var logger = provider.GetService<ILogger<CompositeScannerManager>>();
-            var telemetry = provider.GetService<IScanTelemetry>();
-            var keystrokeSource = provider.GetService<IKeystrokeSource>();
-            var manager = new CompositeScannerManager(provider.GetServices<IScanner>(), logger, telemetry, keystrokeSource);
-
-            // Prefer Belmeza first while it has a recent proven recovery.
-            var belmezaRecoveryState = provider.GetRequiredService<Core.Health.ScannerHealthState>();
-            // Belmeza goes first only while three conditions all hold: a Belmeza entry with code
-            // BELMEZA-RECOVERED or SCAN-008 changed within 90 s, and the recovery state file
-            // proves success within 90 s. For example, a transition 60 s ago qualifies and one 100
-            // s ago does not. Otherwise null leaves the normal order.
-            manager.SetFirstInPriorityProvider(() =>
-                belmezaRecoveryState.ListSnapshot().Any(static e =>
-                    (Core.Health.VendorIds.ScannerTags.Matches(e.Source, Core.Health.VendorIds.ScannerTags.Belmeza)
-                        || string.Equals(e.Source, nameof(BelmezaScanner), StringComparison.Ordinal))
-                    && (e.Code == "BELMEZA-RECOVERED" || e.Code == "SCAN-008")
-                    && e.LastTransitionUtc >= DateTimeOffset.UtcNow.AddSeconds(-90)
-                    && BelmezaE2eRecovery.StateJson.IsProvenWithin(
-                        Path.Combine(@"C:\ProgramData\Bridge\logs", BelmezaE2eRecovery.StateFileName),
-                        TimeSpan.FromSeconds(90)))
-                    ? Core.Scanning.ScannerFamily.Belmeza
-                    : null);
-            return manager;
-        });
-        // Registered after the manager factory that needs it; resolution is lazy, so order here is
-        // free.
+        // Handheld, each only when registered. The manager starts the scanner loop.
+        services.AddSingleton<IScannerManager>(provider => new ScannerManager(
+            provider.GetServices<IScanner>(),
+            provider.GetRequiredService<ScannerLoop>(),
+            provider.GetRequiredService<ILogger<ScannerManager>>()));
         services.AddSingleton<Core.Health.ScannerHealthState>();
         services.AddSingleton<IHandheldSuccessTracker, HandheldSuccessTracker>();
         services.AddSingleton<ScannerLoop>();
@@ -980,18 +947,11 @@ public static partial class ServiceRegistration
         services.AddTransient<ChargebackTabView>();
         services.AddTransient<AdminView>();
 
-        // Built by hand with its own ProgramDataStateStore, separate from the one CrashRecovery
-        // holds.
-        services.AddSingleton<Core.Cloud.ICalibrationRetentionGovernor>(sp =>
-        {
-            var stateStore = new ProgramDataStateStore(
-                logger: sp.GetService<ILogger<ProgramDataStateStore>>());
-            return new CloudCalibrationRetentionGovernor(
-                sp.GetRequiredService<ICloudClient>(),
-                stateStore,
-                sp.GetRequiredService<TimeProvider>(),
-                sp.GetService<ILogger<CloudCalibrationRetentionGovernor>>());
-        });
+        // Caps the calibration sessions kept after upload (PostUploadCleanup section).
+        services.AddSingleton<Core.Cloud.ICalibrationRetentionGovernor>(sp => new CalibrationRetentionGovernor(
+            sp.GetRequiredService<IOptions<PostUploadCleanupOptions>>().Value,
+            sp.GetRequiredService<ILogger<CalibrationRetentionGovernor>>(),
+            sp.GetService<TimeProvider>() ?? TimeProvider.System));
 
         // Core background services.
         services.AddSingleton<BacklogUploader>();

@@ -543,13 +543,13 @@ public sealed class ScanAnalysisConsoleForm : Form
         _verdictLabel.Text = verdictText;
         // Invariant culture and the "u" format keep the timestamp layout the same on any machine
         // locale.
-        _subHeaderLabel.Text = string.Create(CultureInfo.InvariantCulture,
+        _subHeaderLabel.Text = FormattableString.Invariant(
             $"Scanner: {snap.ScannerFamily} | Session: .{snap.SessionIdSuffix} | Captured: {snap.CapturedAtUtc:u}");
     }
 
     private void RenderSummarySection(ScanAnalysisSnapshot snap)
     {
-        _summaryIdentityLabel.Text = string.Create(CultureInfo.InvariantCulture,
+        _summaryIdentityLabel.Text = FormattableString.Invariant(
             $"Scanner: {snap.ScannerFamily} | Session: .{snap.SessionIdSuffix} | Captured: {snap.CapturedAtUtc:u}");
 
         var verdictText = snap.Verdict?.ToString() ?? "(no decision)";
@@ -562,7 +562,7 @@ public sealed class ScanAnalysisConsoleForm : Form
             $"Decode source: {snap.Decode.Source} | Barcode: {ToYesNo(snap.Decode.HasBarcodeData)} | MRZ: {ToYesNo(snap.Decode.HasMrzData)}";
 
         // The 5000 ms budget is fixed text here, not read from configuration.
-        _summaryTimingLabel.Text = string.Create(CultureInfo.InvariantCulture,
+        _summaryTimingLabel.Text = (
             $"Scan time: {snap.MachineMs:F0} ms machine (budget 5000 ms) | {snap.TotalMs:F0} ms stage sum" +
             $"{FormatPhaseList(snap)} | " +
             $"Stages: {FormatStageList(snap.StageDurationsMs)}");
@@ -613,15 +613,15 @@ public sealed class ScanAnalysisConsoleForm : Form
             // Deny is tested first, so a score at or above both thresholds reports only deny.
             if (fraud >= _fraudThresholds.DenyThreshold)
             {
-                lines.Add(string.Create(CultureInfo.InvariantCulture, $"Fraud score {fraud:F1} is at/above deny threshold {_fraudThresholds.DenyThreshold:F1}."));
+                lines.Add(FormattableString.Invariant( $"Fraud score {fraud:F1} is at/above deny threshold {_fraudThresholds.DenyThreshold:F1}."));
             }
             else if (fraud >= _fraudThresholds.ReviewThreshold)
             {
-                lines.Add(string.Create(CultureInfo.InvariantCulture, $"Fraud score {fraud:F1} is at/above review threshold {_fraudThresholds.ReviewThreshold:F1}."));
+                lines.Add(FormattableString.Invariant( $"Fraud score {fraud:F1} is at/above review threshold {_fraudThresholds.ReviewThreshold:F1}."));
             }
             else
             {
-                lines.Add(string.Create(CultureInfo.InvariantCulture, $"Fraud score {fraud:F1} is below review threshold {_fraudThresholds.ReviewThreshold:F1}."));
+                lines.Add(FormattableString.Invariant( $"Fraud score {fraud:F1} is below review threshold {_fraudThresholds.ReviewThreshold:F1}."));
             }
         }
         else if (snap.Capture.IsHandheldOnly)
@@ -679,7 +679,7 @@ public sealed class ScanAnalysisConsoleForm : Form
         var output = new List<string>(take);
         for (var i = 0; i < ranked.Count && i < take; i++)
         {
-            output.Add(string.Create(CultureInfo.InvariantCulture, $"{ranked[i].Name} ({ranked[i].Contribution:F1})"));
+            output.Add(FormattableString.Invariant( $"{ranked[i].Name} ({ranked[i].Contribution:F1})"));
         }
         return output;
     }
@@ -1091,7 +1091,7 @@ public sealed class ScanAnalysisConsoleForm : Form
             }
 
             var projection = snap.OcrFieldsProjection;
-            _ocrProjectionLabel.Text = string.Create(CultureInfo.InvariantCulture,
+            _ocrProjectionLabel.Text = (
                 $"OcrFieldsProjection (winner vs barcode): " +
                 $"First={ToYesNo(projection.HasFirstName)}, Last={ToYesNo(projection.HasLastName)}, " +
                 $"DOB={ToYesNo(projection.HasDateOfBirth)}, Expiry={ToYesNo(projection.HasExpirationDate)}, " +
@@ -1166,7 +1166,7 @@ public sealed class ScanAnalysisConsoleForm : Form
                 : VisualStatus.Failed;
 
             var faceNote = face.HasFace
-                ? string.Create(CultureInfo.InvariantCulture, $"Confidence: {face.Confidence:F3} | Rotation: {face.AppliedRotation} | FromIR: {ToYesNo(face.IsFromIr)} | FromBack: {ToYesNo(face.IsFromBackChannel)}")
+                ? FormattableString.Invariant( $"Confidence: {face.Confidence:F3} | Rotation: {face.AppliedRotation} | FromIR: {ToYesNo(face.IsFromIr)} | FromBack: {ToYesNo(face.IsFromBackChannel)}")
                 : "No face crop produced.";
 
             AddChannelStatusRow(
@@ -1258,7 +1258,7 @@ public sealed class ScanAnalysisConsoleForm : Form
         // Shown text is capped at 1200 characters plus ".", but Length still reports the full
         // TextLength.
         var text = candidate.Text.Length > 1200 ? candidate.Text[..1200] + "." : candidate.Text;
-        _ocrTextBox.Text = string.Create(CultureInfo.InvariantCulture,
+        _ocrTextBox.Text = FormattableString.Invariant(
             $"Engine: {candidate.Engine} | Confidence: {candidate.Confidence * 100f:F1}% | Length: {candidate.TextLength}\r\n---\r\n{text}");
         _ocrTextBox.Visible = true;
         FitTextBoxHeightToContent(_ocrTextBox, minLines: 5, maxLines: 16);
@@ -1272,7 +1272,7 @@ public sealed class ScanAnalysisConsoleForm : Form
         var orientationStatus = VisualStatus.NotApplicable;
         if (snap.Orientation is { } orientation)
         {
-            _orientationSummaryLabel.Text = string.Create(CultureInfo.InvariantCulture,
+            _orientationSummaryLabel.Text = FormattableString.Invariant(
                 $"Rotation: {orientation.Rotation} | Aggregate confidence: {orientation.AggregateConfidence:F3} | High confidence: {ToYesNo(orientation.IsHighConfidence)} | Votes: {orientation.Votes.Length}");
             orientationStatus = orientation.IsHighConfidence ? VisualStatus.Good : VisualStatus.Marginal;
             foreach (var vote in orientation.Votes)
@@ -1580,11 +1580,11 @@ public sealed class ScanAnalysisConsoleForm : Form
         // A zero or negative phase time is left out.
         if (snap.MrzRecoveryMs > 0)
         {
-            parts.Add(string.Create(CultureInfo.InvariantCulture, $"MRZ recovery {snap.MrzRecoveryMs:F0} ms"));
+            parts.Add(FormattableString.Invariant( $"MRZ recovery {snap.MrzRecoveryMs:F0} ms"));
         }
         if (snap.OperatorWaitMs > 0)
         {
-            parts.Add(string.Create(CultureInfo.InvariantCulture, $"operator wait {snap.OperatorWaitMs:F0} ms (excluded)"));
+            parts.Add(FormattableString.Invariant( $"operator wait {snap.OperatorWaitMs:F0} ms (excluded)"));
         }
         // The result starts with its own " | " separator so the caller can append it straight
         // after the stage-sum text. It is empty when neither phase is positive.
@@ -1605,7 +1605,7 @@ public sealed class ScanAnalysisConsoleForm : Form
         {
             if (durations.TryGetValue(stage, out var ms))
             {
-                parts.Add(string.Create(CultureInfo.InvariantCulture, $"{stage}={ms:F0}ms"));
+                parts.Add(FormattableString.Invariant( $"{stage}={ms:F0}ms"));
             }
         }
         return string.Join(" ", parts);

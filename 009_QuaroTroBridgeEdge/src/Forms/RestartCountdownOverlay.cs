@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using QuaroTro.Bridge.Edge.Core.Configuration;
+using QuaroTro.Bridge.Edge.Infrastructure;
 using QuaroTro.Bridge.Edge.Theme;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -22,7 +23,7 @@ public sealed class RestartCountdownOverlay : Form
     /// <summary>
     /// Passing −1 as the insert-after handle places the window above every non-topmost window.
     /// </summary>
-    private static readonly nint HWND_TOPMOST = new(-1);
+    private static readonly nint HWND_TOPMOST = new IntPtr(-1);
 
     private const int DialogWidth = 500;
     private const int DialogHeight = 280;

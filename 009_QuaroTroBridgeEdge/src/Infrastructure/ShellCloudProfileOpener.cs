@@ -83,8 +83,8 @@ public sealed class ShellCloudProfileOpener : IShellCloudProfileOpener
                 task = _opener.OpenAsync(
                     idNumber,
                     displayName,
-                    promptPinAsync: PromptPinAsync,
-                    showErrorAsync: ShowAlertAsync,
+                    pinPromptAsync: PromptPinAsync,
+                    showAlertAsync: ShowAlertAsync,
                     ct: ct);
             }
             catch (Exception ex)
@@ -151,11 +151,11 @@ public sealed class ShellCloudProfileOpener : IShellCloudProfileOpener
             }
             catch (ObjectDisposedException)
             {
-                tcs.TrySetResult(new PortalPinPromptResult(Pin: null, Remember: false));
+                tcs.TrySetResult(new PortalPinPromptResult(Pin: null, RememberForSession: false));
             }
             catch (InvalidOperationException)
             {
-                tcs.TrySetResult(new PortalPinPromptResult(Pin: null, Remember: false));
+                tcs.TrySetResult(new PortalPinPromptResult(Pin: null, RememberForSession: false));
             }
         }
         else
@@ -227,16 +227,16 @@ public sealed class ShellCloudProfileOpener : IShellCloudProfileOpener
             // instead returns an empty string.
             if (result != DialogResult.OK)
             {
-                return new PortalPinPromptResult(Pin: null, Remember: false);
+                return new PortalPinPromptResult(Pin: null, RememberForSession: false);
             }
 
             // Fallback path doesn't surface a Remember toggle.
-            return new PortalPinPromptResult(textBox.Text?.Trim(), Remember: false);
+            return new PortalPinPromptResult(textBox.Text?.Trim(), RememberForSession: false);
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Fallback MessageBox PIN prompt threw");
-            return new PortalPinPromptResult(Pin: null, Remember: false);
+            return new PortalPinPromptResult(Pin: null, RememberForSession: false);
         }
     }
 
@@ -295,7 +295,7 @@ public sealed class ShellCloudProfileOpener : IShellCloudProfileOpener
 
                 // A faulted or cancelled GetPinAsync yields a null PIN, the same as a cancelled
                 // prompt.
-                string? pin = t.IsCompletedSuccessfully ? t.Result : null;
+                string? pin = t.Status == TaskStatus.RanToCompletion ? t.Result : null;
                 // TrySetResult is used because the failure paths may already have completed this
                 // source. Any second completion is ignored.
                 tcs.TrySetResult(new PortalPinPromptResult(pin, remember));
@@ -304,7 +304,7 @@ public sealed class ShellCloudProfileOpener : IShellCloudProfileOpener
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Cloud profile PIN prompt threw");
-            tcs.TrySetResult(new PortalPinPromptResult(Pin: null, Remember: false));
+            tcs.TrySetResult(new PortalPinPromptResult(Pin: null, RememberForSession: false));
         }
     }
 

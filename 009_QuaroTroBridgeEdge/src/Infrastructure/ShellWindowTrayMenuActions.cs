@@ -2,6 +2,7 @@ using QuaroTro.Bridge.Edge.Controls;
 using QuaroTro.Bridge.Edge.Core.Cloud;
 using QuaroTro.Bridge.Edge.Core.Configuration;
 using QuaroTro.Bridge.Edge.Core.Scanning;
+using QuaroTro.Bridge.Edge.Core.Sync;
 using QuaroTro.Bridge.Edge.Core.Webcam;
 using QuaroTro.Bridge.Edge.Forms;
 using QuaroTro.Bridge.Edge.Notifications;
@@ -586,7 +587,7 @@ public sealed class ShellWindowTrayMenuActions : ITrayMenuActions
 
                 // A faulted or cancelled PIN task yields a null PIN, the same result the failure
                 // path below produces.
-                string? pin = t.IsCompletedSuccessfully ? t.Result : null;
+                string? pin = t.Status == TaskStatus.RanToCompletion ? t.Result : null;
                 // TrySetResult rather than SetResult, so this continuation and the catch path
                 // below cannot both throw on a second completion.
                 tcs.TrySetResult(new PortalPinPromptResult(pin, rememberPin));
@@ -1966,7 +1967,7 @@ public sealed class ShellWindowTrayMenuActions : ITrayMenuActions
         // Arm runs before the handlers are wired and before Show. Closing also calls Cancel, so
         // Cancel can be reached more than once for one overlay, for example an operator cancel
         // followed by the close.
-        _chargebackCoordinator!.Arm(overlay);
+        ((ChargebackCaptureCoordinator)_chargebackCoordinator!).Arm(overlay);
 
         // X-cancel (operator) + countdown-elapsed (timeout) -> coordinator.
         overlay.CancelRequested += (_, _) => _chargebackCoordinator.Cancel("user-cancelled");

@@ -113,16 +113,16 @@ public sealed class StaleUpdateCoordinator : IStaleUpdateCoordinator
 
         // The policy checks the enabled and available flags again, so it holds on its own.
         if (!StaleUpdatePolicy.IsStaleInstallDue(
-                staleAutoInstallEnabled: _options.StaleAutoInstallEnabled,
+                enabled: _options.StaleAutoInstallEnabled,
                 updateAvailable: result.UpdateAvailable,
                 forced: result.Forced,
                 firstSeenUtc: record.FirstSeenUtc,
                 nowUtc: nowUtc,
-                nowLocalTime: nowTime,
-                todayLocalDate: todayLocalDate,
+                nowLocal: nowTime,
+                todayLocal: todayLocalDate,
                 lastDeferredLocalDate: record.LastDeferredLocalDate,
                 lastFailedLocalDate: record.LastFailedLocalDate,
-                staleAutoInstallAfterDays: _options.StaleAutoInstallAfterDays,
+                staleAfterDays: _options.StaleAutoInstallAfterDays,
                 windowStart: _options.AutoInstallWindowStart,
                 windowEnd: _options.AutoInstallWindowEnd))
         {
@@ -150,13 +150,13 @@ public sealed class StaleUpdateCoordinator : IStaleUpdateCoordinator
         bool installStarted;
         try
         {
-            // allowForcedStaleInstall=true: the policy above (window, days and
-            // tracker record) already gates this stale path.
+            // stale: true — the policy above (window, days and tracker record) already gates
+            // this stale path.
             installStarted = await _installer.InstallAsync(
                 result,
-                dryRun: false,
+                forced: false,
                 ct,
-                allowForcedStaleInstall: true).ConfigureAwait(false);
+                stale: true).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {

@@ -641,7 +641,7 @@ public sealed class TrayMenuBuilder
             // Mirror queue depth on the Settings → Sync & Upload leaf so the
             // settings surface stays in step without a separate refresh path.
             SetLabel(TrayMenuItemId.SettingsUploadQueueStatus, $"Upload Queue: {queue.PendingCount} pending");
-            SetLabel(TrayMenuItemId.HealthLastUpload, DescribeLastUpload(queue.LastUploadedAtUtc));
+            SetLabel(TrayMenuItemId.HealthLastUpload, DescribeLastUpload(queue is BacklogUploader uploader ? uploader.LastUploadedAtUtc : default));
         }
         else
         {

@@ -888,7 +888,7 @@ public sealed class TrayPresence : IDisposable
                 case TrayDeveloperHotkey.BulkPhotoTest:
                 {
                     var bulk = await _photoTest
-                        .RunBulkTestAsync(frameCount: 5, frameDelayMs: 500, ct: cts.Token)
+                        .RunBulkTestAsync(frameCount: 5, intervalMs: 500, ct: cts.Token)
                         .ConfigureAwait(false);
                     _logger.LogInformation(
                         "Bulk photo test (Ctrl+Shift+B) frames={Count} successes={Successes}",

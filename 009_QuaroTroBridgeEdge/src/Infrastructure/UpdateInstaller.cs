@@ -368,7 +368,7 @@ public sealed class UpdateInstaller : IUpdateInstaller
 
         try
         {
-            notifications.ShowTray(title, message, severity, durationMs: 5_000);
+            notifications.ShowTray(title, message, severity, timeoutMs: 5_000);
         }
         catch (Exception ex)
         {
@@ -377,7 +377,7 @@ public sealed class UpdateInstaller : IUpdateInstaller
 
         try
         {
-            notifications.ShowInApp(title, message, severity, durationMs: 3_000);
+            notifications.ShowInApp(title, message, severity, autoCloseMs: 3_000);
         }
         catch (Exception ex)
         {

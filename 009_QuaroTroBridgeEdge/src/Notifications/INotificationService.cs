@@ -12,9 +12,9 @@ public enum NotificationSeverity
 /// <summary>Operator notifications: system toast or tray balloon, and the in-app toast.</summary>
 public interface INotificationService
 {
-    void ShowTray(string title, string message, NotificationSeverity severity, int durationMs = 5000);
+    void ShowTray(string title, string message, NotificationSeverity severity, int timeoutMs = 5000);
 
-    void ShowInApp(string title, string message, NotificationSeverity severity, int durationMs = 3000);
+    void ShowInApp(string title, string message, NotificationSeverity severity, int autoCloseMs = 3000);
 }
 
 /// <summary>A system toast; false when it could not be shown and the caller should fall back.</summary>

@@ -29,7 +29,7 @@ public sealed class InAppToastForm : Form
         int cy,
         uint uFlags);
 
-    private static readonly nint HWND_TOPMOST = new(-1);
+    private static readonly nint HWND_TOPMOST = new IntPtr(-1);
     private const uint SWP_NOSIZE = 0x0001;
     private const uint SWP_NOMOVE = 0x0002;
     private const uint SWP_SHOWWINDOW = 0x0040;
