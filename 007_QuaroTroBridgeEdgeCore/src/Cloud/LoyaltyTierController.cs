@@ -80,6 +80,13 @@ public sealed class LoyaltyTierController
     }
 
     /// <summary>
+    /// The tier as shown to the operator: a known tier in its canonical spelling, whatever the case
+    /// the cloud sent; any other value verbatim.
+    /// </summary>
+    public static string FormatTierDisplay(string tier) =>
+        LoyaltyTier.All.FirstOrDefault(known => known.Length > 0 && string.Equals(known, tier, StringComparison.OrdinalIgnoreCase)) ?? tier;
+
+    /// <summary>
     /// Returns the current tier for <paramref name="identity"/> via
     /// <see cref="IUserStatusService.GetStatusAsync"/>, bounded by
     /// <see cref="RewardsOptions.LookupTimeoutMs"/>. Unknown tier values from the
