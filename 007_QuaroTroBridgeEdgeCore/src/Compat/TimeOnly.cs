@@ -1,4 +1,5 @@
 // Compat: System.TimeOnly for .NET Framework 4.8 (the type arrived in .NET 6).
+using System.ComponentModel;
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -6,6 +7,7 @@ using System.Text.Json.Serialization;
 namespace System;
 
 [JsonConverter(typeof(TimeOnlyJsonConverter))]
+[TypeConverter(typeof(TimeOnlyTypeConverter))]
 public readonly struct TimeOnly : IComparable<TimeOnly>, IEquatable<TimeOnly>, IComparable
 {
     private readonly long _ticks;
@@ -81,4 +83,14 @@ public sealed class TimeOnlyJsonConverter : JsonConverter<TimeOnly>
 
     public override void Write(Utf8JsonWriter writer, TimeOnly value, JsonSerializerOptions options) =>
         writer.WriteStringValue(value.ToTimeSpan().ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture));
+}
+
+/// <summary>Reads a configured time of day ("06:30"), as configuration binding does on .NET 7+.</summary>
+public sealed class TimeOnlyTypeConverter : TypeConverter
+{
+    public override bool CanConvertFrom(ITypeDescriptorContext? context, Type sourceType) =>
+        sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
+
+    public override object? ConvertFrom(ITypeDescriptorContext? context, CultureInfo? culture, object value) =>
+        value is string text ? TimeOnly.Parse(text, CultureInfo.InvariantCulture) : base.ConvertFrom(context, culture, value);
 }
