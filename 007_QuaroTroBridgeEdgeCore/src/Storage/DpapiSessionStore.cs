@@ -138,7 +138,14 @@ public sealed class DpapiSessionStore : ISessionStore
         if (raw.Length == 0) return null;
         // Anything without the DPAPI header is returned verbatim, which is how plaintext files
         // keep working without a migration.
-        if (!DpapiSessionStore.IsProtected(raw)) return raw;
+        if (!DpapiSessionStore.IsProtected(raw))
+        {
+            if (OperatingSystem.IsWindows()) return raw;
+            // Outside Windows (Mono) ProtectedData writes its own blob without the DPAPI header,
+            // so a file is tried as a blob first and read verbatim when it is not one.
+            try { return ProtectedData.Unprotect(raw, optionalEntropy: null, scope: DataProtectionScope.LocalMachine); }
+            catch (Exception) { return raw; }
+        }
 
         try
         {

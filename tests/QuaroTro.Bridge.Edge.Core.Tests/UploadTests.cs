@@ -1,0 +1,72 @@
+using System.Text;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
+using QuaroTro.Bridge.Edge.Core.Cloud;
+using QuaroTro.Bridge.Edge.Core.Configuration;
+using QuaroTro.Bridge.Edge.Core.Pipeline;
+using QuaroTro.Bridge.Edge.Core.Scanning;
+using QuaroTro.Bridge.Edge.Core.Storage;
+using Xunit;
+
+namespace QuaroTro.Bridge.Edge.Core.Tests;
+
+public class UploadTests
+{
+    [Fact]
+    public async Task Backlog_uploads_a_saved_session_once_uploads_are_allowed()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "core-upload-" + Guid.NewGuid().ToString("N"));
+        var folder = Path.Combine(root, "saved", "s-42");
+        var store = new DpapiSessionStore(NullLogger<DpapiSessionStore>.Instance);
+        Directory.CreateDirectory(folder);
+        await store.WriteBytesAsync(Path.Combine(folder, "meta.json"), Encoding.UTF8.GetBytes("{\"session_id\":\"s-42\",\"verdict\":\"Allow\"}"));
+        await store.WriteBytesAsync(Path.Combine(folder, "face_crop.jpg"), new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 });
+
+        var cloud = new RecordingCloud();
+        var allowance = new UploadAllowanceState(NullLogger<UploadAllowanceState>.Instance);
+        var uploader = new BacklogUploader(cloud, new PipelineEvents(), NullLogger<BacklogUploader>.Instance,
+            storageOptions: Options.Create(new SessionStorageOptions { BasePath = Path.Combine(root, "base") }),
+            cloudOptions: Options.Create(new CloudClientOptions { Serial = "SERIAL-1" }),
+            uploadAllowance: allowance, sessionStore: store);
+        await uploader.StartAsync(CancellationToken.None);
+        try
+        {
+            allowance.Resume();
+            await uploader.EnqueueAsync(new ScanSession
+            {
+                SessionId = "s-42",
+                Stage = PipelineStage.Persisted,
+                ScannerFamily = ScannerFamily.M500,
+                CapturedAtUtc = DateTime.UtcNow,
+                SessionFolderPath = folder,
+            });
+            for (var i = 0; i < 100 && uploader.UploadedCount == 0; i++)
+                await Task.Delay(100);
+        }
+        finally
+        {
+            await uploader.StopAsync(CancellationToken.None);
+        }
+
+        var payload = Assert.Single(cloud.Uploads);
+        Assert.Equal("s-42", payload.SessionId);
+        Assert.Contains("\"verdict\":\"Allow\"", payload.MetaJson);
+        Assert.Equal(1, uploader.UploadedCount);
+    }
+
+    private sealed class RecordingCloud : ICloudClient
+    {
+        public List<SessionUploadPayload> Uploads { get; } = new();
+
+        public Task<IngestResult> IngestSessionAsync(SessionUploadPayload payload, CancellationToken ct)
+        {
+            lock (Uploads) Uploads.Add(payload);
+            return Task.FromResult(new IngestResult(true, null));
+        }
+
+        public Task<ActivationResult> ValidateAsync(string key, string machineFingerprint, CancellationToken ct) => throw new NotSupportedException();
+        public Task<CheckActivationResult> CheckActivationAsync(string serial, string machineFingerprint, string buildingFingerprint, CancellationToken ct) => throw new NotSupportedException();
+        public Task<AutoLoginResult> GetAutoLoginUrlAsync(string? redirect, CancellationToken ct) => throw new NotSupportedException();
+        public Task<TelemetryResult> UploadTelemetryAsync(TelemetryBatch batch, CancellationToken ct) => throw new NotSupportedException();
+    }
+}
