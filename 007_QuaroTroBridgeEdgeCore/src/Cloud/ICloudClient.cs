@@ -13,7 +13,7 @@ public interface ICloudClient
 {
     Task<ActivationResult> ValidateAsync(string key, string machineFingerprint, CancellationToken ct);
     Task<IngestResult> IngestSessionAsync(SessionUploadPayload payload, CancellationToken ct);
-    Task<CheckActivationResult> CheckActivationAsync( string serial, string machineFingerprint, string buildingFingerprint, CancellationToken ct);
+    Task<CheckActivationResult> CheckActivationAsync(string serial, string machineFingerprint, string buildingFingerprint, CancellationToken ct);
     Task<AutoLoginResult> GetAutoLoginUrlAsync(string? redirect, CancellationToken ct);
     Task<TelemetryResult> UploadTelemetryAsync(TelemetryBatch batch, CancellationToken ct);
 }

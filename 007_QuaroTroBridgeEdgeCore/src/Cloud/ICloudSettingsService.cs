@@ -12,5 +12,5 @@ namespace QuaroTro.Bridge.Edge.Core.Cloud;
 public interface ICloudSettingsService
 {
     Task<CloudSettingsGetResult> GetSettingsAsync(CancellationToken ct);
-    Task<CloudSettingsSetResult> SetSettingsAsync( string? email = null, string? phone = null, string? password = null, CancellationToken ct = default);
+    Task<CloudSettingsSetResult> SetSettingsAsync(string? email = null, string? phone = null, string? password = null, CancellationToken ct = default);
 }

@@ -13,5 +13,5 @@ namespace QuaroTro.Bridge.Edge.Core.Cloud;
 
 public interface IManualCheckInSearchClient
 {
-    Task<ManualCheckInSearchOutcome> SearchAsync( string query, int maxResults, CancellationToken ct);
+    Task<ManualCheckInSearchOutcome> SearchAsync(string query, int maxResults, CancellationToken ct);
 }

@@ -9,7 +9,7 @@ public interface IPostUpdateGuard
 {
     void MarkInstallLaunched(string fromVersion, string toVersion, DateTime nowUtc);
     void ClearPending();
-    PostUpdatePending? GetPendingIfInWindow( string currentVersion, DateTime nowUtc, TimeSpan healthWindow);
+    PostUpdatePending? GetPendingIfInWindow(string currentVersion, DateTime nowUtc, TimeSpan healthWindow);
     void BlockVersion(string version);
     bool IsBlocked(string version);
 }

@@ -10,5 +10,5 @@ namespace QuaroTro.Bridge.Edge.Core.Cloud;
 
 public interface IProfileImageEndpoint
 {
-    Task<ProfileImageResult> FetchAsync( long profileId, ProfileImageKind kind, string? excludeSessionId, CancellationToken ct);
+    Task<ProfileImageResult> FetchAsync(long profileId, ProfileImageKind kind, string? excludeSessionId, CancellationToken ct);
 }

@@ -13,5 +13,5 @@ namespace QuaroTro.Bridge.Edge.Core.Cloud;
 
 public interface IProfileListClient
 {
-    Task<ProfileListResponse> FetchAsync( DateTime? sinceUtc, int page, CancellationToken ct);
+    Task<ProfileListResponse> FetchAsync(DateTime? sinceUtc, int page, CancellationToken ct);
 }

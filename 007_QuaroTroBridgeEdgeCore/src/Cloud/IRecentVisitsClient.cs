@@ -9,5 +9,5 @@ namespace QuaroTro.Bridge.Edge.Core.Cloud;
 
 public interface IRecentVisitsClient
 {
-    Task<RecentVisitsOutcome> GetRecentForIdentityAsync( string? idNumber, string? firstName, string? lastName, DateOnly? dateOfBirth, int maxResults, string? excludeSessionId, CancellationToken ct);
+    Task<RecentVisitsOutcome> GetRecentForIdentityAsync(string? idNumber, string? firstName, string? lastName, DateOnly? dateOfBirth, int maxResults, string? excludeSessionId, CancellationToken ct);
 }

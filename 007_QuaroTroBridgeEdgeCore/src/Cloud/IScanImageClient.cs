@@ -7,5 +7,5 @@ namespace QuaroTro.Bridge.Edge.Core.Cloud;
 
 public interface IScanImageClient
 {
-    Task<ScanImageResult> FetchAsync( string? urlOrPath, bool? cloudHasImage, string correlationId, CancellationToken ct);
+    Task<ScanImageResult> FetchAsync(string? urlOrPath, bool? cloudHasImage, string correlationId, CancellationToken ct);
 }

@@ -7,5 +7,5 @@ namespace QuaroTro.Bridge.Edge.Core.Decision;
 
 public interface IDecisionPolicy
 {
-    DecisionOutcome Evaluate( EvidenceProfile evidence, DateOnly? resolvedDob, DateOnly? resolvedExpiration, bool isBanListMatch, bool isWatchListMatch, bool isDuplicateScan, DateTime utcNow, AgeVerificationOptions ageOptions, FraudThresholdOptions fraudOptions, int? effectiveMinAge = null, DuplicateDetectionOptions? duplicateOptions = null, DecisionVerdict? priorVerdictWithinWindow = null, DateOnly? localToday = null);
+    DecisionOutcome Evaluate(EvidenceProfile evidence, DateOnly? resolvedDob, DateOnly? resolvedExpiration, bool isBanListMatch, bool isWatchListMatch, bool isDuplicateScan, DateTime utcNow, AgeVerificationOptions ageOptions, FraudThresholdOptions fraudOptions, int? effectiveMinAge = null, DuplicateDetectionOptions? duplicateOptions = null, DecisionVerdict? priorVerdictWithinWindow = null, DateOnly? localToday = null);
 }

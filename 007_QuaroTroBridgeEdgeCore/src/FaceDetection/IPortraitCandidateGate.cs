@@ -5,5 +5,5 @@ namespace QuaroTro.Bridge.Edge.Core.FaceDetection;
 
 public interface IPortraitCandidateGate
 {
-    Task<PortraitCandidateResult> EvaluateAsync( byte[] candidate, byte[]? knownCardBytes, CancellationToken ct);
+    Task<PortraitCandidateResult> EvaluateAsync(byte[] candidate, byte[]? knownCardBytes, CancellationToken ct);
 }

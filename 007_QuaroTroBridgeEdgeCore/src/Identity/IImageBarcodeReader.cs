@@ -16,5 +16,5 @@ namespace QuaroTro.Bridge.Edge.Core.Identity;
 
 public interface IImageBarcodeReader
 {
-    string? TryDecodePdf417( byte[] jpegBytes, int maxRotations, int timeoutMs, CancellationToken ct = default);
+    string? TryDecodePdf417(byte[] jpegBytes, int maxRotations, int timeoutMs, CancellationToken ct = default);
 }

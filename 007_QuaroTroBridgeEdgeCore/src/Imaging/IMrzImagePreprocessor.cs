@@ -8,5 +8,5 @@ namespace QuaroTro.Bridge.Edge.Core.Imaging;
 
 public interface IMrzImagePreprocessor
 {
-    byte[]? BuildCandidate( byte[] source, RotateFlipType rotation, bool cropBottomBand, float bottomBandFraction, int upscaleWidth);
+    byte[]? BuildCandidate(byte[] source, RotateFlipType rotation, bool cropBottomBand, float bottomBandFraction, int upscaleWidth);
 }

@@ -14,5 +14,5 @@ namespace QuaroTro.Bridge.Edge.Core.Ocr;
 
 public interface IMrzOcrService
 {
-    Task<TaggedOcrResult[]> RunMrzOcrAsync( byte[][] candidates, string[] labels, OcrCandidateBudget[] budgets, CancellationToken ct);
+    Task<TaggedOcrResult[]> RunMrzOcrAsync(byte[][] candidates, string[] labels, OcrCandidateBudget[] budgets, CancellationToken ct);
 }

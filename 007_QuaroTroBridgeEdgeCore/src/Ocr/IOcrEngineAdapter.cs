@@ -5,5 +5,5 @@ namespace QuaroTro.Bridge.Edge.Core.Ocr;
 public interface IOcrEngineAdapter
 {
     OcrEngine Engine { get; }
-    Task<TaggedOcrResult[]> RunAsync( byte[][] candidates, string[] labels, OcrCandidateBudget[] budgets, CancellationToken ct);
+    Task<TaggedOcrResult[]> RunAsync(byte[][] candidates, string[] labels, OcrCandidateBudget[] budgets, CancellationToken ct);
 }

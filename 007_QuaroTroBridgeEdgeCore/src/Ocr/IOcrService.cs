@@ -7,5 +7,5 @@ namespace QuaroTro.Bridge.Edge.Core.Ocr;
 
 public interface IOcrService
 {
-    Task<TaggedOcrResult[]> RunOcrAsync( byte[][] candidates, string[] labels, OcrCandidateBudget[] budgets, CancellationToken ct);
+    Task<TaggedOcrResult[]> RunOcrAsync(byte[][] candidates, string[] labels, OcrCandidateBudget[] budgets, CancellationToken ct);
 }

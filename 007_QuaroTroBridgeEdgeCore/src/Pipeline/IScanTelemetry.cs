@@ -6,5 +6,5 @@ namespace QuaroTro.Bridge.Edge.Core.Pipeline;
 public interface IScanTelemetry
 {
     TimeSpan LastPipelineDuration { get; }
-    void RecordUiInteraction( UiSurface surface, string action, IReadOnlyDictionary<string, string>? metadata = null);
+    void RecordUiInteraction(UiSurface surface, string action, IReadOnlyDictionary<string, string>? metadata = null);
 }

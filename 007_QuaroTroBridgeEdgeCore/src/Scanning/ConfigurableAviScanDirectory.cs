@@ -12,6 +12,6 @@ internal interface ConfigurableAviScanDirectory
     void SetAviScanDirectory(string? directory);
     bool Initialize();
     void Shutdown();
-    BelmezaCaptureResult CaptureVisIr( TimeSpan timeout, CancellationToken ct, BelmezaCaptureMode mode = BelmezaCaptureMode.NewDocument, Action? onArmed = null);
+    BelmezaCaptureResult CaptureVisIr(TimeSpan timeout, CancellationToken ct, BelmezaCaptureMode mode = BelmezaCaptureMode.NewDocument, Action? onArmed = null);
     void Dispose();
 }

@@ -11,6 +11,6 @@ internal interface IBelmezaCaptureEngine
     string? RuntimeDirectory { get; }
     bool Initialize();
     void Shutdown();
-    BelmezaCaptureResult CaptureVisIr( TimeSpan timeout, CancellationToken ct, BelmezaCaptureMode mode = BelmezaCaptureMode.NewDocument, Action? onArmed = null);
+    BelmezaCaptureResult CaptureVisIr(TimeSpan timeout, CancellationToken ct, BelmezaCaptureMode mode = BelmezaCaptureMode.NewDocument, Action? onArmed = null);
     void Dispose();
 }

@@ -14,5 +14,5 @@ namespace QuaroTro.Bridge.Edge.Core.Scoring;
 
 public interface IFraudScoringEngine
 {
-    Task<FraudScoringResult> ScoreAsync( CapturedSession captured, ExtractedBarcodeData? barcodeData, TaggedOcrResult? bestOcr, JurisdictionResult? jurisdiction, CancellationToken ct, IReadOnlyList<TaggedOcrResult>? allOcrResults = null);
+    Task<FraudScoringResult> ScoreAsync(CapturedSession captured, ExtractedBarcodeData? barcodeData, TaggedOcrResult? bestOcr, JurisdictionResult? jurisdiction, CancellationToken ct, IReadOnlyList<TaggedOcrResult>? allOcrResults = null);
 }

@@ -10,5 +10,5 @@ namespace QuaroTro.Bridge.Edge.Core.Cloud.Occupancy;
 public interface IVenueOccupancyClient
 {
     Task<VenueOccupancyGetResult> GetSnapshotAsync(CancellationToken ct);
-    Task<VenueOccupancyAdjustResult> AdjustAsync( VenueOccupancyAdjustRequest request, CancellationToken ct);
+    Task<VenueOccupancyAdjustResult> AdjustAsync(VenueOccupancyAdjustRequest request, CancellationToken ct);
 }

@@ -5,5 +5,5 @@ namespace QuaroTro.Bridge.Edge.Core.Scoring.Uv;
 
 public interface IUvSampleRecorder
 {
-    void Record( ScannerFamily family, string jurisdictionCode, int visBytes, int uvBytes, bool uvPresent, string? liveVerdict = null, UvZoneMeasurement? measurement = null);
+    void Record(ScannerFamily family, string jurisdictionCode, int visBytes, int uvBytes, bool uvPresent, string? liveVerdict = null, UvZoneMeasurement? measurement = null);
 }
