@@ -12,8 +12,5 @@ namespace QuaroTro.Bridge.Edge.Core.FaceDetection;
 
 public interface IFaceOrientationProbe
 {
-    Task<FaceDetectionResult> DetectAsync(FaceCropRequest request, CancellationToken ct);
     Task<FaceOrientationVerdict> ProbeOrientationAsync(FaceOrientationRequest request, CancellationToken ct);
-    FaceModelStatus GetModelStatus();
-    void Dispose();
 }
