@@ -1,0 +1,57 @@
+using System.Drawing;
+using System.Drawing.Imaging;
+using Microsoft.Extensions.Logging.Abstractions;
+using QuaroTro.Bridge.Edge.Core.Imaging;
+using QuaroTro.Bridge.Edge.Core.Scanning;
+using Xunit;
+
+namespace QuaroTro.Bridge.Edge.Core.Tests;
+
+// The M500 scanner job through the M500 stand-in (stubs/native): a card folder with a front image
+// carrying a PDF417 code becomes a captured session.
+public class DeviceStandInScanTests
+{
+    [Fact]
+    public async Task M500_scanner_captures_a_card_from_the_input_folder()
+    {
+        var slot = Path.Combine(Path.GetTempPath(), "m500-core-" + Guid.NewGuid().ToString("N"));
+        var card = Directory.CreateDirectory(Path.Combine(slot, "card1")).FullName;
+        var slotBefore = Environment.GetEnvironmentVariable("M500_INPUT_DIR");
+        var writer = new ZXing.BarcodeWriter { Format = ZXing.BarcodeFormat.PDF_417, Options = new() { Width = 700, Height = 220, Margin = 10 } };
+        using (var code = writer.Write("@\n\u001e\rANSI 636014080002DL00410278ZC03190008DLDAQD1234567\nDCSDOE\n"))
+        using (var front = new Bitmap(856, 540))
+        {
+            using (var g = Graphics.FromImage(front))
+            {
+                g.Clear(Color.LightBlue);
+                g.DrawImage(code, 60, 260);
+            }
+            front.Save(Path.Combine(card, "front.png"), ImageFormat.Png);
+        }
+        Environment.SetEnvironmentVariable("M500_INPUT_DIR", slot);
+        try
+        {
+            await ScanAsync(card);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("M500_INPUT_DIR", slotBefore);
+            Directory.Delete(slot, recursive: true);
+        }
+    }
+
+    private static async Task ScanAsync(string card)
+    {
+        using var scanner = new M500Scanner(AppDomain.CurrentDomain.BaseDirectory, new WdapiSemaphore(),
+            new ImageNormalizer(NullLogger<ImageNormalizer>.Instance), new ScannerOrientationDetector(), NullLogger<M500Scanner>.Instance);
+        Assert.True(await scanner.InitializeAsync(CancellationToken.None));
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        var outcome = await scanner.WaitForScanWithStatusAsync(timeout.Token);
+
+        Assert.Equal(ScanWaitStatus.Captured, outcome.Status);
+        Assert.NotNull(outcome.Captured!.VisFrontImage);
+        Assert.NotNull(outcome.Captured.IrFrontImage);
+        Assert.Contains("DAQD1234567", outcome.Captured.RawBarcodeData);
+        Assert.True(Directory.Exists(card + ".scanned"));
+    }
+}
