@@ -8,7 +8,7 @@ using Xunit;
 namespace QuaroTro.Bridge.Edge.Core.Tests;
 
 // The M500 scanner job through the M500 stand-in (stubs/native): a card folder with a front image
-// carrying a PDF417 code becomes a captured session.
+// carrying a PDF417 code becomes a captured session whose visible front keeps the card's colours.
 public class DeviceStandInScanTests
 {
     [Fact]
@@ -23,8 +23,9 @@ public class DeviceStandInScanTests
         {
             using (var g = Graphics.FromImage(front))
             {
-                g.Clear(Color.LightBlue);
-                g.DrawImage(code, 60, 260);
+                g.Clear(Color.Blue);
+                g.FillRectangle(Brushes.Red, 0, 0, 428, 540);
+                g.DrawImage(code, 120, 260); // right of centre and upright: the scanner turns nothing
             }
             front.Save(Path.Combine(card, "front.png"), ImageFormat.Png);
         }
@@ -49,7 +50,11 @@ public class DeviceStandInScanTests
         var outcome = await scanner.WaitForScanWithStatusAsync(timeout.Token);
 
         Assert.Equal(ScanWaitStatus.Captured, outcome.Status);
-        Assert.NotNull(outcome.Captured!.VisFrontImage);
+        using (var front = new Bitmap(new MemoryStream(outcome.Captured!.VisFrontImage!)))
+        {
+            Color left = front.GetPixel(front.Width / 4, front.Height / 8), right = front.GetPixel(front.Width * 3 / 4, front.Height / 8);
+            Assert.True(left.R > 200 && left.B < 60 && right.B > 200 && right.R < 60, $"left {left}, right {right}");
+        }
         Assert.NotNull(outcome.Captured.IrFrontImage);
         Assert.Contains("DAQD1234567", outcome.Captured.RawBarcodeData);
         Assert.True(Directory.Exists(card + ".scanned"));

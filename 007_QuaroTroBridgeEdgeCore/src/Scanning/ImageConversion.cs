@@ -85,6 +85,21 @@ internal static class ImageConversion
 
         // Any bytesPerPixel other than 1 is treated as 24-bit RGB.
         var pixelFormat = bytesPerPixel == 1 ? PixelFormat.Format8bppIndexed : PixelFormat.Format24bppRgb;
+        if (pixelFormat == PixelFormat.Format24bppRgb)
+        {
+            // Rows are copied into a bitmap that owns its memory (with its own padded stride), as
+            // Mono reads a 24-bit bitmap over an outside buffer as 32-bit.
+            using var rgb = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+            var data = rgb.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+            for (var y = 0; y < height; y++)
+            {
+                Marshal.Copy(pixels, y * stride, data.Scan0 + y * data.Stride, stride);
+            }
+
+            rgb.UnlockBits(data);
+            return EncodeJpeg(rgb, quality);
+        }
+
         // Pinned because the Bitmap wraps the array's address directly; the handle must outlive
         // every use of bmp and is freed in finally.
         var pinnedPixels = GCHandle.Alloc(pixels, GCHandleType.Pinned);
