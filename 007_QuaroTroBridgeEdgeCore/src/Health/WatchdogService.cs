@@ -345,7 +345,7 @@ public sealed class WatchdogService : BackgroundService, IHealthCheck
                 await Task.Delay(_checkInterval, stoppingToken);
 
                 var result = Check();
-                if (result.State != WatchdogState.Healthy)
+                if (result.State != HealthState.Healthy)
                 {
                     _logger.LogWarning("Watchdog: {Description}", result.Description);
                 }
