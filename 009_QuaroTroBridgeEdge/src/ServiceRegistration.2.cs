@@ -309,9 +309,15 @@ public static partial class ServiceRegistration
             services.AddSingleton<IOrientationService, EmguCvOrientationService>();
             var tesseractTuning = new TesseractTuningOptions();
             context.Configuration.GetSection("TesseractTuning").Bind(tesseractTuning);
-            // TesseractOcrService receives the TesseractTuning values bound once at startup. The
-            // same instance is also exposed as IMrzOcrService below.
-            services.AddSingleton(sp => ActivatorUtilities.CreateInstance<TesseractOcrService>(sp, tesseractTuning));
+            // TesseractOcrService receives the Vision tessdata settings and the TesseractTuning
+            // values bound once at startup, in English. The same instance is also exposed as
+            // IMrzOcrService below.
+            services.AddSingleton(sp => new TesseractOcrService(
+                sp.GetRequiredService<ILogger<TesseractOcrService>>(),
+                visionOpts.TessDataPath,
+                "eng",
+                tesseractTuning,
+                visionOpts.TessDataModelSet));
             services.AddSingleton<IOcrImagePreprocessor, OcrImagePreprocessor>();
             // With RapidOcr enabled there are two IOcrEngineAdapter registrations. IEnumerable
             // yields Tesseract, then RapidOcr, while a single resolve returns RapidOcr, the last

@@ -10,25 +10,25 @@ public interface IScannerSafeHost
     /// <summary>Creates the callback window; must run on the UI thread.</summary>
     void EnsureCreated();
 
-    /// <summary>Starts the scanner loop; it stops with the host.</summary>
+    /// <summary>Starts the scanners (bound to the host window) and their loop; they stop with the host.</summary>
     Task StartAsync(CancellationToken ct);
 }
 
 /// <summary>
-/// Vendor SDKs post their callbacks to a window of the thread that initialised them, so the window
-/// is created on the UI thread before any scanner starts.
+/// Vendor SDKs and the handheld's raw keyboard input post to a window of the thread that created
+/// it, so the window is created on the UI thread before the scanner manager starts.
 /// </summary>
 public sealed class MessageOnlyScannerHost : IScannerSafeHost, IDisposable
 {
-    private readonly ScannerLoop _loop;
+    private readonly IScannerManager _scanners;
     private readonly IHostApplicationLifetime _lifetime;
     private readonly ILogger<MessageOnlyScannerHost> _logger;
     private NativeWindow? _window;
     private int _started;
 
-    public MessageOnlyScannerHost(ScannerLoop loop, IHostApplicationLifetime lifetime, ILogger<MessageOnlyScannerHost> logger)
+    public MessageOnlyScannerHost(IScannerManager scanners, IHostApplicationLifetime lifetime, ILogger<MessageOnlyScannerHost> logger)
     {
-        _loop = loop;
+        _scanners = scanners;
         _lifetime = lifetime;
         _logger = logger;
     }
@@ -55,9 +55,9 @@ public sealed class MessageOnlyScannerHost : IScannerSafeHost, IDisposable
             return;
         }
 
-        await _loop.StartAsync(ct).ConfigureAwait(false);
-        _lifetime.ApplicationStopping.Register(() => _loop.StopAsync(CancellationToken.None).GetAwaiter().GetResult());
-        _logger.LogInformation("Scanner loop started");
+        await _scanners.StartAsync(Handle, ct).ConfigureAwait(false);
+        _lifetime.ApplicationStopping.Register(() => _scanners.StopAsync(CancellationToken.None).GetAwaiter().GetResult());
+        _logger.LogInformation("Scanners started");
     }
 
     public void Dispose()

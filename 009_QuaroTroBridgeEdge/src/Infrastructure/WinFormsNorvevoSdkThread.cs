@@ -66,6 +66,10 @@ public sealed class WinFormsNorvevoSdkThread : INorvevoSdkThread
             dispatcher.BeginInvoke(new Action(Application.ExitThread));
         }
 
-        return Task.Run(() => _thread?.Join(TimeSpan.FromSeconds(5)), ct);
+        return Task.Run(() =>
+        {
+            var stopped = _thread?.Join(TimeSpan.FromSeconds(2)) ?? true;
+            _logger.LogInformation("Norvevo SDK thread stop: exited={Exited}", stopped);
+        }, ct);
     }
 }
