@@ -4,6 +4,7 @@
 // force. Every other endpoint answers the way the server answers a machine that is not activated.
 // Usage: mono CloudStandIn.exe [port]   (default 8787; then set Cloud:ApiBase=http://127.0.0.1:<port>)
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -15,7 +16,7 @@ namespace CloudStandIn;
 public sealed class CloudStandInServer : IDisposable
 {
     private readonly HttpListener _listener = new();
-    private int _requests;
+    private readonly ConcurrentDictionary<string, int> _requests = new(StringComparer.OrdinalIgnoreCase);
 
     public CloudStandInServer(int port)
     {
@@ -25,8 +26,8 @@ public sealed class CloudStandInServer : IDisposable
 
     public string BaseAddress { get; }
 
-    /// <summary>Requests answered so far.</summary>
-    public int RequestCount => _requests;
+    /// <summary>Requests answered so far for one endpoint file name, e.g. "validate.php".</summary>
+    public int Requests(string endpoint) => _requests.TryGetValue(endpoint, out var count) ? count : 0;
 
     public void Start()
     {
@@ -75,9 +76,10 @@ public sealed class CloudStandInServer : IDisposable
             reader.ReadToEnd();
         }
 
-        Interlocked.Increment(ref _requests);
-        var (status, body) = Reply(context.Request.Url.AbsolutePath);
-        Console.WriteLine($"{context.Request.HttpMethod} {context.Request.Url.AbsolutePath} -> {status}");
+        var path = context.Request.Url.AbsolutePath;
+        _requests.AddOrUpdate(Path.GetFileName(path), 1, (_, count) => count + 1);
+        var (status, body) = Reply(path);
+        Console.WriteLine($"{context.Request.HttpMethod} {path} -> {status}");
         var bytes = Encoding.UTF8.GetBytes(body);
         context.Response.StatusCode = status;
         context.Response.ContentType = "application/json";

@@ -88,7 +88,7 @@ public sealed class StartPathTests : IDisposable
         var status = Activate(form, "ABCD-EFGH-JKLM-NPQR", done: s => s.StartsWith("Activation failed", StringComparison.Ordinal));
 
         Assert.Equal("Activation failed: Key not active/valid or has been deleted from database.", status);
-        Assert.True(server.RequestCount > 0);
+        Assert.Equal(1, server.Requests("validate.php"));
     }
 
     [Fact]
@@ -101,7 +101,7 @@ public sealed class StartPathTests : IDisposable
         var status = Activate(form, "   ", done: _ => true);
 
         Assert.Equal("Please enter a Bridge Key.", status);
-        Assert.Equal(0, server.RequestCount);
+        Assert.Equal(0, server.Requests("validate.php"));
     }
 
     private static CloudStandInServer StartServer()
