@@ -130,21 +130,31 @@ public sealed class StartPathTests : IDisposable
         })
         .Build();
 
-    // Types the key, clicks Activate and pumps messages until the status line settles.
+    // Types the key, clicks Activate and pumps messages until the status line settles. As on the
+    // program's UI thread, the form's awaits resume on this thread's message loop.
     private static string Activate(ActivationForm form, string key, Func<string, bool> done)
     {
         T Field<T>(string name) => (T)typeof(ActivationForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
-        form.Show();
-        Field<TextBox>("_keyInput").Text = key;
-        var status = Field<Label>("_statusLabel");
-        Field<Button>("_activateButton").PerformClick();
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!done(status.Text) && DateTime.UtcNow < deadline)
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try
         {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
+            form.Show();
+            Field<TextBox>("_keyInput").Text = key;
+            var status = Field<Label>("_statusLabel");
+            Field<Button>("_activateButton").PerformClick();
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (!done(status.Text) && DateTime.UtcNow < deadline)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
 
-        return status.Text;
+            return status.Text;
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
     }
 }
