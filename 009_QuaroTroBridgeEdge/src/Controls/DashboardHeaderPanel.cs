@@ -19,11 +19,13 @@ public sealed class DashboardHeaderPanel : Panel
     {
         _theme = theme;
         DoubleBuffered = true;
-        Size = new Size(300, 110);
+        Size = new Size(300, 128);
         BackColor = theme.Colors.Surface;
     }
 
-    internal string SummaryText => $"Today {_todayTotal} · Session {_currentSession} · Last scan {(_lastScanLocal is { } t ? t.ToString("HH:mm") : "—")}";
+    internal string SummaryText => $"Today {_todayTotal} · Session {_currentSession}";
+
+    internal string LastScanText => $"Last scan {(_lastScanLocal is { } t ? t.ToString("HH:mm") : "—")}";
 
     public void SetDashboardStats(int todayTotal, int currentSession, DateTime? lastScanLocal)
     {
@@ -45,10 +47,11 @@ public sealed class DashboardHeaderPanel : Panel
         using var titleFont = new Font(_theme.FontFamily, _theme.FontSizeNormal, FontStyle.Bold);
         using var smallFont = new Font(_theme.FontFamily, _theme.FontSizeSmall);
         TextRenderer.DrawText(g, SummaryText, titleFont, new Rectangle(10, 6, Width - 20, 22), colors.TextPrimary, TextFormatFlags.Left | TextFormatFlags.EndEllipsis);
+        TextRenderer.DrawText(g, LastScanText, smallFont, new Rectangle(10, 28, Width - 20, 18), colors.TextSecondary, TextFormatFlags.Left);
 
         var days = _weekly.Days;
         if (days.Count == 0) return;
-        var plot = new Rectangle(10, 34, Width - 20, Height - 56);
+        var plot = new Rectangle(10, 50, Width - 20, Height - 72);
         var max = Math.Max(1, _weekly.MaxDailyTotal);
         var slot = plot.Width / days.Count;
         for (var i = 0; i < days.Count; i++)

@@ -28,18 +28,18 @@ public sealed class AddToWatchBanListDialog : UserControl, IOverlayDismissible
     {
         _theme = theme;
         BackColor = theme.Colors.SurfaceElevated;
-        MinimumSize = new Size(560, 700);
+        MinimumSize = new Size(620, 560);
         Size = MinimumSize;
 
         var column = OverlayLayout.Column(theme);
         _titleLabel = OverlayLayout.Title(theme);
-        _idBox = OverlayLayout.Input(theme);
-        _firstNameBox = OverlayLayout.Input(theme);
-        _lastNameBox = OverlayLayout.Input(theme);
-        _dobBox = OverlayLayout.Input(theme, 200);
+        _idBox = OverlayLayout.Input(theme, 380);
+        _firstNameBox = OverlayLayout.Input(theme, 380);
+        _lastNameBox = OverlayLayout.Input(theme, 380);
+        _dobBox = OverlayLayout.Input(theme, 180);
         _reasonCombo = new ComboBox
         {
-            Width = 420,
+            Width = 380,
             DropDownStyle = ComboBoxStyle.DropDownList,
             Font = new Font(theme.FontFamily, theme.FontSizeNormal),
             BackColor = theme.Colors.Surface,
@@ -48,27 +48,32 @@ public sealed class AddToWatchBanListDialog : UserControl, IOverlayDismissible
         };
         _retentionDays = new NumericUpDown { Minimum = 0, Maximum = 3650, Value = 30, Width = 120 };
         ThemedDialogChrome.StyleNumericInput(_retentionDays, theme);
-        _permanentCheck = new CheckBox { Text = "Permanent", AutoSize = true, ForeColor = theme.Colors.TextPrimary };
+        _permanentCheck = new CheckBox { Text = "Permanent", AutoSize = true, ForeColor = theme.Colors.TextPrimary, Margin = new Padding(16, 6, 0, 0) };
         _permanentCheck.CheckedChanged += (_, _) => _retentionDays.Enabled = !_permanentCheck.Checked;
-        _notesBox = OverlayLayout.Input(theme);
+        _notesBox = OverlayLayout.Input(theme, 380);
         _notesBox.Multiline = true;
         _notesBox.Height = 70;
         _notesBox.MaxLength = 500;
         _validationLabel = OverlayLayout.Text(theme);
         _validationLabel.ForeColor = theme.Colors.VerdictDeny;
         _validationLabel.Visible = false;
-        column.Controls.AddRange(new Control[]
+        // Label beside field, so the whole form fits the shell's overlay area.
+        var grid = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Margin = new Padding(0, 8, 0, 0) };
+        void Row(string label, params Control[] fields)
         {
-            _titleLabel,
-            OverlayLayout.Text(theme, "ID Number", secondary: true), _idBox,
-            OverlayLayout.Text(theme, "First Name", secondary: true), _firstNameBox,
-            OverlayLayout.Text(theme, "Last Name", secondary: true), _lastNameBox,
-            OverlayLayout.Text(theme, "Date of Birth (YYYY-MM-DD)", secondary: true), _dobBox,
-            OverlayLayout.Text(theme, "Reason", secondary: true), _reasonCombo,
-            OverlayLayout.Text(theme, "Retention (days)", secondary: true), _retentionDays, _permanentCheck,
-            OverlayLayout.Text(theme, "Notes", secondary: true), _notesBox,
-            _validationLabel,
-        });
+            grid.Controls.Add(OverlayLayout.Text(theme, label, secondary: true));
+            var cell = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = Padding.Empty };
+            cell.Controls.AddRange(fields);
+            grid.Controls.Add(cell);
+        }
+        Row("ID Number", _idBox);
+        Row("First Name", _firstNameBox);
+        Row("Last Name", _lastNameBox);
+        Row("Date of Birth", _dobBox, OverlayLayout.Text(theme, "YYYY-MM-DD", secondary: true));
+        Row("Reason", _reasonCombo);
+        Row("Retention (days)", _retentionDays, _permanentCheck);
+        Row("Notes", _notesBox);
+        column.Controls.AddRange(new Control[] { _titleLabel, grid, _validationLabel });
 
         var buttons = OverlayLayout.ButtonRow(theme);
         _okButton = OverlayLayout.Button(theme, "Add", theme.Colors.AccentPrimary);
