@@ -16,12 +16,16 @@ public static class ProcessLifecycle
         Environment.CurrentDirectory = AppContext.BaseDirectory;
     }
 
-    /// <summary>Stops the hosted services within the token's budget; a timeout or fault is logged, never thrown.</summary>
+    /// <summary>
+    /// Stops the hosted services within the token's budget; a timeout or fault is logged, never
+    /// thrown. The stop runs on the thread pool: a caller blocking the UI thread on it must not be
+    /// needed by the services' own continuations.
+    /// </summary>
     public static async Task GracefulShutdownAsync(IHost host, CancellationToken ct)
     {
         try
         {
-            await host.StopAsync(ct).ConfigureAwait(false);
+            await Task.Run(() => host.StopAsync(ct)).ConfigureAwait(false);
             Serilog.Log.Information("Graceful shutdown complete");
         }
         catch (OperationCanceledException)

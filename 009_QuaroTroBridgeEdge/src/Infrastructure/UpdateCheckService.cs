@@ -47,11 +47,17 @@ public sealed class UpdateCheckService : BackgroundService, IHealthCheck
             return;
         }
 
-        await Task.Delay(_options.StartupDelay, stoppingToken).ConfigureAwait(false);
-        while (!stoppingToken.IsCancellationRequested)
+        try
         {
-            await CheckOnceAsync(stoppingToken).ConfigureAwait(false);
-            await Task.Delay(_options.CheckInterval, stoppingToken).ConfigureAwait(false);
+            await Task.Delay(_options.StartupDelay, stoppingToken).ConfigureAwait(false);
+            while (!stoppingToken.IsCancellationRequested)
+            {
+                await CheckOnceAsync(stoppingToken).ConfigureAwait(false);
+                await Task.Delay(_options.CheckInterval, stoppingToken).ConfigureAwait(false);
+            }
+        }
+        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+        {
         }
     }
 
