@@ -1,6 +1,8 @@
 using QuaroTro.Bridge.Edge.Controls;
 using QuaroTro.Bridge.Edge.Core.Configuration;
 using QuaroTro.Bridge.Edge.Core.Pipeline;
+using QuaroTro.Bridge.Edge.Core.UserAnnotations;
+using QuaroTro.Bridge.Edge.Core.WatchBan;
 using QuaroTro.Bridge.Edge.Infrastructure;
 using QuaroTro.Bridge.Edge.Navigation;
 using QuaroTro.Bridge.Edge.Overlays;
@@ -24,9 +26,11 @@ public sealed class ShellWindow : Form, IShellPresenter
     private readonly IOptionsMonitor<UiOptions> _uiOptions;
     private readonly PipelineEvents _events;
     private readonly IServiceProvider _services;
+    private readonly IThemeProvider _theme;
     private readonly ILogger<ShellWindow> _logger;
     private readonly Panel _content;
     private readonly Panel _overlayHost;
+    private readonly CommandBar _commandBar;
     private UserControl? _currentView;
     private UserControl? _currentOverlay;
     private bool _exiting;
@@ -44,6 +48,7 @@ public sealed class ShellWindow : Form, IShellPresenter
         _uiOptions = uiOptions;
         _events = events;
         _services = services;
+        _theme = theme;
         _logger = logger;
 
         Text = "QuaroTro Bridge Edge";
@@ -60,14 +65,14 @@ public sealed class ShellWindow : Form, IShellPresenter
         _overlayHost.Click += (_, _) => OnBackdropClicked();
         _overlayHost.Resize += (_, _) => CenterOverlay();
 
-        var commandBar = new CommandBar(theme) { Dock = DockStyle.Bottom };
-        commandBar.NavigationRequested += (_, target) => NavigateTo(target);
+        _commandBar = new CommandBar(theme) { Dock = DockStyle.Bottom };
+        _commandBar.NavigationRequested += (_, target) => NavigateTo(target);
         var titleBar = new TitleBar(theme) { Dock = DockStyle.Top };
         titleBar.ExitRequested += (_, _) => _ = RequestExitAsync("title_bar");
 
         Controls.Add(_overlayHost);
         Controls.Add(_content);
-        Controls.Add(commandBar);
+        Controls.Add(_commandBar);
         Controls.Add(titleBar);
 
         navigator.Attach(this);
@@ -181,14 +186,97 @@ public sealed class ShellWindow : Form, IShellPresenter
     private void ShowScanResult(ScanSession session, bool isLiveScan)
     {
         var view = (ScanResultView)_viewFactory.CreateScanResultView();
+        view.AddToBanRequested += (_, s) => _ = AddToListAsync(s, WatchBanListType.Ban);
+        view.AddToWatchRequested += (_, s) => _ = AddToListAsync(s, WatchBanListType.Watch);
+        view.AddNoteRequested += (_, s) => _ = AddNoteAsync(s);
+        view.AddFlagRequested += (_, s) => _ = AddFlagAsync(s);
+        view.CheckInRequested += (_, _) => _ = ShowManualCheckInOverlayAsync();
         Mount(view);
         view.ShowSession(session, isLiveScan);
+    }
+
+    // Result-screen actions on the scanned person: a watch/ban entry, a note or a flag.
+    private async Task AddToListAsync(ScanSession session, WatchBanListType listType)
+    {
+        var id = session.BarcodeData;
+        using var form = new AddToWatchBanOverlay(_theme);
+        form.Show(listType, id?.IdNumber, id?.FirstName ?? string.Empty, id?.LastName ?? string.Empty);
+        ShowOverlay(form);
+        var result = await form.GetResultAsync().ConfigureAwait(true);
+        HideOverlay();
+        if (result is null)
+        {
+            return;
+        }
+
+        await SaveAsync("watch/ban entry", () => _services.GetRequiredService<IWatchBanEntryAddService>().AddEntryAsync(
+            new WatchBanEntryAddRequest(
+                ListType: result.ListType,
+                IdNumber: id?.IdNumber ?? string.Empty,
+                FirstName: id?.FirstName ?? string.Empty,
+                LastName: id?.LastName ?? string.Empty,
+                DateOfBirth: id?.DateOfBirth,
+                Reason: result.Reason,
+                RetentionDays: result.RetentionDays,
+                IsPermanent: result.IsPermanent,
+                InlineNotes: result.Notes),
+            CancellationToken.None)).ConfigureAwait(true);
+    }
+
+    private async Task AddNoteAsync(ScanSession session)
+    {
+        using var prompt = new NoteOverlay(_theme);
+        ShowOverlay(prompt);
+        var text = await prompt.GetResultAsync().ConfigureAwait(true);
+        HideOverlay();
+        if (!string.IsNullOrWhiteSpace(text) && AnnotationKey(session) is { } key)
+        {
+            await SaveAsync("note", () => _services.GetRequiredService<IUserAnnotationStore>()
+                .AppendNoteAsync(key, new UserNoteEntry(text!, DateTime.UtcNow, Environment.UserName), CancellationToken.None)).ConfigureAwait(true);
+        }
+    }
+
+    private async Task AddFlagAsync(ScanSession session)
+    {
+        using var prompt = new FlagOverlay(_theme);
+        ShowOverlay(prompt);
+        var flag = await prompt.GetResultAsync().ConfigureAwait(true);
+        HideOverlay();
+        if (flag is not null && AnnotationKey(session) is { } key)
+        {
+            await SaveAsync("flag", () => _services.GetRequiredService<IUserAnnotationStore>()
+                .AppendFlagAsync(key, new UserFlagEntry(flag.FlagType, flag.Description, DateTime.UtcNow, Environment.UserName), CancellationToken.None)).ConfigureAwait(true);
+        }
+    }
+
+    private static UserAnnotationKey? AnnotationKey(ScanSession session)
+        => UserAnnotationKey.FromIdentity(session.BarcodeData?.IdNumber, session.BarcodeData?.FirstName, session.BarcodeData?.LastName, session.BarcodeData?.DateOfBirth);
+
+    private async Task SaveAsync(string what, Func<Task> save)
+    {
+        try
+        {
+            await save().ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Saving the {What} failed", what);
+            var alert = new AlertOverlay(_theme);
+            alert.ShowAlert("Not saved", $"The {what} could not be saved. Try again.", AlertOverlay.AlertIcon.Error);
+            alert.DismissRequested += (_, _) => HideOverlay();
+            ShowOverlay(alert);
+        }
     }
 
     private void Mount(UserControl view)
     {
         HideOverlayCore();
         var previous = _currentView;
+        if (previous is IContextualActions previousActions)
+        {
+            previousActions.ContextualActionsChanged -= OnContextualActionsChanged;
+        }
+
         view.Dock = DockStyle.Fill;
         _content.Controls.Add(view);
         _currentView = view;
@@ -198,7 +286,28 @@ public sealed class ShellWindow : Form, IShellPresenter
             previous.Dispose();
         }
 
+        if (view is IContextualActions actions)
+        {
+            actions.ContextualActionsChanged += OnContextualActionsChanged;
+        }
+
+        RefreshContextualActions();
         ViewChanged?.Invoke(this, view);
+    }
+
+    // The command bar offers the mounted view's actions (e.g. the scan result's card actions).
+    private void OnContextualActionsChanged(object? sender, EventArgs e) => OnUiThread(RefreshContextualActions);
+
+    private void RefreshContextualActions()
+    {
+        if (_currentView is IContextualActions actions)
+        {
+            _commandBar.SetContextualActions(actions.GetContextualActions());
+        }
+        else
+        {
+            _commandBar.ClearContextualActions();
+        }
     }
 
     private void HideOverlayCore()
