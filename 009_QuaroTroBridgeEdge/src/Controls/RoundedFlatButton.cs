@@ -13,7 +13,7 @@ public class RoundedFlatButton : Button
         UseVisualStyleBackColor = false;
     }
 
-    public int CornerRadius { get; set; } = 8;
+    private const int CornerRadius = 8;
 
     protected override void OnSizeChanged(EventArgs e)
     {

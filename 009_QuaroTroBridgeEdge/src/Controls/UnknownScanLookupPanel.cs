@@ -87,8 +87,6 @@ public sealed class UnknownScanLookupPanel : UserControl
 
     public string SearchText => _searchBox.Text;
 
-    internal IReadOnlyList<object> ResultsForTesting => _results.Items.Cast<object>().ToArray();
-
     /// <summary>Starts a fresh lookup: clears the search, the hits and the visitor form.</summary>
     public void Begin()
     {

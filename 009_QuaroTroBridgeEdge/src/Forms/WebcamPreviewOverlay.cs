@@ -42,8 +42,6 @@ public sealed class WebcamPreviewOverlay : Form
         _timer.Tick += (_, _) => ShowFrame();
     }
 
-    internal Image? CurrentFrame => _preview.Image;
-
     protected override void OnShown(EventArgs e)
     {
         base.OnShown(e);

@@ -53,8 +53,6 @@ public sealed class AlertOverlay : UserControl
     /// <summary>Raised when the operator closes the alert or picks an action.</summary>
     public event EventHandler? DismissRequested;
 
-    internal string TitleText => _titleLabel.Text;
-
     internal IEnumerable<Button> Buttons => _buttons.Controls.OfType<Button>();
 
     public void ShowAlert(string title, string message, AlertIcon icon, Image? photo = null, string? photoCaption = null)

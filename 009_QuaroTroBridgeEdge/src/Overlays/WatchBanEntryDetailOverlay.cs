@@ -21,7 +21,6 @@ public sealed class WatchBanEntryDetailOverlay : UserControl, IOverlayDismissibl
     private readonly IShellCloudProfileOpener? _profileOpener;
     private readonly ILogger _logger;
     private readonly SessionPhotoTiles _photos;
-    private readonly Label _notesLabel;
 
     public WatchBanEntryDetailOverlay(
         WatchBanEntry entry,
@@ -62,8 +61,7 @@ public sealed class WatchBanEntryDetailOverlay : UserControl, IOverlayDismissibl
         var folders = recentFolderPaths.Count > 0 ? recentFolderPaths
             : folderPath is null ? Array.Empty<string>() : new[] { folderPath };
         if (folders.Count > 0) _photos.LoadFromFolders(folders);
-        _notesLabel = OverlayLayout.Text(theme, FormatNotes(preloadedNotes), secondary: true);
-        column.Controls.AddRange(new Control[] { title, details, _photos, OverlayLayout.Text(theme, "Notes"), _notesLabel });
+        column.Controls.AddRange(new Control[] { title, details, _photos, OverlayLayout.Text(theme, "Notes"), OverlayLayout.Text(theme, FormatNotes(preloadedNotes), secondary: true) });
 
         var buttons = OverlayLayout.ButtonRow(theme);
         var close = OverlayLayout.Button(theme, "Close", theme.Colors.Surface, theme.Colors.TextPrimary);
@@ -91,8 +89,6 @@ public sealed class WatchBanEntryDetailOverlay : UserControl, IOverlayDismissibl
     public event EventHandler? RemoveRequested;
     public event EventHandler? ViewFullScanRequested;
     public event EventHandler? CloseRequested;
-
-    internal string NotesText => _notesLabel.Text;
 
     private static string FormatNotes(IReadOnlyList<UserNoteEntry> notes)
         => notes.Count == 0
