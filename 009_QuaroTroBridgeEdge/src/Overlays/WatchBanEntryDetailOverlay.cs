@@ -61,6 +61,7 @@ public sealed class WatchBanEntryDetailOverlay : UserControl, IOverlayDismissibl
         var folders = recentFolderPaths.Count > 0 ? recentFolderPaths
             : folderPath is null ? Array.Empty<string>() : new[] { folderPath };
         if (folders.Count > 0) _photos.LoadFromFolders(folders);
+        _photos.Visible = folders.Count > 0;
         column.Controls.AddRange(new Control[] { title, details, _photos, OverlayLayout.Text(theme, "Notes"), OverlayLayout.Text(theme, FormatNotes(preloadedNotes), secondary: true) });
 
         var buttons = OverlayLayout.ButtonRow(theme);

@@ -70,10 +70,18 @@ public sealed class StatsView : UserControl
         AddTile("Recent scans", Current.TotalScans, _theme.Colors.TextSecondary);
         _daily.SetData(Current.ByDay);
         _hours.SetData(Current.ByHour);
-        _verdicts.SetData(Current.ByVerdict);
+        _verdicts.SetData(Current.ByVerdict, Current.ByVerdict.Select(r => VerdictColor(r.Label)).ToArray());
         _states.SetData(Current.ByState);
         _scanners.SetData(Current.ByScanner);
     }
+
+    private Color VerdictColor(string verdict) => verdict.ToUpperInvariant() switch
+    {
+        "ALLOW" => _theme.Colors.VerdictAllow,
+        "DENY" => _theme.Colors.VerdictDeny,
+        "ERROR" => _theme.Colors.VerdictError,
+        _ => _theme.Colors.VerdictReview,
+    };
 
     private void AddTile(string caption, int value, Color color)
     {
