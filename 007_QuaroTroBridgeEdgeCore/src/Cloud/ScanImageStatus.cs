@@ -7,5 +7,4 @@ public enum ScanImageStatus
     NotImage,
     Skipped,
     Error,
-    Available,
 }

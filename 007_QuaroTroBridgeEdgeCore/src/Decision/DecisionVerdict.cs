@@ -7,7 +7,6 @@ public enum DecisionVerdict
     Deny,
     Error,
     AutoAccept,
-    Review,
     Approve,
     ISO,
     OverAge,

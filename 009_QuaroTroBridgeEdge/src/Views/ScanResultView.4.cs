@@ -98,7 +98,7 @@ public sealed partial class ScanResultView : UserControl, IContextualActions
         {
             DecisionVerdict.Allow => _theme.Colors.VerdictAllow,
             DecisionVerdict.Deny => _theme.Colors.VerdictDeny,
-            DecisionVerdict.Review => _theme.Colors.VerdictReview,
+            DecisionVerdict.ManualReview => _theme.Colors.VerdictReview,
             DecisionVerdict.Error => _theme.Colors.VerdictError,
             _ => _theme.Colors.VerdictError,
         };

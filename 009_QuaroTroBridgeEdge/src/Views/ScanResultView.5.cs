@@ -545,7 +545,7 @@ public sealed partial class ScanResultView : UserControl, IContextualActions
                     null,
                     sessionId,
                     ct).ConfigureAwait(false);
-                if (result.Status == ScanImageStatus.Available && result.Bytes is { Length: > 0 } card)
+                if (result.Status == ScanImageStatus.Ok && result.Bytes is { Length: > 0 } card)
                 {
                     cardBytes = card;
                     RunOnUi(sessionId, () =>
@@ -571,7 +571,7 @@ public sealed partial class ScanResultView : UserControl, IContextualActions
 
                 // The portrait is used only while this session is still current and has no face
                 // crop of its own.
-                if (profileResult.Status == ScanImageStatus.Available
+                if (profileResult.Status == ScanImageStatus.Ok
                     && profileResult.Bytes is { Length: > 0 } jpeg
                     && string.Equals(_session?.SessionId, sessionId, StringComparison.Ordinal)
                     && _session?.FaceResult?.CroppedJpeg is not { Length: > 0 })
