@@ -356,7 +356,7 @@ internal static class Program
                     // relaunch cue.
                     cleanUptimeCts.Cancel();
                     sessionSentinel.Delete();
-                    Task.Run(() => host.StopAsync()).GetAwaiter().GetResult();
+                    ProcessLifecycle.GracefulShutdownAsync(host, CancellationToken.None).GetAwaiter().GetResult();
                     host.Dispose();
                     return;
                 }
@@ -368,7 +368,7 @@ internal static class Program
                     Log.Information("User cancelled activation — exiting");
                     cleanUptimeCts.Cancel();
                     sessionSentinel.Delete();
-                    Task.Run(() => host.StopAsync()).GetAwaiter().GetResult();
+                    ProcessLifecycle.GracefulShutdownAsync(host, CancellationToken.None).GetAwaiter().GetResult();
                     host.Dispose();
                     return;
                 }
@@ -1006,7 +1006,7 @@ internal static class Program
                     MessageBoxIcon.Error);
                 cleanUptimeCts.Cancel();
                 sessionSentinel.Delete();
-                Task.Run(() => host.StopAsync()).GetAwaiter().GetResult();
+                ProcessLifecycle.GracefulShutdownAsync(host, CancellationToken.None).GetAwaiter().GetResult();
                 host.Dispose();
                 return false;
             }
@@ -1027,7 +1027,7 @@ internal static class Program
                     MessageBoxIcon.Error);
                 cleanUptimeCts.Cancel();
                 sessionSentinel.Delete();
-                Task.Run(() => host.StopAsync()).GetAwaiter().GetResult();
+                ProcessLifecycle.GracefulShutdownAsync(host, CancellationToken.None).GetAwaiter().GetResult();
                 host.Dispose();
                 return false;
             }
@@ -1065,7 +1065,7 @@ internal static class Program
                 Log.Information("Operator did not accept EULA — exiting");
                 cleanUptimeCts.Cancel();
                 sessionSentinel.Delete();
-                Task.Run(() => host.StopAsync()).GetAwaiter().GetResult();
+                ProcessLifecycle.GracefulShutdownAsync(host, CancellationToken.None).GetAwaiter().GetResult();
                 host.Dispose();
                 return false;
             }
@@ -1075,7 +1075,7 @@ internal static class Program
                 Log.Error("EULA acceptance could not be persisted — exiting");
                 cleanUptimeCts.Cancel();
                 sessionSentinel.Delete();
-                Task.Run(() => host.StopAsync()).GetAwaiter().GetResult();
+                ProcessLifecycle.GracefulShutdownAsync(host, CancellationToken.None).GetAwaiter().GetResult();
                 host.Dispose();
                 return false;
             }
@@ -1090,7 +1090,7 @@ internal static class Program
             {
                 cleanUptimeCts.Cancel();
                 sessionSentinel.Delete();
-                Task.Run(() => host.StopAsync()).GetAwaiter().GetResult();
+                ProcessLifecycle.GracefulShutdownAsync(host, CancellationToken.None).GetAwaiter().GetResult();
                 host.Dispose();
             }
             catch (Exception cleanupEx)
