@@ -678,6 +678,11 @@ internal static class Program
         {
             state.MainForm = host.Services.GetRequiredService<ShellWindow>();
             state.AppContext = host.Services.GetRequiredService<BridgeApplicationContext>();
+            // The tray icon and the notification service hold UI objects too. Created here, they
+            // are not created by the first hosted service that needs them on this init thread,
+            // which would give this thread a UI context without a message loop.
+            host.Services.GetRequiredService<ITrayMenuActions>();
+            host.Services.GetRequiredService<QuaroTro.Bridge.Edge.Notifications.INotificationService>();
         }));
 
         var readiness = new BootReadiness(host.Services.GetRequiredService<ILogger<BootReadiness>>());
