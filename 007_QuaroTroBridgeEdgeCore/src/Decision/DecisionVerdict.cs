@@ -6,9 +6,6 @@ public enum DecisionVerdict
     ManualReview,
     Deny,
     Error,
-    AutoAccept,
-    Approve,
     ISO,
     OverAge,
-    Rejected,
 }

@@ -6,5 +6,4 @@ public enum FraudCheckStatus
     TimedOut,
     Cancelled,
     Faulted,
-    Ok,
 }

@@ -523,7 +523,7 @@ public sealed class ScanAnalysisConsoleForm : Form
             verdictText = verdict.ToString().ToUpperInvariant();
             headerStatus = verdict switch
             {
-                DecisionVerdict.Approve => VisualStatus.Good,
+                DecisionVerdict.Allow => VisualStatus.Good,
                 DecisionVerdict.ManualReview => VisualStatus.Marginal,
                 DecisionVerdict.Deny => VisualStatus.Failed,
                 DecisionVerdict.Error => VisualStatus.Error,
@@ -1353,7 +1353,7 @@ public sealed class ScanAnalysisConsoleForm : Form
 
         return snap.Verdict switch
         {
-            DecisionVerdict.Approve => VisualStatus.Good,
+            DecisionVerdict.Allow => VisualStatus.Good,
             DecisionVerdict.ManualReview => VisualStatus.Marginal,
             DecisionVerdict.Deny => VisualStatus.Failed,
             DecisionVerdict.Error => VisualStatus.Error,
@@ -1407,9 +1407,9 @@ public sealed class ScanAnalysisConsoleForm : Form
         {
             return VisualStatus.NotApplicable;
         }
-        // A check whose Status is not Ok is shown as Info before its score is examined, so its
+        // A check whose Status is not Completed is shown as Info before its score is examined, so its
         // score never colours the row.
-        if (row.Status != FraudCheckStatus.Ok)
+        if (row.Status != FraudCheckStatus.Completed)
         {
             return VisualStatus.Info;
         }

@@ -35,7 +35,7 @@ public sealed class SoundCueService : ISoundCueService, IDisposable
                 break;
             case DecisionVerdict.OverAge:
             case DecisionVerdict.ManualReview:
-            case DecisionVerdict.Rejected:
+            case DecisionVerdict.Deny:
                 PlayAlert();
                 break;
         }
