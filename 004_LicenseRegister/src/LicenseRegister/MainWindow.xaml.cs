@@ -355,7 +355,9 @@ namespace LicenseRegister
                 byte[] buffer = Encoding.ASCII.GetBytes(data);
                 int timeout = 2000;
 
-                PingReply reply = pingSender.Send("203.0.113.10", timeout, buffer, options);
+                // The server pinged is the one the settings file names for registration.
+                string strServer = new Uri(new IniFile.ClassIniFile(System.Environment.CurrentDirectory + "\\LiceneseRegisterSetting.ini").GetString("Server", "register_url", "http://203.0.113.10/BelmezaAPP/register.php")).Host;
+                PingReply reply = pingSender.Send(strServer, timeout, buffer, options);
                 if (reply.Status == IPStatus.Success)
                 {
                     Console.WriteLine("Address: {0}", reply.Address.ToString());
