@@ -22,40 +22,13 @@
 #include <strings.h>
 #include <sys/stat.h>
 #include <unistd.h>
+#include "common.h"
 
 #define MAX_MODULES 64
-#define PATH_CAP 4096
 
 static struct { uintptr_t base; void *handle; } modules[MAX_MODULES];
 static char dll_directory[PATH_CAP];
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
-
-static void utf16_to_utf8(const uint16_t *src, char *dst, size_t cap)
-{
-    size_t n = 0;
-    for (; src && *src && n + 4 < cap; src++) {
-        uint32_t c = *src;
-        if (c >= 0xD800 && c < 0xDC00 && src[1] >= 0xDC00 && src[1] < 0xE000) {
-            c = 0x10000 + ((c - 0xD800) << 10) + (*++src - 0xDC00);
-        }
-        if (c < 0x80) {
-            dst[n++] = (char)c;
-        } else if (c < 0x800) {
-            dst[n++] = (char)(0xC0 | c >> 6);
-            dst[n++] = (char)(0x80 | (c & 0x3F));
-        } else if (c < 0x10000) {
-            dst[n++] = (char)(0xE0 | c >> 12);
-            dst[n++] = (char)(0x80 | ((c >> 6) & 0x3F));
-            dst[n++] = (char)(0x80 | (c & 0x3F));
-        } else {
-            dst[n++] = (char)(0xF0 | c >> 18);
-            dst[n++] = (char)(0x80 | ((c >> 12) & 0x3F));
-            dst[n++] = (char)(0x80 | ((c >> 6) & 0x3F));
-            dst[n++] = (char)(0x80 | (c & 0x3F));
-        }
-    }
-    dst[n] = 0;
-}
 
 /* Finds dir/name, ignoring letter case in the file name as Windows does. */
 static int find_in_dir(const char *dir, const char *name, char *out)
