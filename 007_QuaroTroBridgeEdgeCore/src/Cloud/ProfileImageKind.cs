@@ -4,6 +4,4 @@ public enum ProfileImageKind
 {
     FaceCrop,
     Webcam,
-    Face,
-    Card,
 }

@@ -4,5 +4,4 @@ public enum IdlePresentationMode
 {
     DockOnly,
     Dashboard,
-    Dock,
 }

@@ -610,8 +610,7 @@ public static class DisplayFormatters
         // compare the printed face to the presenter manually. Suppress the
         // "Check ID manually" pill — it is an artifact of the industrial-OCR
         // pipeline, not a signal.
-        if (session.ScannerFamily is ScannerFamily.Hardware
-            or ScannerFamily.KeyboardWedge
+        if (session.ScannerFamily is ScannerFamily.Handheld
             or ScannerFamily.Remote)
         {
             return CropReliabilityWarning.None;

@@ -37,9 +37,4 @@ public enum ReviewReason
     FaceMatchLowConfidence,
     DocumentTampered,
     DocumentAuthenticityFailed,
-    DuplicateScanTransientLatch,
-    BanListMatched,
-    WatchListMatched,
-    DuplicateDataAlert,
-    DocumentExpired,
 }

@@ -3,9 +3,6 @@ namespace QuaroTro.Bridge.Edge.Core.FaceDetection;
 public enum FaceDetectionModelMode
 {
     Unavailable,
-    DnnSsd,
-    YuNet,
-    HaarOnly,
     YuNetOnly,
     Dnn,
     Haar,

@@ -31,15 +31,15 @@ public sealed class FaceModelHealthCheck : IHealthCheck
         {
             // Healthy even though Haar may be absent: YuNet serves both the portrait crop and
             // the orientation probe.
-            FaceDetectionModelMode.YuNet => HealthCheckResult.Healthy(
+            FaceDetectionModelMode.YuNetOnly => HealthCheckResult.Healthy(
                 $"YuNet active ({status.DnnModelFile}), serving both the portrait crop and the " +
                 $"orientation probe; Haar arbiter {(status.HaarCascadeFile is not null ? "available" : "unavailable")}"),
-            FaceDetectionModelMode.DnnSsd => HealthCheckResult.Healthy(
+            FaceDetectionModelMode.Dnn => HealthCheckResult.Healthy(
                 $"DNN SSD active ({status.DnnModelFile}), Haar orientation arbiter " +
                 (status.HaarCascadeFile is not null ? "available" : "unavailable")),
             // The Haar cascade alone arbitrates orientation but cannot produce a portrait, so
             // this must surface on the health page.
-            FaceDetectionModelMode.HaarOnly => HealthCheckResult.Unhealthy(
+            FaceDetectionModelMode.Haar => HealthCheckResult.Unhealthy(
                 "DNN face model missing - only the Haar cascade loaded (" + status.HaarCascadeFile +
                 "), which arbitrates orientation but cannot produce a portrait. No scan will capture " +
                 "a profile photo in this state. Reinstall the bridge to restore models/face.", null),

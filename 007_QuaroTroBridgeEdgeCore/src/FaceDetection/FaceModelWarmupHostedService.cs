@@ -65,8 +65,8 @@ public sealed class FaceModelWarmupHostedService : IHostedService
             var status = await Task.Run(_detector.GetModelStatus, ct).ConfigureAwait(false);
             switch (status.Mode)
             {
-                case FaceDetectionModelMode.DnnSsd:
-                case FaceDetectionModelMode.YuNet:
+                case FaceDetectionModelMode.Dnn:
+                case FaceDetectionModelMode.YuNetOnly:
                     _logger.LogInformation(
                         "Face model warm-up completed: mode={Mode} weights={Weights} haar={Haar}",
                         status.Mode,
@@ -74,7 +74,7 @@ public sealed class FaceModelWarmupHostedService : IHostedService
                         status.HaarCascadeFile ?? "unavailable");
                     break;
 
-                case FaceDetectionModelMode.HaarOnly:
+                case FaceDetectionModelMode.Haar:
                     _logger.LogError(
                         "Face model warm-up: DNN SSD unavailable, running HAAR-ONLY ({Haar}). " +
                         "Profile photos will be unreliable (missed faces, ghost crops, no 180-degree orientation correction). " +

@@ -2,7 +2,6 @@ namespace QuaroTro.Bridge.Edge.Core.Scanning;
 
 public enum BelmezaCaptureStatus
 {
-    Idle,
     Captured,
     Failed,
     Cancelled,

@@ -435,7 +435,7 @@ public sealed class BelmezaScanner : IScanner, IDisposable
             var timeout = TimeSpan.FromMilliseconds(Math.Clamp(_options.ScanTimeoutMs, 1000, 120000));
             var result = _engine.CaptureVisIr(timeout, ct, mode, onArmed);
 
-            if (result.Status == BelmezaCaptureStatus.Idle)
+            if (result.Status == BelmezaCaptureStatus.Timeout)
             {
                 var idleCount = Interlocked.Increment(ref _idleOutcomeCount);
                 // Logs the first idle outcome and then every hundredth (1, 100, 200, ...) to keep

@@ -12,13 +12,8 @@ public enum ScannerFamily
     Belmeza,
     IndustrialOcr,
     RemoteInspection,
-    Hardware,
-    KeyboardWedge,
     BioSelfie,
     Webcam,
     LookupOverride,
-    RemoteBridgeSync,
     Mock,
-    EseekM500,
-    BelmezaSecureScan,
 }

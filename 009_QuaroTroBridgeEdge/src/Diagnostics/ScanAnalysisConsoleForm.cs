@@ -1154,10 +1154,10 @@ public sealed class ScanAnalysisConsoleForm : Form
             var faceStatus = face.HasFace
                 ? face.TierUsed switch
                 {
-                    FaceDetectionTier.VendorPhotoShortCircuit => VisualStatus.Good,
-                    FaceDetectionTier.IrChannel => VisualStatus.Good,
+                    FaceDetectionTier.VendorPhotoCrop => VisualStatus.Good,
+                    FaceDetectionTier.DnnIrChannel => VisualStatus.Good,
                     FaceDetectionTier.BackChannel => VisualStatus.Good,
-                    FaceDetectionTier.VisChannel => VisualStatus.Good,
+                    FaceDetectionTier.DnnVisChannel => VisualStatus.Good,
                     FaceDetectionTier.DuplicatePhotoLocalization => VisualStatus.Marginal,
                     FaceDetectionTier.InnerLargestLeftCenter => VisualStatus.Marginal,
                     FaceDetectionTier.YunetFallback => VisualStatus.Marginal,

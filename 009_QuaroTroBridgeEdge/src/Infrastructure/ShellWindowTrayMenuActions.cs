@@ -797,7 +797,7 @@ public sealed class ShellWindowTrayMenuActions : ITrayMenuActions
     private void ShowAtMain(NavigationTarget target)
     {
         // In the dock idle mode a Home request only navigates; the shell stays as it is.
-        if (target == NavigationTarget.Home && _shell.CurrentIdleMode == IdlePresentationMode.Dock)
+        if (target == NavigationTarget.Home && _shell.CurrentIdleMode == IdlePresentationMode.DockOnly)
         {
             // In the dock idle mode the shell is not shown, restored or activated.
             _shell.NavigateTo(NavigationTarget.Home);

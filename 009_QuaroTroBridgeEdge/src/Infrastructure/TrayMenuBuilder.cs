@@ -406,9 +406,9 @@ public sealed class TrayMenuBuilder
 
         SetLabel(TrayMenuItemId.ScannerStatusHeader, statusText);
 
-        SetScannerStatusItem(TrayMenuItemId.ScannerStatusM500, "E-Seek M500", scanners, ScannerFamily.EseekM500);
+        SetScannerStatusItem(TrayMenuItemId.ScannerStatusM500, "E-Seek M500", scanners, ScannerFamily.M500);
         SetScannerStatusItem(TrayMenuItemId.ScannerStatusNorvevo, "Norvevo Scanner", scanners, ScannerFamily.Norvevo);
-        SetScannerStatusItem(TrayMenuItemId.ScannerStatusBelmeza, "Belmeza SecureScan", scanners, ScannerFamily.BelmezaSecureScan);
+        SetScannerStatusItem(TrayMenuItemId.ScannerStatusBelmeza, "Belmeza SecureScan", scanners, ScannerFamily.Belmeza);
     }
 
     private void SetScannerStatusItem(TrayMenuItemId id, string label, IScannerManager scanners, ScannerFamily family)
@@ -474,10 +474,10 @@ public sealed class TrayMenuBuilder
             // Handheld uses its auto-start-on-boot flag, and any other family counts as on.
             var enabled = family switch
             {
-                ScannerFamily.EseekM500 => settings.EnableM500 ?? true,
+                ScannerFamily.M500 => settings.EnableM500 ?? true,
                 ScannerFamily.Norvevo => settings.EnableNorvevo ?? true,
                 ScannerFamily.Handheld => settings.HandheldAutoStartOnBoot,
-                ScannerFamily.BelmezaSecureScan => settings.EnableBelmeza ?? false,
+                ScannerFamily.Belmeza => settings.EnableBelmeza ?? false,
                 _ => true,
             };
 

@@ -560,8 +560,8 @@ public sealed class GalleryDetailOverlay : UserControl, IOverlayDismissible
     {
         if (_profileImageCache is null || _profileId is null) return;
 
-        TryFillTileFromProfileCache(ProfileImageKind.Face, PhotoTileKind.Webcam);
-        TryFillTileFromProfileCache(ProfileImageKind.Card, PhotoTileKind.IdPortrait);
+        TryFillTileFromProfileCache(ProfileImageKind.Webcam, PhotoTileKind.Webcam);
+        TryFillTileFromProfileCache(ProfileImageKind.FaceCrop, PhotoTileKind.IdPortrait);
     }
 
     private void TryFillTileFromProfileCache(ProfileImageKind kind, PhotoTileKind tile)
@@ -604,10 +604,10 @@ public sealed class GalleryDetailOverlay : UserControl, IOverlayDismissible
         PhotoTileKind tile;
         switch (e.Kind)
         {
-            // Same mapping as TryFillTilesFromProfileCache: the Card image fills the ID Portrait
-            // tile and Face fills the Webcam tile.
-            case ProfileImageKind.Card: tile = PhotoTileKind.IdPortrait; break;
-            case ProfileImageKind.Face: tile = PhotoTileKind.Webcam; break;
+            // Same mapping as TryFillTilesFromProfileCache: the FaceCrop image fills the ID Portrait
+            // tile and Webcam fills the Webcam tile.
+            case ProfileImageKind.FaceCrop: tile = PhotoTileKind.IdPortrait; break;
+            case ProfileImageKind.Webcam: tile = PhotoTileKind.Webcam; break;
             default:
                 _logger.LogDebug(
                     "Gallery detail ignoring unmapped cloud profile image kind {Kind}", e.Kind);
@@ -808,11 +808,11 @@ public sealed class GalleryDetailOverlay : UserControl, IOverlayDismissible
                 .ConfigureAwait(true);
             var message = result.Outcome switch
             {
-                PortalOpenOutcome.AutoLoggedIn => "Opened cloud profile in your browser.",
-                PortalOpenOutcome.ReusedExistingTab => "Opened cloud profile page in your browser.",
-                PortalOpenOutcome.FellBackToPortalRoot => "Auto-login unavailable — opened tenant portal root.",
-                PortalOpenOutcome.Cancelled => "Cancelled.",
-                PortalOpenOutcome.InvalidPin => "Invalid PIN.",
+                PortalOpenOutcome.OpenedAutoLogin => "Opened cloud profile in your browser.",
+                PortalOpenOutcome.OpenedDashboardFallback => "Opened cloud profile page in your browser.",
+                PortalOpenOutcome.OpenedTenantRootFallback => "Auto-login unavailable — opened tenant portal root.",
+                PortalOpenOutcome.PinCancelled => "Cancelled.",
+                PortalOpenOutcome.PinRejected => "Invalid PIN.",
                 _ => "Couldn't open cloud profile.",
             };
             SetNotesText(message);

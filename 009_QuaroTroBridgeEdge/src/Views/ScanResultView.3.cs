@@ -516,11 +516,11 @@ public sealed partial class ScanResultView : UserControl, IContextualActions
             return;
         }
 
-        // Prompts only for allowed duplicate scans carrying the transient-latch reason whose
+        // Prompts only for allowed scans carrying the duplicate-scan reason whose
         // elapsed time is strictly greater than the threshold; an elapsed time equal to the
         // threshold does not prompt.
         if (_session.Decision?.Verdict != DecisionVerdict.Allow ||
-            !_session.Decision.Reasons.Contains(ReviewReason.DuplicateScanTransientLatch) ||
+            !_session.Decision.Reasons.Contains(ReviewReason.DuplicateScan) ||
             _session.DuplicateElapsed is not { } elapsed ||
             elapsed <= _occupancyRecountPromptAfter)
         {

@@ -105,12 +105,12 @@ public sealed partial class ScanResultView : UserControl, IContextualActions
 
         // Ban and watch lists override the verdict color on any verdict, including allow.
         // A ban match on an allow scan means the ID is fine but the person is banned.
-        if (decision.Reasons.Contains(ReviewReason.BanListMatched))
+        if (decision.Reasons.Contains(ReviewReason.BanListMatch))
             bannerColor = _theme.Colors.BadgeBan;
-        else if (decision.Reasons.Contains(ReviewReason.WatchListMatched))
+        else if (decision.Reasons.Contains(ReviewReason.WatchListMatch))
             bannerColor = _theme.Colors.BadgeWatch;
         else if (decision.Verdict == DecisionVerdict.Allow
-                 && decision.Reasons.Contains(ReviewReason.DuplicateDataAlert))
+                 && decision.Reasons.Contains(ReviewReason.DuplicateScan))
             bannerColor = _theme.Colors.AlertDuplicate;
 
         _verdictBanner.BackColor = bannerColor;
@@ -134,15 +134,15 @@ public sealed partial class ScanResultView : UserControl, IContextualActions
     private void UpdateSubBanners(DecisionOutcome decision, ScanSession session)
     {
         // Expired banner — shown unless expiry is the leading reason of the decision.
-        bool expired = decision.Reasons.Contains(ReviewReason.DocumentExpired);
+        bool expired = decision.Reasons.Contains(ReviewReason.ExpiredId);
         // Expiry that leads the reasons list keeps this banner hidden. Expiry listed behind
         // another reason still shows it.
         bool dobOnlyExpiredBasis = decision.Reasons.Count > 0
-                                   && decision.Reasons[0] == ReviewReason.DocumentExpired;
+                                   && decision.Reasons[0] == ReviewReason.ExpiredId;
         _expiredBanner.Visible = expired && !dobOnlyExpiredBasis;
 
         // Duplicate banner
-        bool isDuplicate = decision.Reasons.Contains(ReviewReason.DuplicateDataAlert);
+        bool isDuplicate = decision.Reasons.Contains(ReviewReason.DuplicateScan);
         _duplicateBanner.Visible = isDuplicate;
         if (isDuplicate)
         {
@@ -344,8 +344,8 @@ public sealed partial class ScanResultView : UserControl, IContextualActions
     private void PopulateBadges(DecisionOutcome decision, ScanSession session)
     {
         // Ban and watch chips are independent, so both can show at once.
-        _banChip.Visible = decision.Reasons.Contains(ReviewReason.BanListMatched);
-        _watchChip.Visible = decision.Reasons.Contains(ReviewReason.WatchListMatched);
+        _banChip.Visible = decision.Reasons.Contains(ReviewReason.BanListMatch);
+        _watchChip.Visible = decision.Reasons.Contains(ReviewReason.WatchListMatch);
 
         // Verified badge — NULL means no verification was attempted: keep the chip hidden
         // rather than asserting UNVERIFIED, which would conflate "not checked" with
@@ -471,13 +471,13 @@ public sealed partial class ScanResultView : UserControl, IContextualActions
     private void PopulateIdentity(ScanSession session)
     {
         // The == true turns a missing decision into "not banned".
-        bool isBanned = session.Decision?.Reasons.Contains(ReviewReason.BanListMatched) == true;
+        bool isBanned = session.Decision?.Reasons.Contains(ReviewReason.BanListMatch) == true;
 
         var fullName = DisplayFormatters.FormatIdentity(session);
 
         // For a remote bridge-sync scan, append the sending station's name so the operator
         // sees where the scan came from. Ban red still wins; local scans keep the bare name.
-        if (session.ScannerFamily == ScannerFamily.RemoteBridgeSync
+        if (session.ScannerFamily == ScannerFamily.Remote
             && !string.IsNullOrWhiteSpace(session.RemoteStationName))
         {
             string bridgeId = session.RemoteStationName.Trim();

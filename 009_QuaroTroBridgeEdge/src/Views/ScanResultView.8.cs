@@ -130,7 +130,7 @@ public sealed partial class ScanResultView
     private void ApplyReferenceImage(ProfileImageKind kind, byte[] bytes, DateTimeOffset? capturedAt)
     {
         if (bytes is not { Length: > 0 }) return;
-        if (kind is ProfileImageKind.FaceCrop or ProfileImageKind.Face)
+        if (kind is ProfileImageKind.FaceCrop)
         {
             if (_scanProfileImagePainted || _session?.FaceResult?.CroppedJpeg is { Length: > 0 }) return;
             _referenceFaceBytes = bytes;
@@ -176,7 +176,7 @@ public sealed partial class ScanResultView
         RunOnUi(boundSession, () =>
         {
             if (_referenceProfileId != e.ProfileId) return;
-            if (e.Kind is ProfileImageKind.FaceCrop or ProfileImageKind.Face)
+            if (e.Kind is ProfileImageKind.FaceCrop)
             {
                 BeginPriorVisitPortrait(e.Bytes);
             }

@@ -307,10 +307,10 @@ public sealed class SettingsPaneDialog : Form
                     CancellationToken.None)
                 .ConfigureAwait(true);
 
-            // Opened, AlreadyOpen and Unavailable all report success to the pane. A status message
-            // is set only for OpenFailed; other outcomes report false with no message.
-            opened = result.Outcome is PortalOpenOutcome.Opened or PortalOpenOutcome.AlreadyOpen or PortalOpenOutcome.Unavailable;
-            if (!opened && result.Outcome == PortalOpenOutcome.OpenFailed)
+            // OpenedAutoLogin, OpenedDashboardFallback and OpenedTenantRootFallback all report success to the pane. A status message
+            // is set only for Aborted; other outcomes report false with no message.
+            opened = result.Outcome is PortalOpenOutcome.OpenedAutoLogin or PortalOpenOutcome.OpenedDashboardFallback or PortalOpenOutcome.OpenedTenantRootFallback;
+            if (!opened && result.Outcome == PortalOpenOutcome.Aborted)
             {
                 statusMessage = "Couldn't open cloud settings";
             }
