@@ -201,5 +201,6 @@ public class ImagingOcrTests
 
         Assert.Equal(new FaceModelStatus(FaceDetectionModelMode.Haar, null!, "haarcascade_frontalface_default.xml"), haar.GetModelStatus());
         Assert.Equal(FaceDetectionModelMode.Unavailable, none.GetModelStatus().Mode);
+        Assert.Contains("only the Haar cascade loaded", new FaceModelHealthCheck(haar).Check().Description);
     }
 }

@@ -5,6 +5,7 @@ using QuaroTro.Bridge.Edge.Core.Cloud;
 using QuaroTro.Bridge.Edge.Core.Configuration;
 using QuaroTro.Bridge.Edge.Core.Decision;
 using QuaroTro.Bridge.Edge.Core.Identity;
+using QuaroTro.Bridge.Edge.Core.Pipeline;
 using QuaroTro.Bridge.Edge.Core.Scanning;
 using QuaroTro.Bridge.Edge.Core.WatchBan;
 using Xunit;
@@ -84,6 +85,17 @@ public class RulesTests
     [InlineData(12, false)]
     public void Update_install_window_wraps_past_midnight(int hour, bool inside) =>
         Assert.Equal(inside, StaleUpdatePolicy.IsWithinWindow(new TimeOnly(hour, 0), new TimeOnly(22, 0), new TimeOnly(8, 0)));
+
+    [Fact]
+    public void Handheld_scan_without_a_face_crop_is_not_marked_check_id_manually()
+    {
+        bool Warns(ScannerFamily family) => DisplayFormatters.BuildCropReliabilityWarning(new ScanSession
+        {
+            SessionId = "s", Stage = PipelineStage.Decided, ScannerFamily = family, CapturedAtUtc = DateTime.UtcNow, BarcodeData = Card("D1", "SMITH", null),
+        }).ShouldWarn;
+        Assert.False(Warns(ScannerFamily.Handheld));
+        Assert.True(Warns(ScannerFamily.M500));
+    }
 
     private sealed class RefusingFactory : IHttpClientFactory
     {
