@@ -8,10 +8,18 @@ extern "C" {
 
 extern "C" int barcode_read(const unsigned char *grey, int w, int h, int stride, barcode_t *out, int max)
 {
+    /* Debian's zxing-cpp 1.4 aborts when it may return more than one linear result, so the 2D
+     * symbols are read in one pass and the linear ones in a second, limited to one symbol. */
+    ZXing::ImageView view(grey, w, h, ZXing::ImageFormat::Lum, stride);
     ZXing::DecodeHints hints;
     hints.setTryHarder(true);
     hints.setTryRotate(true);
-    auto results = ZXing::ReadBarcodes(ZXing::ImageView(grey, w, h, ZXing::ImageFormat::Lum, stride), hints);
+    hints.setFormats(ZXing::BarcodeFormat::MatrixCodes);
+    auto results = ZXing::ReadBarcodes(view, hints);
+    hints.setFormats(ZXing::BarcodeFormat::LinearCodes);
+    hints.setMaxNumberOfSymbols(1);
+    auto linear = ZXing::ReadBarcodes(view, hints);
+    results.insert(results.end(), linear.begin(), linear.end());
     int n = 0;
     for (const auto &r : results) {
         if (n >= max || !r.isValid()) {

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Threading;
@@ -8,8 +9,8 @@ using Xunit;
 
 public class M500apiTests
 {
-	// A fresh device: its input folder holds one card, the example card's front and a stripe.
-	static CM500api Open(string strMag)
+	// A fresh device: its input folder holds one card, the example card's front, a stripe and a back.
+	static CM500api Open(string strMag, Bitmap bmBack = null)
 	{
 		string strDir = Path.Combine(Path.GetTempPath(), "m500-test-" + Guid.NewGuid().ToString("N"));
 		string strCard = Path.Combine(strDir, "card1");
@@ -19,6 +20,7 @@ public class M500apiTests
 		{
 			File.WriteAllText(Path.Combine(strCard, "mag.txt"), strMag);
 		}
+		bmBack?.Save(Path.Combine(strCard, "back.png"), ImageFormat.Png);
 		Environment.SetEnvironmentVariable("M500_INPUT_DIR", strDir);
 		CM500api api = new CM500api();
 		Assert.Equal(0, api.Init());
@@ -49,6 +51,25 @@ public class M500apiTests
 		Assert.Equal(1, api.MagStripeDetected());
 		Assert.Equal(new[] { 1, 1, 0, -2 }, new[] { api.MagSta(1), api.MagSta(2), api.MagSta(3), api.MagSta(4) });
 		api.Close();
+	}
+
+	[Fact]
+	public void A_code128_on_the_back_is_read_beside_the_pdf417_on_the_front()
+	{
+		// code128.png: "DL123456789", made with zint -b 20 --notext, stretched over the card's back.
+		using (Bitmap bmBack = new Bitmap(940, 590))
+		using (Graphics g = Graphics.FromImage(bmBack))
+		using (Image code = Image.FromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "code128.png")))
+		{
+			g.Clear(Color.White);
+			g.InterpolationMode = InterpolationMode.NearestNeighbor;
+			g.DrawImage(code, 101, 150, 738, 300);
+			CM500api api = Open(null, bmBack);
+			Scan(api);
+			Assert.Equal("DL123456789", api.Bc1dString());
+			Assert.StartsWith("ANSI 636000090002DL", api.Bc2dString());
+			api.Close();
+		}
 	}
 
 	[Fact]
