@@ -11,7 +11,8 @@
  * Strings are UTF-16. Lists are joined by "|&|" with one after the last item. Returned strings
  * stay valid until the next call of the same function. Error codes (ENUM_LIBWFX_ERRCODE): see
  * ERR_* below; event codes EV_*, notify codes NOTIFY_*. LibWFX_SynchronizeScan has four outputs
- * (list, recognition, exception, event), as the core library declares it.
+ * (list, recognition, exception, event), as the core library declares it; built with WEBSCAN2 (for
+ * 008), six, as 008 passes them: list, recognition, device list, exception, event, user-defined JSON.
  */
 #define _GNU_SOURCE
 #include "common.h"
@@ -57,7 +58,7 @@ static pthread_t worker;
 static volatile int worker_running;
 
 /* One returned string per function, kept until that function is called again. */
-enum { S_LIST, S_OCR, S_EXC, S_EVT, S_DEV, S_SERIAL, S_PATH, S_FILES, S_IPS, S_CERT, S_COUNT };
+enum { S_LIST, S_OCR, S_EXC, S_EVT, S_DEV, S_SERIAL, S_PATH, S_FILES, S_IPS, S_CERT, S_SYNC_DEV, S_USER, S_COUNT };
 static uint16_t *out_str[S_COUNT];
 
 static uint16_t *ret(int slot, const char *utf8)
@@ -351,10 +352,11 @@ int LibWFX_CloseDevice(void)
     return ERR_SUCCESS;
 }
 
-void LibWFX_DeInit(void)
+int LibWFX_DeInit(void)
 {
     LibWFX_CloseDevice();
     initialised = 0;
+    return ERR_SUCCESS;
 }
 
 int LibWFX_GetDeviesListWithSerial(uint16_t **devices, uint16_t **serials)
@@ -406,8 +408,15 @@ static int ready(void)
     return cfg.device[0] ? ERR_SUCCESS : fail(ERR_NO_DEVICE_NAME, "no device set%s", NULL);
 }
 
+#ifdef WEBSCAN2
+int LibWFX_SynchronizeScan(const uint16_t *json, uint16_t **list, uint16_t **ocr, uint16_t **devs, uint16_t **exc, uint16_t **evt, uint16_t **user_def)
+{
+    *devs = ret(S_SYNC_DEV, online() ? "[\"" DEVICE_NAME "\"]" : "[]");
+    *user_def = ret(S_USER, "");
+#else
 int LibWFX_SynchronizeScan(const uint16_t *json, uint16_t **list, uint16_t **ocr, uint16_t **exc, uint16_t **evt)
 {
+#endif
     *list = ret(S_LIST, "");
     *ocr = ret(S_OCR, "");
     *exc = ret(S_EXC, "");
