@@ -4,8 +4,10 @@
  * in common.h; front.* and back.* are the sides, taken as 300 dpi). One device is discovered while
  * that folder exists. AviSP_SetScanProperty scans while it runs: every waiting sheet is fed (a
  * flatbed source reads the first one and leaves it), cut to the scan area, converted to the scan
- * mode and resolution, written as JPEG into WEBFX_SAVE_DIR (else <tmp>/AviScanProcess) and reported
- * through the notify callback (image path, and the page's barcodes as recognised text).
+ * mode and resolution, written as JPEG (its resolution in the JFIF header) into WEBFX_SAVE_DIR (else
+ * <tmp>/AviScanProcess) and reported through the notify callback (image path, and the page's
+ * barcodes as recognised text). A file processed again is taken at the resolution its JFIF header
+ * gives (300 dpi when it gives none).
  *
  * Layouts follow 002's structures: ST_DEVICE_INFO is 1828 bytes (fActive, VID/PID at 4 and 6,
  * 260-byte ANSI strings from 8: model, path, ICM profile, friendly name, calibration tool, serial,
@@ -152,8 +154,36 @@ int AviSP_GetDeviceCapability(void *handle, unsigned char *caps, uint32_t *ext, 
     return ST_SUCCESS;
 }
 
-/* Cuts, scales and converts one page, writes it and reports it. */
-static int process(device_t *dev, const char *in, const char *stem)
+/* The resolution a JPEG file's JFIF header gives, else 300 dpi. */
+static unsigned file_dpi(const char *path)
+{
+    unsigned char h[18] = { 0 };
+    FILE *f = fopen(path, "rb");
+    if (f) {
+        fread(h, 1, sizeof h, f);
+        fclose(f);
+    }
+    unsigned d = h[14] << 8 | h[15];
+    if (memcmp(h, "\xff\xd8\xff\xe0", 4) || memcmp(h + 6, "JFIF", 5) || !h[13] || !d) {
+        return 300;
+    }
+    return h[13] == 2 ? (unsigned)(d * 2.54 + 0.5) : d;
+}
+
+/* Writes the resolution (dots per inch) into the JFIF header of a JPEG written by image_save. */
+static void set_file_dpi(const char *path, unsigned dpi)
+{
+    unsigned char d[5] = { 1, dpi >> 8, dpi & 255, dpi >> 8, dpi & 255 };
+    FILE *f = fopen(path, "r+b");
+    if (f) {
+        fseek(f, 13, SEEK_SET);
+        fwrite(d, 1, sizeof d, f);
+        fclose(f);
+    }
+}
+
+/* Cuts, scales and converts one page taken at in_dpi, writes it and reports it. */
+static int process(device_t *dev, const char *in, unsigned in_dpi, const char *stem)
 {
     const scan_settings_t *s = &dev->settings;
     image_t img;
@@ -162,8 +192,8 @@ static int process(device_t *dev, const char *in, const char *stem)
     }
     int x0 = 0, y0 = 0, w = img.w, h = img.h;
     if (s->right > s->left && s->bottom > s->top) {
-        x0 = (int)(s->left * 300), y0 = (int)(s->top * 300);
-        w = (int)((s->right - s->left) * 300), h = (int)((s->bottom - s->top) * 300);
+        x0 = (int)(s->left * in_dpi), y0 = (int)(s->top * in_dpi);
+        w = (int)((s->right - s->left) * in_dpi), h = (int)((s->bottom - s->top) * in_dpi);
         x0 = x0 < img.w ? x0 : img.w - 1, y0 = y0 < img.h ? y0 : img.h - 1;
         w = x0 + w <= img.w ? w : img.w - x0, h = y0 + h <= img.h ? h : img.h - y0;
     }
@@ -173,7 +203,7 @@ static int process(device_t *dev, const char *in, const char *stem)
     }
     image_free(&img);
     unsigned dpi = s->dpi >= 50 && s->dpi <= 1200 ? s->dpi : 300;
-    int ow = w * (int)dpi / 300, oh = h * (int)dpi / 300, ch = s->mode == 0 ? 3 : 1;
+    int ow = w * (int)dpi / (int)in_dpi, oh = h * (int)dpi / (int)in_dpi, ch = s->mode == 0 ? 3 : 1;
     unsigned char *px = malloc((size_t)ow * oh * 3);
     image_fit(&area, ow, oh, ch, 0, px);
     free(area.px);
@@ -203,6 +233,9 @@ static int process(device_t *dev, const char *in, const char *stem)
     snprintf(out, sizeof out, "%s/%s.jpg", dir, stem);
     int rc = image_save(out, ow, oh, ch, px) == 0 ? ST_SUCCESS : ST_FAIL;
     free(px);
+    if (rc == ST_SUCCESS) {
+        set_file_dpi(out, dpi);
+    }
     if (rc == ST_SUCCESS && dev->on_notify) {
         uint16_t *p1 = utf8_to_utf16(out), *p2 = utf8_to_utf16(text);
         int opt = 0;
@@ -253,7 +286,7 @@ int AviSP_SetScanProperty(void *handle, const unsigned char *prop, notify_cb cb,
             if (doc_file(doc, sides[side], in)) {
                 size_t n = strftime(stem, sizeof stem, "%Y%m%d_%H%M%S", localtime(&now));
                 snprintf(stem + n, sizeof stem - n, "_%03d", ++dev->pages);
-                process(dev, in, stem);
+                process(dev, in, 300, stem);
                 if (dev->on_event && dev->on_event(EVENT_SCAN_PROGRESS, dev->pages, dev->event_user) == EVENTRET_STOP) {
                     stop = 1;
                 }
@@ -279,7 +312,7 @@ int AviSP_ReadImageAndIPProcess(void *handle, const uint16_t *path)
     utf16_to_utf8(path, in, sizeof in);
     const char *base = strrchr(in, '/') ? strrchr(in, '/') + 1 : in;
     snprintf(stem, sizeof stem, "%.*s_ip", (int)strcspn(base, "."), base);
-    int rc = process(dev, in, stem);
+    int rc = process(dev, in, file_dpi(in), stem);
     notify_end(dev, rc != ST_SUCCESS);
     return rc;
 }
