@@ -43,6 +43,7 @@ namespace ScratchDetection
 
         internal ScratchStats Scan()
         {
+            ClearResult();
             ErrorCode status = prReaderManager.SDKReadDocument();
             if (status != ErrorCode.Success)
             {
@@ -74,6 +75,14 @@ namespace ScratchDetection
             lblScore.BackColor = Utility.GetScoreColor(stats.puScore);
             lblStatus.Text = "Reader: " + prReaderManager.SDKReaderModel;
             return stats;
+        }
+
+        /// <summary>Clears the previous scan's images, areas and score, so a failed read shows none of them.</summary>
+        private void ClearResult()
+        {
+            pbImage.Image = pbThreshold.Image = pbAreas.Image = null;
+            lblNumAreas.Text = lblBiggest.Text = lblAverage.Text = lblMedian.Text = lblScore.Text = "";
+            lblScore.ResetBackColor();
         }
 
         private void btnInfo_Click(object sender, EventArgs e)

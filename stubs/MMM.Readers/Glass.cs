@@ -121,7 +121,9 @@ namespace MMM.Readers
                 if (path == null) continue;
                 try
                 {
-                    document.PageItems.Add(new KeyValuePair<DataType, object>(image.Type, new Bitmap(new MemoryStream(System.IO.File.ReadAllBytes(path)))));
+                    var bitmap = new Bitmap(new MemoryStream(System.IO.File.ReadAllBytes(path)));
+                    _ = bitmap.Size; // Mono makes a Bitmap of any bytes; a file that is not an image fails only here
+                    document.PageItems.Add(new KeyValuePair<DataType, object>(image.Type, bitmap));
                 }
                 catch (ArgumentException)
                 {

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Windows.Forms;
 using MMM.Readers;
 using Xunit;
 
@@ -60,6 +61,23 @@ namespace ScratchDetection.Tests
                 Assert.Equal((5900 - 12) * 100.0 / (600 * 400), stats.puScore, 9);
                 Assert.Equal(Color.Red, form.Controls["lblScore"].BackColor);
                 Assert.Equal(stats.puScore.ToString("0.000"), form.Controls["lblScore"].Text);
+            }
+        }
+
+        [Fact]
+        public void ScanOfAGlassThatIsNotAnImageReportsTheReadErrorAndClearsThePreviousResult()
+        {
+            PlaceOnReader("FW00272", Grey(60, 40, (x, y) => 60));
+            using (var form = new Form1())
+            {
+                Assert.Equal(ErrorCode.Success, form.InitializeReader());
+                Assert.NotNull(form.Scan());
+                File.WriteAllText(Path.Combine(Environment.GetEnvironmentVariable("MMM_READER_DIR"), "document", "visible.png"), "not an image");
+
+                Assert.Null(form.Scan());
+                Assert.Equal("Read failed: " + ErrorCode.ErrorSdkFailure, form.Controls["lblStatus"].Text);
+                Assert.Null(((PictureBox)form.Controls["pbImage"]).Image);
+                Assert.Equal("", form.Controls["lblScore"].Text);
             }
         }
 
