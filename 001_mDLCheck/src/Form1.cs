@@ -1556,6 +1556,7 @@ namespace mDLCheck
                 this.labelBirthDateValue.Text = "";
                 this.labelIssueDataValue.Text = "";
                 this.labelExpDateValue.Text = "";
+                this.labelExpDateValue.ForeColor = SystemColors.HighlightText;
                 this.pictureBoxPhoto.Image = mDLCheck.Properties.Resources.photo;
                 this.pictureBoxSignature.Image = mDLCheck.Properties.Resources.photo;
                 this.listViewDrivingPriviliges.Items.Clear();
@@ -1597,6 +1598,7 @@ namespace mDLCheck
             this.labelBirthDateValue.Text = "";
             this.labelIssueDataValue.Text = "";
             this.labelExpDateValue.Text = "";
+            this.labelExpDateValue.ForeColor = SystemColors.HighlightText;
             this.pictureBoxPhoto.Image = mDLCheck.Properties.Resources.photo;
             this.pictureBoxSignature.Image = mDLCheck.Properties.Resources.photo;
             // Clearing the lists also removes the sample rows added in the designer.

@@ -152,6 +152,19 @@ namespace mDLCheck.Tests
         }
 
         [Fact]
+        public void ExpiryColourOfAnExpiredEdlIsNotKeptForTheNextDocument()
+        {
+            using (var h = new Harness().Start().Place("edl_dg1.txt", "DateOfExpiry=2001-01-01\n"))
+            {
+                Assert.Equal(Color.Red, h.Get<Label>("labelExpDateValue").ForeColor);
+                File.Delete(Path.Combine(h.Dir, "document", "edl_dg1.txt"));
+                h.Place("aamva.txt", Aamva);
+                Harness.Until(() => h.Text("labelExpDateValue") == new DateTime(2030, 12, 10).ToShortDateString());
+                Assert.Equal(SystemColors.HighlightText, h.Get<Label>("labelExpDateValue").ForeColor);
+            }
+        }
+
+        [Fact]
         public void DisplayTimeoutClearsTheData()
         {
             using (var h = new Harness().Start())
