@@ -70,6 +70,19 @@ public sealed class NorvevoScannerTests : IDisposable
         Assert.False(cts.IsCancellationRequested);
     }
 
+    [Fact]
+    public async Task Stopping_a_wait_on_a_connected_reader_ends_it()
+    {
+        File.WriteAllText(Path.Combine(_root, "reader.txt"), "SerialNumber=AT10K-000123\nPartNumber=FW00272\n");
+        using var scanner = CreateScanner();
+        using var cts = new CancellationTokenSource();
+        var scan = scanner.WaitForScanAsync(cts.Token);
+
+        await Task.Delay(1000); // the reader's ready events come on its own thread
+        Assert.True(Task.Run(cts.Cancel).Wait(TimeSpan.FromSeconds(10)), "the stop did not return");
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => scan);
+    }
+
     // As the program registers it: the SDK folder (which holds MMMReaderDotNet50.dll, here the
     // stand-in's assembly) handed to ActivatorUtilities, everything else from the container.
     private NorvevoScanner CreateScanner()
@@ -85,6 +98,7 @@ public sealed class NorvevoScannerTests : IDisposable
         services.AddSingleton<IScannerOrientationDetector, ScannerOrientationDetector>();
         services.AddSingleton<INorvevoSdkThread, CallingThread>();
         services.AddSingleton<INorvevoCaptureState, NorvevoCaptureState>();
+        services.AddSingleton<Health.WatchdogService>();
         services.AddSingleton(Options.Create(new ScannerOptions { NorvevoPairingWindowSeconds = 1 }));
         return ActivatorUtilities.CreateInstance<NorvevoScanner>(services.BuildServiceProvider(), sdkPath);
     }

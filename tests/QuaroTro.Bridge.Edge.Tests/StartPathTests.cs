@@ -9,7 +9,10 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using QuaroTro.Bridge.Edge.Core.Cloud;
+using QuaroTro.Bridge.Edge.Core.Pipeline;
+using QuaroTro.Bridge.Edge.Forms;
 using QuaroTro.Bridge.Edge.Infrastructure;
+using QuaroTro.Bridge.Edge.Notifications;
 using Serilog.Events;
 using Xunit;
 
@@ -104,6 +107,47 @@ public sealed class StartPathTests : IDisposable
         Assert.Equal(0, server.Requests("validate.php"));
     }
 
+    // As Program.Main runs it: the UI objects made on the UI thread, the host started off it, the
+    // scanners started on the first idle of the message loop, which ends after the first scan.
+    [Fact]
+    public void Exit_after_a_scan_stops_and_disposes_the_host_within_the_shutdown_budget()
+    {
+        using var server = StartServer();
+        var host = BuildHost(server.BaseAddress, ("Scanner:UseSimulated", "true"), ("Scanner:SimulatedIntervalSeconds", "1"));
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try
+        {
+            host.Services.GetRequiredService<BridgeApplicationContext>();
+            host.Services.GetRequiredService<ITrayMenuActions>();
+            host.Services.GetRequiredService<INotificationService>();
+            Task.Run(() => host.Start()).GetAwaiter().GetResult();
+            var scanners = host.Services.GetRequiredService<IScannerSafeHost>();
+            using var form = new Form();
+            var scanned = false;
+            host.Services.GetRequiredService<PipelineEvents>().SessionStarted += (_, _) => form.BeginInvoke((Action)(() => { scanned = true; form.Close(); }));
+            using var giveUp = new System.Windows.Forms.Timer { Interval = 20_000, Enabled = true };
+            giveUp.Tick += (_, _) => form.Close();
+            EventHandler? idle = null;
+            Application.Idle += idle = (_, _) =>
+            {
+                Application.Idle -= idle;
+                scanners.EnsureCreated();
+                _ = ScannerStartupOrchestrator.RunAsync(scanners.StartAsync, new BootReadiness());
+            };
+            Application.Run(form);
+            Assert.True(scanned);
+
+            using var budget = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            Assert.True(ProcessLifecycle.GracefulShutdownAsync(host, budget.Token).Wait(TimeSpan.FromSeconds(10)), "the shutdown did not end within its budget");
+            host.Dispose();
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+    }
+
     private static CloudStandInServer StartServer()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -115,17 +159,20 @@ public sealed class StartPathTests : IDisposable
         return server;
     }
 
-    // The program's own composition root, pointed at the stand-in and at a private folder.
-    private IHost BuildHost(string apiBase) => Host.CreateDefaultBuilder()
+    // The program's own composition root, as Program adds to it, pointed at the stand-in and at a
+    // private folder.
+    private IHost BuildHost(string apiBase, params (string Key, string Value)[] settings) => Host.CreateDefaultBuilder()
         .ConfigureAppConfiguration(c => c.AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["Cloud:ApiBase"] = apiBase,
             ["UserSettings:Path"] = Path.Combine(_dir, "user-settings.json"),
             ["SessionStorage:BasePath"] = Path.Combine(_dir, "sessions"),
-        }))
+        }.Concat(settings.Select(s => new KeyValuePair<string, string?>(s.Key, s.Value)))))
         .ConfigureServices((context, services) =>
         {
             ServiceRegistration.ConfigureServices(context, services);
+            services.AddSingleton<ShellWindow>();
+            services.AddSingleton<IShellPresenter>(sp => sp.GetRequiredService<ShellWindow>());
             services.AddTransient<ActivationForm>();
         })
         .Build();

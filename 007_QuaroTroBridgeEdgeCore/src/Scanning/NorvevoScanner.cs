@@ -267,7 +267,9 @@ public sealed class NorvevoScanner : IScanner, IDisposable
                 // pending and ends when the timer is disposed.
                 var tickTask = timer.WaitForNextTickAsync(ct).AsTask();
                 var winner = await Task.WhenAny(scanTask, tickTask).ConfigureAwait(false);
-                if (ReferenceEquals(winner, scanTask))
+                // A cancelled tick does not throw here; left to loop, it would spin on the
+                // cancelling thread before the scan's own cancellation completes it.
+                if (ReferenceEquals(winner, scanTask) || ct.IsCancellationRequested)
                 {
                     return;
                 }

@@ -23,7 +23,8 @@ public sealed class MessageOnlyScannerHost : IScannerSafeHost, IDisposable
     private readonly IScannerManager _scanners;
     private readonly IHostApplicationLifetime _lifetime;
     private readonly ILogger<MessageOnlyScannerHost> _logger;
-    private NativeWindow? _window;
+    private static readonly TimeSpan StopBudget = TimeSpan.FromSeconds(5);
+    private Control? _window;
     private int _started;
 
     public MessageOnlyScannerHost(IScannerManager scanners, IHostApplicationLifetime lifetime, ILogger<MessageOnlyScannerHost> logger)
@@ -42,8 +43,10 @@ public sealed class MessageOnlyScannerHost : IScannerSafeHost, IDisposable
             return;
         }
 
-        var window = new NativeWindow();
-        window.CreateHandle(new CreateParams { Caption = "QuaroTro.Bridge.ScannerHost" });
+        // A hidden control's handle: Mono creates and destroys it cleanly, which it does not for a
+        // bare NativeWindow.
+        var window = new Control { Text = "QuaroTro.Bridge.ScannerHost", Visible = false };
+        _ = window.Handle;
         _window = window;
         _logger.LogInformation("Scanner host window created");
     }
@@ -55,14 +58,21 @@ public sealed class MessageOnlyScannerHost : IScannerSafeHost, IDisposable
             return;
         }
 
-        await _scanners.StartAsync(Handle, ct).ConfigureAwait(false);
-        _lifetime.ApplicationStopping.Register(() => _scanners.StopAsync(CancellationToken.None).GetAwaiter().GetResult());
+        // Started off the UI thread's context: the scanner loop and the pipeline must not need the
+        // UI thread, which blocks in the graceful shutdown while the stop below waits for them.
+        var hwnd = Handle;
+        await Task.Run(() => _scanners.StartAsync(hwnd, ct), ct).ConfigureAwait(false);
+        _lifetime.ApplicationStopping.Register(() =>
+        {
+            using var budget = new CancellationTokenSource(StopBudget);
+            _scanners.StopAsync(budget.Token).GetAwaiter().GetResult();
+        });
         _logger.LogInformation("Scanners started");
     }
 
     public void Dispose()
     {
-        _window?.DestroyHandle();
+        _window?.Dispose();
         _window = null;
     }
 }
