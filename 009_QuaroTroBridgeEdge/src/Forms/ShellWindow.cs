@@ -31,6 +31,7 @@ public sealed class ShellWindow : Form, IShellPresenter
     private readonly Panel _content;
     private readonly Panel _overlayHost;
     private readonly CommandBar _commandBar;
+    private readonly TitleBar _titleBar;
     private UserControl? _currentView;
     private UserControl? _currentOverlay;
     private bool _exiting;
@@ -67,17 +68,19 @@ public sealed class ShellWindow : Form, IShellPresenter
 
         _commandBar = new CommandBar(theme) { Dock = DockStyle.Bottom };
         _commandBar.NavigationRequested += (_, target) => NavigateTo(target);
-        var titleBar = new TitleBar(theme) { Dock = DockStyle.Top };
-        titleBar.ExitRequested += (_, _) => _ = RequestExitAsync("title_bar");
+        _titleBar = new TitleBar(theme) { Dock = DockStyle.Top };
+        _titleBar.ExitRequested += (_, _) => _ = RequestExitAsync("title_bar");
 
         Controls.Add(_overlayHost);
         Controls.Add(_content);
         Controls.Add(_commandBar);
-        Controls.Add(titleBar);
+        Controls.Add(_titleBar);
 
         navigator.Attach(this);
         _events.SessionCompleted += OnSessionPresented;
         _events.RemoteScanPresented += OnSessionPresented;
+        _events.SessionCompleted += OnSessionCompleted;
+        _events.SessionUploaded += OnSessionUploaded;
     }
 
     public event EventHandler<UserControl>? ViewChanged;
@@ -175,6 +178,8 @@ public sealed class ShellWindow : Form, IShellPresenter
         {
             _events.SessionCompleted -= OnSessionPresented;
             _events.RemoteScanPresented -= OnSessionPresented;
+            _events.SessionCompleted -= OnSessionCompleted;
+            _events.SessionUploaded -= OnSessionUploaded;
         }
 
         base.Dispose(disposing);
@@ -182,6 +187,11 @@ public sealed class ShellWindow : Form, IShellPresenter
 
     private void OnSessionPresented(object? sender, ScanSession session)
         => OnUiThread(() => ShowScanResult(session, isLiveScan: true));
+
+    // The title bar's counters: scans completed and sessions uploaded since start.
+    private void OnSessionCompleted(object? sender, ScanSession session) => OnUiThread(_titleBar.IncrementScanCount);
+
+    private void OnSessionUploaded(object? sender, ScanSession session) => OnUiThread(_titleBar.IncrementUploadCount);
 
     private void ShowScanResult(ScanSession session, bool isLiveScan)
     {
