@@ -32,8 +32,9 @@ public sealed class CloudAdminPinService : IAdminPinService
     public async Task<bool> HasPinAsync(CancellationToken ct = default)
     {
         var result = await _activation.ValidateSerialAsync(ct).ConfigureAwait(false);
-        if (result.IsTransportFailure)
-            throw new HttpRequestException("Cloud unreachable while checking for an admin PIN: " + result.ErrorMessage);
+        // A refused validation says no more about the PIN than an unreachable cloud does.
+        if (result.IsTransportFailure || !result.IsValid)
+            throw new HttpRequestException("Cloud could not say whether an admin PIN is set: " + result.ErrorMessage);
         return result.PinSet;
     }
 
