@@ -10,6 +10,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using QuaroTro.Bridge.Edge.Core.Cloud;
 using QuaroTro.Bridge.Edge.Core.Pipeline;
+using QuaroTro.Bridge.Edge.Core.Storage;
 using QuaroTro.Bridge.Edge.Forms;
 using QuaroTro.Bridge.Edge.Infrastructure;
 using QuaroTro.Bridge.Edge.Notifications;
@@ -145,6 +146,43 @@ public sealed class StartPathTests : IDisposable
         finally
         {
             SynchronizationContext.SetSynchronizationContext(previous);
+        }
+    }
+
+    [Fact]
+    public void Capture_probe_takes_a_sequence_by_name_only()
+        => Assert.Equal(2, BelmezaCapturePathProbeHost.RunFromConsole(new[] { "--belmeza-capture-probe", "42" }));
+
+    // The station's database, as the console mode opens it; the test's rows are told by their id.
+    [Fact]
+    public void Portrait_export_to_a_day_ends_before_the_next_midnight()
+    {
+        var database = new SessionDatabase(new LocalDbKeyProvider(logger: null), logger: null);
+        var id = Guid.NewGuid().ToString("N");
+        void Sql(string sql, params (string Name, string Value)[] values)
+        {
+            using var connection = database.OpenConnection();
+            using var command = connection.CreateCommand();
+            command.CommandText = sql;
+            foreach (var (name, value) in values) command.Parameters.AddWithValue(name, value);
+            command.ExecuteNonQuery();
+        }
+
+        var csv = Path.Combine(_dir, "portraits.csv");
+        try
+        {
+            foreach (var at in new[] { "2031-05-01T23:59:59.999Z", "2031-05-02T00:00:00Z" })
+            {
+                var sample = $"{{\"session_id\":\"{id}\",\"scanner_family\":\"M500\",\"portrait_present\":true,\"tier\":\"t\",\"escalated\":false,\"from_back_channel\":false,\"face_ms\":1,\"recorded_at_utc\":\"{at}\"}}";
+                Sql("INSERT INTO fraud_feedback (channel, payload_json, captured_at_utc) VALUES ('portrait_outcome', $sample, $at)", ("$sample", sample), ("$at", at));
+            }
+
+            Assert.Equal(0, PortraitTelemetryExportHost.RunFromConsole(new[] { "--export-portrait-telemetry", "--from", "2031-05-01", "--to", "2031-05-01", "--out", csv }));
+            Assert.Equal(new[] { "2031-05-01T23:59:59.999Z" }, File.ReadLines(csv).Where(l => l.Contains(id)).Select(l => l.Split(',')[0]));
+        }
+        finally
+        {
+            Sql("DELETE FROM fraud_feedback WHERE payload_json LIKE '%' || $id || '%'", ("$id", id));
         }
     }
 

@@ -31,7 +31,9 @@ public static class BelmezaCapturePathProbeHost
             {
                 report = Path.GetFullPath(args[++i]);
             }
-            else if (Enum.TryParse<BelmezaCapturePathProbeSequence>(args[i], ignoreCase: true, out var one))
+            // Only a sequence's name: TryParse alone also takes numbers and comma lists.
+            else if (Enum.GetNames(typeof(BelmezaCapturePathProbeSequence)).Contains(args[i], StringComparer.OrdinalIgnoreCase)
+                     && Enum.TryParse<BelmezaCapturePathProbeSequence>(args[i], ignoreCase: true, out var one))
             {
                 sequences = new[] { one };
             }

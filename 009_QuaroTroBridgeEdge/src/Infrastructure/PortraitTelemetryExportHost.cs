@@ -30,7 +30,8 @@ public static class PortraitTelemetryExportHost
                     i++;
                     break;
                 case "--to" when TryParseDate(value, out var t):
-                    to = t.AddDays(1);
+                    // The exporter's bounds are inclusive: the day ends just before the next midnight.
+                    to = t.AddDays(1).AddTicks(-1);
                     i++;
                     break;
                 case "--export-portrait-telemetry":
