@@ -9,7 +9,11 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using QuaroTro.Bridge.Edge.Core.Cloud;
+using QuaroTro.Bridge.Edge.Core.Pipeline;
+using QuaroTro.Bridge.Edge.Core.Storage;
+using QuaroTro.Bridge.Edge.Forms;
 using QuaroTro.Bridge.Edge.Infrastructure;
+using QuaroTro.Bridge.Edge.Notifications;
 using Serilog.Events;
 using Xunit;
 
@@ -104,6 +108,84 @@ public sealed class StartPathTests : IDisposable
         Assert.Equal(0, server.Requests("validate.php"));
     }
 
+    // As Program.Main runs it: the UI objects made on the UI thread, the host started off it, the
+    // scanners started on the first idle of the message loop, which ends after the first scan.
+    [Fact]
+    public void Exit_after_a_scan_stops_and_disposes_the_host_within_the_shutdown_budget()
+    {
+        using var server = StartServer();
+        var host = BuildHost(server.BaseAddress, ("Scanner:UseSimulated", "true"), ("Scanner:SimulatedIntervalSeconds", "1"));
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try
+        {
+            host.Services.GetRequiredService<BridgeApplicationContext>();
+            host.Services.GetRequiredService<ITrayMenuActions>();
+            host.Services.GetRequiredService<INotificationService>();
+            Task.Run(() => host.Start()).GetAwaiter().GetResult();
+            var scanners = host.Services.GetRequiredService<IScannerSafeHost>();
+            using var form = new Form();
+            var scanned = false;
+            host.Services.GetRequiredService<PipelineEvents>().SessionStarted += (_, _) => form.BeginInvoke((Action)(() => { scanned = true; form.Close(); }));
+            using var giveUp = new System.Windows.Forms.Timer { Interval = 20_000, Enabled = true };
+            giveUp.Tick += (_, _) => form.Close();
+            EventHandler? idle = null;
+            Application.Idle += idle = (_, _) =>
+            {
+                Application.Idle -= idle;
+                scanners.EnsureCreated();
+                _ = ScannerStartupOrchestrator.RunAsync(scanners.StartAsync, new BootReadiness());
+            };
+            Application.Run(form);
+            Assert.True(scanned);
+
+            using var budget = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            Assert.True(ProcessLifecycle.GracefulShutdownAsync(host, budget.Token).Wait(TimeSpan.FromSeconds(10)), "the shutdown did not end within its budget");
+            host.Dispose();
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+    }
+
+    [Fact]
+    public void Capture_probe_takes_a_sequence_by_name_only()
+        => Assert.Equal(2, BelmezaCapturePathProbeHost.RunFromConsole(new[] { "--belmeza-capture-probe", "42" }));
+
+    // The station's database, as the console mode opens it; the test's rows are told by their id.
+    [Fact]
+    public void Portrait_export_to_a_day_ends_before_the_next_midnight()
+    {
+        var database = new SessionDatabase(new LocalDbKeyProvider(logger: null), logger: null);
+        var id = Guid.NewGuid().ToString("N");
+        void Sql(string sql, params (string Name, string Value)[] values)
+        {
+            using var connection = database.OpenConnection();
+            using var command = connection.CreateCommand();
+            command.CommandText = sql;
+            foreach (var (name, value) in values) command.Parameters.AddWithValue(name, value);
+            command.ExecuteNonQuery();
+        }
+
+        var csv = Path.Combine(_dir, "portraits.csv");
+        try
+        {
+            foreach (var at in new[] { "2031-05-01T23:59:59.999Z", "2031-05-02T00:00:00Z" })
+            {
+                var sample = $"{{\"session_id\":\"{id}\",\"scanner_family\":\"M500\",\"portrait_present\":true,\"tier\":\"t\",\"escalated\":false,\"from_back_channel\":false,\"face_ms\":1,\"recorded_at_utc\":\"{at}\"}}";
+                Sql("INSERT INTO fraud_feedback (channel, payload_json, captured_at_utc) VALUES ('portrait_outcome', $sample, $at)", ("$sample", sample), ("$at", at));
+            }
+
+            Assert.Equal(0, PortraitTelemetryExportHost.RunFromConsole(new[] { "--export-portrait-telemetry", "--from", "2031-05-01", "--to", "2031-05-01", "--out", csv }));
+            Assert.Equal(new[] { "2031-05-01T23:59:59.999Z" }, File.ReadLines(csv).Where(l => l.Contains(id)).Select(l => l.Split(',')[0]));
+        }
+        finally
+        {
+            Sql("DELETE FROM fraud_feedback WHERE payload_json LIKE '%' || $id || '%'", ("$id", id));
+        }
+    }
+
     private static CloudStandInServer StartServer()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -115,17 +197,20 @@ public sealed class StartPathTests : IDisposable
         return server;
     }
 
-    // The program's own composition root, pointed at the stand-in and at a private folder.
-    private IHost BuildHost(string apiBase) => Host.CreateDefaultBuilder()
+    // The program's own composition root, as Program adds to it, pointed at the stand-in and at a
+    // private folder.
+    private IHost BuildHost(string apiBase, params (string Key, string Value)[] settings) => Host.CreateDefaultBuilder()
         .ConfigureAppConfiguration(c => c.AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["Cloud:ApiBase"] = apiBase,
             ["UserSettings:Path"] = Path.Combine(_dir, "user-settings.json"),
             ["SessionStorage:BasePath"] = Path.Combine(_dir, "sessions"),
-        }))
+        }.Concat(settings.Select(s => new KeyValuePair<string, string?>(s.Key, s.Value)))))
         .ConfigureServices((context, services) =>
         {
             ServiceRegistration.ConfigureServices(context, services);
+            services.AddSingleton<ShellWindow>();
+            services.AddSingleton<IShellPresenter>(sp => sp.GetRequiredService<ShellWindow>());
             services.AddTransient<ActivationForm>();
         })
         .Build();
