@@ -5,8 +5,9 @@
  * message queue is always empty), hot keys are held but never pressed, no key is down, and the
  * calls on the toolkit's own windows (position, foreground, redraw) succeed without effect. Mono
  * maps DllImport("user32") to this library through the dllmap in the assembly's .config file (see
- * native.targets); it resolves a CharSet.Unicode import to the ...W entry and an Ansi or Auto one
- * to the ...A entry, whose strings are UTF-8.
+ * native.targets). An entry without strings has the name its callers import; of one with strings,
+ * Mono resolves a CharSet.Unicode import to the ...W entry and an Ansi or Auto one to the ...A
+ * entry, whose strings are UTF-8.
  */
 #include <pthread.h>
 #include <stdint.h>
