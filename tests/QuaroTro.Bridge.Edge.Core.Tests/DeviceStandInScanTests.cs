@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using Microsoft.Extensions.Logging.Abstractions;
+using QuaroTro.Bridge.Edge.Core.Health;
 using QuaroTro.Bridge.Edge.Core.Imaging;
 using QuaroTro.Bridge.Edge.Core.Scanning;
 using Xunit;
@@ -8,7 +9,8 @@ using Xunit;
 namespace QuaroTro.Bridge.Edge.Core.Tests;
 
 // The M500 scanner job through the M500 stand-in (stubs/native): a card folder with a front image
-// carrying a PDF417 code becomes a captured session whose visible front keeps the card's colours.
+// carrying a PDF417 code becomes a captured session whose visible front keeps the card's colours;
+// a stop of a wait with no card ends it at once.
 public class DeviceStandInScanTests
 {
     [Fact]
@@ -41,10 +43,37 @@ public class DeviceStandInScanTests
         }
     }
 
+    [Fact]
+    public async Task Stopping_an_M500_wait_with_no_card_ends_it()
+    {
+        var slot = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "m500-core-" + Guid.NewGuid().ToString("N"))).FullName;
+        var slotBefore = Environment.GetEnvironmentVariable("M500_INPUT_DIR");
+        Environment.SetEnvironmentVariable("M500_INPUT_DIR", slot);
+        try
+        {
+            using var scanner = CreateScanner();
+            Assert.True(await scanner.InitializeAsync(CancellationToken.None));
+            using var cts = new CancellationTokenSource();
+            var scan = scanner.WaitForScanWithStatusAsync(cts.Token);
+            await Task.Delay(1000);
+            Assert.True(Task.Run(cts.Cancel).Wait(TimeSpan.FromSeconds(5)), "the stop did not return within the scanner host's budget");
+            Assert.Equal(ScanWaitStatus.Failed, (await scan).Status);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("M500_INPUT_DIR", slotBefore);
+            Directory.Delete(slot, recursive: true);
+        }
+    }
+
+    // As the program builds it: with the watchdog its heartbeat pulses.
+    private static M500Scanner CreateScanner() => new(AppDomain.CurrentDomain.BaseDirectory, new WdapiSemaphore(),
+        new ImageNormalizer(NullLogger<ImageNormalizer>.Instance), new ScannerOrientationDetector(), NullLogger<M500Scanner>.Instance,
+        new WatchdogService(NullLogger<WatchdogService>.Instance));
+
     private static async Task ScanAsync(string card)
     {
-        using var scanner = new M500Scanner(AppDomain.CurrentDomain.BaseDirectory, new WdapiSemaphore(),
-            new ImageNormalizer(NullLogger<ImageNormalizer>.Instance), new ScannerOrientationDetector(), NullLogger<M500Scanner>.Instance);
+        using var scanner = CreateScanner();
         Assert.True(await scanner.InitializeAsync(CancellationToken.None));
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         var outcome = await scanner.WaitForScanWithStatusAsync(timeout.Token);

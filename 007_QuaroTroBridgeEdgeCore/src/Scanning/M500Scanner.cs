@@ -883,7 +883,9 @@ public sealed class M500Scanner : IScanner, IDisposable, IM500HealthProbe, IM500
             {
                 var tickTask = timer.WaitForNextTickAsync(ct).AsTask();
                 var winner = await Task.WhenAny(scanTask, tickTask).ConfigureAwait(false);
-                if (winner == scanTask)
+                // A cancelled tick does not throw here; left to loop, it would spin on the
+                // cancelling thread until the scan's budget ends it.
+                if (winner == scanTask || ct.IsCancellationRequested)
                 {
                     break;
                 }
