@@ -13,6 +13,7 @@ public sealed class WinFormsNorvevoSdkThread : INorvevoSdkThread
     private readonly ManualResetEventSlim _ready = new();
     private Thread? _thread;
     private Control? _dispatcher;
+    private Action? _exitLoop;
 
     public WinFormsNorvevoSdkThread(ILogger<WinFormsNorvevoSdkThread> logger) => _logger = logger;
 
@@ -44,9 +45,21 @@ public sealed class WinFormsNorvevoSdkThread : INorvevoSdkThread
         {
             var dispatcher = new Control();
             _ = dispatcher.Handle;
+            var loop = new ApplicationContext();
+            Form? quit = null;
+            // The loop's own context ends it. Mono sends that quit message to the context's main
+            // form (else to the first GUI thread), so a form, never shown, is made here first.
+            _exitLoop = () =>
+            {
+                quit = new Form();
+                _ = quit.Handle;
+                loop.MainForm = quit;
+                loop.ExitThread();
+            };
             _dispatcher = dispatcher;
             _ready.Set();
-            Application.Run();
+            Application.Run(loop);
+            quit?.Dispose();
             dispatcher.Dispose();
         })
         {
@@ -63,7 +76,7 @@ public sealed class WinFormsNorvevoSdkThread : INorvevoSdkThread
     {
         if (_dispatcher is { IsDisposed: false } dispatcher)
         {
-            dispatcher.BeginInvoke(new Action(Application.ExitThread));
+            dispatcher.BeginInvoke(_exitLoop);
         }
 
         return Task.Run(() =>
