@@ -257,6 +257,8 @@ namespace QuaroTro.Bridge.Edge.Views
 
         private void ApplyInstruction(ScanInstructionEventArgs e)
         {
+            // A call marshalled before the shell swapped this view out finds it disposed.
+            if (IsDisposed) return;
             // Whitespace-only text is treated the same as a Clear instruction.
             if (e.Kind == ScanInstructionKind.Clear || string.IsNullOrWhiteSpace(e.DisplayText))
             {
@@ -284,6 +286,7 @@ namespace QuaroTro.Bridge.Edge.Views
 
         private void RefreshHealth()
         {
+            if (IsDisposed) return;
             AggregateHealthReport? report = _health.LastReport;
             if (report is null)
             {
@@ -352,6 +355,7 @@ namespace QuaroTro.Bridge.Edge.Views
 
         private void RefreshStatsAndFeed()
         {
+            if (IsDisposed) return;
             try
             {
                 // The cutoff is updated before the stats query, so it still rolls over when the
