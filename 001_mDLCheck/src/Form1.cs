@@ -643,7 +643,7 @@ namespace mDLCheck
 
                             // The first age result that gives a definite answer decides. The order
                             // is value 1, then value 2, then AgeInYears, then a parsed BirthDate.
-                            // The label always names AgeOverValue.
+                            // The label names AgeOverValue2 for a value 2 answer, else AgeOverValue.
                             if (mDLData.AgeOverNNValue1Result == eDV_RequestAgeOverNNResult.AGEOVER_TRUE)
                             {
                                 labelOver21.Text = "Over " + Properties.Settings.Default.AgeOverValue.ToString();
@@ -656,12 +656,12 @@ namespace mDLCheck
                             }
                             else if (mDLData.AgeOverNNValue2Result == eDV_RequestAgeOverNNResult.AGEOVER_TRUE)
                             {
-                                labelOver21.Text = "Over " + Properties.Settings.Default.AgeOverValue.ToString();
+                                labelOver21.Text = "Over " + Properties.Settings.Default.AgeOverValue2.ToString();
                                 labelOver21.ForeColor = Color.LimeGreen;
                             }
                             else if (mDLData.AgeOverNNValue2Result == eDV_RequestAgeOverNNResult.AGEOVER_FALSE)
                             {
-                                labelOver21.Text = "Under " + Properties.Settings.Default.AgeOverValue.ToString();
+                                labelOver21.Text = "Under " + Properties.Settings.Default.AgeOverValue2.ToString();
                                 labelOver21.ForeColor = Color.Yellow;
                             }
                             else if (this.mDLData.AgeInYears > 0)
