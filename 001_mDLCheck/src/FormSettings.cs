@@ -470,7 +470,10 @@ namespace mDLCheck
             else
             {
                 readerSettings.puDataToSend.send &= ~(int)eDV_SendOptions.eDV_SendOptions_BarcodeDocument2D_AAMVA;
-                readerSettings.puDocProcessingSettings.puBarcodeScanAssumeDarkObject = (byte)eDV_Barcode_AssumeDarkObject.eDV_Barcode_AssumeDarkObject_Disable;
+                if (!appSettings.eDL)
+                {
+                    readerSettings.puDocProcessingSettings.puBarcodeScanAssumeDarkObject = (byte)eDV_Barcode_AssumeDarkObject.eDV_Barcode_AssumeDarkObject_Disable;
+                }
             }
         }
         private void pbEDL_Click(object sender, EventArgs e)
