@@ -134,6 +134,8 @@ public class DeviceWrapper
             // dependent libraries that sit beside the scanner library can be found by the Windows
             // search order. The change stays in effect for the whole process after the constructor
             // returns.
+            if (!string.IsNullOrEmpty(curPath))
+            {
             Directory.SetCurrentDirectory(curPath);
             // Adds a separator only when the install path lacks one. For example, "C:\Scan\" gives
             // "C:\Scan\AviScanProcess.dll" and "C:\Scan" gives the same.
@@ -147,6 +149,7 @@ public class DeviceWrapper
             }
 
             m_hModule = LoadLibrary(curPath);
+            }
         }
 
 
@@ -166,6 +169,8 @@ public class DeviceWrapper
             }
             // The current directory moves again, to the second install folder, replacing any
             // change made for the first library.
+            if (!string.IsNullOrEmpty(curPath))
+            {
             Directory.SetCurrentDirectory(curPath);
             if (curPath.LastIndexOf('\\') == curPath.Length - 1)
             {
@@ -177,6 +182,7 @@ public class DeviceWrapper
             }
 
             m_hLibModule = LoadLibrary(curPath);
+            }
         }
 
 
