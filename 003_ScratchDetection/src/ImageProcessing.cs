@@ -269,6 +269,8 @@ namespace ScratchDetection
                     pixelSize = 3;
                     break;
                 case PixelFormat.Format32bppArgb:
+                case PixelFormat.Format32bppRgb:
+                case PixelFormat.Format32bppPArgb:
                     pixelSize = 4;
                     break;
                 default:
@@ -460,6 +462,7 @@ namespace ScratchDetection
                 }
 
                 ptr = bottomBitmapData.Scan0;
+                Array.Clear(tempArray, 0, tempArray.Length);
                 for (int i = 0; i < bottomHeight; ++i)
                 {
                     Marshal.Copy(ptr, tempArray, 0, bottomWidth);
