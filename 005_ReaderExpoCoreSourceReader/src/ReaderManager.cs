@@ -932,14 +932,16 @@ namespace ReaderExpoCore.Source.Reader
 						case MMM.Readers.FullPage.ReaderState.Suspended:
 							break;
 						default:
-							MMM.Readers.FullPage.Reader.SetState(MMM.Readers.FullPage.ReaderState.Suspended, true);
+							ErrorCode suspendResult = MMM.Readers.FullPage.Reader.SetState(MMM.Readers.FullPage.ReaderState.Suspended, true);
 							MMM.Readers.FullPage.ReaderState after = before;
+							int waited = 0;
 							// Suspend is requested, then this polls every 10 ms until the reader
-							// reports a state other than the one it had before. There is no
-							// timeout, so sleep is held up until the reader moves.
-							while (after == before)
+							// reports a state other than the one it had before. Polling is skipped
+							// if the request fails and gives up after the same five seconds as resume.
+							while (suspendResult == ErrorCode.None && after == before && waited < 5000)
 							{
 								System.Threading.Thread.Sleep(10);
+								waited += 10;
 								after = MMM.Readers.FullPage.Reader.GetState();
 							}
 							break;
