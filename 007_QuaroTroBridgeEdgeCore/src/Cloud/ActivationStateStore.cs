@@ -203,7 +203,7 @@ namespace QuaroTro.Bridge.Edge.Core.Cloud
 
         /// <summary>
         /// Order is save-then-delete: the legacy copy is removed only after the new file has been
-        /// written. Because Save swallows errors, a failed save still lets the delete run.
+        /// written. Because Save swallows errors, the new file is read back before the delete runs.
         /// </summary>
         internal static void MigrateFromLegacyIfNeeded(string newPath, string legacyPath, ILogger? logger)
         {
@@ -231,6 +231,11 @@ namespace QuaroTro.Bridge.Edge.Core.Cloud
                 }
 
                 Save(newPath, state, logger);
+                if (TryRead(newPath, logger) is null)
+                {
+                    return;
+                }
+
                 logger?.LogInformation(
                     "Migrated activation state from legacy path {Legacy} to {New}",
                     legacyPath,
