@@ -67,7 +67,12 @@ namespace QuaroTro.Bridge.Edge.Core.Cloud
             _logger.LogInformation("AuditFlushService stopping, draining queued entries");
             // Final drain attempt without a cancellation token — give the in-flight
             // send a chance to land before the host gives up.
-            await FlushOnceAsync(CancellationToken.None);
+            while (_audit.PendingCount > 0)
+            {
+                var before = _audit.PendingCount;
+                await FlushOnceAsync(CancellationToken.None);
+                if (_audit.PendingCount >= before) break;
+            }
             await base.StopAsync(cancellationToken);
         }
 
