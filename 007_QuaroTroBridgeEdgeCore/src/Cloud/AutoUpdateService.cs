@@ -69,7 +69,11 @@ public sealed class AutoUpdateService
         // (carrying formatting/trailing-slash quirks of their own), so
         // normalise both sides before concatenating \u2014 otherwise we produce
         // subtle URL bugs like "//edge-cdn/etc/edge-update-version.json".
-        var normalisedBase = _options.ApiBase.Replace("/api", "", StringComparison.OrdinalIgnoreCase);
+        var normalisedBase = _options.ApiBase.TrimEnd('/');
+        if (normalisedBase.EndsWith("/api", StringComparison.OrdinalIgnoreCase))
+        {
+            normalisedBase = normalisedBase[..^"/api".Length];
+        }
         var manifest = _updateOptions.ManifestPath.TrimStart('/');
         var url = normalisedBase.TrimEnd('/') + "/" + manifest;
         var client = _httpFactory.CreateClient("CloudApi");
