@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
@@ -22,7 +23,7 @@ public sealed class CloudPortalService : ICloudProfileLookup
         _logger = logger;
     }
 
-    private string CloudSystemBase => _options.ApiBase.Replace("/api", "", StringComparison.OrdinalIgnoreCase) + "/cloudSystem";
+    private string CloudSystemBase => Regex.Replace(_options.ApiBase, "/api/?$", "", RegexOptions.IgnoreCase) + "/cloudSystem";
 
     public async Task<NotesResult> GetNotesAsync(string idNumber, string? firstName = null, string? lastName = null, string? dateOfBirth = null, CancellationToken ct = default)
     {
