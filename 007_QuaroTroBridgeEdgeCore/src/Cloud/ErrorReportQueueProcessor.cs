@@ -144,7 +144,7 @@ public sealed class ErrorReportQueueProcessor : BackgroundService
                         Path.GetFileName(path), (int)response.StatusCode);
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 // Rethrown so that ExecuteAsync can exit its loop on shutdown instead of counting
                 // the file as failed.
