@@ -115,9 +115,9 @@ public sealed class HttpRecentVisitsClient : IRecentVisitsClient
             // A 2xx alone is not enough; Parse may still turn the body into Unavailable.
             return Parse(body, maxResults);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            // Cancellation is the only exception passed to the caller; this catch must stay ahead
+            // The caller's own cancellation is the only exception passed to the caller; this catch must stay ahead
             // of the general one, or a cancelled lookup would be reported as Unavailable.
             throw;
         }
