@@ -236,7 +236,7 @@ public sealed class LocalAuditHistoryStore : IAuditHistoryStore
                 ct.ThrowIfCancellationRequested();
                 try
                 {
-                    using var reader = new StreamReader(file, Encoding.UTF8);
+                    using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Encoding.UTF8);
                     while (reader.ReadLine() is { } line)
                     {
                         if (!string.IsNullOrWhiteSpace(line))
@@ -268,7 +268,7 @@ public sealed class LocalAuditHistoryStore : IAuditHistoryStore
         try
         {
             lines = new List<string>();
-            using var stream = new StreamReader(path, Encoding.UTF8);
+            using var stream = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Encoding.UTF8);
             while (await stream.ReadLineAsync(ct) is { } line)
             {
                 lines.Add(line);
