@@ -133,6 +133,8 @@ public sealed class MLSyncHostedService : BackgroundService
 
         try
         {
+            // Taken before draining so rows created afterwards stay after the watermark.
+            string uploadedUtc = DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture);
             DrainedBatch batch = BuildBatch(state.LastUploadUtc, ct);
             if (batch.IsEmpty)
             {
@@ -143,16 +145,20 @@ public sealed class MLSyncHostedService : BackgroundService
                 FeedbackUploadResult upload = await _sync.UploadFeedbackAsync(batch.Batch, ct);
                 if (upload.Success)
                 {
-                    // The watermark is the local clock taken after the upload returns, not the
-                    // newest row's time. Rows created while the upload was in flight may fall
-                    // before it, depending on how producers compare it.
-                    string uploadedUtc = DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture);
+                    // The watermark is the local clock taken before draining, not the newest
+                    // row's time, so rows created while draining or uploading stay after it.
                     state = state with { LastUploadUtc = uploadedUtc };
                     anyProgress = true;
-                    // Every producer is marked, including those that had nothing in this batch.
-                    // One producer throwing does not stop the others from being marked.
+                    // Every producer that drained without throwing is marked, including those that
+                    // had nothing in this batch. One producer throwing does not stop the others
+                    // from being marked.
                     foreach (IFraudFeedbackProducer producer in _producers)
                     {
+                        if (batch.FailedProducers?.Contains(producer) == true)
+                        {
+                            continue;
+                        }
+
                         try
                         {
                             producer.MarkUploaded(uploadedUtc, ct);
@@ -279,6 +285,7 @@ public sealed class MLSyncHostedService : BackgroundService
             // There is no try around Load here, so an exception from the store falls to the
             // catch-all below and the flush is skipped.
             MLSyncState state = _stateStore.Load();
+            string uploadedUtc = DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture);
             DrainedBatch batch = BuildBatch(state.LastUploadUtc, linkedCts.Token);
             if (batch.IsEmpty)
             {
@@ -293,10 +300,14 @@ public sealed class MLSyncHostedService : BackgroundService
                 return;
             }
 
-            string uploadedUtc = DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture);
             state = state with { LastUploadUtc = uploadedUtc };
             foreach (IFraudFeedbackProducer producer in _producers)
             {
+                if (batch.FailedProducers?.Contains(producer) == true)
+                {
+                    continue;
+                }
+
                 try
                 {
                     producer.MarkUploaded(uploadedUtc, linkedCts.Token);
@@ -348,6 +359,7 @@ public sealed class MLSyncHostedService : BackgroundService
         string? ocrQuality = null;
         string? scoringCandidates = null;
         string? portraitOutcome = null;
+        var failed = new List<IFraudFeedbackProducer>();
 
         foreach (IFraudFeedbackProducer producer in _producers)
         {
@@ -366,8 +378,8 @@ public sealed class MLSyncHostedService : BackgroundService
                     ex,
                     "Producer {Channel} threw while draining; skipping this tick", producer.Channel);
                 // A producer that throws while draining loses only its own channel this pass, and
-                // since MarkUploaded still runs for it after a successful upload, its pending rows
-                // may be left behind.
+                // is not marked uploaded, so its pending rows are retried on a later pass.
+                failed.Add(producer);
                 continue;
             }
 
@@ -411,7 +423,7 @@ public sealed class MLSyncHostedService : BackgroundService
 
         return new DrainedBatch(new FraudFeedbackBatch(
             scoring, tamper, layout, uvTelemetry, uvProfiles,
-            irTelemetry, ocrQuality, scoringCandidates, portraitOutcome));
+            irTelemetry, ocrQuality, scoringCandidates, portraitOutcome)) { FailedProducers = failed };
     }
 
     /// <summary>
@@ -439,7 +451,8 @@ public sealed class MLSyncHostedService : BackgroundService
 
         // A round-trip ISO string keeps its own offset or Z. A string without a zone is then
         // re-read as UTC, so it is not taken as local time.
-        if (DateTime.TryParse(isoString, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime parsed)
+        if ((DateTime.TryParse(isoString, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime parsed)
+                && parsed.Kind != DateTimeKind.Unspecified)
             || DateTime.TryParse(isoString, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out parsed))
         {
             return parsed.ToUniversalTime();
@@ -457,6 +470,8 @@ public sealed class MLSyncHostedService : BackgroundService
         }
 
         public FraudFeedbackBatch Batch { get; }
+
+        public List<IFraudFeedbackProducer>? FailedProducers { get; init; }
 
         /// <summary>
         /// The batch counts as empty only when all nine channels are null, which keeps the upload
