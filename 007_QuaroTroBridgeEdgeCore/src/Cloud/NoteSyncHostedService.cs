@@ -155,7 +155,7 @@ public sealed class NoteSyncHostedService : BackgroundService
                     failed++;
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 throw;
             }
