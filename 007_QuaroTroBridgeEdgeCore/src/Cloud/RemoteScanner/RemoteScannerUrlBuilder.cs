@@ -15,10 +15,13 @@ public static class RemoteScannerUrlBuilder
             return null;
         }
 
-        // Remove "/api" and the trailing slash.
-        var server = apiBase
-            .Replace("/api", "", StringComparison.OrdinalIgnoreCase)
-            .TrimEnd('/');
+        // Remove a trailing "/api" segment and the trailing slash.
+        var server = apiBase.TrimEnd('/');
+        if (server.EndsWith("/api", StringComparison.OrdinalIgnoreCase))
+        {
+            server = server.Substring(0, server.Length - 4);
+        }
+        server = server.TrimEnd('/');
         return string.IsNullOrWhiteSpace(server) ? null : server;
     }
 
