@@ -6,9 +6,10 @@ public readonly record struct TenantSerial : IEquatable<TenantSerial>
     
     public string Value { get; }
     /// <summary>
-    /// Value is never null for constructed instances, so this check does not throw.
+    /// Value is never null for constructed instances; a default instance has a null Value and
+    /// also counts as empty.
     /// </summary>
-    public bool IsEmpty => Value.Length == 0;
+    public bool IsEmpty => string.IsNullOrEmpty(Value);
 
     /// <summary>
     /// Null, empty or whitespace input becomes the empty serial; others are trimmed and
