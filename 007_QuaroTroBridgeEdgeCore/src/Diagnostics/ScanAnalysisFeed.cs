@@ -158,10 +158,11 @@ public sealed class ScanAnalysisFeed : IHostedService, IScanAnalysisFeed, IDispo
     {
         try
         {
-            // The cap only refuses new sessions; events for a session already tracked are still
-            // recorded, so a session is never cut off part-way once admitted. Count and
-            // ContainsKey are read separately, so concurrent arrivals can push the table slightly
-            // past the cap.
+            // At the cap a new session evicts the oldest tracked one; events for a session already
+            // tracked are still recorded, so a session is only cut off part-way if it becomes the
+            // oldest at the cap. Count and ContainsKey are read separately, so concurrent arrivals
+            // can push the table slightly past the cap.
+            EvictOldestIfFull(e.Session.SessionId);
             if (_inFlight.Count >= MaxInFlightSessions
                 && !_inFlight.ContainsKey(e.Session.SessionId))
             {
@@ -187,6 +188,7 @@ public sealed class ScanAnalysisFeed : IHostedService, IScanAnalysisFeed, IDispo
     {
         try
         {
+            EvictOldestIfFull(session.SessionId);
             if (_inFlight.Count >= MaxInFlightSessions
                 && !_inFlight.ContainsKey(session.SessionId))
             {
@@ -210,6 +212,7 @@ public sealed class ScanAnalysisFeed : IHostedService, IScanAnalysisFeed, IDispo
     {
         try
         {
+            EvictOldestIfFull(e.Session.SessionId);
             if (_inFlight.Count >= MaxInFlightSessions
                 && !_inFlight.ContainsKey(e.Session.SessionId))
             {
@@ -265,7 +268,7 @@ public sealed class ScanAnalysisFeed : IHostedService, IScanAnalysisFeed, IDispo
             }
             else
             {
-                // A session that ends without any captured events, for example one refused by the
+                // A session that ends without any captured events, for example one evicted at the
                 // cap or started before subscription, still publishes a snapshot, just with no
                 // stage entries and all totals at 0.
                 stageMs = new ReadOnlyDictionary<PipelineStage, double>(
@@ -320,6 +323,32 @@ public sealed class ScanAnalysisFeed : IHostedService, IScanAnalysisFeed, IDispo
         }
     }
 
+    // At the cap, a session not yet tracked displaces the oldest tracked one, so sessions that
+    // never terminate cannot lock out later ones.
+    private void EvictOldestIfFull(string sessionId)
+    {
+        if (_inFlight.Count < MaxInFlightSessions || _inFlight.ContainsKey(sessionId))
+        {
+            return;
+        }
+
+        string? oldestKey = null;
+        long oldestSequence = long.MaxValue;
+        foreach (var entry in _inFlight)
+        {
+            if (entry.Value.Sequence < oldestSequence)
+            {
+                oldestKey = entry.Key;
+                oldestSequence = entry.Value.Sequence;
+            }
+        }
+
+        if (oldestKey != null)
+        {
+            _inFlight.TryRemove(oldestKey, out _);
+        }
+    }
+
     /// <summary>
     /// Only the last 8 characters of the session id reach the logs; shorter ids are logged whole
     /// and null becomes "(null)".
@@ -337,7 +366,10 @@ public sealed class ScanAnalysisFeed : IHostedService, IScanAnalysisFeed, IDispo
     {
         private readonly ConcurrentDictionary<PipelineStage, TimeSpan> _stages = new();
         private readonly ConcurrentDictionary<PipelinePhase, TimeSpan> _phases = new();
+        private static long s_nextSequence;
         private long _startTimestamp;
+
+        public long Sequence { get; } = Interlocked.Increment(ref s_nextSequence);
         private bool _started;
 
         public void RecordStage(PipelineStage stage, TimeSpan duration)
