@@ -7,8 +7,8 @@ namespace QuaroTro.Bridge.Edge.Core.Identity;
 /// document number when the barcode yields none.
 ///
 /// AAMVA encodes the document number as DAQ followed by the number and then terminated by another
-/// D-prefixed field tag. The capture occasionally picks up the literal tag too, so we scan the
-/// captured value to strip it.
+/// D-prefixed field tag. The greedy fallback capture occasionally picks up the literal tag too, so
+/// we scan that captured value to strip it.
 /// </summary>
 public static class AamvaIdNumberExtractor
 {
@@ -77,6 +77,7 @@ public static class AamvaIdNumberExtractor
         }
 
         var m = Primary.Match(rawAamva);
+        var usedFallback = !m.Success;
         if (!m.Success)
         {
             m = Fallback.Match(rawAamva);
@@ -87,10 +88,10 @@ public static class AamvaIdNumberExtractor
         }
 
         var value = m.Groups[1].Value;
-        // Scan inside the captured value to slice off any field tag that leaked in.
+        // Scan inside a greedy fallback capture to slice off any field tag that leaked in.
         var leak = Leak.Match(value);
         // A tag at index 0 is not cut, since cutting there would empty the value.
-        if (leak.Success && leak.Index > 0)
+        if (usedFallback && leak.Success && leak.Index > 0)
         {
             value = value[..leak.Index];
         }
