@@ -9,7 +9,7 @@ namespace QuaroTro.Bridge.Edge.Core.Identity
         private static Regex? _labelLastName;
         private static partial Regex LabelLastName() => _labelLastName ??= new(@"^\s*1\s+(?<value>[A-Z][A-Z'\-]*(?:[\s,][A-Z][A-Z'\-]*)*)\s*$", RegexOptions.CultureInvariant | RegexOptions.Multiline | RegexOptions.IgnoreCase);
         private static Regex? _labelGivenNames;
-        private static partial Regex LabelGivenNames() => _labelGivenNames ??= new(@"^\s*2\s+(?<value>[A-Z][A-Z'\-]*(?:\s+[A-Z][A-Z'\-]*)*)\s*$", RegexOptions.CultureInvariant | RegexOptions.Multiline | RegexOptions.IgnoreCase);
+        private static partial Regex LabelGivenNames() => _labelGivenNames ??= new(@"^\s*2\s+(?<value>[A-Z][A-Z'\-]*(?:[ \t]+[A-Z][A-Z'\-]*)*)\s*$", RegexOptions.CultureInvariant | RegexOptions.Multiline | RegexOptions.IgnoreCase);
         private static Regex? _labelDob;
         private static partial Regex LabelDob() => _labelDob ??= new(@"\b3\s*(?:DoB|DOB)?\s*(?<date>\d{1,2}/\d{1,2}/\d{2,4})\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
         private static Regex? _labelExpiration;
@@ -27,7 +27,7 @@ namespace QuaroTro.Bridge.Edge.Core.Identity
         private static Regex? _splitDateToken;
         private static partial Regex SplitDateToken() => _splitDateToken ??= new(@"\b(?<left>\d{1,2}/\d{1,2})[:;.\s](?<right>\d{1,2}/\d{2,4})\b", RegexOptions.CultureInvariant);
         private static Regex? _addressCityLine;
-        private static partial Regex AddressCityLine() => _addressCityLine ??= new(@"\b(?<city>[A-Z][A-Z\s\.]+),\s*(?<state>[A-Z]{2})\s+(?<zip>\d{5})(?:-\d{4})?\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
+        private static partial Regex AddressCityLine() => _addressCityLine ??= new(@"\b(?<city>[A-Z][A-Z \t\.]+),\s*(?<state>[A-Z]{2})\s+(?<zip>\d{5})(?:-\d{4})?\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
         private static Regex? _stateInAddress;
         private static partial Regex StateInAddress() => _stateInAddress ??= new(@"\b(?<state>[A-Z]{2})\s+\d{5}\b", RegexOptions.CultureInvariant);
         private static Regex? _stateInHeader;

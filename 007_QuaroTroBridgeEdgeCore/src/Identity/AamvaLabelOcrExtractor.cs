@@ -43,10 +43,10 @@ namespace QuaroTro.Bridge.Edge.Core.Identity
         private static partial Regex LabelLastName();
 
         /// <summary>
-        /// Unlike field 1, given names are split only by whitespace, because SplitGivenNames breaks
-        /// them on spaces and tabs.
+        /// Unlike field 1, given names are split only by spaces and tabs, because SplitGivenNames
+        /// breaks them on spaces and tabs.
         /// </summary>
-        [GeneratedRegex(@"^\s*2\s+(?<value>[A-Z][A-Z'\-]*(?:\s+[A-Z][A-Z'\-]*)*)\s*$", RegexOptions.CultureInvariant | RegexOptions.Multiline | RegexOptions.IgnoreCase)]
+        [GeneratedRegex(@"^\s*2\s+(?<value>[A-Z][A-Z'\-]*(?:[ \t]+[A-Z][A-Z'\-]*)*)\s*$", RegexOptions.CultureInvariant | RegexOptions.Multiline | RegexOptions.IgnoreCase)]
         private static partial Regex LabelGivenNames();
 
         /// <summary>
@@ -102,7 +102,7 @@ namespace QuaroTro.Bridge.Edge.Core.Identity
         // A city line prints CITY, ST ZIP — the two-letter state shares the
         // line with the city, so no per-state matcher is needed.
 
-        [GeneratedRegex(@"\b(?<city>[A-Z][A-Z\s\.]+),\s*(?<state>[A-Z]{2})\s+(?<zip>\d{5})(?:-\d{4})?\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
+        [GeneratedRegex(@"\b(?<city>[A-Z][A-Z \t\.]+),\s*(?<state>[A-Z]{2})\s+(?<zip>\d{5})(?:-\d{4})?\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
         private static partial Regex AddressCityLine();
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace QuaroTro.Bridge.Edge.Core.Identity
         private static partial Regex StateInAddress();
 
         /// <summary>
-        /// This is used only when the address line has no "ST 12345" pair.
+        /// This is used only when neither the address line ("ST 12345") nor a city line gives a state.
         /// </summary>
         [GeneratedRegex(@"\bbmv\.(?<state>[A-Z]{2})\.gov\b", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
         private static partial Regex StateInHeader();
@@ -534,11 +534,17 @@ namespace QuaroTro.Bridge.Edge.Core.Identity
         private static string? LiftState(string fullText, string? addressLine)
         {
             // A missing address is matched as an empty string, which simply falls through to the
-            // header lookup.
+            // city line and header lookups.
             Match inAddress = StateInAddress().Match(addressLine ?? string.Empty);
             if (inAddress.Success)
             {
                 return inAddress.Groups["state"].Value;
+            }
+
+            Match inCityLine = AddressCityLine().Match(fullText);
+            if (inCityLine.Success)
+            {
+                return inCityLine.Groups["state"].Value;
             }
 
             Match inHeader = StateInHeader().Match(fullText);
