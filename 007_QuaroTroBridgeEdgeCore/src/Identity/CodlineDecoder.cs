@@ -206,7 +206,7 @@ public static class CodlineDecoder
         private static readonly string[] Formats6 = ["yyMMdd", "MMddyy", "ddMMyy"];
 
         private static readonly Regex HexFieldRegex =
-            new("^[0-9A-Fa-f]+$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+            new(@"^[0-9A-Fa-f]+\z", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
         private static readonly Regex HasDigitRegex =
             new(@"\d",        RegexOptions.Compiled | RegexOptions.CultureInvariant);
