@@ -2,7 +2,7 @@
 // with OpenCV's own numeric values so they hand on to OpenCvSharp by a plain cast.
 namespace Emgu.CV.CvEnum
 {
-    public enum ImreadModes { Unchanged = -1, Grayscale = 0, Color = 1 }
+    public enum ImreadModes { Unchanged = -1, Grayscale = 0, Color = 1, AnyColor = 4 }
 
     public enum ImwriteFlags { JpegQuality = 1 }
 

@@ -114,9 +114,10 @@ public sealed class DocumentBoundaryDetector : IDocumentBoundaryDetector
         try
         {
             using var mat = new Mat();
-            // Decoding unchanged keeps colour in the crop. Denormalize uses this decode's own
-            // size, so bounds from Detect still line up.
-            CvInvoke.Imdecode(jpeg, ImreadModes.Unchanged, mat);
+            // Decoding with AnyColor keeps colour in the crop and applies EXIF orientation the same
+            // way as Detect's decode. Denormalize uses this decode's own size, so bounds from
+            // Detect still line up.
+            CvInvoke.Imdecode(jpeg, ImreadModes.AnyColor, mat);
 
             if (mat.IsEmpty)
             {
@@ -182,7 +183,7 @@ public sealed class DocumentBoundaryDetector : IDocumentBoundaryDetector
     // rather than trusting one fixed number.
     private static Mat BuildBrightnessMask(Mat blurred)
     {
-        var mask = new Mat();
+        using var mask = new Mat();
         CvInvoke.Threshold(blurred, mask, 0, 255, ThresholdType.Binary | ThresholdType.Otsu);
         return Close(mask);
     }
@@ -214,7 +215,7 @@ public sealed class DocumentBoundaryDetector : IDocumentBoundaryDetector
             using var soft = new Mat();
             CvInvoke.Blur(magnitude, soft, SharpnessWindow, new Point(-1, -1));
 
-            var mask = new Mat();
+            using var mask = new Mat();
             CvInvoke.Threshold(soft, mask, 0, 255, ThresholdType.Binary | ThresholdType.Otsu);
             return Close(mask);
         }
