@@ -287,7 +287,7 @@ public sealed class RapidOcrService : IOcrService, IDisposable
 		if (_engine is not null)
 			return _engine;
 
-		if (_initAttempted)
+		if (_initFailed)
 			return null;
 
 		lock (_initLock)
