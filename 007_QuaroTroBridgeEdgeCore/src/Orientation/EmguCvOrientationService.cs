@@ -182,8 +182,8 @@ public sealed class EmguCvOrientationService : IOrientationService
 
 		if (lines.Size < 5) return null;
 
-		// Bin lines by angle: lines within 15° of 0°/180° count for RotateNoneFlipNone,
-		// lines within 15° of 90°/270° count for Rotate90FlipNone.
+		// Bin lines by normal angle: normals within 15° of 90°/270° count for RotateNoneFlipNone,
+		// normals within 15° of 0°/180° count for Rotate90FlipNone.
 		var angleCounts = new Dictionary<RotateFlipType, int>
 		{
 			[RotateFlipType.RotateNoneFlipNone] = 0,
@@ -196,12 +196,12 @@ public sealed class EmguCvOrientationService : IOrientationService
 		for (int i = 0; i < Math.Min(lines.Size, 200); i++)
 		{
 			var pt = lines[i];
-			// Worked example: theta = π/2 gives 90°, which falls in the secondary band.
+			// Worked example: theta = π/2 gives 90°, which falls in the primary band.
 			var theta = (pt.Y * 180.0 / Math.PI % 360 + 360) % 360;
-			bool inPrimary = (theta < 15 || theta > 345) ||
-				(theta > 165 && theta < 195);
-			bool inSecondary = (theta > 75 && theta < 105) ||
+			bool inPrimary = (theta > 75 && theta < 105) ||
 				(theta > 255 && theta < 285);
+			bool inSecondary = (theta < 15 || theta > 345) ||
+				(theta > 165 && theta < 195);
 
 			// Lines outside both 15° bands are ignored; the 180° and 270° bins always stay at 0,
 			// so this signal can only vote for no rotation or a quarter turn.
