@@ -314,9 +314,10 @@ public sealed class BelmezaScanner : IScanner, IDisposable
             // Idle pass-2 results loop back into another capture until the window elapses, a
             // gesture arrives or the caller cancels; each capture is itself bounded by the scan
             // timeout.
+            using var pass2Cts = CancellationTokenSource.CreateLinkedTokenSource(ct, windowCts.Token, gestureCts.Token);
             while (!windowCts.IsCancellationRequested && !gestureCts.IsCancellationRequested && !ct.IsCancellationRequested)
             {
-                var pass2 = RunCapture(ct, BelmezaCaptureMode.FlippedDocument, () =>
+                var pass2 = RunCapture(pass2Cts.Token, BelmezaCaptureMode.FlippedDocument, () =>
                 {
                     _assembly.AnnounceFlipRequired();
                     if (escalationArmed) return;
