@@ -93,8 +93,14 @@ public sealed class ChargebackService : IChargebackRepository
         // The date folders use the local calendar day while the record keeps UTC, so a chargeback
         // logged at 23:30 UTC on the 1st lands under the 2nd on a UTC+2 machine.
         // EnumerateSessionsForDate therefore takes a local date.
+        var id = Guid.NewGuid().ToString("N");
         var folder = FolderFor(recordedAt, sessionId);
-        Directory.CreateDirectory(folder);
+        lock (_lock)
+        {
+            // A second chargeback for the same session on the same day gets its own folder.
+            if (Directory.Exists(folder)) folder += "_" + id;
+            Directory.CreateDirectory(folder);
+        }
 
         // The five cells are written one after another before the metadata. Because
         // WriteEncryptedAsync only logs and never rethrows, a record can be persisted with some
@@ -106,7 +112,7 @@ public sealed class ChargebackService : IChargebackRepository
         await WriteEncryptedAsync(folder, WebcamCell,    images.Webcam,    ct);
 
         var rec = new ChargebackRecord(
-            Id: Guid.NewGuid().ToString("N"),
+            Id: id,
             SessionId: sessionId,
             IdNumber: idNumber,
             Name: name,
