@@ -400,29 +400,29 @@ internal sealed class DefaultAviScanCaptureEngine : IBelmezaCaptureEngine, IDisp
     {
         NativeMethods? native;
         IntPtr handle;
+        // The binding and handle are read and the buzzer call runs under the lock, so the device
+        // cannot be released during the call. It waits for a capture that is in progress.
         lock (_gate)
         {
             native = _native;
             handle = _deviceHandle;
-        }
 
-        // The binding and handle are snapshotted under the lock and the buzzer call runs outside
-        // it. This can overlap a capture that is in progress.
-        if (native?.ControlBuzzer is null || handle == IntPtr.Zero)
-        {
-            _logger.LogDebug("Belmeza buzzer unavailable (export missing or device closed)");
-            return;
-        }
+            if (native?.ControlBuzzer is null || handle == IntPtr.Zero)
+            {
+                _logger.LogDebug("Belmeza buzzer unavailable (export missing or device closed)");
+                return;
+            }
 
-        try
-        {
-            // The device handle, an on value of 1, and 120 ms are passed to the buzzer.
-            var rc = native.ControlBuzzer(handle, 1, BuzzerDurationMs);
-            _logger.LogInformation("AviScanApi_ControlBuzzer => {Rc}", rc);
-        }
-        catch (Exception ex)
-        {
-            _logger.LogWarning(ex, "AviScanApi_ControlBuzzer threw");
+            try
+            {
+                // The device handle, an on value of 1, and 120 ms are passed to the buzzer.
+                var rc = native.ControlBuzzer(handle, 1, BuzzerDurationMs);
+                _logger.LogInformation("AviScanApi_ControlBuzzer => {Rc}", rc);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "AviScanApi_ControlBuzzer threw");
+            }
         }
     }
 
@@ -828,7 +828,7 @@ internal sealed class DefaultAviScanCaptureEngine : IBelmezaCaptureEngine, IDisp
         {
             // The state is checked again under the lock, because the platen wait ran without it
             // and Shutdown or Dispose may have released the device meanwhile.
-            if (!_ready || _native is null || _deviceHandle == IntPtr.Zero || _camModule == IntPtr.Zero)
+            if (!_ready || _spent || _native is null || _deviceHandle == IntPtr.Zero || _camModule == IntPtr.Zero)
             {
                 return new BelmezaCaptureResult(BelmezaCaptureStatus.Failed, null, null);
             }
@@ -942,45 +942,45 @@ internal sealed class DefaultAviScanCaptureEngine : IBelmezaCaptureEngine, IDisp
         status = 0;
         NativeMethods? native;
         IntPtr handle;
-        // The native binding and handle are snapshotted under the lock, so the paper-status call
-        // itself runs without holding it.
+        // The native binding and handle are read and the paper-status call runs under the lock,
+        // so the device cannot be released during the call.
         lock (_gate)
         {
             native = _native;
             handle = _deviceHandle;
-        }
 
-        if (native is null || handle == IntPtr.Zero)
-        {
-            return false;
-        }
-
-        try
-        {
-            var buffer = new byte[PaperStatusBufferSize];
-            int rc;
-            fixed (byte* ptr = buffer)
+            if (native is null || handle == IntPtr.Zero)
             {
-                rc = native.GetPaperStatus(handle, (IntPtr)ptr);
-            }
-
-            // A nonzero return code is treated as a failed read and ends the caller's wait.
-            if (rc != 0)
-            {
-                _logger.LogWarning("AviScanApi_GetPaperStatus rc={Rc}", rc);
                 return false;
             }
 
-            // Only the first 4 bytes of the 64-byte status buffer are interpreted, as a
-            // little-endian int.
-            status = BitConverter.ToInt32(buffer, 0);
-            LogPlatenSample(status, native, handle);
-            return true;
-        }
-        catch (Exception ex)
-        {
-            _logger.LogWarning(ex, "AviScanApi_GetPaperStatus threw");
-            return false;
+            try
+            {
+                var buffer = new byte[PaperStatusBufferSize];
+                int rc;
+                fixed (byte* ptr = buffer)
+                {
+                    rc = native.GetPaperStatus(handle, (IntPtr)ptr);
+                }
+
+                // A nonzero return code is treated as a failed read and ends the caller's wait.
+                if (rc != 0)
+                {
+                    _logger.LogWarning("AviScanApi_GetPaperStatus rc={Rc}", rc);
+                    return false;
+                }
+
+                // Only the first 4 bytes of the 64-byte status buffer are interpreted, as a
+                // little-endian int.
+                status = BitConverter.ToInt32(buffer, 0);
+                LogPlatenSample(status, native, handle);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "AviScanApi_GetPaperStatus threw");
+                return false;
+            }
         }
     }
 
