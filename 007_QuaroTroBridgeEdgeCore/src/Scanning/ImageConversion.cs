@@ -72,8 +72,9 @@ internal static class ImageConversion
             throw new ArgumentOutOfRangeException(nameof(width), "Width, height, and bytesPerPixel must be positive.");
         }
 
-        // Stride is width*bytesPerPixel with no row padding; GDI+ expects a stride that is a
-        // multiple of 4 for these formats.
+        // Source rows are width*bytesPerPixel with no row padding; GDI+ expects a stride that is a
+        // multiple of 4 for these formats, so 8-bit rows are copied into a padded buffer when
+        // needed (24-bit rows go into a bitmap with its own padded stride below).
         var stride = width * bytesPerPixel;
         var expectedLength = checked(stride * height);
         if (pixels.Length < expectedLength)
@@ -81,6 +82,19 @@ internal static class ImageConversion
             throw new ArgumentException(
                 $"Pixel buffer length {pixels.Length} is shorter than stride*height ({expectedLength}).",
                 nameof(pixels));
+        }
+
+        if (bytesPerPixel == 1 && stride % 4 != 0)
+        {
+            var paddedStride = checked((stride + 3) & ~3);
+            var padded = new byte[checked(paddedStride * height)];
+            for (var y = 0; y < height; y++)
+            {
+                Buffer.BlockCopy(pixels, y * stride, padded, y * paddedStride, stride);
+            }
+
+            pixels = padded;
+            stride = paddedStride;
         }
 
         // Any bytesPerPixel other than 1 is treated as 24-bit RGB.
