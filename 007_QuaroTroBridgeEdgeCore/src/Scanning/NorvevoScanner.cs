@@ -176,7 +176,9 @@ public sealed class NorvevoScanner : IScanner, IDisposable
         {
             // Route user cancellation through the assembly so it decides whether
             // the data captured so far still becomes a session.
-            HandleAssemblyCommand(_assembly.OnWaitCancelled(), cancellationFallback: true);
+            AssemblyCommand cancelCommand;
+            lock (_scanLock) { cancelCommand = _assembly.OnWaitCancelled(); }
+            HandleAssemblyCommand(cancelCommand, cancellationFallback: true);
         });
 
         try
@@ -209,7 +211,10 @@ public sealed class NorvevoScanner : IScanner, IDisposable
             if (_readerSettingsApplied) return Task.FromResult(true);
             // Concurrent waiters share one source. ApplyReaderSettings completes it and sets the
             // field back to null.
-            _settingsAppliedTcs ??= new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            if (_settingsAppliedTcs is null || _settingsAppliedTcs.Task.IsCompleted)
+            {
+                _settingsAppliedTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            }
             tcs = _settingsAppliedTcs;
         }
 
@@ -1174,10 +1179,10 @@ public sealed class NorvevoScanner : IScanner, IDisposable
     /// </summary>
     internal static DateOnly? SdkDateToDateOnly(Date date, bool isExpiry, DateTime referenceUtc)
     {
-        // A year of 0 or less, a month outside 1–12, or a day below 1 rejects the date up front.
+        // A negative year, a month outside 1–12, or a day below 1 rejects the date up front.
         // Day overflow is checked after expansion, so leap years follow the expanded year; for
         // example 29 Feb is kept only in a leap year.
-        if (date.Year <= 0 || date.Month is < 1 or > 12 || date.Day < 1) return null;
+        if (date.Year < 0 || date.Month is < 1 or > 12 || date.Day < 1) return null;
 
         var expandedYear = TwoDigitYearExpander.Expand(date.Year, referenceUtc.Year, isExpiry);
         try
