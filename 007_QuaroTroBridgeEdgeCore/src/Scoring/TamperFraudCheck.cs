@@ -357,7 +357,7 @@ public sealed class TamperFraudCheck : IFraudCheck
         {
             for (int x = 8; x < w - 8; x++)
             {
-                int d = Math.Abs(gray[(y * w) + x] - gray[(y * w) + x + 1]);
+                int d = Math.Abs(gray[(y * w) + x - 1] - gray[(y * w) + x]);
                 if ((x % 8) == 0)
                 {
                     edgesOnBlock += d;
