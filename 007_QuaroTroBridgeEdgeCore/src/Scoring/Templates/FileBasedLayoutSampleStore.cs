@@ -181,8 +181,8 @@ public sealed class FileBasedLayoutSampleStore : ILayoutSampleStore, IFraudFeedb
             return DateTime.MinValue.ToUniversalTime();
         }
 
-        // Round-trip parsing honours an explicit offset or Z; the second attempt treats an
-        // unmarked time as UTC rather than local.
+        // Round-trip parsing honours an explicit offset or Z; an unmarked time is taken as UTC
+        // rather than local.
         if (DateTime.TryParse(
                 lastUploadUtc,
                 System.Globalization.CultureInfo.InvariantCulture,
@@ -194,7 +194,9 @@ public sealed class FileBasedLayoutSampleStore : ILayoutSampleStore, IFraudFeedb
                 System.Globalization.DateTimeStyles.AssumeUniversal,
                 out dt))
         {
-            return dt.ToUniversalTime();
+            return dt.Kind == DateTimeKind.Unspecified
+                ? DateTime.SpecifyKind(dt, DateTimeKind.Utc)
+                : dt.ToUniversalTime();
         }
 
         // An unparseable watermark falls back to sending everything, which may resend previously
