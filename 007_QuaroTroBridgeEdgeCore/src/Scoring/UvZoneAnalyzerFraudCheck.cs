@@ -344,12 +344,12 @@ public sealed class UvZoneAnalyzerFraudCheck : IFraudCheck
         }
 
         // Bright substrate: when the whole field is uniformly bright (high mean, low std,
-        // at most one content zone, peak ≈ mean), a "Pass" is more likely diffuse glow from
+        // every zone counted as content, peak ≈ mean), a "Pass" is more likely diffuse glow from
         // paper or laminate than ink fluorescence, so it is downgraded to "Weak".
         if (verdict == UvVerdict.Pass
             && mean >= SubstrateBrightMeanFloor
             && std <= SubstrateBrightStdCeiling
-            && zonesWithContent <= 1
+            && zonesWithContent == zoneMeans.Length
             && peakZoneMean < mean * SubstratePeakToMeanRatio)
         {
             verdict = UvVerdict.Weak;
