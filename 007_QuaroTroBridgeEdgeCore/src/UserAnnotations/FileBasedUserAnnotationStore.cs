@@ -63,7 +63,7 @@ public sealed class FileBasedUserAnnotationStore : IUserAnnotationStore, IDispos
         await gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            var file = ReadFile(key);
+            var file = ReadFileForMutate(key);
             mutate(file);
             WriteFile(key, file);
         }
@@ -73,9 +73,26 @@ public sealed class FileBasedUserAnnotationStore : IUserAnnotationStore, IDispos
         }
     }
 
+    private AnnotationFile ReadFileForMutate(UserAnnotationKey key)
+    {
+        var path = BuildPath(key);
+        if (!File.Exists(path))
+        {
+            return new AnnotationFile();
+        }
+
+        using var stream = File.OpenRead(path);
+        var dto = JsonSerializer.Deserialize<AnnotationFileDto>(stream, JsonOpts);
+        return new AnnotationFile
+        {
+            Flags = dto?.Flags is { } flags ? new List<UserFlagEntry>(flags) : new List<UserFlagEntry>(),
+            Notes = dto?.Notes is { } notes ? new List<UserNoteEntry>(notes) : new List<UserNoteEntry>(),
+        };
+    }
+
     /// <summary>
-    /// Any read or parse failure yields an empty file, so a following Mutate writes a file holding
-    /// only the new entry over the unreadable one.
+    /// Any read or parse failure yields an empty file; MutateAsync reads through ReadFileForMutate,
+    /// which lets the failure propagate instead.
     /// </summary>
     private AnnotationFile ReadFile(UserAnnotationKey key)
     {
