@@ -39,10 +39,11 @@ public sealed record PeerListCheckResult(
 public sealed class InMemoryWatchBanListService : IWatchBanListService
 {
     /// <summary>
-    /// ConcurrentBag permits concurrent adds and reads. UpdateList and RemoveEntry clear and refill
-    /// it in several steps, so a reader running at the same time may briefly see a partial set.
+    /// ConcurrentBag permits concurrent adds and reads. UpdateList and RemoveEntry build a new bag
+    /// and swap it in under the write lock, so readers always see a complete set.
     /// </summary>
-    private readonly ConcurrentBag<WatchBanEntry> _entries = new();
+    private volatile ConcurrentBag<WatchBanEntry> _entries = new();
+    private readonly object _writeLock = new();
     private readonly WatchBanOptions _options;
     private readonly TimeProvider _timeProvider;
     /// <summary>
@@ -185,14 +186,16 @@ public sealed class InMemoryWatchBanListService : IWatchBanListService
         var now = _timeProvider.GetUtcNow().UtcDateTime;
 
         // Remove stale entries of this list type
-        var kept = _entries.Where(e => e.ListType != listType).ToList();
-        _entries.Clear();
-        foreach (var e in kept)
-            _entries.Add(e);
+        lock (_writeLock)
+        {
+            var kept = _entries.Where(e => e.ListType != listType).ToList();
 
-        // Add fresh entries
-        foreach (var entry in entries)
-            _entries.Add(entry);
+            // Add fresh entries
+            foreach (var entry in entries)
+                kept.Add(entry);
+
+            _entries = new ConcurrentBag<WatchBanEntry>(kept);
+        }
 
         // Any type other than Ban updates the watch freshness time.
         if (listType == WatchBanListType.Ban)
@@ -206,7 +209,10 @@ public sealed class InMemoryWatchBanListService : IWatchBanListService
     public void AddEntry(WatchBanEntry entry)
     {
         // AddEntry does not check for duplicates and does not change either sync time.
-        _entries.Add(entry);
+        lock (_writeLock)
+        {
+            _entries.Add(entry);
+        }
         ListUpdated?.Invoke();
     }
 
@@ -224,18 +230,21 @@ public sealed class InMemoryWatchBanListService : IWatchBanListService
         string lastName,
         DateOnly? dob)
     {
-        var all = _entries.ToArray();
         var removed = false;
-
-        _entries.Clear();
-        foreach (var e in all)
+        lock (_writeLock)
         {
-            if (e.ListType == listType && MatchesKeys(e, idNumber, firstName, lastName, dob))
+            var all = _entries.ToArray();
+            var next = new List<WatchBanEntry>(all.Length);
+            foreach (var e in all)
             {
-                removed = true;
-                continue;
+                if (e.ListType == listType && MatchesKeys(e, idNumber, firstName, lastName, dob))
+                {
+                    removed = true;
+                    continue;
+                }
+                next.Add(e);
             }
-            _entries.Add(e);
+            _entries = new ConcurrentBag<WatchBanEntry>(next);
         }
 
         if (removed) ListUpdated?.Invoke();
