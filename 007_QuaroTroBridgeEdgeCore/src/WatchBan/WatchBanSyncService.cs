@@ -217,11 +217,12 @@ public sealed class WatchBanSyncService : BackgroundService
             // so we skip the local-cache update to avoid wiping a previously good snapshot.
             if (banMerged != null)
             {
-                ApplyListWithPurgeGuard(WatchBanListType.Ban, banMerged);
+                var banApplied = ApplyListWithPurgeGuard(WatchBanListType.Ban, banMerged);
                 // The store receives the cloud list without the pending outbox rows, while the
                 // offline count uses the merged size. Pending additions stay only in the outbox
-                // until the cloud returns them.
-                if (_store != null && banResult != null)
+                // until the cloud returns them. A snapshot the guard skipped is not persisted
+                // either, so a restart cannot seed it past the guard.
+                if (banApplied && _store != null && banResult != null)
                 {
                     await _store.PersistListAsync(WatchBanListType.Ban, banResult, ct).ConfigureAwait(false);
                     OfflineBanCount = banMerged.Count;
@@ -230,8 +231,8 @@ public sealed class WatchBanSyncService : BackgroundService
 
             if (watchMerged != null)
             {
-                ApplyListWithPurgeGuard(WatchBanListType.Watch, watchMerged);
-                if (_store != null && watchResult != null)
+                var watchApplied = ApplyListWithPurgeGuard(WatchBanListType.Watch, watchMerged);
+                if (watchApplied && _store != null && watchResult != null)
                 {
                     await _store.PersistListAsync(WatchBanListType.Watch, watchResult, ct).ConfigureAwait(false);
                     OfflineWatchCount = watchMerged.Count;
@@ -245,7 +246,7 @@ public sealed class WatchBanSyncService : BackgroundService
             _logger.LogDebug("Watch/ban sync completed: ban={BanCount} watch={WatchCount} (null = skipped due to error body)",
                 banResult?.Count, watchResult?.Count);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             throw;
         }
@@ -651,8 +652,9 @@ public sealed class WatchBanSyncService : BackgroundService
     /// Applies a fetched snapshot for one list type with the percent-based purge guard (BG-76):
     /// when the local cache holds at least the configured minimum and the snapshot would remove
     /// a larger share of entries than allowed, the snapshot is skipped and local state is kept.
+    /// Returns false when the snapshot was skipped.
     /// </summary>
-    private void ApplyListWithPurgeGuard(WatchBanListType listType, List<WatchBanEntry> incoming)
+    private bool ApplyListWithPurgeGuard(WatchBanListType listType, List<WatchBanEntry> incoming)
     {
         var existing = _localCache.CountByListType(listType);
         // The minimum is at least 1, so an empty cache is never guarded and always accepts the
@@ -675,11 +677,12 @@ public sealed class WatchBanSyncService : BackgroundService
                     listType, incoming.Count, removed, existing, fraction, maxFraction);
                 // A skipped snapshot leaves the cache exactly as it was. Nothing is merged in
                 // part.
-                return;
+                return false;
             }
         }
 
         _localCache.UpdateList(listType, incoming);
+        return true;
     }
 
     /// <summary>
