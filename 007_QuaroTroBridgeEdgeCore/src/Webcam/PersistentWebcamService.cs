@@ -189,7 +189,16 @@ public sealed class PersistentWebcamService : IWebcamService, IDisposable, IHost
         await _lifecycleLock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            var result = await ResetLockedAsync(progress, ct).ConfigureAwait(false);
+            WebcamResetResult result;
+            try
+            {
+                result = await ResetLockedAsync(progress, ct).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                SyncStreamState();
+                throw;
+            }
             // The reset opens the stream regardless of toggle and preview. This brings it back in
             // line with them.
             SyncStreamState();
