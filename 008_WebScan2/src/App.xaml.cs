@@ -134,7 +134,7 @@ namespace WebScan2
         private void OpenMonitor()
         {
             // 啟動另一個應用程式
-            string exePath = Environment.CurrentDirectory + "\\\\" + "WebfxMonitor.exe";
+            string exePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "WebfxMonitor.exe");
             string arg1 = "WebScan2";
             string arg2 = "WebScan2.exe";
             if (File.Exists(exePath))
