@@ -648,7 +648,7 @@ namespace WebScan2
             else
                 m_nTimer = 0;
 
-            if (receiveJson.type.Equals("call"))
+            if ("call".Equals(receiveJson.type))
             {
                 if (receiveJson.func.Equals("LibWFX_Init"))
                 {
@@ -1109,11 +1109,11 @@ namespace WebScan2
                         {
                             JToken remoteTokenName = token.SelectToken("data").SelectToken("filename");
                             JToken remoteTokenCmd = token.SelectToken("data").SelectToken("command");
-                            JObject obCmd = JObject.Parse(remoteTokenCmd.ToObject<string>());
-                            JToken remoteTokenFmt = obCmd.SelectToken("imagefmt");
-                            String szExportFileName = remoteTokenName.ToObject<string>().Substring(0, remoteTokenName.ToObject<string>().LastIndexOf(".")) + "."+(remoteTokenFmt.ToObject<string>());
+                            JObject obCmd = remoteTokenCmd != null ? JObject.Parse(remoteTokenCmd.ToObject<string>()) : null;
+                            JToken remoteTokenFmt = obCmd?.SelectToken("imagefmt");
                             if (remoteTokenName != null && remoteTokenCmd != null && remoteTokenFmt != null)
                             {
+                                String szExportFileName = remoteTokenName.ToObject<string>().Substring(0, remoteTokenName.ToObject<string>().LastIndexOf(".")) + "."+(remoteTokenFmt.ToObject<string>());
                                 enErrCode = m_DeviceWrapper.m_pfnLibWFX_GetFilePath(
                                 remoteTokenName.ToObject<string>(),
                                 out IntPtr szFilePath);
@@ -1309,7 +1309,7 @@ namespace WebScan2
                                         sendReturn(enErrCode, enErrCode.ToString(), receiveJson.func, new String[0]);
                                     return;
                                 }
-                                catch (JsonException ex)
+                                catch (Exception ex)
                                 {
                                     sendReturn(ENUM_LIBWFX_ERRCODE.LIBWFX_ERRCODE_FORMAT_NOT_SUPPORT, ENUM_LIBWFX_ERRCODE.LIBWFX_ERRCODE_FORMAT_NOT_SUPPORT.ToString(), receiveJson.func, new String[0]);
                                 }
@@ -1346,7 +1346,7 @@ namespace WebScan2
                                                 File.Delete(szFilePathStr);
                                             }
                                         }
-                                        catch (JsonException ex)
+                                        catch (Exception ex)
                                         {
                                             sendReturn(ENUM_LIBWFX_ERRCODE.LIBWFX_ERRCODE_FORMAT_NOT_SUPPORT, ENUM_LIBWFX_ERRCODE.LIBWFX_ERRCODE_FORMAT_NOT_SUPPORT.ToString(), receiveJson.func, new String[0]);
                                         }
@@ -1824,7 +1824,7 @@ namespace WebScan2
                 m_DeviceWrapper.m_pfnLibWFX_CloseDevice();
                 m_DeviceWrapper.m_pfnLibWFX_DeInit();
             }
-            String szCalibratePath = Environment.CurrentDirectory + "\\" + "CalibrationTool.exe";
+            String szCalibratePath = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "CalibrationTool.exe");
             Process.Start(szCalibratePath);
         }
 
@@ -2039,7 +2039,8 @@ namespace WebScan2
 
             protected override void OnClose(CloseEventArgs e)
             {
-                MainWindow.THIS.m_szConnectID = "";
+                if (MainWindow.THIS.m_szConnectID.Equals(ID))
+                    MainWindow.THIS.m_szConnectID = "";
                 if (!MainWindow.THIS.m_bRemoteMode)
                     MainWindow.THIS.DispatcherWriteLog("server close");
                 if (MainWindow.THIS.m_szSource.Contains("Camera"))
