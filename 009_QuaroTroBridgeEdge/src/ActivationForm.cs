@@ -257,7 +257,7 @@ public sealed class ActivationForm : Form
                     : "Activated, but configuration has warnings — check settings.";
                 // Status updates go through Invoke so they land on the UI thread even if the await
                 // resumed elsewhere.
-                Invoke(() =>
+                if (!IsDisposed && !Disposing) Invoke(() =>
                 {
                     _statusLabel.ForeColor = _statusSuccessColor;
                     _statusLabel.Text = statusText;
@@ -278,7 +278,7 @@ public sealed class ActivationForm : Form
                 // RequiresContactSupport suppress the message heuristic.
                 var isQr = result.RequiresActivationQr || IsQrError(failure);
                 var contactSupport = result.RequiresContactSupport;
-                Invoke(() =>
+                if (!IsDisposed && !Disposing) Invoke(() =>
                 {
                     _statusLabel.ForeColor = _statusErrorColor;
                     if (isQr)
@@ -308,7 +308,7 @@ public sealed class ActivationForm : Form
         {
             // Any exception from activation or validation ends here. Busy state is still cleared
             // by finally.
-            Invoke(() =>
+            if (!IsDisposed && !Disposing) Invoke(() =>
             {
                 _statusLabel.ForeColor = _statusErrorColor;
                 _statusLabel.Text = $"Error: {ex.Message}";
