@@ -172,7 +172,8 @@ public sealed class SessionPhotoTiles : TableLayoutPanel
         try
         {
             using var stream = new MemoryStream(bytes, false);
-            var image = Image.FromStream(stream);
+            using var decoded = Image.FromStream(stream);
+            var image = new Bitmap(decoded);
             tile.Image = image;
             tile.Photo.Image = image;
             tile.Photo.Visible = true;
@@ -217,7 +218,8 @@ public sealed class SessionPhotoTiles : TableLayoutPanel
                     using var stream = _sessionStore.OpenRead(path);
                     // A null stream from the store counts as a miss, the same as a missing file.
                     if (stream is null) continue;
-                    var image = Image.FromStream(stream);
+                    using var decoded = Image.FromStream(stream);
+                    var image = new Bitmap(decoded);
                     // The new image goes into the PictureBox before the old one is disposed, so
                     // the control never holds a disposed image.
                     var previous = tile.Image;
@@ -237,6 +239,9 @@ public sealed class SessionPhotoTiles : TableLayoutPanel
             }
         }
         // Execution reaches this point only when no folder and candidate pair produced an image.
+        tile.Photo.Image = null;
+        tile.Image?.Dispose();
+        tile.Image = null;
         tile.Photo.Visible = false;
         tile.Placeholder.Visible = true;
     }
