@@ -323,10 +323,9 @@ public sealed class ScanProgressForm : Form
 
         if (_reduceMotion)
         {
-            // No timer at all; spinner stays on its first frame and the bar
-            // is a determinate full bar. UI thread stays idle.
+            // The timer only counts the auto-stop budget; spinner stays on its
+            // first frame and the bar is a determinate full bar.
             _logger.LogDebug("ScanProgressForm shown with ReduceMotion=true; animations skipped");
-            return;
         }
 
         _animationTimer.Start();
@@ -348,14 +347,17 @@ public sealed class ScanProgressForm : Form
     {
         try
         {
-            // The modulo keeps the index within 0..3.
-            _spinIdx = (_spinIdx + 1) % SpinFrames.Length;
-            _spinLabel.Text = SpinFrames[_spinIdx];
+            if (!_reduceMotion)
+            {
+                // The modulo keeps the index within 0..3.
+                _spinIdx = (_spinIdx + 1) % SpinFrames.Length;
+                _spinLabel.Text = SpinFrames[_spinIdx];
 
-            // The headline cycles through "Scanning ID", then one, two and three dots, and back
-            // again.
-            _dotCount = (_dotCount + 1) % 4;
-            _headlineLabel.Text = "Scanning ID" + new string('.', _dotCount);
+                // The headline cycles through "Scanning ID", then one, two and three dots, and back
+                // again.
+                _dotCount = (_dotCount + 1) % 4;
+                _headlineLabel.Text = "Scanning ID" + new string('.', _dotCount);
+            }
 
             // Auto-stop budget — protects against the path where the reader
             // never produces a card. After the configured timeout, raise the
