@@ -151,7 +151,8 @@ public sealed class SplashScreen : Form
             try
             {
                 using FileStream stream = File.OpenRead(logoPath);
-                pb.Image = Image.FromStream(stream);
+                using Image loaded = Image.FromStream(stream);
+                pb.Image = new Bitmap(loaded);
             }
             catch (Exception)
             {
