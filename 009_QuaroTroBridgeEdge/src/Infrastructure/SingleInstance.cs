@@ -99,11 +99,19 @@ public sealed class SingleInstance : IDisposable
         // cannot prove there is no sibling.
         if (_isAnotherKioskRunning())
         {
-            Log.Information("SingleInstance: another live Bridge.Edge kiosk detected — this launch is a second instance, sending ACTIVATE and exiting");
-            // The result is ignored: if the first instance cannot be reached, this launch still
-            // exits as a second instance.
-            TrySendActivation();
-            return false;
+            // A sibling with a live listener is a running first instance. A sibling that cannot be
+            // reached may be racing or shutting down, so the primary mutex decides instead. The
+            // session-local fallback cannot see a sibling in another session, so without the
+            // primary name the probe still decides alone.
+            if (TrySendActivation() || !TryAcquireNamedMutex(mutexName, out bool ownedPrimary) || !ownedPrimary)
+            {
+                Log.Information("SingleInstance: another live Bridge.Edge kiosk detected — this launch is a second instance, sending ACTIVATE and exiting");
+                return false;
+            }
+
+            Log.Information("SingleInstance: sibling kiosk unreachable and mutex acquired — first instance");
+            StartListening();
+            return true;
         }
 
         // Reached only when the process probe found no sibling. The mutex then decides between
