@@ -33,6 +33,7 @@ public sealed class InAppToastForm : Form
     private const uint SWP_NOSIZE = 0x0001;
     private const uint SWP_NOMOVE = 0x0002;
     private const uint SWP_SHOWWINDOW = 0x0040;
+    private const uint SWP_NOACTIVATE = 0x0010;
 
     private const int ToastWidth = 360;
     private const int ToastHeight = 84;
@@ -110,7 +111,7 @@ public sealed class InAppToastForm : Form
             // Reasserts topmost once the window exists; NOSIZE and NOMOVE keep the size and
             // bottom-right location set in the constructor.
             _ = SetWindowPos(Handle, HWND_TOPMOST, 0, 0, 0, 0,
-                SWP_NOSIZE | SWP_NOMOVE | SWP_SHOWWINDOW);
+                SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE | SWP_SHOWWINDOW);
         }
         catch (Exception ex)
         {
