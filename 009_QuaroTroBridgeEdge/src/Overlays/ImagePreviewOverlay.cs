@@ -59,7 +59,8 @@ public sealed class ImagePreviewOverlay : UserControl
         // The old image is released before decoding, so if the bytes don't decode the exception
         // propagates and the picture stays empty.
         DisposeCurrentImage();
-        using var stream = new MemoryStream(imageBytes);
+        // The stream stays open for the image's lifetime, since GDI+ may read from it lazily.
+        var stream = new MemoryStream(imageBytes);
         _picture.Image = Image.FromStream(stream);
         _caption.Text = caption;
     }
