@@ -289,6 +289,7 @@ public sealed class ManualCheckInOverlay : UserControl, IOverlayDismissible
         if (string.IsNullOrWhiteSpace(_searchBox.Text))
         {
             _debounceTimer.Stop();
+            _searchCts?.Cancel();
             _resultsList.Items.Clear();
             _currentResults.Clear();
             _statusLabel.Text = string.Empty;
@@ -394,8 +395,8 @@ public sealed class ManualCheckInOverlay : UserControl, IOverlayDismissible
             _pendingSearch = null;
         }
 
-        // The overlay may be closed and disposed while the search was awaited.
-        if (IsDisposed)
+        // The overlay may be closed and disposed, or the search cancelled, while the search was awaited.
+        if (IsDisposed || token.IsCancellationRequested)
         {
             return;
         }
