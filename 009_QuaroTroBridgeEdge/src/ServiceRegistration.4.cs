@@ -82,8 +82,9 @@ public static partial class ServiceRegistration
         // These snapshots are passed straight into constructors rather than through IOptions.
         var integrityOptions = context.Configuration.GetSection("Integrity").Get<IntegrityOptions>() ?? new IntegrityOptions();
         var visionOpts = context.Configuration.GetSection("Vision").Get<VisionOptions>() ?? new VisionOptions();
-        // Read straight from configuration, with CommonApplicationData\QuaroTro\Sessions as the
-        // fallback; both SessionPersister and DiskSpaceHealthCheck receive this value.
+        // Read from configuration, with CommonApplicationData\QuaroTro\Sessions as the fallback,
+        // then overridden below by UserSettings.SessionStoragePath when set; both SessionPersister
+        // and DiskSpaceHealthCheck receive this value.
         var sessionBasePath = context.Configuration.GetSection("SessionStorage")["BasePath"]
             ?? Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
@@ -99,6 +100,11 @@ public static partial class ServiceRegistration
         catch
         {
             scannerUserSettings = new UserSettings();
+        }
+
+        if (!string.IsNullOrWhiteSpace(scannerUserSettings?.SessionStoragePath))
+        {
+            sessionBasePath = scannerUserSettings.SessionStoragePath;
         }
 
         // Configurable timeout for installer downloads (default 60 minutes).
