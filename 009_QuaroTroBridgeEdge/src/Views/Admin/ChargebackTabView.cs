@@ -550,7 +550,8 @@ public sealed class ChargebackTabView : UserControl
         try
         {
             using MemoryStream stream = new(payload);
-            Image image = Image.FromStream(stream);
+            using Image decoded = Image.FromStream(stream);
+            Image image = new Bitmap(decoded);
             SetPictureImage(target, image);
         }
         catch (Exception ex)
