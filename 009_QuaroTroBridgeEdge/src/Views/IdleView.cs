@@ -384,7 +384,7 @@ namespace QuaroTro.Bridge.Edge.Views
             _feedPanel.SuspendLayout();
             // Controls.Clear only detaches the cards, so each one is disposed first to release its
             // handle.
-            foreach (Control? child in _feedPanel.Controls) child.Dispose();
+            foreach (Control child in _feedPanel.Controls.Cast<Control>().ToList()) child.Dispose();
             _feedPanel.Controls.Clear();
 
             // Take caps the cards at RecentFeedSize even if the query returns more. A zero or
