@@ -769,6 +769,7 @@ public sealed partial class ScanResultView : UserControl, IContextualActions
             // the previous member's rows over the new member's screen.
             if (!string.Equals(_recentVisitsBoundSessionId, sessionId, StringComparison.Ordinal)) return;
             _recentVisitsBodyLabel.Text = body;
+            _recentVisitsPanel.Visible = true;
         }
 
         if (IsHandleCreated && InvokeRequired)
