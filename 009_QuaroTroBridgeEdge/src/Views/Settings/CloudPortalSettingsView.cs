@@ -312,6 +312,11 @@ public sealed class CloudPortalSettingsView : UserControl
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to load cloud portal settings");
+            if (InvokeRequired)
+            {
+                BeginInvoke(new Action(() => ShowError("Unable to reach the cloud portal.")));
+                return;
+            }
             ShowError("Unable to reach the cloud portal.");
         }
     }
@@ -401,7 +406,7 @@ public sealed class CloudPortalSettingsView : UserControl
                 string.IsNullOrEmpty(email) ? null : email,
                 string.IsNullOrEmpty(phone) ? null : phone,
                 string.IsNullOrEmpty(password) ? null : password,
-                _lifetimeCts.Token).ConfigureAwait(false);
+                _lifetimeCts.Token);
 
             if (IsDisposed)
             {
