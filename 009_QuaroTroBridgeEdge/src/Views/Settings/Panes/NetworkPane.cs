@@ -31,14 +31,14 @@ public sealed class NetworkPane : SettingsPane
         BackColor = theme.Colors.Background;
         Padding = new Padding(24);
 
-        // AutoScroll is off, unlike the other panes. The two editors take 2 × (420 + 24) = 888 px
-        // plus two headings, and anything past the pane's height is clipped rather than scrolled.
+        // AutoScroll is on, like the other panes. The two editors take 2 × (420 + 24) = 888 px
+        // plus two headings, and anything past the pane's height is scrolled rather than clipped.
         var flow = new FlowLayoutPanel
         {
             Dock = DockStyle.Fill,
             FlowDirection = FlowDirection.TopDown,
             WrapContents = false,
-            AutoScroll = false,
+            AutoScroll = true,
             BackColor = theme.Colors.Background,
         };
 
