@@ -124,7 +124,7 @@ public sealed class OcrFraudPane : SettingsPane
     {
         try
         {
-            var current = SafeLoad();
+            var current = _userSettings.Load();
             // Single mutation flips the master.
             var updated = OcrFraudSettingMutations.SetOcrVisualEnabled(current, !current.OcrVisualEnabled);
             _userSettings.Save(updated);
