@@ -172,8 +172,8 @@ public sealed class SettingsPaneDialog : Form
         }
         catch (Exception ex)
         {
-            _logger.LogWarning(ex, "Failed to read PIN-gate flag; defaulting to OFF");
-            return false;
+            _logger.LogWarning(ex, "Failed to read PIN-gate flag; defaulting to ON");
+            return true;
         }
     }
 
