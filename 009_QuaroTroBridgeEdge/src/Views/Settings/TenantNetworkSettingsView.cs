@@ -621,7 +621,15 @@ namespace QuaroTro.Bridge.Edge.Views.Settings
             // The gate is taken before the try, so the finally releases only a slot this call
             // actually holds. With one slot, quick toggles save one at a time, and each save reads
             // all three checkboxes when it runs, so the last save sends the latest state.
-            await _saveGate.WaitAsync(_lifetimeCts.Token).ConfigureAwait(false);
+            try
+            {
+                await _saveGate.WaitAsync(_lifetimeCts.Token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                // The view was torn down while waiting for the gate.
+                return;
+            }
             try
             {
                 var result = await _network.SaveNetworkOptInAsync(
@@ -655,7 +663,14 @@ namespace QuaroTro.Bridge.Edge.Views.Settings
             }
             finally
             {
-                _saveGate.Release();
+                try
+                {
+                    _saveGate.Release();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // The view was disposed while the save was in flight.
+                }
             }
         }
 
@@ -701,14 +716,35 @@ namespace QuaroTro.Bridge.Edge.Views.Settings
             catch (Exception ex)
             {
                 _logger.LogWarning(ex, "Request link failed");
-                _requestStatusLabel.Text = "Request failed. Try again.";
-                _requestStatusLabel.ForeColor = _theme.Colors.HealthRed;
+                if (!IsDisposed)
+                {
+                    Action showFailure = () =>
+                    {
+                        _requestStatusLabel.Text = "Request failed. Try again.";
+                        _requestStatusLabel.ForeColor = _theme.Colors.HealthRed;
+                    };
+                    if (InvokeRequired)
+                    {
+                        BeginInvoke(showFailure);
+                    }
+                    else
+                    {
+                        showFailure();
+                    }
+                }
             }
             finally
             {
                 if (!IsDisposed)
                 {
-                    _requestLinkButton.Enabled = true;
+                    if (InvokeRequired)
+                    {
+                        BeginInvoke(new Action(() => _requestLinkButton.Enabled = true));
+                    }
+                    else
+                    {
+                        _requestLinkButton.Enabled = true;
+                    }
                 }
             }
         }
