@@ -270,7 +270,9 @@ public sealed class CloudProfileOpener
 	private static string BuildCloudSystemBase(string? apiBase)
 	{
 		if (string.IsNullOrWhiteSpace(apiBase)) return string.Empty;
-		var baseUrl = apiBase.Replace("/api", "", StringComparison.OrdinalIgnoreCase).TrimEnd('/');
+		var baseUrl = apiBase.TrimEnd('/');
+		if (baseUrl.EndsWith("/api", StringComparison.OrdinalIgnoreCase)) baseUrl = baseUrl[..^"/api".Length];
+		baseUrl = baseUrl.TrimEnd('/');
 		if (string.IsNullOrWhiteSpace(baseUrl)) return string.Empty;
 		return baseUrl + "/cloudSystem";
 	}
