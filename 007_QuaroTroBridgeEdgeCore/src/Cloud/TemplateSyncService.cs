@@ -71,7 +71,7 @@ public sealed class TemplateSyncService : BackgroundService
             LastSyncUtc = DateTime.UtcNow;
             _logger.LogDebug("Template sync completed, {Count} templates loaded", _localTemplates.Count);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             throw;
         }
