@@ -208,7 +208,8 @@ public abstract class FraudFeedbackLogStore : IFraudFeedbackLog, IFraudFeedbackP
             return DateTime.MinValue.ToUniversalTime();
         }
         var s = lastUploadUtc.Trim();
-        if (DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsed))
+        if (DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsed)
+            && parsed.Kind != DateTimeKind.Unspecified)
         {
             return parsed.ToUniversalTime();
         }
