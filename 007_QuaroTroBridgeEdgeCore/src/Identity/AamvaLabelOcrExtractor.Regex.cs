@@ -7,7 +7,7 @@ namespace QuaroTro.Bridge.Edge.Core.Identity
     public static partial class AamvaLabelOcrExtractor
     {
         private static Regex? _labelLastName;
-        private static partial Regex LabelLastName() => _labelLastName ??= new(@"^\s*1\s+(?<value>[A-Z][A-Z'\-]*(?:[\s,][A-Z][A-Z'\-]*)*)\s*$", RegexOptions.CultureInvariant | RegexOptions.Multiline | RegexOptions.IgnoreCase);
+        private static partial Regex LabelLastName() => _labelLastName ??= new(@"^\s*1\s+(?<value>[A-Z][A-Z'\-]*(?:[ \t,][A-Z][A-Z'\-]*)*)\s*$", RegexOptions.CultureInvariant | RegexOptions.Multiline | RegexOptions.IgnoreCase);
         private static Regex? _labelGivenNames;
         private static partial Regex LabelGivenNames() => _labelGivenNames ??= new(@"^\s*2\s+(?<value>[A-Z][A-Z'\-]*(?:[ \t]+[A-Z][A-Z'\-]*)*)\s*$", RegexOptions.CultureInvariant | RegexOptions.Multiline | RegexOptions.IgnoreCase);
         private static Regex? _labelDob;

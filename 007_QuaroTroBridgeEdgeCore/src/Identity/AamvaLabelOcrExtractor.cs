@@ -39,7 +39,7 @@ namespace QuaroTro.Bridge.Edge.Core.Identity
         // Anchored at the start of a line (after optional whitespace), with
         // whitespace between the marker and the value.
 
-        [GeneratedRegex(@"^\s*1\s+(?<value>[A-Z][A-Z'\-]*(?:[\s,][A-Z][A-Z'\-]*)*)\s*$", RegexOptions.CultureInvariant | RegexOptions.Multiline | RegexOptions.IgnoreCase)]
+        [GeneratedRegex(@"^\s*1\s+(?<value>[A-Z][A-Z'\-]*(?:[ \t,][A-Z][A-Z'\-]*)*)\s*$", RegexOptions.CultureInvariant | RegexOptions.Multiline | RegexOptions.IgnoreCase)]
         private static partial Regex LabelLastName();
 
         /// <summary>
