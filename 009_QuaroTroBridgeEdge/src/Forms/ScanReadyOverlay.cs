@@ -65,6 +65,7 @@ public sealed class ScanReadyOverlay : Form
     private const uint SWP_NOMOVE = 0x0002u;
     private const uint SWP_NOSIZE = 0x0001u;
     private const uint SWP_SHOWWINDOW = 0x0040u;
+    private const uint SWP_NOACTIVATE = 0x0010u;
 
     // Pill geometry: 178x34 client + 5px left accent strip +
     // 8px margin from the right edge of the working area.
@@ -379,7 +380,7 @@ public sealed class ScanReadyOverlay : Form
                 Handle,
                 HWND_TOPMOST,
                 0, 0, 0, 0,
-                SWP_NOMOVE | SWP_NOSIZE | SWP_SHOWWINDOW);
+                SWP_NOMOVE | SWP_NOSIZE | SWP_NOACTIVATE | SWP_SHOWWINDOW);
         }
         catch (Exception ex)
         {
@@ -410,7 +411,7 @@ public sealed class ScanReadyOverlay : Form
                 Show();
             }
             // This runs on every show because OnShown only covers the first one.
-            SetWindowPos(Handle, HWND_TOPMOST, 0, 0, 0, 0, SWP_NOMOVE | SWP_NOSIZE | SWP_SHOWWINDOW);
+            SetWindowPos(Handle, HWND_TOPMOST, 0, 0, 0, 0, SWP_NOMOVE | SWP_NOSIZE | SWP_NOACTIVATE | SWP_SHOWWINDOW);
             _idleTimer.Start();
         }
         catch (Exception ex)
