@@ -84,7 +84,7 @@ public sealed class DisplayPane : SettingsPane
     {
         try
         {
-            var settings = SafeLoad();
+            var settings = _userSettings.Load();
             // The flip starts from a fresh load, not a cached copy, and `with` changes only
             // ProfileImageEnabled, so the other stored fields are saved as they were loaded.
             var updated = settings with { ProfileImageEnabled = !settings.ProfileImageEnabled };

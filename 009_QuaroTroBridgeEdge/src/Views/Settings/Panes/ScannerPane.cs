@@ -348,7 +348,7 @@ public sealed class ScannerPane : SettingsPane
         {
             // Settings are reloaded and only this field is replaced, so other fields saved since
             // the pane was built are written back unchanged.
-            var updated = SafeLoad() with { HandheldAutoStartOnBoot = _handheldToggle.Checked };
+            var updated = _userSettings.Load() with { HandheldAutoStartOnBoot = _handheldToggle.Checked };
             _userSettings.Save(updated);
         }
         catch (Exception ex)
@@ -395,7 +395,7 @@ public sealed class ScannerPane : SettingsPane
         {
             // All four flatbed values are written together. After the first successful save each
             // stored value is non-null, so the configured defaults no longer apply to any of them.
-            var updated = SafeLoad() with
+            var updated = _userSettings.Load() with
             {
                 EnableNorvevo = _norvevoToggle.Checked,
                 EnableM500 = _m500Toggle.Checked,
