@@ -205,12 +205,12 @@ namespace WebScan2
                 if (keyData != null)
                 {
                     m_szCert = keyData.Value;
-                    m_szCertPath = Environment.CurrentDirectory + "\\" + m_szCert;
+                    m_szCertPath = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, m_szCert);
                 }
 
                 keyData = sectionWeb.Keys.GetKeyData("PrivateKey");
                 if (keyData != null)
-                    m_szKeyPath = Environment.CurrentDirectory + "\\" + keyData.Value;
+                    m_szKeyPath = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, keyData.Value);
 
                 keyData = sectionWeb.Keys.GetKeyData("Password");
                 if (keyData != null)
@@ -1096,7 +1096,7 @@ namespace WebScan2
                         }
                         sendReturn(ENUM_LIBWFX_ERRCODE.LIBWFX_ERRCODE_FORMAT_NOT_SUPPORT, ENUM_LIBWFX_ERRCODE.LIBWFX_ERRCODE_FORMAT_NOT_SUPPORT.ToString(), receiveJson.func, new String[0]);
                     }
-                    catch (JsonReaderException ex)
+                    catch (Exception ex)
                     {
                         sendReturn(ENUM_LIBWFX_ERRCODE.LIBWFX_ERRCODE_FORMAT_NOT_SUPPORT, ENUM_LIBWFX_ERRCODE.LIBWFX_ERRCODE_FORMAT_NOT_SUPPORT.ToString(), receiveJson.func, new String[0]);
                     }
@@ -2013,7 +2013,7 @@ namespace WebScan2
                 {
                     WebScanParam.GeneralCmd_Receive receiveJson = JsonConvert.DeserializeObject<WebScanParam.GeneralCmd_Receive>(e.Data);
                     JObject token = JObject.Parse(e.Data);
-                    if (receiveJson.type.Equals("call"))
+                    if ("call".Equals(receiveJson.type))
                     {
                         WebScanParam.GeneralCmd_DataString returnJson = new WebScanParam.GeneralCmd_DataString
                         {
