@@ -144,5 +144,26 @@ namespace ScratchDetection.Tests
             Assert.Equal(ErrorCode.Success, reader.SDKReadDocument());
             Assert.Null(reader.SDKGetImage(processor));
         }
+
+        [Fact]
+        public void StackingAWiderTopLeavesTheBottomRowsBlankToTheRight()
+        {
+            var stacked = new ImageProcessing().StackUnsafeBitmap(Grey(40, 10, (x, y) => 200), Grey(30, 20, (x, y) => 10));
+            var image = new ImageProcessing().GetUnsafeBitmap(stacked);
+            Assert.Equal(new[] { 40, 30 }, new[] { image.width, image.height });
+            Assert.Equal(new byte[] { 200, 10, 0, 0 }, new[] { image.image[39, 9], image.image[29, 29], image.image[30, 10], image.image[39, 29] });
+        }
+
+        [Fact]
+        public void A32BppRgbImageIsReadPixelByPixel()
+        {
+            using (var bitmap = new Bitmap(4, 1, PixelFormat.Format32bppRgb))
+            {
+                bitmap.SetPixel(0, 0, Color.Black);
+                bitmap.SetPixel(3, 0, Color.White);
+                var image = new ImageProcessing().GetUnsafeBitmap(bitmap);
+                Assert.Equal(new byte[] { 0, 252 }, new[] { image.image[0, 0], image.image[3, 0] });
+            }
+        }
     }
 }

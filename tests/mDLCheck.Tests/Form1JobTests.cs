@@ -65,6 +65,19 @@ namespace mDLCheck.Tests
         }
 
         [Fact]
+        public void SecondAgeAnswerNamesTheSecondThreshold()
+        {
+            AppConfig.Default.Reset();
+            AppConfig.Default.CheckAgeOver21 = true;
+            AppConfig.Default.AgeOverValue2 = 18;
+            var mdl = "FamilyName=Sample\nGivenName=Alex\nAgeOverNNValue2Result=AGEOVER_TRUE\n";
+            using (var h = new Harness(keepSettings: true).Start().Place("engagement.txt", Harness.Engagement, "mdl.txt", mdl))
+            {
+                Assert.Equal("Over 18", h.Text("labelOver21"));
+            }
+        }
+
+        [Fact]
         public void AuthenticationFillsItsTabAndTheElementStatus()
         {
             var status = "DataAuthenticationStatus.SignatureCheck=VALID\nGivenNameStatus=STATUS_ERROR\nGivenNameErrorCode=10\n";
