@@ -70,13 +70,16 @@ public sealed class StartPathTests : IDisposable
         Assert.Null(clean.PreviousSession);
     }
 
-    [Fact]
-    public void Second_instance_is_refused_while_the_first_holds_the_lock()
+    // A probe that sees a sibling: two launches racing, each seeing the other.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Second_instance_is_refused_while_the_first_holds_the_lock(bool probeSeesSibling)
     {
         var mutex = @"Local\QuaroTroBridgeEdge_Test_" + Guid.NewGuid().ToString("N");
         var pipe = "QuaroTro.Bridge.Edge.Test." + Guid.NewGuid().ToString("N");
-        using var first = new SingleInstance(pipe, mutex, () => false);
-        using var second = new SingleInstance(pipe, mutex, () => false);
+        using var first = new SingleInstance(pipe, mutex, () => probeSeesSibling);
+        using var second = new SingleInstance(pipe, mutex, () => probeSeesSibling);
 
         Assert.True(first.IsFirstInstance);
         Assert.False(second.IsFirstInstance);
