@@ -58,6 +58,24 @@ public sealed class NorvevoScannerTests : IDisposable
     }
 
     [Fact]
+    public async Task Passport_of_someone_born_in_2000_keeps_the_date_of_birth()
+    {
+        File.WriteAllText(Path.Combine(_root, "reader.txt"), "SerialNumber=AT10K-000123\nPartNumber=FW00272\n");
+        using var scanner = CreateScanner();
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        var scan = scanner.WaitForScanAsync(cts.Token);
+
+        var staged = Path.Combine(_root, "staged");
+        Directory.CreateDirectory(staged);
+        File.WriteAllText(Path.Combine(staged, "codeline.txt"),
+            "P<UTOERIKSSON<<ANNA<MARIA<<<<<<<<<<<<<<<<<<<\nL898902C36UTO0001018F3004157ZE184226B<<<<<10\n");
+        SaveImage(Path.Combine(staged, "visible.png"), 80, 50);
+        Directory.Move(staged, Path.Combine(_root, "document"));
+
+        Assert.Equal(new DateOnly(2000, 1, 1), (await scan)!.VendorParsed!.Mrz!.DateOfBirth);
+    }
+
+    [Fact]
     public async Task Without_a_connected_reader_the_wait_ends_with_no_session_and_the_scanner_disconnected()
     {
         using var scanner = CreateScanner();

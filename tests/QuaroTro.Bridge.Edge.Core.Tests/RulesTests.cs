@@ -2,11 +2,13 @@ using System.Net;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using QuaroTro.Bridge.Edge.Core.Cloud;
+using QuaroTro.Bridge.Edge.Core.Cloud.RemoteScanner;
 using QuaroTro.Bridge.Edge.Core.Configuration;
 using QuaroTro.Bridge.Edge.Core.Decision;
 using QuaroTro.Bridge.Edge.Core.Identity;
 using QuaroTro.Bridge.Edge.Core.Pipeline;
 using QuaroTro.Bridge.Edge.Core.Scanning;
+using QuaroTro.Bridge.Edge.Core.Storage;
 using QuaroTro.Bridge.Edge.Core.WatchBan;
 using Xunit;
 
@@ -35,10 +37,46 @@ public class RulesTests
     }
 
     [Fact]
+    public async Task A_ban_list_the_purge_guard_skips_is_neither_applied_nor_stored()
+    {
+        var lists = new InMemoryWatchBanListService(Options.Create(new WatchBanOptions()));
+        lists.UpdateList(WatchBanListType.Ban, Enumerable.Range(1, 10).Select(i => Entry(WatchBanListType.Ban, "B" + i, "SMITH", new DateOnly(1990, 1, 2))).ToList());
+        var store = new SqliteWatchBanStore(TestDb.Create(), NullLogger<SqliteWatchBanStore>.Instance);
+        var cloud = new CloudStub(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("[{\"id_number\":\"B1\",\"first_name\":\"ANNA\",\"last_name\":\"SMITH\"}]") });
+
+        await SyncOnce(new WatchBanSyncService(cloud, lists, CloudOptions, Options.Create(new WatchBanOptions()), NullLogger<WatchBanSyncService>.Instance, store, TimeSpan.FromHours(1)));
+
+        Assert.Equal(10, lists.CountByListType(WatchBanListType.Ban));
+        Assert.Equal(0, await store.CountAsync(WatchBanListType.Ban, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task A_cloud_timeout_counts_as_a_failed_watch_ban_sync()
+    {
+        var cloud = new CloudStub(_ => throw new TaskCanceledException("HttpClient.Timeout"));
+        var sync = new WatchBanSyncService(cloud, new InMemoryWatchBanListService(Options.Create(new WatchBanOptions())), CloudOptions,
+            NullLogger<WatchBanSyncService>.Instance, TimeSpan.FromHours(1));
+
+        await SyncOnce(sync);
+
+        Assert.Equal(1, sync.ConsecutiveFailures);
+    }
+
+    private static readonly IOptions<CloudClientOptions> CloudOptions = Options.Create(new CloudClientOptions { ApiBase = "http://127.0.0.1:9/api", Serial = "SERIAL-1" });
+
+    private static async Task SyncOnce(WatchBanSyncService sync)
+    {
+        await sync.StartAsync(CancellationToken.None);
+        for (var i = 0; i < 100 && !sync.FirstSyncAttempted; i++)
+            await Task.Delay(50);
+        await sync.StopAsync(CancellationToken.None);
+    }
+
+    [Fact]
     public async Task Activation_refused_by_the_cloud_fails_and_keeps_uploads_paused()
     {
         var options = Options.Create(new CloudClientOptions { ApiBase = "http://127.0.0.1:9/api" });
-        var http = new RefusingFactory();
+        var http = new CloudStub();
         var cloud = new HttpCloudClient(http, options, NullLogger<HttpCloudClient>.Instance);
         var uploads = new UploadAllowanceState(NullLogger<UploadAllowanceState>.Instance);
         var activation = new ActivationService(cloud, http, WindowsFingerprintSource.Default, options,
@@ -47,8 +85,21 @@ public class RulesTests
         var result = await activation.ActivateAsync("SERIAL-1", CancellationToken.None);
 
         Assert.False(result.Success);
-        Assert.Equal("/api/bridge/validate.php", http.LastPath);
+        Assert.Equal("/api/bridge/validate.php", http.LastUri!.AbsolutePath);
         Assert.False(uploads.IsAllowed);
+    }
+
+    [Fact]
+    public async Task Cloud_urls_keep_a_host_name_that_starts_with_api()
+    {
+        const string apiBase = "http://apihost.example/api";
+        Assert.Equal("http://apihost.example/remote_scanner/bridge/poll.php", RemoteScannerUrlBuilder.BuildBridgeEndpoint(apiBase, "poll.php"));
+        var (update, portal) = (new CloudStub(), new CloudStub());
+        var options = Options.Create(new CloudClientOptions { ApiBase = apiBase, Serial = "SERIAL-1" });
+        await new AutoUpdateService(update, options, NullLogger<AutoUpdateService>.Instance).CheckEdgeUpdateAsync("1.0", CancellationToken.None);
+        Assert.Equal("http://apihost.example/downloads/latest.json", update.LastUri?.ToString());
+        await new CloudPortalService(portal, options, NullLogger<CloudPortalService>.Instance).GetNotesAsync("D1");
+        Assert.Equal("http://apihost.example/cloudSystem/api/get_notes.php", portal.LastUri?.GetLeftPart(UriPartial.Path));
     }
 
     [Fact]
@@ -79,6 +130,19 @@ public class RulesTests
         Assert.Null(decoder.Parse(mrz.Replace("L898902C36", "L898902C35")));
     }
 
+    [Fact]
+    public void Aamva_id_number_keeps_a_licence_number_with_a_tag_like_run() =>
+        Assert.Equal("WDLABCD456DG", AamvaIdNumberExtractor.ExtractFromRawAamva("@\n\u001e\rANSI 636000090002DL00410278ZV03190008DLDAQWDLABCD456DG\nDCSSAMPLE\n"));
+
+    [Fact]
+    public void Label_ocr_keeps_names_address_and_state_on_their_own_lines()
+    {
+        const string ocr = "DRIVER LICENSE\n1 PUBLIC\nVETERAN\n2 JOHN QUINCY\nDONOR\n3 DOB 01/02/1980\n4d D1234562\n8 123 MAIN ST\nSPRINGFIELD, IL 62701\n";
+        var data = AamvaLabelOcrExtractor.Extract(ocr).Data!;
+        Assert.Equal(("PUBLIC", "JOHN", "QUINCY"), (data.LastName, data.FirstName, data.MiddleName));
+        Assert.Equal(("123 MAIN ST, SPRINGFIELD", "IL"), (data.Address, data.State));
+    }
+
     [Theory]
     [InlineData(7, true)]
     [InlineData(23, true)]
@@ -95,21 +159,5 @@ public class RulesTests
         }).ShouldWarn;
         Assert.False(Warns(ScannerFamily.Handheld));
         Assert.True(Warns(ScannerFamily.M500));
-    }
-
-    private sealed class RefusingFactory : IHttpClientFactory
-    {
-        public string? LastPath { get; private set; }
-
-        public HttpClient CreateClient(string name) => new(new Refusing(this));
-
-        private sealed class Refusing(RefusingFactory owner) : HttpMessageHandler
-        {
-            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-            {
-                owner.LastPath = request.RequestUri!.AbsolutePath;
-                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.NotFound));
-            }
-        }
     }
 }

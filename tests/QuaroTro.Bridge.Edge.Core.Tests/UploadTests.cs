@@ -1,7 +1,9 @@
+using System.Net;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using QuaroTro.Bridge.Edge.Core.Cloud;
+using QuaroTro.Bridge.Edge.Core.Cloud.ML;
 using QuaroTro.Bridge.Edge.Core.Configuration;
 using QuaroTro.Bridge.Edge.Core.Pipeline;
 using QuaroTro.Bridge.Edge.Core.Scanning;
@@ -52,6 +54,43 @@ public class UploadTests
         Assert.Equal("s-42", payload.SessionId);
         Assert.Contains("\"verdict\":\"Allow\"", payload.MetaJson);
         Assert.Equal(1, uploader.UploadedCount);
+    }
+
+    [Fact]
+    public async Task Ml_feedback_captured_while_an_upload_is_in_flight_stays_pending()
+    {
+        var log = new ScoringLog(Path.Combine(Path.GetTempPath(), "core-mlsync-" + Guid.NewGuid().ToString("N"), "scoring_feedback.jsonl"));
+        log.Append(Feedback());
+        var cloud = new CloudStub(_ =>
+        {
+            Thread.Sleep(20);
+            log.Append(Feedback()); // a scan finishes while the upload is in flight
+            Thread.Sleep(20);
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("{}") };
+        });
+        var options = Options.Create(new CloudClientOptions { ApiBase = "http://127.0.0.1:9/api", Serial = "SERIAL-1" });
+        var state = new StateStore();
+        var ml = new MLSyncHostedService(new MLFeedbackSyncService(cloud, options, NullLogger<MLFeedbackSyncService>.Instance),
+            state, new[] { log }, NullLogger<MLSyncHostedService>.Instance, cloudOptions: options);
+
+        await ml.FlushUploadAsync(TimeSpan.FromSeconds(10));
+
+        Assert.NotNull(state.Load().LastUploadUtc);
+        Assert.NotNull(log.DrainPendingJson(state.Load().LastUploadUtc));
+    }
+
+    private static FraudFeedbackEntry Feedback() => new() { Features = new[] { 1.0 }, Label = 1, Ts = DateTime.UtcNow.ToString("O") };
+
+    private sealed class ScoringLog(string path) : FraudFeedbackLogStore(path, NullLogger.Instance)
+    {
+        public override FraudFeedbackChannel Channel => FraudFeedbackChannel.ScoringFeedback;
+    }
+
+    private sealed class StateStore : IMLSyncStateStore
+    {
+        private MLSyncState _state = new();
+        public MLSyncState Load() => _state;
+        public void Save(MLSyncState state) => _state = state;
     }
 
     private sealed class RecordingCloud : ICloudClient
