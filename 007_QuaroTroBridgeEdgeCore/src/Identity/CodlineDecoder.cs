@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 namespace QuaroTro.Bridge.Edge.Core.Identity;
 
 /// <summary>
-/// v81 P1 — <b>dual-cycle</b> + generic-heuristic CODLINE decoder.
+/// <b>Dual-cycle</b> + generic-heuristic CODLINE decoder.
 /// Software-only; no camera, no OCR.
 /// </summary>
 public static class CodlineDecoder
@@ -32,7 +32,7 @@ public static class CodlineDecoder
     /// 4. Score candidate dates, return the highest-confidence one.
     ///
     /// <para>
-    /// The legacy fixed-length positional paths were retired in T3.7.
+    /// The legacy fixed-length positional paths were retired.
     /// </para>
     /// </summary>
     public static CodlineDecodeResult Decode(
@@ -169,7 +169,7 @@ public static class CodlineDecoder
     }
 
     /// <summary>
-    /// v81 P0 — Generic Heuristic Plugin.
+    /// Generic Heuristic Plugin.
     ///
     /// <para>
     /// Applies 9 deterministic transforms (<b>T1–T8 + T9</b>) to each separator-

@@ -3,7 +3,7 @@ using QuaroTro.Bridge.Edge.Core.Identity.Dod;
 
 namespace QuaroTro.Bridge.Edge.Core.Identity;
 
-/// <summary>v7.3 Phase 0.9 — M1-aware decoder facade. Dispatches to <see cref="MilitaryBarcodeDecoder"/>
+/// <summary>M1-aware decoder facade. Dispatches to <see cref="MilitaryBarcodeDecoder"/>
 /// when the raw string is a recognized AAMVA 2020 M1 military barcode; otherwise falls
 /// through to <see cref="Pdf417BarcodeDecoder"/> for civilian AAMVA + MRZ.
 ///
@@ -43,7 +43,7 @@ public sealed class CompositeBarcodeDecoder : IBarcodeDecoder
             return _military.Decode(rawBarcodeData);
         }
 
-        // v7.3 Phase 0.9b — header-corruption fallback. Some CAC scans deliver a raw payload
+        // Header-corruption fallback. Some CAC scans deliver a raw payload
         // whose first chars are missing OR have been overwritten by OCR misreads. Examples
         // captured in the wild: "MAKD5DPAJJOMIN..." (M1 lost) and "MIMIDODTAJYIVE..." (M→MI).
         // HasRankPattern returns true for these — we repair the leading bytes, then dispatch.
@@ -57,7 +57,7 @@ public sealed class CompositeBarcodeDecoder : IBarcodeDecoder
 
         if (UsidDetector.IsUsid(rawBarcodeData)) return _usid.Decode(rawBarcodeData);
 
-        // v80 Phase 4a: check if this is a BOF barcode (or FOPD raw document)
+        // Check if this is a BOF barcode (or FOPD raw document)
         if (BofDetector.IsBof(rawBarcodeData))
         {
             // Try semantic BOF decode first

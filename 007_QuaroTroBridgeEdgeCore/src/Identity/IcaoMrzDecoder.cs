@@ -250,7 +250,7 @@ public sealed partial class IcaoMrzDecoder : IMrzDecoder
     }
 
     /// <summary>
-    /// ID-12 partial TD1 recovery. A TD1 line still carries the document type, issuer,
+    /// Partial TD1 recovery. A TD1 line still carries the document type, issuer,
     /// document-number core and its check digit, which is enough to surface a result instead
     /// of an unexplained failure, even when the DOB/name region is smudged. Like
     /// <see cref="TryParseNameOnly"/>, it surfaces what verified and reports nothing that did not.

@@ -3,7 +3,7 @@ using QuaroTro.Bridge.Edge.Core.Identity;
 namespace QuaroTro.Bridge.Edge.Core.Pipeline;
 
 /// <summary>
-/// Duplicate detection seam (EDGE-012): a content-based check on the primary image behind
+/// Duplicate detection seam: a content-based check on the primary image behind
 /// <see cref="IsDuplicate"/>, and an identity lookup against prior sessions behind
 /// <see cref="CheckIdentity"/>, which flags a different session with the same patron (by SA ID
 /// number, or first+last+DOB) inside a configurable window (ARB §6.4).

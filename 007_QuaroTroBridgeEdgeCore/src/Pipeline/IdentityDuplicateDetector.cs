@@ -14,7 +14,7 @@ using Microsoft.Extensions.Options;
 namespace QuaroTro.Bridge.Edge.Core.Pipeline;
 
 /// <summary>
-/// Identity-based duplicate detector (EDGE-012): flags a patron re-scan by SA ID number, or by
+/// Identity-based duplicate detector: flags a patron re-scan by SA ID number, or by
 /// first name + surname + date of birth, when a <em>different</em> prior session for the
 /// <em>same</em> patron was captured within a configurable window (ARB §6.4).
 ///

@@ -36,7 +36,7 @@ public sealed partial class ScanPipeline : IScanPipeline
 
         Events.OnSessionStarted(session);
 
-        // PL-10: pull min-age from the master portal so image-cut verdicts
+        // Pull min-age from the master portal so image-cut verdicts
         // reflect the bar's current setting. Skipped while offline.
         if (_settingsSync is { } sync && _networkHealth?.IsOffline != true)
         {
@@ -212,7 +212,7 @@ public sealed partial class ScanPipeline : IScanPipeline
 
                 ct.ThrowIfCancellationRequested();
 
-                // PR-3: OCR review gate. When the OCR confidence is below the user-
+                // OCR review gate. When the OCR confidence is below the user-
                 // configured bar, the operator approves, edits, discards
                 // (OcrReviewDiscardedException) or requests a rescan
                 // (OcrReviewRescanException).
@@ -311,7 +311,7 @@ public sealed partial class ScanPipeline : IScanPipeline
             // session records how far the scan got.
             session = session.Fail(session.Stage, "Pipeline cancelled");
 
-            // PL-19: persist whatever we did scan before the cancel landed.
+            // Persist whatever we did scan before the cancel landed.
             // CancellationToken.None on purpose: caller's ct is already
             // cancelled, so reusing it would kill the write.
             try

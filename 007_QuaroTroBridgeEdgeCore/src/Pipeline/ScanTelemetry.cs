@@ -21,7 +21,7 @@ public sealed class ScanTelemetry : IScanTelemetry, IDisposable
     /// <summary>Hard target for end-to-end scan latency, in ms.</summary>
     internal const double TargetTotalMs = 5000d;
 
-    // === Production data capture (QA-4.2) -- purely observational. ===
+    // === Production data capture -- purely observational. ===
     // The mode provider fires once per session (at FinalizeSession time),
     // not per frame, so wiring stays construction-time via optional params
     // rather than mutable setters (mid-run model swaps would invalidate any

@@ -169,7 +169,7 @@ public sealed class SessionPersister : ISessionPersister
             await _indexWriter.InsertAsync(indexRow, ct);
         }
 
-        // override.json — only written when the session has an OverrideRecord (W.8.10).
+        // override.json — only written when the session has an OverrideRecord.
         if (session.Override is not null)
         {
             // The override file is written after meta.json, whose HasOverride and OverrideVerdict
@@ -373,11 +373,11 @@ public sealed class SessionPersister : ISessionPersister
     }
 
     /// <summary>
-    /// Stage 6 W.8.10: persists a manual-review override decision onto a session that has already
+    /// Persists a manual-review override decision onto a session that has already
     /// been written by <see cref="PersistAsync"/>. Writes <c>override.json</c> in the session folder.
     ///
     /// <para>
-    /// Designed for the Stage 6 W.8.10 console UX: operator ACCEPT / DENY buttons invoke this
+    /// Designed for the console UX: operator ACCEPT / DENY buttons invoke this
     /// flow. The override is the authoritative operator decision — see
     /// <see cref="OverrideRecord"/> for the audit-contract semantics.
     /// </para>
@@ -408,7 +408,7 @@ public sealed class SessionPersister : ISessionPersister
     }
 
     /// <summary>
-    /// W.8.10 internal — writes <c>override.json</c>. Carved out so <see cref="PersistAsync"/>
+    /// Writes <c>override.json</c>. Carved out so <see cref="PersistAsync"/>
     /// (with a freshly-attached <see cref="ScanSession.Override"/>) and
     /// <see cref="PersistOverrideAsync"/> (post-hoc operator decision on an existing session) share
     /// the same wire shape. The format intentionally diverges from <c>SessionMeta</c>.
@@ -434,7 +434,7 @@ public sealed class SessionPersister : ISessionPersister
     }
 
     // ------------------------------------------------------------------
-    // Stage 5 (UI-2) — helpers for the denormalised columns on meta.json
+    // Helpers for the denormalised columns on meta.json
     // and the sessions_index row. Keep them static so PersistAsync can
     // call them without re-resolving state.
     // ------------------------------------------------------------------
@@ -625,17 +625,17 @@ public sealed class SessionPersister : ISessionPersister
         public DateTime CapturedAtUtc { get; set; }
         public string? Verdict { get; set; }
         public string[]? Reasons { get; set; }
-        // Stage 5 (UI-2): operator-readable companions to Verdict + Reasons. PrimaryReason
+        // Operator-readable companions to Verdict + Reasons. PrimaryReason
         // mirrors DecisionOutcome.PrimaryReason. FraudScore
         // is the composite [0..1] score; nullable so meta.json skips the key entirely when
         // the decision pipeline didn't compute one.
         public string? PrimaryReason { get; set; }
         public float? FraudScore { get; set; }
-        // Stage 5 (UI-3): jurisdiction code of the resolved jurisdiction. Null when none was resolved.
+        // Jurisdiction code of the resolved jurisdiction. Null when none was resolved.
         public string? JurisdictionCode { get; set; }
-        // Stage 5 (UI-3): whether face detection found a face. False when no face was detected.
+        // Whether face detection found a face. False when no face was detected.
         public bool HasFaceCrop { get; set; }
-        // Stage 5 (UI-3): identity subset denormalised from ScanSession.BarcodeData so the
+        // Identity subset denormalised from ScanSession.BarcodeData so the
         // session detail page can render name/ID/sex/etc. without deserialising the heavy
         // per-field BarcodeData blob client-side.
         public string? FirstName { get; set; }
@@ -659,16 +659,16 @@ public sealed class SessionPersister : ISessionPersister
         public float? OcrConfidence { get; set; }
         public string? OrientationRotation { get; set; }
         public float? OrientationConfidence { get; set; }
-        // Stage 5 (UI-3): boolean mirrors so detail / list views can branch on
+        // Boolean mirrors so detail / list views can branch on
         // alert state without parsing the Decision.Reasons list client-side.
         public bool IsDuplicate { get; set; }
         public string? RecentDuplicateAlert { get; set; }
-        // Stage 6 W.8.10: HasOverride mirrors the on-disk override.json — true when the
+        // HasOverride mirrors the on-disk override.json — true when the
         // session verdict was reversed by a manual-review operator decision. OverrideVerdict
         // carries the post-override verdict for query clients; full audit lives in override.json.
         public bool HasOverride { get; set; }
         public string? OverrideVerdict { get; set; }
-        // Stage 5 (UI-3): watch / ban list match summary — denormalised from
+        // Watch / ban list match summary — denormalised from
         // ScanSession.WatchBanResult so session-detail consumers don't need a
         // second fetch to surface why a row got flagged. The Ban/Watch* fields
         // fall back to NULL for clean / non-WatchBan sessions.
@@ -698,7 +698,7 @@ public sealed class SessionPersister : ISessionPersister
     }
 
     /// <summary>
-    /// W.8.10 internal — sidecar shape for <c>override.json</c>. Mirrors <see cref="SessionMeta"/>
+    /// Sidecar shape for <c>override.json</c>. Mirrors <see cref="SessionMeta"/>
     /// in serializer conventions (snake_case fields, <c>WhenWritingNull</c> skip).
     /// The fields here are intentionally a subset of <see cref="OverrideRecord"/> rather than a
     /// raw serialisation of the record so the on-disk wire shape can evolve independently of the

@@ -6,7 +6,7 @@ using QuaroTro.Bridge.Edge.Core.Configuration;
 namespace QuaroTro.Bridge.Edge.Core.Storage;
 
     /// <summary>
-    /// ARCH-22 phase 2: shared walker that yields one <see cref="SessionFolderHit"/>
+    /// Shared walker that yields one <see cref="SessionFolderHit"/>
     /// per session folder under <c>SessionStorage.BasePath</c>. Replaces four
     /// near-byte-for-byte <c>SafeEnumerateSessionFolders</c> / <c>EnumerateSessionFolders</c>
     /// / <c>EnumerateSessionFolderPaths</c> copies that lived inside
@@ -37,7 +37,7 @@ public sealed class SessionFolderEnumerator
 {
     /// <summary>
     /// Recursion limit applied to <see cref="Directory.EnumerateFiles(string, string, EnumerationOptions)"/>.
-    /// 6 mirrors the constant the four legacy walkers converged on when ARCH-22
+    /// 6 mirrors the constant the four legacy walkers converged on when this walker
     /// landed. Bumping it is safe (the BFS is depth-bounded) but the EXCLUSION
     /// guard below tolerates a deeper recursion because every quarantine /
     /// audit descendant still matches by component.

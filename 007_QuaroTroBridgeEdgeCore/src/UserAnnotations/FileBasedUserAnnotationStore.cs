@@ -9,7 +9,7 @@ namespace QuaroTro.Bridge.Edge.Core.UserAnnotations;
 /// <summary>
 /// IUserAnnotationStore backed by one JSON file per user under
 /// <c>{SessionStorage.BasePath}\user_annotations\{key}.json</c>.
-/// Phase 1+ swaps in a SQLite implementation without changing callers.
+/// A SQLite implementation can be swapped in without changing callers.
 ///
 /// Thread-safety: each key acquires its own SemaphoreSlim; reads never block
 /// writes, but a Get racing a Mutate may return the pre-write snapshot. The

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace QuaroTro.Bridge.Edge.Core.UserAnnotations;
 
 /// <summary>
-/// Persists per-identity rich flags + a single typed note (Task 14, v2.0.0).
+/// Persists per-identity rich flags + a single typed note.
 ///
 /// <para>
 /// Implementations may be backed by SQLite (production — proper FK + transactional

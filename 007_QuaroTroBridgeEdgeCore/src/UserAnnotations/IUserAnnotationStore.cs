@@ -1,7 +1,7 @@
 namespace QuaroTro.Bridge.Edge.Core.UserAnnotations;
 
 /// <summary>
-/// Append-only enforcement-verification store for user flags and notes. Phase 3
+/// Append-only enforcement-verification store for user flags and notes. It
 /// replaces the per-subject JSON-chain implementation with this purpose-built
 /// contract. Reads filter by (<see cref="UserAnnotationKey"/>); writes always
 /// target a specific key.

@@ -4,7 +4,7 @@ using QuaroTro.Bridge.Edge.Core.Cloud;
 namespace QuaroTro.Bridge.Edge.Core.UserAnnotations;
 
 /// <summary>
-/// Phase 10 (issue #141) note-merge helper. Combines an operator's on-disk
+/// Note-merge helper. Combines an operator's on-disk
 /// interaction notes with the cloud-stored note set returned by
 /// <c>QuaroTroClient.GetNotesByIdentityAsync</c>, deduplicating any entry
 /// whose text matches a local note verbatim. Cloud-unique notes are

@@ -58,7 +58,7 @@ public readonly record struct UserAnnotationKey(string Value)
     /// <summary>
     /// Build the candidate set of lookup keys for a Pass: the primary
     /// (ID-preferred) key plus, when a DOB is available, the
-    /// identity-only fallback. Phase 10 (#141): used by
+    /// identity-only fallback. Used by
     /// <see cref="PortalNotesService"/> to fall back to a name-only read
     /// when the primary key has no rows.
     /// </summary>
