@@ -65,7 +65,7 @@ public sealed class NorvevoScanner : IScanner, IDisposable
     public void CancelPendingWait() { }
     public event EventHandler? ScanAbandoned { add { } remove { } }
     public string DisplayName => "Norvevo MMMReader";
-    // S-09: device genuinely present (SDK up AND, when a monitor is
+    // Device genuinely present (SDK up AND, when a monitor is
     // wired, a Norvevo device currently enumerates on USB).
     public bool IsConnected => _sdkReady && (_usbMonitor is null || _usbPresent);
     internal bool IsDocumentOnWindow => _docOnWindow;
@@ -305,7 +305,7 @@ public sealed class NorvevoScanner : IScanner, IDisposable
                 // when the STA thread has already gone.
                 if (_sdkThread.IsRunning)
                 {
-                    // WR-03: marshal Reader.Shutdown to the SDK STA thread.
+                    // Marshal Reader.Shutdown to the SDK STA thread.
                     _sdkThread.Invoke(ShutdownReaderOnThread);
                 }
                 else
@@ -480,7 +480,7 @@ public sealed class NorvevoScanner : IScanner, IDisposable
                 settings.puDataToSend.special,
                 settings.puDataToSend.imageFormat);
 
-            // SC-03 verifier: log the actual post-UpdateSettings value of the
+            // Log the actual post-UpdateSettings value of the
             // doc-processing settings we depend on for CD_BARCODE_PDF417.
             var verifiedProcessing = settings.puDocProcessingSettings;
             _logger.LogInformation(
@@ -1167,7 +1167,7 @@ public sealed class NorvevoScanner : IScanner, IDisposable
 
     /// <summary>
     /// Converts an SDK <see cref="MMM.Readers.Date"/> into a calendar date
-    /// with two-digit-year expansion (DD-02). Returns null if year/month/day
+    /// with two-digit-year expansion. Returns null if year/month/day
     /// are out of the Gregorian range.
     /// </summary>
     internal static DateOnly? SdkDateToDateOnly(Date date, bool isExpiry)
@@ -1255,7 +1255,7 @@ public sealed class NorvevoScanner : IScanner, IDisposable
     }
 
     /// <summary>
-    /// D-05: routes CD_SECURITYCHECK (int32 bitmask) into the document assembly.
+    /// Routes CD_SECURITYCHECK (int32 bitmask) into the document assembly.
     /// The boxed payload may arrive as int, uint or long depending on the SDK
     /// build, so it is normalised to int here.
     /// </summary>
@@ -1303,7 +1303,7 @@ public sealed class NorvevoScanner : IScanner, IDisposable
     }
 
     /// <summary>
-    /// D-06: vendor photo crop. Only used when NorvevoVendorPhotoCropEnabled=true. The SDK
+    /// Vendor photo crop. Only used when NorvevoVendorPhotoCropEnabled=true. The SDK
     /// delivers CD_IMAGEPHOTO as a <see cref="Bitmap"/>; it is converted to JPEG bytes and
     /// handed to the assembly. An empty or non-bitmap payload is silently ignored.
     /// </summary>

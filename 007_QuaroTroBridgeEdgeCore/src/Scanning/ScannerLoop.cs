@@ -33,7 +33,7 @@ public sealed class ScannerLoop : BackgroundService, IHealthCheck
     private int _totalErrors;
     private string? _lastError;
     private DateTime _lastScanUtc = DateTime.MinValue;
-    // BG-44: track every fire-and-forget ProcessScanAsync task created from the
+    // Track every fire-and-forget ProcessScanAsync task created from the
     // scanner dispatch loop. Each task removes itself on completion via the
     // ContinueWith handler attached in RunScannerAsync, so the dictionary is
     // bounded by the number of pipeline runs currently in flight.
@@ -69,8 +69,8 @@ public sealed class ScannerLoop : BackgroundService, IHealthCheck
     internal event Action<IScanner>? ScanActivityDetected;
 
     /// <summary>
-    /// Fires when the scanner driver signals an abandoned scan cycle
-    /// (BG-11). The <see cref="GatewayHealthMonitor"/> can clear any pending
+    /// Fires when the scanner driver signals an abandoned scan cycle.
+    /// The <see cref="GatewayHealthMonitor"/> can clear any pending
     /// activity hint so the state machine can re-arm without waiting
     /// for the full
     /// <see cref="QuaroTro.Bridge.Edge.Core.Configuration.GatewayStateOptions.ScanActivityMaxQuietMs"/>
@@ -80,8 +80,8 @@ public sealed class ScannerLoop : BackgroundService, IHealthCheck
 
     /// <summary>
     /// Current number of in-flight pipeline runs dispatched from the scanner
-    /// loop. Used by tests (BG-44) and by watchdog/heartbeat diagnostics
-    /// (BG-09) to bound by completed-run pruning. Never returns negative.
+    /// loop. Used by tests and by watchdog/heartbeat diagnostics
+    /// to bound by completed-run pruning. Never returns negative.
     /// </summary>
     internal int InFlightProcessCount => _inFlightProcesses.Count;
 
@@ -126,7 +126,7 @@ public sealed class ScannerLoop : BackgroundService, IHealthCheck
             return;
         }
 
-        // Subscribe to status changes + scan-activity events (CR-04) so the
+        // Subscribe to status changes + scan-activity events so the
         // gateway health monitor's state machine gets the data it needs to
         // decide between Online / StartupOffline / ScannerOffline / ServicesOffline.
         foreach (var scanner in _scanners)
@@ -169,7 +169,7 @@ public sealed class ScannerLoop : BackgroundService, IHealthCheck
     }
 
     /// <summary>
-    /// Forward a per-scanner abandoned-cycle signal (BG-11) to interested
+    /// Forward a per-scanner abandoned-cycle signal to interested
     /// subscribers (currently <see cref="GatewayHealthMonitor"/>).
     /// </summary>
     private void OnScannerScanAbandoned(IScanner scanner)
@@ -191,7 +191,7 @@ public sealed class ScannerLoop : BackgroundService, IHealthCheck
     /// truncated mid-flight.
     /// </summary>
     /// <remarks>
-    /// BG-44: in-flight pipeline runs are now self-tracked via
+    /// In-flight pipeline runs are now self-tracked via
     /// <see cref="_inFlightProcesses"/>; this override awaits all active tasks
     /// (best-effort, ignoring failures) before delegating to the base
     /// implementation so the host stop sequence respects per-task lifetime
@@ -303,7 +303,7 @@ public sealed class ScannerLoop : BackgroundService, IHealthCheck
                 consecutiveFailures = 0;
                 resetAttempts = 0;
 
-                // BG-99: a fresh successful capture supersedes any pending
+                // A fresh successful capture supersedes any pending
                 // unknown-scan lookup.
                 IUnknownScanLookupGate? unknownScanGate = _unknownScanGate;
                 // This only logs the supersession; the gate itself is not told about it here.
@@ -330,7 +330,7 @@ public sealed class ScannerLoop : BackgroundService, IHealthCheck
                 // Fire-and-forget — don't block listening for the next scanner.
                 // Register the task so StopAsync can drain it and so
                 // ObserveProcessScanCompletion produces an observable log entry instead of
-                // silently dropping the exception (BG-44).
+                // silently dropping the exception.
                 var token = Guid.NewGuid();
                 // The session id is copied into a local so the continuation captures the string
                 // rather than the captured session object.
@@ -451,7 +451,7 @@ public sealed class ScannerLoop : BackgroundService, IHealthCheck
 
     /// <summary>
     /// Bounds the worst-case stall on a non-responsive vendor adapter
-    /// (BG-15) by racing the scanner's <c>ResetAsync</c> against a
+    /// by racing the scanner's <c>ResetAsync</c> against a
     /// <see cref="ScannerOptions.ResetTimeoutMs"/> deadline. When
     /// <c>ResetTimeoutMs</c> is <c>0</c> or less, the legacy unbounded await
     /// is preserved for any adapter that genuinely needs longer than
@@ -594,7 +594,7 @@ public sealed class ScannerLoop : BackgroundService, IHealthCheck
 
     /// <summary>
     /// Continuation invoked on the ProcessScanAsync task: removes the task from
-    /// the in-flight dictionary and observes any unhandled fault (BG-44).
+    /// the in-flight dictionary and observes any unhandled fault.
     /// </summary>
     private void ObserveProcessScanCompletion(Task completed, Guid token, string sessionId)
     {
@@ -644,7 +644,7 @@ public sealed class ScannerLoop : BackgroundService, IHealthCheck
         if (_scanners.Count == 0)
             return PublishAndReturn(HealthCheckResult.Degraded("No scanners registered"));
 
-        // CP-05 / BG-27: scanners that do not count toward connectivity health
+        // Scanners that do not count toward connectivity health
         // are invisible to the tally — their offline state must not
         // downgrade the ScannerLoop health check.
         var countingScanners = _scanners.Where(s => s.CountsTowardConnectivityHealth).ToList();
@@ -673,7 +673,7 @@ public sealed class ScannerLoop : BackgroundService, IHealthCheck
 
         if (connected == 0)
         {
-            // CR-04: Degraded during the startup window (initial connect has
+            // Degraded during the startup window (initial connect has
             // not yet succeeded for any scanner); once any scanner has
             // connected, a complete outage escalates to Unhealthy so
             // external monitoring sees the real loss.
