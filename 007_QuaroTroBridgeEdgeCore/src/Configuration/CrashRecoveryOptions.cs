@@ -10,8 +10,7 @@ public sealed class CrashRecoveryOptions
 
     /// <summary>
     /// Number of crashes inside <see cref="CrashWindowMinutes"/> that triggers
-    /// the launcher's pre-launch spiral cooldown. Default 5 (plan locked
-    /// decision 11).
+    /// the launcher's pre-launch spiral cooldown. Default 5.
     /// </summary>
     public int CrashThreshold { get; set; } = 5;
 
@@ -25,13 +24,13 @@ public sealed class CrashRecoveryOptions
     /// Cumulative wall-clock seconds of continuous uptime that count as a
     /// "clean run" — the supervisor's consecutive-crash counter resets to
     /// zero once SUT has run that long without any crash event. Default
-    /// 60 s (plan locked decision 11).
+    /// 60 s.
     /// </summary>
     public int CleanUptimeSeconds { get; set; } = 60;
 
     /// <summary>
     /// Seconds the launcher sleeps when a crash spiral is detected on the
-    /// previous run. Default 5 minutes (plan locked decision 11).
+    /// previous run. Default 5 minutes.
     /// </summary>
     public int SpiralCooldownSeconds { get; set; } = 300;
 }

@@ -5,7 +5,7 @@ using QuaroTro.Bridge.Edge.Core.Pipeline;
 namespace QuaroTro.Bridge.Edge.Core.VisitHistory;
 
 /// <summary>
-/// Task 9 (Spec v2.1 Section 3.8): builds a synchronous offline pass-state
+/// Builds a synchronous offline pass-state
 /// <see cref="ScanSession"/> from the customer's last recorded visit. Used by
 /// the customer search flow's "Check in @ Time" tile path when the kiosk has
 /// no live scan in front of the operator.

@@ -19,7 +19,7 @@ public interface IVisitHistoryService
     Task<IReadOnlyList<VisitHistoryEntry>> SearchAsync(string query, int maxResults, CancellationToken ct);
 
     /// <summary>
-    /// Task 9 (Spec v2.1 Section 3.8): fetches every visit for the given
+    /// Fetches every visit for the given
     /// identity over the lookback window
     /// (<see cref="QuaroTro.Bridge.Edge.Core.Configuration.DeviceSettings.VisitHistoryLookbackHours"/>),
     /// most-recent first. Uses {@code /bridge/search-visits/by-name} when every

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 namespace QuaroTro.Bridge.Edge.Core.WatchBan;
 
 /// <summary>
-/// v2.0.0 Task 10 (Specs/multi_edge_termination_changes.md Section 1.3) — manager-PIN
+/// Manager-PIN
 /// override path for cross-edge network bans (<see cref="WatchBanKinds.NetworkBan"/>).
 ///
 /// <para>
@@ -16,7 +16,7 @@ namespace QuaroTro.Bridge.Edge.Core.WatchBan;
 /// The mothership validates the PIN against
 /// <c>ManagerPinService.ValidatePinAsync(pin)</c>, flips the canonical
 /// <c>BanListEntries.BanIsActive</c> row to <c>BanIsActive = false</c>, and
-/// writes an audit row. The next per-edge sync (Task 13/14) propagates the
+/// writes an audit row. The next per-edge sync propagates the
 /// inactive row across every edge, lifting the cross-edge ban.
 /// </para>
 ///

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace QuaroTro.Bridge.Edge.Core.WatchBan;
 
 /// <summary>
-/// Task 12 (Spec v2.1 Section 3.6): on-demand peer-list lookup against
+/// On-demand peer-list lookup against
 /// <c>POST /bridge/check-peer-bans</c>. Called once per scan by
 /// <c>ScanPipelineEngine</c>; the matching flags land on the scan session
 /// for analytics only — they are NEVER added to the local Ban/Watch caches

@@ -5,7 +5,7 @@ using QuaroTro.Bridge.Edge.Core.Pipeline;
 namespace QuaroTro.Bridge.Edge.Core.WatchBan;
 
 /// <summary>
-/// Task 8 (Spec Section 3.11, v2.0.0): drives a scan initiated from an Unknown
+/// Drives a scan initiated from an Unknown
 /// Scan Lookup [Search] tile through the standard online scan pipeline with
 /// <see cref="ScanSession.UnknownScanIdentification"/> = true.
 ///

@@ -25,7 +25,7 @@ public interface IWatchBanCloudOperations
         CancellationToken ct);
 
     /// <summary>
-    /// Task 4: queues a quiet override. The entry <see cref="WatchBanQuietOverrideRequest.Kind"/>
+    /// Queues a quiet override. The entry <see cref="WatchBanQuietOverrideRequest.Kind"/>
     /// determines whether the server stamps an admin-bypass audit row
     /// (<c>LogUnblock</c>) or a manager-PIN audit row (<c>UserBans</c>) — the
     /// operator's UI path determines which is set, never the other way around

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 namespace QuaroTro.Bridge.Edge.Core.WatchBan;
 
 /// <summary>
-/// Task 9 (Spec v2.1 Section 3.9): persists a single ban or watch entry to
+/// Persists a single ban or watch entry to
 /// the cloud BanListEntries / WatchListEntries table.
 ///
 /// <para>

@@ -25,7 +25,7 @@ public interface IWatchBanListService
     /// <summary>
     /// Wall-clock age of the most recent successful Ban list sync (in-memory
     /// fact, persisted on <see cref="QuaroTro.Bridge.Edge.Core.Persistence.SettingsStore"/>).
-    /// Drives the freshness badge in the kiosk header. v2.0.0 Task 11.
+    /// Drives the freshness badge in the kiosk header.
     /// </summary>
     SyncFreshness BanListFreshness { get; }
 

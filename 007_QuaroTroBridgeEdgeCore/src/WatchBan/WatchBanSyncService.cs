@@ -152,7 +152,7 @@ public sealed class WatchBanSyncService : BackgroundService
             grouped.TryGetValue(WatchBanListType.Ban, out var banEntries);
             grouped.TryGetValue(WatchBanListType.Watch, out var watchEntries);
 
-            // BG-76: seed must honor the same purge guard used during runtime sync so a
+            // Seed must honor the same purge guard used during runtime sync so a
             // partially-flushed or otherwise short snapshot on disk cannot wipe an active panel.
             if (banEntries != null)
             {
@@ -195,7 +195,7 @@ public sealed class WatchBanSyncService : BackgroundService
 
         try
         {
-            // BG-75: drain pending local add/remove rows BEFORE fetching, so our own writes
+            // Drain pending local add/remove rows BEFORE fetching, so our own writes
             // resolve on the cloud first and the subsequent pull reflects their authoritative
             // state (true id, normalized fields, authoritative added_date). Drain is a no-op
             // when no outbox is wired (tests / legacy constructors).
@@ -206,7 +206,7 @@ public sealed class WatchBanSyncService : BackgroundService
             var banResult = await FetchListAsync(WatchBanListType.Ban, "banlist_get.php", ct);
             var watchResult = await FetchListAsync(WatchBanListType.Watch, "watchlist_get.php", ct);
 
-            // BG-75: cloud wins unless a local write came after the cloud's last update
+            // Cloud wins unless a local write came after the cloud's last update
             // AND the cloud doesn't already carry it. Pending outbox rows that the cloud
             // hasn't confirmed yet are merged locally so the operator's view doesn't flash
             // the entry away during the brief send-to-cloud round-trip.
@@ -268,7 +268,7 @@ public sealed class WatchBanSyncService : BackgroundService
     /// <see cref="WatchBanSyncRequest"/> through the cloud once connectivity returns.
     /// Successful drains delete the row; failures bump the attempt counter so persistent
     /// failures keep their audit trail. Local cache is untouched here; cloud state wins on the
-    /// next fetch, which is why drop-on-success is safe (BG-75).
+    /// next fetch, which is why drop-on-success is safe.
     /// </summary>
     private async Task DrainOutboxAsync(CancellationToken ct)
     {
@@ -431,7 +431,7 @@ public sealed class WatchBanSyncService : BackgroundService
         }
     }
 
-    //BG-16: field names per G-CODE-LIST-SPEC.md §8 — id_number, first_name, last_name, reason
+    // Field names per G-CODE-LIST-SPEC.md §8 — id_number, first_name, last_name, reason
     internal static WatchBanEntry ParseEntry(JsonElement item, WatchBanListType listType)
     {
         var idNumber = ReadStringField(item, "id_number");
@@ -553,7 +553,7 @@ public sealed class WatchBanSyncService : BackgroundService
     /// Reads the outbox and merges every unsynced add payload whose identity does not already
     /// appear in the cloud response. This is the brief-window flash-removal: between
     /// "local ACK" and "cloud confirmation", the operator sees their entry while clients
-    /// don't (BG-75). Once the cloud catches up, the rows drain and the merger becomes a no-op.
+    /// don't. Once the cloud catches up, the rows drain and the merger becomes a no-op.
     /// </summary>
     private async Task<List<WatchBanEntry>> MergePendingOutboxEntriesAsync(
         List<WatchBanEntry> cloudList,
@@ -649,7 +649,7 @@ public sealed class WatchBanSyncService : BackgroundService
     }
 
     /// <summary>
-    /// Applies a fetched snapshot for one list type with the percent-based purge guard (BG-76):
+    /// Applies a fetched snapshot for one list type with the percent-based purge guard:
     /// when the local cache holds at least the configured minimum and the snapshot would remove
     /// a larger share of entries than allowed, the snapshot is skipped and local state is kept.
     /// Returns false when the snapshot was skipped.

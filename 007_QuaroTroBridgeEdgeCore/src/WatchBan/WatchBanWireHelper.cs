@@ -4,7 +4,7 @@ using System.Globalization;
 namespace QuaroTro.Bridge.Edge.Core.WatchBan;
 
 /// <summary>
-/// Pure helpers for Tallania add/remove wire payloads and local entry construction (BG-34–38).
+/// Pure helpers for Tallania add/remove wire payloads and local entry construction.
 /// </summary>
 public static class WatchBanWireHelper
 {
@@ -111,7 +111,7 @@ public static class WatchBanWireHelper
         };
     }
 
-    /// <summary>Map add payload to local cache entry (tests and BG-38 parity).</summary>
+    /// <summary>Map add payload to local cache entry.</summary>
     public static WatchBanEntry ToEntryFromSyncRequest(WatchBanSyncRequest request, WatchBanListType listType, DateTime? addedAtUtc = null)
     {
         ArgumentNullException.ThrowIfNull(request);
