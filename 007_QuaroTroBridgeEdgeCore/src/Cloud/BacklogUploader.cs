@@ -511,7 +511,7 @@ public sealed class BacklogUploader : BackgroundService, IUploadQueueStatus
                         DeleteRawFiles(session.SessionFolderPath, session.SessionId);
                     }
 
-                    // BG-21: drop the heavy JPEGs only when the user isn't holding images
+                    // Drop the heavy JPEGs only when the user isn't holding images
                     // past upload. Sessions with `image_retention_hours > 0` keep their
                     // JPEGs until the periodic sweep ages them out (see
                     // `RunPostUploadCleanupSweep`).
@@ -634,7 +634,7 @@ public sealed class BacklogUploader : BackgroundService, IUploadQueueStatus
             // since no cycle count exists for them.
             if (_errorReporter is not null && (deadLetter is null || deadLetter.ExhaustedCycles <= 1))
             {
-                // BG-18/BG-23: report only the first exhausted cycle so a persistent
+                // Report only the first exhausted cycle so a persistent
                 // per-session failure cannot flood the error reporting pipeline.
                 await _errorReporter.ReportAsync(new ErrorReport(
                     ErrorType: "UploadExhausted",
@@ -802,7 +802,7 @@ public sealed class BacklogUploader : BackgroundService, IUploadQueueStatus
     }
 
     /// <summary>
-    /// BG-19: Ingest returns <c>profile_id</c> + <c>profile_verified</c> for a scan. This
+    /// Ingest returns <c>profile_id</c> + <c>profile_verified</c> for a scan. This
     /// backfills the profile id on the session's index row and patches the local profile
     /// cache: an existing local profile only gets its verification flag updated, otherwise a
     /// minimal row is built from the session's barcode data.
@@ -1377,7 +1377,7 @@ public sealed class BacklogUploader : BackgroundService, IUploadQueueStatus
     }
 
     /// <summary>
-    /// BG-21: walks the session folders under <c>_sessionBasePath</c> and enforces the
+    /// Walks the session folders under <c>_sessionBasePath</c> and enforces the
     /// retention policy. When an upload has completed (`.uploaded` marker present), raw
     /// captures are removed when configured, and JPEGs are removed once the configured
     /// retention window has elapsed (immediately when the retention is zero).

@@ -5,7 +5,7 @@ using QuaroTro.Bridge.Edge.Core.Pipeline;
 namespace QuaroTro.Bridge.Edge.Core.Cloud
 {
     /// <summary>
-    /// Phase 4 PR A: typed carrier for the POST /api/bridge/ingest-capture
+    /// Typed carrier for the POST /api/bridge/ingest-capture
     /// response. Kept on the client surface so <c>IRuleEngine</c> can describe
     /// results to <c>EdgeService</c> without taking a hard dependency on the
     /// HTTP client's private DTO shapes. The client maps
@@ -104,7 +104,7 @@ namespace QuaroTro.Bridge.Edge.Core.Cloud
         public byte[]? Back { get; init; }
     }
 
-    /// <summary>Phase 8.1 carrier for POST /api/bridge/auto-login. NEVER contains TeamViewer pw.</summary>
+    /// <summary>Carrier for POST /api/bridge/auto-login. NEVER contains TeamViewer pw.</summary>
     public sealed record AutoLoginResult(bool Success, string? LoginUrl, string? ErrorMessage);
     /// <summary>
     /// Activation status that decides whether scanning may run. IsDoorPairAllowed looks only at

@@ -38,7 +38,7 @@ public sealed record FraudFeedbackBatch(
 /// category this round (the cache loader needs to distinguish "no rows
 /// returned" from "parsed empty array").
 /// <para>
-/// Phase 7's idempotent refresh adds <see cref="ServerUtc"/> (the
+/// The idempotent refresh adds <see cref="ServerUtc"/> (the
 /// cloud's snapshot wall-clock anchor) and <see cref="TotalCounts"/>
 /// (per-category SELECT COUNT(*) the cloud can return inside the same
 /// transaction). Both are independent of the three row blobs above:

@@ -8,7 +8,7 @@ using Microsoft.Extensions.Options;
 namespace QuaroTro.Bridge.Edge.Core.Cloud;
 
 /// <summary>
-/// EDGE-139 live client for the cloud's prior-visit lookup,
+/// Live client for the cloud's prior-visit lookup,
 /// <c>GET /bridge/profile_recent_visits.php</c>. Read-only and additive: any non-2xx
 /// response — including the 404 a cloud deploy that has not shipped the endpoint yet
 /// returns — resolves to <see cref="RecentVisitsStatus.Unavailable"/> so the operator

@@ -6,7 +6,7 @@ using Microsoft.Extensions.Options;
 namespace QuaroTro.Bridge.Edge.Core.Cloud;
 
 /// <summary>
-/// HttpClient-backed scan-image fetcher (EDGE-94). Authenticates with the same
+/// HttpClient-backed scan-image fetcher. Authenticates with the same
 /// <c>X-Bridge-Key</c> header the rest of the cloud surface uses — the key is never sent
 /// as a query parameter, and only to the configured api origin. A 404 or an empty image body resolves to
 /// <see cref="ScanImageResult.NotFound"/>, a non-image body to NotImage; an unresolvable
@@ -158,7 +158,7 @@ public sealed class HttpScanImageClient : IScanImageClient
     /// <item>an absolute URL is used as-is;</item>
     /// <item>a root-relative path (e.g. <c>/api/verify_scan.php?id=&lt;uuid&gt;</c>) is
     /// joined to the api SERVER BASE <c>{scheme}://{host}[:{port}]</c> with the configured
-    /// api path dropped (EDGE-92), never to the api base URL itself;</item>
+    /// api path dropped, never to the api base URL itself;</item>
     /// <item>any other relative reference is joined to the same server base with a
     /// separating slash.</item>
     /// </list>

@@ -2,7 +2,7 @@ namespace QuaroTro.Bridge.Edge.Core.Cloud;
 
 /// <summary>
 /// Read-only access to the edge station's local append-only audit log (the privileged
-/// EDGE-69 <c>audit_log</c> table) for the EDGE-136 admin history grid. Core defines
+/// <c>audit_log</c> table) for the admin history grid. Core defines
 /// only the contract.
 /// </summary>
 public interface IAuditHistoryStore
@@ -36,7 +36,7 @@ public interface IAuditHistoryStore
     Task<IReadOnlyList<string>> GetDistinctActionsAsync(CancellationToken ct);
 
     /// <summary>
-    /// Total number of audit rows across all time. Count support for the EDGE-137
+    /// Total number of audit rows across all time. Count support for the
     /// "All Time" scope so the grid can size its pump without loading every row.
     /// </summary>
     /// <param name="ct">Cancellation token.</param>
@@ -44,7 +44,7 @@ public interface IAuditHistoryStore
 
     /// <summary>
     /// Returns the number of audit rows in <c>[fromUtc, toUtc)</c> matching the given
-    /// action filter (or all actions when null/empty) — the EDGE-137 windowed count
+    /// action filter (or all actions when null/empty) — the windowed count
     /// support. Implementations provide a true <c>COUNT(*)</c>.
     /// </summary>
     /// <param name="fromUtc">Inclusive window start (UTC).</param>

@@ -6,7 +6,7 @@ using Microsoft.Extensions.Options;
 namespace QuaroTro.Bridge.Edge.Core.Cloud;
 
 /// <summary>
-/// CL-10: periodic ML feedback sync loop. Uploads locally captured feedback
+/// Periodic ML feedback sync loop. Uploads locally captured feedback
 /// (scoring / tamper / layout / UV telemetry / UV profiles / IR telemetry /
 /// OCR quality / scoring candidates / portrait outcome) to the cloud, pulls
 /// fleet feedback back down and hands it to the registered consumers.

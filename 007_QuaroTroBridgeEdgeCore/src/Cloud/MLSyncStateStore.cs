@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 namespace QuaroTro.Bridge.Edge.Core.Cloud;
 
 /// <summary>
-/// BG-10 — default <see cref="IMLSyncStateStore"/> that persists the
+/// Default <see cref="IMLSyncStateStore"/> that persists the
 /// upload + download watermarks to a small JSON file under
 /// <c>%ProgramData%\QuaroTro\fraud_models\ml_sync_state.json</c>.
 /// </summary>

@@ -44,14 +44,14 @@ public sealed class SettingsSyncService : BackgroundService
     private DateTime _lastMinAgeSyncAttemptUtc = DateTime.MinValue;
 
     /// <summary>
-    /// Timestamp (UTC) of the most recent BG-05 <c>min_age_get.php</c> attempt,
+    /// Timestamp (UTC) of the most recent <c>min_age_get.php</c> attempt,
     /// success or failure.
     /// Exposed for tests and diagnostics.
     /// </summary>
     public DateTime LastMinAgeSyncAttemptUtc => _lastMinAgeSyncAttemptUtc;
 
     /// <summary>
-    /// Number of consecutive BG-05 min-age pull failures since the last success.
+    /// Number of consecutive min-age pull failures since the last success.
     /// Resets to 0 on any successful sync.
     /// </summary>
     public int ConsecutiveFailures { get; private set; }
@@ -60,7 +60,7 @@ public sealed class SettingsSyncService : BackgroundService
     /// Effective <c>min_age</c> the age gate should use right now: the
     /// alert-disabled cascade is already folded into <see cref="Current.MinAgeThreshold"/>
     /// by <see cref="SyncMinAgeAsync"/> (stored as 0 when disabled). Exposed
-    /// as a named property so policy call sites read intent (BG-05), not a
+    /// as a named property so policy call sites read intent, not a
     /// record-field hop.
     /// </summary>
     public int EffectiveMinAge => Current.MinAgeThreshold;
@@ -69,7 +69,7 @@ public sealed class SettingsSyncService : BackgroundService
     /// True once a Cloud min-age response has been applied to
     /// <see cref="Current"/> — this process lifetime or a prior one (see the
     /// persisted-cache restore below). False while <see cref="Current"/> is
-    /// still the all-defaults snapshot — lets policy (BG-05) distinguish
+    /// still the all-defaults snapshot — lets policy distinguish
     /// "Cloud said no alert" from "Cloud hasn't been reached yet" when no
     /// restored cache exists.
     /// </summary>
@@ -80,7 +80,7 @@ public sealed class SettingsSyncService : BackgroundService
     public DateTime LastSyncUtc    { get; private set; } = DateTime.MinValue;
 
     /// <summary>
-    /// AGE-FIX-08: on-disk home of the last good Cloud min-age snapshot, so a
+    /// On-disk home of the last good Cloud min-age snapshot, so a
     /// service restart while the Cloud connection is down does not fall back
     /// to <see cref="SyncedSettings"/>' all-defaults constructor (which runs
     /// legacy <c>MinAgeThreshold=21</c>) and silently strip enforcement that
@@ -139,7 +139,7 @@ public sealed class SettingsSyncService : BackgroundService
             // Initial sync immediately on startup
             await SyncAllAsync(stoppingToken);
 
-            // Steady-state cadence (BG-05): min_age refreshes every 60s so a
+            // Steady-state cadence: min_age refreshes every 60s so a
             // first-minute app install is covered; the full ApplyProfile sync
             // stays at the original 15-minute cadence. Loop wakes on whichever
             // expires sooner and fires only the work that's actually due.
@@ -188,17 +188,17 @@ public sealed class SettingsSyncService : BackgroundService
     }
 
     /// <summary>
-    /// BG-05: transport-error-only retry around the existing single-pair
+    /// Transport-error-only retry around the existing single-pair
     /// <c>min_age_get</c> pull. Throttled to at most 1 attempt per
     /// <see cref="_minAgeThrottle"/>; the throttle is measured from the last
     /// <i>attempt</i>, not the last success, so a 401/timeout path can still
     /// retry after 30s rather than waiting out a whole 60s cycle.
     /// </summary>
     /// <remarks>
-    /// CORR-10-04: <paramref name="hotPathTimeout"/>, when non-null and >0,
+    /// <paramref name="hotPathTimeout"/>, when non-null and >0,
     /// CancelAfter()s an internal linked CTS so a stuck Cloud read can't
-    /// stall the caller — the fresh-install /enroll write path passes 2s
-    /// (STR-2), since that caller is already connecting to the Cloud. The
+    /// stall the caller — the fresh-install /enroll write path passes 2s,
+    /// since that caller is already connecting to the Cloud. The
     /// background 60s sync does NOT pass one: a non-positive value is
     /// ignored (no timeout applied), never clamped to a 1ms-instant abort.
     /// </remarks>
@@ -227,7 +227,7 @@ public sealed class SettingsSyncService : BackgroundService
             // throttle window.
             _lastMinAgeSyncAttemptUtc = DateTime.UtcNow;
 
-            // CORR-10-04: optional hot-path (StartEncodingForIDAsync — STR-2)
+            // Optional hot-path (StartEncodingForIDAsync)
             // cap. Linked CTS so an explicit (hotPathTimeout > 0) timeout
             // bounds this attempt while still honoring the caller's own
             // cancellation.
@@ -344,7 +344,7 @@ public sealed class SettingsSyncService : BackgroundService
     }
 
     /// <summary>
-    /// AGE-FIX-08: resolves the live default persist path. Factored out of
+    /// Resolves the live default persist path. Factored out of
     /// the 2-arg public constructor so a unit test can construct a service,
     /// construct it a second time (simulating a restart), and confirm the
     /// second instance reads the first's persisted snapshot back.
@@ -356,7 +356,7 @@ public sealed class SettingsSyncService : BackgroundService
             "synced-settings.json");
 
     /// <summary>
-    /// AGE-FIX-08: restores the last-good Cloud min-age snapshot from disk at
+    /// Restores the last-good Cloud min-age snapshot from disk at
     /// construction time, before the first <see cref="SyncMinAgeAsync"/>
     /// response lands — so a service restart while the Cloud connection is
     /// down does not fall back to
@@ -400,7 +400,7 @@ public sealed class SettingsSyncService : BackgroundService
     }
 
     /// <summary>
-    /// AGE-FIX-08: best-effort write of the current (cascaded — 0 when
+    /// Best-effort write of the current (cascaded — 0 when
     /// disabled) min-age snapshot. Called once after the Cloud's
     /// authoritative response has been parsed and applied to
     /// <see cref="Current"/>.

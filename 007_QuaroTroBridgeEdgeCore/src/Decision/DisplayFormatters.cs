@@ -43,7 +43,7 @@ public static class DisplayFormatters
             parts.Add(identity.IssuingState);
         }
 
-        // IDE-555: for a verdict produced from printed text, the parenthetical
+        // For a verdict produced from printed text, the parenthetical
         // confidence badge travels on the identity the banner actually renders.
         var identityLine = parts.Count > 0
             ? string.Join("  |  ", parts)
@@ -388,7 +388,7 @@ public static class DisplayFormatters
             alerts.Add(new ScanResultAlert("STAFF CHECK REQUIRED", message, ScanResultAlertKind.FraudWarning));
         }
 
-        // IDE-555: barcode-unreadable rescue path. When the barcode could not be read
+        // Barcode-unreadable rescue path. When the barcode could not be read
         // and the verdict is grounded in printed text, staff need the card-inspection
         // cues spelled out — proves the session was not silently OCR-only. Gated to
         // live scans: restored sessions reload alerts through this builder, and
@@ -409,7 +409,7 @@ public static class DisplayFormatters
             alerts.Add(new ScanResultAlert("INSPECT THIS ID", message, ScanResultAlertKind.OcrPrintedIdentity));
         }
 
-        // GALA-668: address/state mismatch warning. Fires when the address or
+        // Address/state mismatch warning. Fires when the address or
         // state printed on the document conflicts with the barcode's encoded data.
         // This is a strong indicator of a re-printed front on a mismatched barcode.
         if (addressFindings is { Count: > 0 })
@@ -424,7 +424,7 @@ public static class DisplayFormatters
             alerts.Add(new ScanResultAlert("ADDRESS / STATE MISMATCH", message, ScanResultAlertKind.AddressStateMismatch));
         }
 
-        // GALA-469: duplicate scan guidance (single line when not combined with expired).
+        // Duplicate scan guidance (single line when not combined with expired).
         if (reasons.Contains(ReviewReason.DuplicateScan) && !reasons.Contains(ReviewReason.ExpiredId))
         {
             var prev = session?.RecentDuplicateAlert;
@@ -604,7 +604,7 @@ public static class DisplayFormatters
     {
         ArgumentNullException.ThrowIfNull(session);
 
-        // GALA-853: handheld / keyboard-wedge / remote scanners produce
+        // Handheld / keyboard-wedge / remote scanners produce
         // phone-photo evidence with no face-quality gating. By design they
         // have no IR photo / INFRARED crop and operators are expected to
         // compare the printed face to the presenter manually. Suppress the
@@ -616,7 +616,7 @@ public static class DisplayFormatters
             return CropReliabilityWarning.None;
         }
 
-        // IDE-500: When the lookup key was known without a barcode (OCR-known mode),
+        // When the lookup key was known without a barcode (OCR-known mode),
         // the missing photo came from a pre-check short-circuit — USB-absent or a
         // claim-timeout — not from a bad crop. The accompanying banner already
         // explains the real situation; a "CHECK ID MANUALLY" pill on top of it is
