@@ -225,7 +225,7 @@ internal static class Program
         {
             RunConfigPathForwarding();
 
-            // Bridge48-UX-01 / ST-20: explicit DpiUnaware before creating any form or splash window.
+            // Explicit DpiUnaware before creating any form or splash window.
             var dpiApplied = Application.SetHighDpiMode(HighDpiMode.DpiUnaware);
             Log.Information("High-DPI mode set to DpiUnaware (Bridge48 parity): applied={Applied}", dpiApplied);
 

@@ -39,7 +39,7 @@ public sealed class ScanProgressForm : Form
     /// </summary>
     private static readonly IntPtr HWND_TOPMOST = new IntPtr(-1);
 
-    // Visual tokens per GAR-119.
+    // Visual tokens.
     private static readonly Color Backdrop = Color.FromArgb(0x16, 0x1B, 0x22);
     private static readonly Color Accent = Color.FromArgb(0x3C, 0xC8, 0x78);
     private static readonly Color Separator = Color.FromArgb(0x28, 0x30, 0x38);

@@ -28,7 +28,7 @@ public sealed class ScanReadyOverlay : Form
     private readonly ILogger<ScanReadyOverlay> _logger;
     private readonly PipelineEvents _events;
 
-    // Visual tokens — dark + green per GAR-121.
+    // Visual tokens — dark + green.
     private static readonly Color Backdrop = Color.FromArgb(0x16, 0x1B, 0x22);
     private static readonly Color Accent = Color.FromArgb(0x3C, 0xC8, 0x78);
     private readonly bool _reduceMotion;

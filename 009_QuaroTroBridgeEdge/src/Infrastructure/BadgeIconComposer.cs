@@ -9,8 +9,8 @@ using System.Windows.Forms;
 namespace QuaroTro.Bridge.Edge.Infrastructure;
 
 /// <summary>
-/// Composes a small count-pill into the top-right corner of an application icon
-/// (BD-8844). The composition runs entirely in-process and yields a new icon.
+/// Composes a small count-pill into the top-right corner of an application icon.
+/// The composition runs entirely in-process and yields a new icon.
 /// </summary>
 internal static class BadgeIconComposer
 {

@@ -4,8 +4,8 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace QuaroTro.Bridge.Edge.Infrastructure;
 
 /// <summary>
-/// Boot-completion latch driving the "Starting QuaroTro" splash lifecycle
-/// (BD-8774). Four prerequisites, complete in any order:
+/// Boot-completion latch driving the "Starting QuaroTro" splash lifecycle.
+/// Four prerequisites, complete in any order:
 /// <list type="bullet">
 /// <item>Host services are wired (post <c>host.StartAsync()</c>)</item>
 /// <item>Stored configuration has been resolved (mode + UiOptions presence)</item>

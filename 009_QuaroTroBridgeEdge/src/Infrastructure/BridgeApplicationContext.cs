@@ -28,7 +28,7 @@ public sealed class BridgeApplicationContext : ApplicationContext
 
     /// <summary>
     /// Show the initial idle-launch surface. The host is responsible for deferring this
-    /// until boot readiness has been reached (BD-8774) — the splash must own the screen
+    /// until boot readiness has been reached — the splash must own the screen
     /// during boot, and the real surface (dock or dashboard) appears only after.
     /// </summary>
     public void ShowInitialSurface()

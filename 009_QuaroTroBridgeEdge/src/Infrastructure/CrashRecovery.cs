@@ -35,8 +35,7 @@ public sealed class CrashRecovery
         int dwFlags);
 
     /// <summary>
-    /// Canonical directory for the shared crash sentinel: <c>%ProgramData%\QuaroTro</c>
-    /// (BD-8775).
+    /// Canonical directory for the shared crash sentinel: <c>%ProgramData%\QuaroTro</c>.
     /// </summary>
     public static string ResolveDefaultSentinelDirectory() =>
         System.IO.Path.Combine(
@@ -131,7 +130,7 @@ public sealed class CrashRecovery
     }
 
     /// <summary>
-    /// Did the previous run die unclean within the crash-spiral window (BD-8774)?
+    /// Did the previous run die unclean within the crash-spiral window?
     /// Computed inside <see cref="RecordStartup"/> from sentinel state — true iff
     /// at least one prior startup timestamp is still recent.
     /// </summary>
@@ -198,8 +197,8 @@ public sealed class CrashRecovery
     public TimeSpan SpiralCooldown => _spiralCooldown;
 
     /// <summary>
-    /// Reset the sentinel to a single just-now entry and continue startup
-    /// (BD-8775). Called after a forced crash-spiral cool-down: the sentinel
+    /// Reset the sentinel to a single just-now entry and continue startup.
+    /// Called after a forced crash-spiral cool-down: the sentinel
     /// must be written BEFORE the slow startup work begins, otherwise a KILL
     /// during that work would re-trigger the spiral detection on the next
     /// launch. Clean exits still clear via <see cref="MarkCleanRestart"/> /

@@ -4,7 +4,7 @@ using Microsoft.Win32;
 namespace QuaroTro.Bridge.Edge.Infrastructure;
 
 /// <summary>
-/// ST-19: subscribes to <c>Microsoft.Win32.SystemEvents.SessionEnding</c> and
+/// Subscribes to <c>Microsoft.Win32.SystemEvents.SessionEnding</c> and
 /// fires a callback when Windows is about to terminate the user's session
 /// (operator logoff, system shutdown, restart).
 ///

@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 namespace QuaroTro.Bridge.Edge.Infrastructure;
 
 /// <summary>
-/// <c>UI-07</c> production <see cref="IShellScanResultNavigator"/> — loads a persisted
+/// Production <see cref="IShellScanResultNavigator"/> — loads a persisted
 /// scan session by id and hands it to <see cref="ShellWindow.ShowPersistedScanResult"/>
 /// so the archived scan result is shown in the shell.
 /// <para>

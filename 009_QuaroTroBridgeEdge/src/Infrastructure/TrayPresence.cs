@@ -23,7 +23,7 @@ namespace QuaroTro.Bridge.Edge.Infrastructure;
 /// </summary>
 public sealed class TrayPresence : IDisposable
 {
-    // TEST-INFRA TASK 4: operator-facing connectivity tooltips.
+    // Operator-facing connectivity tooltips.
     internal const string TooltipOnline = "QuaroTro Bridge — Online — right-click for options";
     /// <summary>
     /// NotifyIcon.Text throws when given text beyond its length limit, so any edit to these
@@ -58,7 +58,7 @@ public sealed class TrayPresence : IDisposable
     private readonly System.Windows.Forms.Timer _uiHeartbeatTimer;
     private readonly Controls.DashboardHeaderPanel _dashboardHeader;
     private readonly Icon _baseTrayIcon;
-    // ST-17 kiosk-lockdown: green icon shown while the dock is hidden. Lazily
+    // Kiosk lockdown: green icon shown while the dock is hidden. Lazily
     // composed on first hide so visible-window deployments pay no GDI cost.
     private Icon? _greenTrayIcon;
     /// <summary>
@@ -135,7 +135,7 @@ public sealed class TrayPresence : IDisposable
         // source for the green and badge composites.
         _baseTrayIcon = LoadTrayIcon();
 
-        // NEW-UI-01: seed the tray tooltip with the current cloud-connectivity
+        // Seed the tray tooltip with the current cloud-connectivity
         // state (defaults to Online when the monitor is not wired, e.g. in
         // isolated test scenarios) and subscribe to transition events so the
         // tooltip stays in sync with the probe-driven state machine.
@@ -176,7 +176,7 @@ public sealed class TrayPresence : IDisposable
 
     /// <summary>
     /// Current tray icon tooltip text. Exposed for unit-testing the
-    /// NEW-UI-01 state transitions without opening a real tray menu.
+    /// tooltip state transitions without opening a real tray menu.
     /// </summary>
     internal string CurrentTooltip => _notifyIcon.Text;
 
@@ -243,7 +243,7 @@ public sealed class TrayPresence : IDisposable
         _processExitHandler = OnProcessExit;
         AppDomain.CurrentDomain.ProcessExit += _processExitHandler;
 
-        // ST-17: seed dock-hidden state so the tray icon visual matches the persisted
+        // Seed dock-hidden state so the tray icon visual matches the persisted
         // DockHidden flag from first paint.
         try
         {
@@ -268,7 +268,7 @@ public sealed class TrayPresence : IDisposable
     }
 
     /// <summary>
-    /// ST-17 kiosk-lockdown: swap the tray icon between its base variant and the
+    /// Kiosk lockdown: swap the tray icon between its base variant and the
     /// green dock-hidden variant. Called on startup (seed) and whenever the dock
     /// hidden state changes so the status tray visually reflects the current state.
     /// Idempotent.
@@ -388,7 +388,7 @@ public sealed class TrayPresence : IDisposable
 
         try
         {
-            // ST-17: pick the base variant matching the current dock state so the
+            // Pick the base variant matching the current dock state so the
             // unattended-scan badge composes on top of the right icon (base shield or
             // green).
             var baseIcon = _dockHiddenState
@@ -435,7 +435,7 @@ public sealed class TrayPresence : IDisposable
         if (_disposed) return;
         _disposed = true;
 
-        // TEST-INFRA TASK 4: unsubscribe from cloud-connectivity transitions
+        // Unsubscribe from cloud-connectivity transitions
         // before the tray icon goes away so a late background probe cannot
         // race with disposal and touch the already-disposed NotifyIcon.
         try
@@ -555,7 +555,7 @@ public sealed class TrayPresence : IDisposable
     }
 
     /// <summary>
-    /// TEST-INFRA TASK 4: re-entrancy-safe tray icon refresh driven by
+    /// Re-entrancy-safe tray icon refresh driven by
     /// <see cref="ICloudConnectivityMonitor.OnlineStateChanged"/>. Always
     /// marshals the write onto the tray's UI thread via BeginInvoke when
     /// the message window is available (that handle was created on the
@@ -591,7 +591,7 @@ public sealed class TrayPresence : IDisposable
     }
 
     /// <summary>
-    /// NEW-UI-01: direct tray-icon mutation helper, factored out so unit
+    /// Direct tray-icon mutation helper, factored out so unit
     /// tests can drive the state-by-bool state machine without a live
     /// message window or NotifyIcon handle.
     /// </summary>

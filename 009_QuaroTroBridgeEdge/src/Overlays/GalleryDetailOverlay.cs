@@ -92,7 +92,7 @@ public sealed class GalleryDetailOverlay : UserControl, IOverlayDismissible
         _profileId = profileId;
         _annotations = annotations;
         _authorizeIdImages = authorizeIdImages;
-        // Nullable disk store only for fetch-error diagnostic sidecars (issue #593).
+        // Nullable disk store only for fetch-error diagnostic sidecars.
         _sessionStore = sessionStore ?? DpapiSessionStore.CreateUnlogged();
 
         if (_profileImageCache is not null)
@@ -530,8 +530,8 @@ public sealed class GalleryDetailOverlay : UserControl, IOverlayDismissible
         };
     }
 
-    // Loads the session folder's images through the shared SessionPhotoTiles loader
-    // (issue #614), then falls back to the profile image cache for any empty tile.
+    // Loads the session folder's images through the shared SessionPhotoTiles loader,
+    // then falls back to the profile image cache for any empty tile.
     private void LoadPhoto()
     {
         // Without a folder, an empty root list is passed, so every tile stays empty and the cache
@@ -649,7 +649,7 @@ public sealed class GalleryDetailOverlay : UserControl, IOverlayDismissible
 
     private async Task LoadNotesAsync(CancellationToken ct)
     {
-        // Each notes source degrades independently (#588): the local annotation store needs
+        // Each notes source degrades independently: the local annotation store needs
         // only identity, the cloud needs the ID number too, and its absence doesn't skip the
         // local read.
         var summary = _summary;
@@ -796,7 +796,7 @@ public sealed class GalleryDetailOverlay : UserControl, IOverlayDismissible
             return;
         }
 
-        // Re-entry guard (issue #126). Disable the Open Profile button while the shell's
+        // Re-entry guard. Disable the Open Profile button while the shell's
         // launch flow is mid-await; re-enabled in the finally block regardless of outcome.
         // Routes through SetButtonEnabled so the WinForms marshal is safe off the UI thread.
         SetButtonEnabled(_openProfileButton, false);
