@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 
 namespace QuaroTro.Bridge.Edge.Core.Storage;
@@ -35,7 +34,7 @@ public sealed class SessionIndexWriter : ISessionIndexWriter
         // swallowed, so a failed insert only loses the index entry. Cancellation still propagates.
         try
         {
-            using var connection = (SqliteConnection)_database.OpenConnection();
+            using var connection = _database.OpenConnection();
             using var cmd = connection.CreateCommand();
             // INSERT OR REPLACE overwrites the whole row for an existing session_id. is_uploaded
             // and profile_id are therefore reset to the values in this row, even if they were set
@@ -104,7 +103,7 @@ INSERT OR REPLACE INTO sessions (
 
         try
         {
-            using var connection = (SqliteConnection)_database.OpenConnection();
+            using var connection = _database.OpenConnection();
             using var cmd = connection.CreateCommand();
             cmd.CommandText = "UPDATE sessions SET is_uploaded = 1 WHERE session_id = $session_id;";
             cmd.Parameters.AddWithValue("$session_id", sessionId);
@@ -133,7 +132,7 @@ INSERT OR REPLACE INTO sessions (
 
         try
         {
-            using var connection = (SqliteConnection)_database.OpenConnection();
+            using var connection = _database.OpenConnection();
             using var cmd = connection.CreateCommand();
             cmd.CommandText = "UPDATE sessions SET profile_id = $profile_id WHERE session_id = $session_id;";
             cmd.Parameters.AddWithValue("$profile_id", profileId);
@@ -159,7 +158,7 @@ INSERT OR REPLACE INTO sessions (
 
         try
         {
-            using var connection = (SqliteConnection)_database.OpenConnection();
+            using var connection = _database.OpenConnection();
             using var cmd = connection.CreateCommand();
             cmd.CommandText = "DELETE FROM sessions WHERE session_id = $session_id;";
             cmd.Parameters.AddWithValue("$session_id", sessionId);
@@ -201,7 +200,7 @@ INSERT OR REPLACE INTO sessions (
             // All orphan ids are collected and the reader is closed before any delete runs, so
             // rows are never deleted on a connection that still has an open reader.
             var orphans = new List<string>();
-            using (var connection = (SqliteConnection)_database.OpenConnection())
+            using (var connection = _database.OpenConnection())
             using (var read = connection.CreateCommand())
             {
                 read.CommandText = "SELECT session_id, folder_path FROM sessions;";
@@ -227,7 +226,7 @@ INSERT OR REPLACE INTO sessions (
             }
 
             var removed = 0;
-            using (var connection = (SqliteConnection)_database.OpenConnection())
+            using (var connection = _database.OpenConnection())
             {
                 // Deleting inside one transaction makes the prune all-or-nothing. If any delete
                 // fails, the catch returns 0 and no rows are removed.
