@@ -105,7 +105,7 @@ public sealed class ZXingImageBarcodeReader(ILogger<ZXingImageBarcodeReader> log
 
     private static BarcodeReaderGeneric CreateReader()
     {
-        var reader = new BarcodeReaderGeneric
+        return new BarcodeReaderGeneric
         {
             AutoRotate = false,
             Options = new DecodingOptions
@@ -115,7 +115,6 @@ public sealed class ZXingImageBarcodeReader(ILogger<ZXingImageBarcodeReader> log
                 PureBarcode = false,
             },
         };
-        return reader;
     }
 
     private Bitmap? LoadBitmap(byte[] jpegBytes)

@@ -706,7 +706,7 @@ public sealed partial class ScanPipeline : IScanPipeline
 
         // Null edits keep the existing value. An empty string is not null, so it overwrites the
         // value.
-        ExtractedBarcodeData merged = sink with
+        return sink with
         {
             FirstName = edits.FirstName ?? sink.FirstName,
             LastName = edits.LastName ?? sink.LastName,
@@ -716,7 +716,6 @@ public sealed partial class ScanPipeline : IScanPipeline
             JurisdictionCode = edits.JurisdictionCode ?? sink.JurisdictionCode,
             Address = edits.Address ?? sink.Address,
         };
-        return merged;
     }
 
     /// <summary>
@@ -727,7 +726,7 @@ public sealed partial class ScanPipeline : IScanPipeline
     private static CapturedSession SwapChannelPairs(CapturedSession captured)
     {
         // Only the image pairs are swapped. Applying the swap twice restores the original.
-        var swapped = captured with
+        return captured with
         {
             IrFrontImage = captured.IrBackImage,
             IrBackImage = captured.IrFrontImage,
@@ -736,7 +735,6 @@ public sealed partial class ScanPipeline : IScanPipeline
             UvFrontImage = captured.UvBackImage,
             UvBackImage = captured.UvFrontImage,
         };
-        return swapped;
     }
 
     /// <summary>

@@ -883,8 +883,7 @@ internal sealed class DefaultAviScanCaptureEngine : IBelmezaCaptureEngine, IDisp
             if (ir is null || ir.Length < 1000)
             {
                 _logger.LogWarning("Belmeza capture produced VIS but no IR JPEG");
-                var partial = new BelmezaCaptureResult(BelmezaCaptureStatus.Captured, vis, null);
-                return partial;
+                return new BelmezaCaptureResult(BelmezaCaptureStatus.Captured, vis, null);
             }
 
             return new BelmezaCaptureResult(BelmezaCaptureStatus.Captured, vis, ir);

@@ -381,7 +381,7 @@ public sealed class AddToWatchBanOverlay : UserControl, IOverlayDismissible
 
     private TextBox CreateReadOnlyBox(Point location)
     {
-        var box = new TextBox
+        return new TextBox
         {
             Location = location,
             Size = new Size(360, 28),
@@ -391,7 +391,6 @@ public sealed class AddToWatchBanOverlay : UserControl, IOverlayDismissible
             ForeColor = _theme.Colors.TextSecondary,
             BorderStyle = BorderStyle.FixedSingle,
         };
-        return box;
     }
 
     private Label CreateInlineLabel(string text, Point location)
