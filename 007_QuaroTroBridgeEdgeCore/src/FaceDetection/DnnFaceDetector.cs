@@ -149,7 +149,7 @@ public sealed class DnnFaceDetector : IFaceDetector, IFaceOrientationProbe, IDis
         // Escalation beyond the guaranteed rungs is bounded by the budget and can be switched off.
         _portraitEscalationEnabled = options?.PortraitEscalationEnabled ?? true;
         // A non-positive or missing budget falls back to 700 ms.
-        _portraitEscalationBudgetMs = options?.PortraitEscalationBudgetMs > 0 ? options.PortraitEscalationBudgetMs : 700;
+        _portraitEscalationBudgetMs = options?.PortraitEscalationBudgetMs > 0 ? options.PortraitEscalationBudgetMs : VisionOptions.DefaultPortraitEscalationBudgetMs;
         _portraitOptions = PortraitDiscriminatorOptions.From(options);
         _portraitCropToneEnhanced = options?.PortraitCropToneEnhancementEnabled ?? true;
     }

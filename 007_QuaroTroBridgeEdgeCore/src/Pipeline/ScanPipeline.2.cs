@@ -235,7 +235,7 @@ public sealed partial class ScanPipeline : IScanPipeline
                     session.SessionId,
                     _mrzRecoveryOptions.WarnAboveMs,
                     _mrzRecoveryOptions.TotalBudgetMs,
-                    5000d);
+                    ScanTelemetry.TargetTotalMs);
             }
         }
     }

@@ -173,10 +173,10 @@ public sealed class SqliteSessionQueryService : ISessionQueryService
         // change inside the week gives a 23- or 25-hour day.
         var week = BuildWeekWindow(ResolveBusinessDayStartHour(), DateTime.Now);
 
-        var allowed = new int[7];
-        var denied = new int[7];
-        var manualReview = new int[7];
-        var other = new int[7];
+        var allowed = new int[WeekDays];
+        var denied = new int[WeekDays];
+        var manualReview = new int[WeekDays];
+        var other = new int[WeekDays];
 
         try
         {

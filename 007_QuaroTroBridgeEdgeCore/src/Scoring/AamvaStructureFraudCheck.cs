@@ -238,7 +238,7 @@ public sealed class AamvaStructureFraudCheck : IFraudCheck
         var designators = new List<SubfileDesignator>();
         // A declared count from 1 to 32 caps the read; any other count falls back to scanning up
         // to 32.
-        var maxEntries = (declaredEntries is > 0 and <= 32) ? declaredEntries!.Value : MaxDesignatorsScanned;
+        var maxEntries = (declaredEntries is > 0 and <= MaxDesignatorsScanned) ? declaredEntries!.Value : MaxDesignatorsScanned;
 
         for (var i = 0; i < maxEntries; i++)
         {

@@ -340,7 +340,7 @@ public sealed class SplashScreen : Form
         // The core line runs from y = 6, just below the 6 px accent stripe, down toward the bottom
         // edge. At phase 0.5 and height 460 it sits at y = 6 + 227 = 233, with the band top at
         // 218.
-        int y = 6 + (int)(phase * (height - 6));
+        int y = AccentStripeHeight + (int)(phase * (height - AccentStripeHeight));
         int bandTop = y - bandHeight / 2;
         Rectangle bandRect = new(0, bandTop, width, bandHeight);
 
