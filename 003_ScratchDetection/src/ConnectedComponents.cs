@@ -243,11 +243,11 @@ namespace ScratchDetection
 
             prNumAreas = prAreas.Count;
 
-            List<int> lTemp3 = new List<int>(prAreas);
-            lTemp3.Sort();
+            List<int> lSortedAreas = new List<int>(prAreas);
+            lSortedAreas.Sort();
             // Sorted largest first; the same list is returned, so callers see the areas in
             // descending order.
-            lTemp3.Reverse();
+            lSortedAreas.Reverse();
 
             if (prNumAreas == 0)
             {
@@ -257,11 +257,11 @@ namespace ScratchDetection
             {
                 // For an even count the median is the integer mean of the two middle sizes, e.g.
                 // 10 and 5 give 7.
-                prMedian = (lTemp3[prNumAreas / 2 - 1] + lTemp3[prNumAreas / 2]) / 2;
+                prMedian = (lSortedAreas[prNumAreas / 2 - 1] + lSortedAreas[prNumAreas / 2]) / 2;
             }
             else
             {
-                prMedian = lTemp3[prNumAreas / 2];
+                prMedian = lSortedAreas[prNumAreas / 2];
             }
 
             // Integer division truncates, e.g. a total of 10 over 3 regions gives 3.
@@ -272,7 +272,7 @@ namespace ScratchDetection
             prScore = ((double)lTotalArea) / ((double)(lWidth * lHeight)) * 100.0;
 
             // The bitmap receives every label and every area, including regions below AREA_SIZE.
-            return new ScratchStats(prImageProcessor.ReconstructBitmap(lIdentIndex, lWidth, lHeight, lNumLabels, lLabelArea), prNumAreas, prBiggestArea, prAvgSize, prScore, prMedian, lTemp3);
+            return new ScratchStats(prImageProcessor.ReconstructBitmap(lIdentIndex, lWidth, lHeight, lNumLabels, lLabelArea), prNumAreas, prBiggestArea, prAvgSize, prScore, prMedian, lSortedAreas);
         }
     }
 }
