@@ -356,8 +356,7 @@ namespace M500.api
 				fixed (byte* pByte = &m_BC.d1.BcAry[0])
 				{
 					sbyte* pSbyte = (sbyte*)pByte;
-					string str = new string(pSbyte, 0, m_BC.d1.nLen, System.Text.Encoding.ASCII);
-					return str;
+					return new string(pSbyte, 0, m_BC.d1.nLen, System.Text.Encoding.ASCII);
 				}
 			}
 		}
@@ -369,8 +368,7 @@ namespace M500.api
 				fixed (byte* pByte = &m_BC.d2.BcAry[0])
 				{
 					sbyte* pSbyte = (sbyte*)pByte;
-					string str = new string(pSbyte, 0, m_BC.d2.nLen, System.Text.Encoding.ASCII);
-					return str;
+					return new string(pSbyte, 0, m_BC.d2.nLen, System.Text.Encoding.ASCII);
 				}
 			}
 		}
