@@ -492,19 +492,19 @@ namespace M500.api
             // 获取C:\Windows\System32
 			string sz = Environment.SystemDirectory;
 			// 检查系统中有没有Jungo USB 64bit的两个USB驱动文件
-			bool b4day = File.Exists(sz + "\\wdapi1040.dll"); // Jungo USB 64bit
+			bool b1040 = File.Exists(sz + "\\wdapi1040.dll"); // Jungo USB 64bit
 			// Without a system folder (Mono outside Windows) there is no Jungo driver to look for.
 			bool b1140 = sz.Length == 0 || File.Exists(sz + "\\wdapi1140.dll");
 
 			// Neither wdapi DLL is present, so no supported driver is installed.
-			if (!b1140 && !b4day)
+			if (!b1140 && !b1040)
 			{
 				m_strError = "wdapi1140.dll does not exist -- Install Jungo USB 64bit drivers";
 				return -1;
 			}
 			// Only the older wdapi1040 is present. A driver is installed, but not the 11.40 one
 			// this wrapper needs.
-			if (!b1140 && b4day)
+			if (!b1140 && b1040)
 			{
 				m_strError = "wdapi1140.dll does not exist -- Upgrade Jungo USB 64bit drivers to ver 11.40";
 				return -1;
