@@ -715,7 +715,7 @@ namespace WebScan2
                                 m_base64enc = remoteToken.ToObject<bool>();
                             else
                                 m_base64enc = false;
-                            enErrCode = m_DeviceWrapper.m_pfnLibWFX_SetProperty(((object)token.SelectToken("data")).ToString(), m_CBEvent, new System.Windows.Interop.WindowInteropHelper(this).Handle);
+                            enErrCode = m_DeviceWrapper.m_pfnLibWFX_SetProperty(token.SelectToken("data").ToString(), m_CBEvent, new System.Windows.Interop.WindowInteropHelper(this).Handle);
                             if (enErrCode == ENUM_LIBWFX_ERRCODE.LIBWFX_ERRCODE_PARM_VALUE_MISMATCH ||
                             enErrCode == ENUM_LIBWFX_ERRCODE.LIBWFX_ERRCODE_COMMAND_KEY_MISMATCH)
                             {
@@ -769,7 +769,7 @@ namespace WebScan2
                                 m_base64enc = rToken.ToObject<bool>();
                             else
                                 m_base64enc = false;
-                            enErrCode = m_DeviceWrapper.m_pfnLibWFX_SynchronizeScan(((object)token.SelectToken("data")).ToString(), out IntPtr szRedogizedpath, out IntPtr szOCRResult, out IntPtr pDevtList, out IntPtr szExecption, out IntPtr szEvent, out IntPtr pszJsonUserDef);
+                            enErrCode = m_DeviceWrapper.m_pfnLibWFX_SynchronizeScan(token.SelectToken("data").ToString(), out IntPtr szRedogizedpath, out IntPtr szOCRResult, out IntPtr pDevtList, out IntPtr szExecption, out IntPtr szEvent, out IntPtr pszJsonUserDef);
                             String szScanImagelist = Marshal.PtrToStringUni(szRedogizedpath);
                             String szOCRResultlist = Marshal.PtrToStringUni(szOCRResult);
                             String[] szScanImageList = szScanImagelist.Split(new[] { "|&|" }, StringSplitOptions.None);
