@@ -195,13 +195,12 @@ namespace WebScan2
 
             }
 
-            string newLanguage = tempLang;
             string resourceFile = string.Empty;
             object resouceScr = null;
 
             try
             {
-                resourceFile = string.Format("StringDictionary.{0}.xaml", newLanguage);
+                resourceFile = string.Format("StringDictionary.{0}.xaml", tempLang);
                 resouceScr = LoadComponent(new Uri(resourceFile, UriKind.Relative)) as ResourceDictionary;
             }
             catch (System.Exception)
