@@ -774,7 +774,7 @@ namespace WebScan2
                             String szOCRResultlist = Marshal.PtrToStringUni(szOCRResult);
                             String[] szScanImageList = szScanImagelist.Split(new[] { "|&|" }, StringSplitOptions.None);
                             String[] szOCRList = szOCRResultlist.Split(new[] { "|&|" }, StringSplitOptions.None);
-                            String[] szImagePathEmpty = new String[0];
+                            String[] szImageBase64List = new String[0];
                             if (THIS.m_base64enc)
                             {
                                 List<String> arrBase64 = new List<String>();
@@ -789,7 +789,7 @@ namespace WebScan2
                                             arrBase64.Add(Convert.ToBase64String(arrFileData));
                                             arrFileData = null;
                                         }
-                                        szImagePathEmpty = arrBase64.ToArray();
+                                        szImageBase64List = arrBase64.ToArray();
                                     }
                                     arrBase64 = null;
                                 }
@@ -797,7 +797,7 @@ namespace WebScan2
 
                             WebScanParam.SynchronizeScanResult resultData = new WebScanParam.SynchronizeScanResult
                             {
-                                szScanImageList = THIS.m_base64enc ? szImagePathEmpty : szScanImageList,
+                                szScanImageList = THIS.m_base64enc ? szImageBase64List : szScanImageList,
                                 szOCRResultList = szOCRList,
                                 szExceptionRet = Marshal.PtrToStringUni(szExecption),
                                 szEventRet = Marshal.PtrToStringUni(szEvent),
