@@ -1542,8 +1542,8 @@ namespace WebScan2
                     THIS.m_szImagePathList[0].Contains(".pptx") || THIS.m_szImagePathList[0].Contains(".epub"))
                         return;
                 }
-                int m_nSendCount = THIS.m_szImagePathList.Count > 0 ? THIS.m_szImagePathList.Count : THIS.m_szRecognizeDataList.Count;
-                for (int j = 0; j < m_nSendCount; j++)
+                int nSendCount = THIS.m_szImagePathList.Count > 0 ? THIS.m_szImagePathList.Count : THIS.m_szRecognizeDataList.Count;
+                for (int j = 0; j < nSendCount; j++)
                 {
                     String szFilePath = "";
                     String szFileDataBase64 = "";
