@@ -63,7 +63,7 @@ public sealed class FileBasedUserAnnotationStore : IUserAnnotationStore, IDispos
         await gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            var file = ReadFileForMutate(key);
+            var file = ReadFile(key, propagateFailure: true);
             mutate(file);
             WriteFile(key, file);
         }
@@ -73,28 +73,11 @@ public sealed class FileBasedUserAnnotationStore : IUserAnnotationStore, IDispos
         }
     }
 
-    private AnnotationFile ReadFileForMutate(UserAnnotationKey key)
-    {
-        var path = BuildPath(key);
-        if (!File.Exists(path))
-        {
-            return new AnnotationFile();
-        }
-
-        using var stream = File.OpenRead(path);
-        var dto = JsonSerializer.Deserialize<AnnotationFileDto>(stream, JsonOpts);
-        return new AnnotationFile
-        {
-            Flags = dto?.Flags is { } flags ? new List<UserFlagEntry>(flags) : new List<UserFlagEntry>(),
-            Notes = dto?.Notes is { } notes ? new List<UserNoteEntry>(notes) : new List<UserNoteEntry>(),
-        };
-    }
-
     /// <summary>
-    /// Any read or parse failure yields an empty file; MutateAsync reads through ReadFileForMutate,
-    /// which lets the failure propagate instead.
+    /// Any read or parse failure yields an empty file, unless propagateFailure is set: MutateAsync
+    /// sets it so that a file it cannot read is not overwritten.
     /// </summary>
-    private AnnotationFile ReadFile(UserAnnotationKey key)
+    private AnnotationFile ReadFile(UserAnnotationKey key, bool propagateFailure = false)
     {
         var path = BuildPath(key);
         if (!File.Exists(path))
@@ -123,7 +106,7 @@ public sealed class FileBasedUserAnnotationStore : IUserAnnotationStore, IDispos
                     : new List<UserNoteEntry>(dto.Notes),
             };
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!propagateFailure)
         {
             _logger.LogWarning(ex,
                 "Failed to read user annotation file at {Path}; treating as empty", path);
