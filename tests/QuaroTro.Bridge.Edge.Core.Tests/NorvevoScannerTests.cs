@@ -33,21 +33,13 @@ public sealed class NorvevoScannerTests : IDisposable
     [Fact]
     public async Task Licence_placed_on_the_reader_becomes_a_captured_session_with_its_barcode_and_images()
     {
-        File.WriteAllText(Path.Combine(_root, "reader.txt"), "SerialNumber=AT10K-000123\nPartNumber=FW00272\n");
-        using var scanner = CreateScanner();
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        var scan = scanner.WaitForScanAsync(cts.Token);
-
-        // The document's files are written aside and moved onto the glass at once.
-        var staged = Path.Combine(_root, "staged");
-        Directory.CreateDirectory(staged);
-        File.WriteAllText(Path.Combine(staged, "aamva.txt"),
-            "@\n\u001e\rANSI 636000090002DL00410278ZV03190008DLDAQT64235789\nDCSSAMPLE\nDACMICHAEL\nDBB06061986\nDBA12102030\nDAJVA\n");
-        SaveImage(Path.Combine(staged, "visible.png"), 80, 50);
-        SaveImage(Path.Combine(staged, "visible_rear.png"), 60, 40);
-        Directory.Move(staged, Path.Combine(_root, "document"));
-
-        var session = await scan;
+        var session = await ScanDocumentAsync(staged =>
+        {
+            File.WriteAllText(Path.Combine(staged, "aamva.txt"),
+                "@\n\u001e\rANSI 636000090002DL00410278ZV03190008DLDAQT64235789\nDCSSAMPLE\nDACMICHAEL\nDBB06061986\nDBA12102030\nDAJVA\n");
+            SaveImage(Path.Combine(staged, "visible.png"), 80, 50);
+            SaveImage(Path.Combine(staged, "visible_rear.png"), 60, 40);
+        });
 
         Assert.NotNull(session);
         Assert.Equal(ScannerFamily.Norvevo, session!.ScannerFamily);
@@ -60,19 +52,14 @@ public sealed class NorvevoScannerTests : IDisposable
     [Fact]
     public async Task Passport_of_someone_born_in_2000_keeps_the_date_of_birth()
     {
-        File.WriteAllText(Path.Combine(_root, "reader.txt"), "SerialNumber=AT10K-000123\nPartNumber=FW00272\n");
-        using var scanner = CreateScanner();
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        var scan = scanner.WaitForScanAsync(cts.Token);
+        var session = await ScanDocumentAsync(staged =>
+        {
+            File.WriteAllText(Path.Combine(staged, "codeline.txt"),
+                "P<UTOERIKSSON<<ANNA<MARIA<<<<<<<<<<<<<<<<<<<\nL898902C36UTO0001018F3004157ZE184226B<<<<<10\n");
+            SaveImage(Path.Combine(staged, "visible.png"), 80, 50);
+        });
 
-        var staged = Path.Combine(_root, "staged");
-        Directory.CreateDirectory(staged);
-        File.WriteAllText(Path.Combine(staged, "codeline.txt"),
-            "P<UTOERIKSSON<<ANNA<MARIA<<<<<<<<<<<<<<<<<<<\nL898902C36UTO0001018F3004157ZE184226B<<<<<10\n");
-        SaveImage(Path.Combine(staged, "visible.png"), 80, 50);
-        Directory.Move(staged, Path.Combine(_root, "document"));
-
-        Assert.Equal(new DateOnly(2000, 1, 1), (await scan)!.VendorParsed!.Mrz!.DateOfBirth);
+        Assert.Equal(new DateOnly(2000, 1, 1), session!.VendorParsed!.Mrz!.DateOfBirth);
     }
 
     [Fact]
@@ -119,6 +106,22 @@ public sealed class NorvevoScannerTests : IDisposable
         services.AddSingleton<Health.WatchdogService>();
         services.AddSingleton(Options.Create(new ScannerOptions { NorvevoPairingWindowSeconds = 1 }));
         return ActivatorUtilities.CreateInstance<NorvevoScanner>(services.BuildServiceProvider(), sdkPath);
+    }
+
+    // A connected reader waits for a scan; the document's files are written aside and moved onto
+    // the glass at once.
+    private async Task<CapturedSession?> ScanDocumentAsync(Action<string> writeDocument)
+    {
+        File.WriteAllText(Path.Combine(_root, "reader.txt"), "SerialNumber=AT10K-000123\nPartNumber=FW00272\n");
+        using var scanner = CreateScanner();
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        var scan = scanner.WaitForScanAsync(cts.Token);
+
+        var staged = Path.Combine(_root, "staged");
+        Directory.CreateDirectory(staged);
+        writeDocument(staged);
+        Directory.Move(staged, Path.Combine(_root, "document"));
+        return await scan;
     }
 
     private static void SaveImage(string path, int width, int height)
