@@ -47,10 +47,12 @@ public sealed class WinFormsNorvevoSdkThread : INorvevoSdkThread
             _ = dispatcher.Handle;
             var loop = new ApplicationContext();
             Form? quit = null;
+            var stopping = false;
             // The loop's own context ends it. Mono sends that quit message to the context's main
             // form (else to the first GUI thread), so a form, never shown, is made here first.
             _exitLoop = () =>
             {
+                stopping = true;
                 quit = new Form();
                 _ = quit.Handle;
                 loop.MainForm = quit;
@@ -58,7 +60,24 @@ public sealed class WinFormsNorvevoSdkThread : INorvevoSdkThread
             };
             _dispatcher = dispatcher;
             _ready.Set();
-            Application.Run(loop);
+            // Under Mono's X11 driver this loop also reads the exposes of the UI thread's windows
+            // and can race that thread on them; such a fault is logged and the loop runs again.
+            while (true)
+            {
+                try
+                {
+                    Application.Run(loop);
+                    break;
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogWarning(ex, "Norvevo SDK thread message loop threw (stopping={Stopping}); it runs again unless stopping", stopping);
+                    if (stopping)
+                    {
+                        break;
+                    }
+                }
+            }
             quit?.Dispose();
             dispatcher.Dispose();
         })
