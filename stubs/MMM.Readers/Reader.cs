@@ -93,8 +93,13 @@ namespace MMM.Readers.FullPage
             return ErrorCode.NoError;
         }
 
+        /// <summary>Refused with Initialise's error for a missing reader while no reader is initialised.</summary>
         public static ErrorCode UpdateSettings(ReaderSettings readerSettings)
         {
+            if (running == null)
+            {
+                return ErrorCode.InvalidDevice;
+            }
             lock (sync)
             {
                 settings = Glass.Copy(readerSettings);

@@ -49,6 +49,34 @@ namespace mDLCheck.Tests
             }
         }
 
+        [Fact]
+        public void SettingsRefusedByAReaderThatIsNotConnectedAreNeitherSavedNorApplied()
+        {
+            using (var h = new Harness(reader: false).Start(waitForReader: false))
+            {
+                Harness.Until(() => h.Text("labelStatus").StartsWith("No Document"));
+                string message = null;
+                Harness.WhenShown(f => f is FormSettings, settings =>
+                {
+                    Harness.WhenShown(f => f.Text == "Error", box =>
+                    {
+                        message = (string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(box);
+                        box.Close();
+                    });
+                    Harness.Call(settings, "pbEngageNFC_Click", null, EventArgs.Empty);
+                    ((NumericUpDown)settings.Controls.Find("nudDataTimeout", true)[0]).Value = 20;
+                    Harness.Call(settings, "pictureBoxOK_Click", null, EventArgs.Empty);
+                });
+                Harness.Call(h.Form, "pictureBoxSettings_Click", null, EventArgs.Empty);
+
+                Assert.Equal("UpdateSettings Error: " + ErrorCode.InvalidDevice, message);
+                Assert.True(AppConfig.Default.EngageNFC);
+                Assert.Equal(15, AppConfig.Default.ReceiveDataTimeout);
+                Assert.True(h.Form.Visible);
+                Assert.Equal("No Document Readers Found!  Connect and Restart Application", h.Text("labelStatus"));
+            }
+        }
+
         [Theory]
         [InlineData(true, false, 0)]
         [InlineData(false, true, 0)]
