@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
@@ -123,7 +124,7 @@ namespace MMM.Readers
                 {
                     var bitmap = new Bitmap(new MemoryStream(System.IO.File.ReadAllBytes(path)));
                     _ = bitmap.Size; // Mono makes a Bitmap of any bytes; a file that is not an image fails only here
-                    document.PageItems.Add(new KeyValuePair<DataType, object>(image.Type, bitmap));
+                    document.PageItems.Add(new KeyValuePair<DataType, object>(image.Type, InColour(bitmap)));
                 }
                 catch (ArgumentException)
                 {
@@ -217,6 +218,26 @@ namespace MMM.Readers
             return Directory.GetFiles(dir).FirstOrDefault(f =>
                 string.Equals(Path.GetFileNameWithoutExtension(f), name, StringComparison.OrdinalIgnoreCase) &&
                 ImageExtensions.Contains(Path.GetExtension(f).ToLowerInvariant()));
+        }
+
+        /// <summary>
+        /// An indexed image whose palette is not a grey ramp (entry i grey level i) as 24-bit colour, as
+        /// the reader hands colour images; grey images stay 8 bpp.
+        /// </summary>
+        private static Bitmap InColour(Bitmap bitmap)
+        {
+            if ((bitmap.PixelFormat & PixelFormat.Indexed) == 0 || bitmap.Palette.Entries.Select((c, i) => c.R == i && c.G == i && c.B == i).All(grey => grey))
+            {
+                return bitmap;
+            }
+            var colour = new Bitmap(bitmap.Width, bitmap.Height, PixelFormat.Format24bppRgb);
+            colour.SetResolution(bitmap.HorizontalResolution, bitmap.VerticalResolution);
+            using (var graphics = Graphics.FromImage(colour))
+            {
+                graphics.DrawImage(bitmap, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
+            }
+            bitmap.Dispose();
+            return colour;
         }
 
         public static char[] Fixed(string value, int length)
