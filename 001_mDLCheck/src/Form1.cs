@@ -1904,6 +1904,10 @@ namespace mDLCheck
                 // were showing.
                 this.InitData(false);
             }
+
+            // A dialog shown with ShowDialog is only hidden when it closes, so it is disposed here
+            // rather than left to the finalizer at exit.
+            settingsform.Dispose();
         }
 
         private void listViewDrivingPriviliges_SelectedIndexChanged(object sender, EventArgs e)

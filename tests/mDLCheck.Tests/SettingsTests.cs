@@ -56,8 +56,10 @@ namespace mDLCheck.Tests
             {
                 Harness.Until(() => h.Text("labelStatus").StartsWith("No Document"));
                 string message = null;
+                Form dialog = null;
                 Harness.WhenShown(f => f is FormSettings, settings =>
                 {
+                    dialog = settings;
                     Harness.WhenShown(f => f.Text == "Error", box =>
                     {
                         message = (string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(box);
@@ -70,6 +72,7 @@ namespace mDLCheck.Tests
                 Harness.Call(h.Form, "pictureBoxSettings_Click", null, EventArgs.Empty);
 
                 Assert.Equal("UpdateSettings Error: " + ErrorCode.InvalidDevice, message);
+                Assert.True(dialog.IsDisposed);
                 Assert.True(AppConfig.Default.EngageNFC);
                 Assert.Equal(15, AppConfig.Default.ReceiveDataTimeout);
                 Assert.True(h.Form.Visible);
