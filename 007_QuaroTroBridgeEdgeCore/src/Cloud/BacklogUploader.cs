@@ -636,14 +636,21 @@ public sealed class BacklogUploader : BackgroundService, IUploadQueueStatus
             {
                 // Report only the first exhausted cycle so a persistent
                 // per-session failure cannot flood the error reporting pipeline.
-                await _errorReporter.ReportAsync(new ErrorReport(
-                    ErrorType: "UploadExhausted",
-                    Message: $"All upload attempts ({RetryDelays.Length + 1} x {MaxRequeueAttempts + 1} cycles) failed for session {session.SessionId}",
-                    StackTrace: null,
-                    SessionId: session.SessionId,
-                    Stage: "Uploaded",
-                    TimestampUtc: DateTime.UtcNow,
-                    Source: nameof(BacklogUploader)), ct).ConfigureAwait(false);
+                try
+                {
+                    await _errorReporter.ReportAsync(new ErrorReport(
+                        ErrorType: "UploadExhausted",
+                        Message: $"All upload attempts ({RetryDelays.Length + 1} x {MaxRequeueAttempts + 1} cycles) failed for session {session.SessionId}",
+                        StackTrace: null,
+                        SessionId: session.SessionId,
+                        Stage: "Uploaded",
+                        TimestampUtc: DateTime.UtcNow,
+                        Source: nameof(BacklogUploader)), ct).ConfigureAwait(false);
+                }
+                catch
+                {
+                    // error reporting must never stop the consumer loop
+                }
             }
         }
     }
