@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Headers;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
@@ -78,6 +79,38 @@ public class UploadTests
         Assert.NotNull(state.Load().LastUploadUtc);
         Assert.NotNull(log.DrainPendingJson(state.Load().LastUploadUtc));
     }
+
+    [Fact]
+    public async Task Scan_image_named_by_a_root_relative_path_is_fetched_from_the_api_server()
+    {
+        var cloud = new CloudStub(_ => new HttpResponseMessage(HttpStatusCode.OK)
+        {
+            Content = new ByteArrayContent(new byte[] { 0x89, 0x50 }) { Headers = { ContentType = new MediaTypeHeaderValue("image/png") } },
+        });
+        var client = new HttpScanImageClient(cloud, CloudOptions, NullLogger<HttpScanImageClient>.Instance);
+
+        var image = await client.FetchAsync("/api/verify_scan.php?id=7", null, "s-7", CancellationToken.None);
+
+        Assert.Equal(ScanImageStatus.Ok, image.Status);
+        Assert.Equal("http://127.0.0.1:9/api/verify_scan.php?id=7", cloud.LastUri!.ToString());
+    }
+
+    [Fact]
+    public async Task Cloud_reads_that_time_out_report_error_or_unavailable_instead_of_a_cancellation()
+    {
+        var timedOut = new CloudStub(_ => throw new TaskCanceledException("The request timed out"));
+
+        var image = await new HttpScanImageClient(timedOut, CloudOptions, NullLogger<HttpScanImageClient>.Instance)
+            .FetchAsync("https://127.0.0.1:9/api/verify_scan.php?id=7", null, "s-7", CancellationToken.None);
+        var search = await new HttpManualCheckInSearchClient(timedOut, CloudOptions, NullLogger<HttpManualCheckInSearchClient>.Instance)
+            .SearchAsync("Public", 5, CancellationToken.None);
+
+        Assert.Equal(ScanImageStatus.Error, image.Status);
+        Assert.Equal(ManualCheckInSearchStatus.Unavailable, search.Status);
+    }
+
+    private static IOptions<CloudClientOptions> CloudOptions { get; } =
+        Options.Create(new CloudClientOptions { ApiBase = "http://127.0.0.1:9/api", Serial = "SERIAL-1" });
 
     private static FraudFeedbackEntry Feedback() => new() { Features = new[] { 1.0 }, Label = 1, Ts = DateTime.UtcNow.ToString("O") };
 

@@ -98,7 +98,7 @@ public sealed class HttpManualCheckInSearchClient : IManualCheckInSearchClient
             var body = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
             return Parse(body, maxResults);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             throw;
         }

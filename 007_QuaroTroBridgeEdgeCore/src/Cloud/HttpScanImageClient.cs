@@ -137,9 +137,10 @@ public sealed class HttpScanImageClient : IScanImageClient
 
             return new ScanImageResult(ScanImageStatus.Ok, body, contentType, status);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            // Cancellation propagates; every other failure below is logged and turned into Error.
+            // The caller's cancellation propagates; a timeout and every other failure below is
+            // logged and turned into Error.
             throw;
         }
         catch (Exception ex)
@@ -172,8 +173,9 @@ public sealed class HttpScanImageClient : IScanImageClient
         }
 
         // Any reference that parses as absolute, including one on a foreign host, is returned
-        // unchanged; IsApiOrigin decides later whether the key goes with it.
-        if (Uri.TryCreate(urlOrPath, UriKind.Absolute, out var absolute))
+        // unchanged; IsApiOrigin decides later whether the key goes with it. A root-relative path
+        // is not, since on Unix it parses as an absolute file URI.
+        if (!urlOrPath.StartsWith('/') && Uri.TryCreate(urlOrPath, UriKind.Absolute, out var absolute))
         {
             return absolute.ToString();
         }
