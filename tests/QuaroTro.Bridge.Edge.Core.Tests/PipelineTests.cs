@@ -65,6 +65,22 @@ public sealed class PipelineTests : IDisposable
         Assert.Same(peerEntry, session.WatchBanResult!.BanEntry);
     }
 
+    [Fact]
+    public async Task A_scan_cancelled_while_the_min_age_setting_syncs_ends_as_a_failed_session()
+    {
+        var events = new PipelineEvents();
+        ScanSession? failed = null;
+        events.SessionFailed += (_, s) => failed = s;
+        var sync = new SettingsSyncService(new CloudStub(),
+            Options.Create(new CloudClientOptions { ApiBase = "http://127.0.0.1:9/api", Serial = "SERIAL-1" }),
+            NullLogger<SettingsSyncService>.Instance);
+
+        var session = await BuildPipeline(events, FreshLists(), settingsSync: sync).ProcessAsync(HandheldCapture(), new CancellationToken(canceled: true));
+
+        Assert.Equal(PipelineStage.Failed, session.Stage);
+        Assert.Same(session, failed);
+    }
+
     [Theory]
     [InlineData(77, false, 1977)]
     [InlineData(26, false, 2026)]
@@ -147,7 +163,7 @@ public sealed class PipelineTests : IDisposable
         Assert.False(bypass.IsActive());
     }
 
-    private ScanPipeline BuildPipeline(PipelineEvents events, IWatchBanListService lists, IPeerListCheckService? peer = null)
+    private ScanPipeline BuildPipeline(PipelineEvents events, IWatchBanListService lists, IPeerListCheckService? peer = null, SettingsSyncService? settingsSync = null)
     {
         var storage = Options.Create(new SessionStorageOptions { BasePath = _root });
         return new ScanPipeline(
@@ -169,7 +185,8 @@ public sealed class PipelineTests : IDisposable
             Options.Create(new AgeVerificationOptions()),
             Options.Create(new FraudThresholdOptions()),
             NullLogger<ScanPipeline>.Instance,
-            peerListCheck: peer);
+            peerListCheck: peer,
+            settingsSync: settingsSync);
     }
 
     private static CapturedSession HandheldCapture() =>

@@ -36,19 +36,19 @@ public sealed partial class ScanPipeline : IScanPipeline
 
         Events.OnSessionStarted(session);
 
-        // Pull min-age from the master portal so image-cut verdicts
-        // reflect the bar's current setting. Skipped while offline.
-        if (_settingsSync is { } sync && _networkHealth?.IsOffline != true)
-        {
-            // The sync gets a 3-second budget so a slow portal cannot hold up the scan. Only
-            // cancellation propagates here; any other exception reaches the outer catch and fails
-            // the session.
-            try { await sync.TrySyncMinAgeAsync(ct, TimeSpan.FromSeconds(3)).ConfigureAwait(false); }
-            catch (OperationCanceledException) { throw; }
-        }
-
         try
         {
+            // Pull min-age from the master portal so image-cut verdicts
+            // reflect the bar's current setting. Skipped while offline.
+            if (_settingsSync is { } sync && _networkHealth?.IsOffline != true)
+            {
+                // The sync gets a 3-second budget so a slow portal cannot hold up the scan. Only
+                // cancellation propagates here; any other exception reaches the outer catch and fails
+                // the session.
+                try { await sync.TrySyncMinAgeAsync(ct, TimeSpan.FromSeconds(3)).ConfigureAwait(false); }
+                catch (OperationCanceledException) { throw; }
+            }
+
             // Early IR+MRZ overlap: start the MRZ scan in parallel with orientation.
             // It is cancelled as soon as decode or recovery no longer needs it.
             CancellationTokenSource? earlyIrMrzCts = null;
