@@ -78,7 +78,8 @@ public sealed class TrayPresence : IDisposable
     /// <summary>
     /// Starts at -1 rather than 0 so that the first call, even with a count of 0, passes the
     /// unchanged-count check and writes an icon. The -1 also leaves the dock-hidden swap free to
-    /// run before any badge update, because that swap only defers when this is above zero.
+    /// run before any badge update, because that swap only goes through the badge path when this
+    /// is above zero.
     /// </summary>
     private int _lastBadgeCount = -1;
     private bool _disposed;
@@ -289,16 +290,17 @@ public sealed class TrayPresence : IDisposable
         // (ApplyOverlayBadgeCount reads _dockHiddenState when the count > 0).
         _dockHiddenState = dockHidden;
 
-        // If an unattended badge is currently composed on top of the base icon, leave
-        // the badge alone -- the next ApplyOverlayBadgeCount tick will compose the
-        // badge with whichever base icon is now active. Otherwise swap immediately.
-        // We intentionally do NOT clear _lastBadgeCount: the cached value is the badge
-        // count, not the base-icon variant, and the next overlay update should still
-        // recompose against the new base.
+        // If an unattended badge is currently composed on top of the base icon, compose
+        // the same count again now on whichever base icon is active. Otherwise swap
+        // immediately. _lastBadgeCount is cleared first because the badge path
+        // short-circuits on an unchanged count.
         if (_lastBadgeCount > 0)
         {
-            // While a badge is showing, the variant swap is left to the badge path. That path
+            // While a badge is showing, the variant swap is done by the badge path. That path
             // picks green or base from _dockHiddenState, which was already updated above.
+            var count = _lastBadgeCount;
+            _lastBadgeCount = 0;
+            ApplyOverlayBadgeCount(count);
             return;
         }
 
