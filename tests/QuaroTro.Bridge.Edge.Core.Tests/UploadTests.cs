@@ -69,10 +69,9 @@ public class UploadTests
             Thread.Sleep(20);
             return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("{}") };
         });
-        var options = Options.Create(new CloudClientOptions { ApiBase = "http://127.0.0.1:9/api", Serial = "SERIAL-1" });
         var state = new StateStore();
-        var ml = new MLSyncHostedService(new MLFeedbackSyncService(cloud, options, NullLogger<MLFeedbackSyncService>.Instance),
-            state, new[] { log }, NullLogger<MLSyncHostedService>.Instance, cloudOptions: options);
+        var ml = new MLSyncHostedService(new MLFeedbackSyncService(cloud, CloudOptions, NullLogger<MLFeedbackSyncService>.Instance),
+            state, new[] { log }, NullLogger<MLSyncHostedService>.Instance, cloudOptions: CloudOptions);
 
         await ml.FlushUploadAsync(TimeSpan.FromSeconds(10));
 

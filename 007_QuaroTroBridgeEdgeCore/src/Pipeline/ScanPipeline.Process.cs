@@ -43,10 +43,8 @@ public sealed partial class ScanPipeline : IScanPipeline
             if (_settingsSync is { } sync && _networkHealth?.IsOffline != true)
             {
                 // The sync gets a 3-second budget so a slow portal cannot hold up the scan. Only
-                // cancellation propagates here; any other exception reaches the outer catch and fails
-                // the session.
-                try { await sync.TrySyncMinAgeAsync(ct, TimeSpan.FromSeconds(3)).ConfigureAwait(false); }
-                catch (OperationCanceledException) { throw; }
+                // cancellation gets out of it, and the outer catch turns that into a failed session.
+                await sync.TrySyncMinAgeAsync(ct, TimeSpan.FromSeconds(3)).ConfigureAwait(false);
             }
 
             // Early IR+MRZ overlap: start the MRZ scan in parallel with orientation.
